@@ -1,0 +1,14 @@
+using System;
+
+namespace Lormevia.Common;
+
+/// <summary>
+/// Flags, so Right | Down gives 3 for both directions.
+/// </summary>
+[Flags]
+public enum ArrowFlags
+{
+    None = 0,
+    Right = 1,
+    Down = 2
+}

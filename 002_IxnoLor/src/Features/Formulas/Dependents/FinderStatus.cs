@@ -1,0 +1,28 @@
+using System.ComponentModel;
+
+namespace IxnoLor.Features.Formulas.Dependents
+{
+    /// <summary>
+    /// The Description text is the status shown to the user.
+    /// </summary>
+    internal enum FinderStatus
+    {
+        [Description("Not started.")]
+        NotStarted,
+
+        [Description("Preparing...")]
+        Preparing,
+
+        [Description("Looking for cells...")]
+        LookingForCells,
+
+        [Description("Processing results...")]
+        ProcessingResults,
+
+        [Description("Stopping...")]
+        Stopping,
+
+        [Description("Cancelling...")]
+        Cancelling,
+    }
+}

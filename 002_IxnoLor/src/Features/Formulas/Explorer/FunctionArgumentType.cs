@@ -1,0 +1,14 @@
+namespace IxnoLor.Features.Formulas.Explorer
+{
+    /// <summary>
+    /// How a function argument accepts values: single value, array, or taken from elsewhere.
+    /// </summary>
+    internal enum FunctionArgumentType
+    {
+        SingleValue,
+        CanBeArray,
+        Array,
+        Inherited,
+        InheritedIfPropagatingDown
+    }
+}

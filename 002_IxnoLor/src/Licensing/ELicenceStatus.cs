@@ -1,0 +1,13 @@
+namespace IxnoLor.Licensing
+{
+    /// <summary>
+    /// Activation state of the licence.
+    /// </summary>
+    internal enum ELicenceStatus
+    {
+        NotActivated ,
+        Activated,
+        Expired,
+        Invalid,
+    }
+}
