@@ -84,7 +84,7 @@ namespace Lormevia.Common
 
 				// With no content requested, only the rectangle is needed and Excel is not
 				// touched.
-				if (r.ReadOptions == CellContentOptions.None) return;
+				if (r.ReadOptions == CellContentOptions.Nothing) return;
 				var fastRange = new FastRange(Rectangle, r.Range);
 				if (fastRange.ExcelRange == null)
 				{

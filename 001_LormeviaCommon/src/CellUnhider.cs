@@ -78,7 +78,7 @@ namespace Lormevia.Common
             if (_sheets.Values.Any(s => !s.IsEmpty))
             {
                 // Screen updating is suspended only when rows are involved.
-                using (var excelState = new ExcelState(StateFlags.Events | (_sheets.Values.Any(s => s.HasRows) ? StateFlags.Screen : StateFlags.None)))
+                using (var excelState = new ExcelState(StateFlags.NoEvents | (_sheets.Values.Any(s => s.HasRows) ? StateFlags.NoScreenUpdating : StateFlags.None)))
                 {
                     foreach (var sheetUnhider in _sheets.Values)
                     {
@@ -163,7 +163,7 @@ namespace Lormevia.Common
             public SingleSheetUnhider(FastRange sameWorksheetRange)
             {
                 _worksheet = sameWorksheetRange.Worksheet;
-                _context = new SheetContext(_worksheet);
+                _context = new SheetContext(sameWorksheetRange);
                 SheetId = sameWorksheetRange.SheetId;
 
                 var excludedRanges = new FastRangeStore();
@@ -316,7 +316,7 @@ namespace Lormevia.Common
 
                 if (rowsToUnhide.Count > 0 || columnsToUnhide.Count > 0)
                 {
-                    using (var excelState = new ExcelState(StateFlags.Events | (rowsToUnhide.Count > 0 ? StateFlags.Screen : StateFlags.None)))
+                    using (var excelState = new ExcelState(StateFlags.NoEvents | (rowsToUnhide.Count > 0 ? StateFlags.NoScreenUpdating : StateFlags.None)))
                     {
                         // Each dictionary is recorded only after Excel accepted the change, so the
                         // recorded state matches what was actually unhidden.

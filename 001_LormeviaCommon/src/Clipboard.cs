@@ -65,7 +65,7 @@ namespace Lormevia.Common {
             // Rewinds to the start so the whole serialized moniker is read, whatever the stream's
             // current position.
             iStream.Seek(0, 0, IntPtr.Zero);
-            Guid guid = Marshal.GenerateGuidForType(typeof(stdole.IUnknown));
+            Guid guid = new Guid("00000000-0000-0000-C000-000000000046"); // IID_IUnknown
             if ((bool)OleAPI.OleLoadFromStream(iStream, ref guid, out object result) && result is IMoniker) {
                 return (IMoniker)result;
             }

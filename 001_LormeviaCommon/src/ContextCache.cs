@@ -5,24 +5,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Office.Interop.Excel;
 
 namespace Lormevia.Common {
-    // defines workbook to extract metadata from, either existing (for static analysis)
-    // or virtual (for document generation)
-    public interface IBookContext {
-        // Active Excel workbook
-        Workbook Workbook { get; }
-
-        // Return Excel workbook with the specified name or, in case of empty string, 
-        // or when it matches workbook name, return active workbook.
-        Workbook GetWorkbook(string book);
-
-        // Return Excel worksheet by specified workbook and worksheet names 
-        // or, in case of empty string, return worksheet in active workbook.
-        Worksheet GetWorksheet(string book, string sheet);
-
-        // Return Excel table with the provided name in the provided workbook (or, in case of empty string, in the active workbook)
-        ListObject GetExcelTable(string book, string table);
-    }
-
     /// <summary>
     /// Caches workbook, sheet and table lookups for one workbook while formulas are analysed;
     /// cached entries, including null misses, live until Reset.
@@ -141,34 +123,6 @@ namespace Lormevia.Common {
             return lo;
         }
         private Dictionary<(string, string), ListObject> _tableCache;
-    }
-
-    // Applies to specific sheet. For a new document, BookName points to the "virtual" book.
-    public interface ISheetContext : IBookContext {
-        nint SheetId { get; }
-
-        // Worksheet
-        Worksheet Worksheet { get; }
-
-        // Returns the sheet name or, when doc model is new, the name of the virtual sheet. 
-        string SheetName { get; }
-
-        // Return size of the sheet
-        Size SheetSize { get; }
-
-        // Rectangle representing a range exactly containing the entire sheet - used to populate ExcelReference.RectangularRange property
-        Rectangle EntireSheetRectangle { get; }
-
-        // Rectangle entirely containing used range - see help for UsedRange
-        Rectangle UsedRectangle { get; }
-
-        // Returns Excel worksheet by specified book and sheet names or, in case of empty string, 
-        // returns a worksheet in active workbook.
-        // For a new document, returns null (in all circumstances)
-        new Worksheet GetWorksheet(string book, string sheet);
-
-        // Returns defined (scoped) name's formula (R1C1 reference or constant e.g.) 
-        string GetDefinedName(in ExcelReference r);
     }
 
     // Interface provides context available to sheets in a new document model

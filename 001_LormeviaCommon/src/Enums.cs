@@ -46,6 +46,7 @@ public enum GridRelation { Absolute = 0, RelativeRow = 1, RelativeColumn = 2, Re
 [Flags]
 public enum StateFlags
 {
+    None = 0,
     NoScreenUpdating = 0b_0000_0001,
     NoEvents = 0b_0000_0010,
     WaitCursor = 0b_0000_0100,

@@ -134,7 +134,7 @@ namespace Lormevia.Common
 
 		public void ReadFromSheet(Range range, CellContentOptions readOptions)
 		{
-			if (readOptions == CellContentOptions.NoContent)
+			if (readOptions == CellContentOptions.Nothing)
 			{
 				return;
 			}
@@ -190,7 +190,7 @@ namespace Lormevia.Common
 				// contributes its corner.
 				Range range = topLeftCell.Cells[1, 1].Resize[Height, Width];
 
-				if (writeOptions != CellContentOptions.NoContent)
+				if (writeOptions != CellContentOptions.Nothing)
 				{
 					switch (writeOptions)
 					{

@@ -125,9 +125,9 @@ public readonly partial struct ExcelKeys : IEquatable<ExcelKeys>
         get
         {
             // The label is title-cased, so "DELETE" shows as "Delete". A one-character key like
-            // "A" stays "A" because Key[1..] is empty.
+            // "A" stays "A" because Key.Substring(1) is empty.
             return string.IsNullOrEmpty(Key) ? "" :
-            $"{Key[0]}{Key[1..].ToLower()}";
+            $"{Key[0]}{Key.Substring(1).ToLower()}";
         }
     }
 
@@ -142,6 +142,54 @@ public readonly partial struct ExcelKeys : IEquatable<ExcelKeys>
     {
         return IsError||IsEmpty ? "" :
             $"{ModifiersToText(Modifiers)}{KeyText}";
+    }
+
+    /// <summary>
+    /// Parses a code as Excel's OnKey takes it, the reverse of the other constructor: "^+{F2}",
+    /// "^A" (Ctrl+Shift+A), "^a" (Ctrl+A), "^{96}" (Ctrl+NUM0).
+    /// </summary>
+    public ExcelKeys(ExcelCode code)
+    {
+        IsError = false;
+        Modifiers = ModifierKeys.None;
+        Code = null;
+        Key = null;
+        if (string.IsNullOrEmpty(code))
+            return;
+
+        Code = code;
+        int index = 0;
+        for (; index < code.Length; index++)
+        {
+            if (code[index] == '^') Modifiers |= ModifierKeys.Ctrl;
+            else if (code[index] == '%') Modifiers |= ModifierKeys.Alt;
+            else if (code[index] == '+') Modifiers |= ModifierKeys.Shift;
+            else break;
+        }
+
+        string key = code.Substring(index);
+        if (key.Length > 2 && key[0] == '{' && key[key.Length - 1] == '}')
+        {
+            Key = ExcelCodeToSpecialKeyLabel(key.Substring(1, key.Length - 2));
+            if (SpecialKeys.TryGetValue(Key, out SpecialKey specialKey))
+                IsError |= !ValidateSpecialKey(Modifiers, specialKey);
+            else
+                IsError |= !EscapedKeys.Contains(Key);
+        }
+        else if (key.Length == 1)
+        {
+            // An upper-case letter carries Shift, a lower-case one is stored upper-cased.
+            if (char.IsUpper(key[0]))
+                Modifiers |= ModifierKeys.Shift;
+            Key = key.ToUpper();
+        }
+        else
+        {
+            Key = key;
+            IsError = true;
+        }
+
+        IsError |= Modifiers == ModifierKeys.None;//any key must have at least one modifier
     }
 
     public ExcelKeys(ModifierKeys modifiers, KeyLabel key)

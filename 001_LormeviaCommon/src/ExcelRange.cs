@@ -512,7 +512,7 @@ namespace Lormevia.Common
 		/// <summary>
 		/// Get the spreadsheet address for the given rectangle in the given style.
 		/// </summary>
-		public static string RectangleAddress(Rectangle rec, FormulaStyle style)
+		public static string RectangleAddress(this Rectangle rec, FormulaStyle style)
 		{
 			// Empty or non-positive rectangles return #REF! text.
 			if (rec.Height == 0 || rec.Width == 0 || rec.X < 1 || rec.Y < 1)

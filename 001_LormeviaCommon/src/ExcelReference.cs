@@ -92,6 +92,58 @@ namespace Lormevia.Common {
             LocationPrefix = RebuildLocation(style, path, book, sheet, sheet2, context);
         }
 
+        /// <summary>
+        /// Parses a reference such as <c>'path\[Book.xlsx]Sheet1:Sheet3'!Name</c> into its parts and
+        /// keeps the original location prefix.  The context tells a book given without brackets
+        /// (<c>Book!Name</c>) from a sheet.
+        /// </summary>
+        public ExcelReference(string formula, FormulaStyle style, IBookContext? context = null) {
+            if (formula?.StartsWith("=") == true)
+                formula = formula.Substring(1);
+            if (string.IsNullOrWhiteSpace(formula))
+                throw new UnexpectedException("Cannot construct an excel reference from an empty formula");
+            Style = style;
+            // An error literal is kept whole as Name.
+            int iName = CVErrHelpers.FromString(formula!, style.Locale) != CVErr.None ? -1 : ParsingHelpers.FindCharacter(formula!, '!', 0, style.Locale);
+            Name = formula!.Substring(iName + 1);
+            LocationPrefix = Path = Book = Sheet = Sheet2 = "";
+            if (iName < 0)
+                return;
+            LocationPrefix = formula.Substring(0, iName + 1);
+            string location = LocationPrefix.Substring(0, LocationPrefix.Length - 1);
+            if (location.Length > 1 && location.StartsWith("'") && location.EndsWith("'"))
+                location = location.Substring(1, location.Length - 2).Replace("''", "'");
+            // Scanned from the end: "dir\[Book.xlsx]Sheet1:Sheet3" gives Sheet2 "Sheet3", Sheet
+            // "Sheet1", Book "Book.xlsx" and Path "dir\"; the scan stops at '[' or a slash, so a
+            // drive letter's colon is never taken for a 3D separator.
+            int end = location.Length;
+            for (int i = location.Length - 1; i >= 0; i--) {
+                char c = location[i];
+                if (c == ':') {
+                    Sheet2 = location.Substring(i + 1, end - i - 1);
+                    end = i;
+                } else if (c == ']') {
+                    Sheet = location.Substring(i + 1, end - i - 1);
+                    end = i;
+                } else if (c == '[') {
+                    Book = location.Substring(i + 1, end - i - 1);
+                    Path = location.Substring(0, i);
+                    break;
+                } else if (c == '\\' || c == '/') {
+                    Path = location.Substring(0, i + 1);
+                    Book = location.Substring(i + 1, end - i - 1);
+                    break;
+                }
+            }
+            if (Sheet == "" && Book == "")
+                Sheet = location.Substring(0, end);
+            // A book's name given without brackets, as in Book!Name
+            if (Book == "" && Sheet2 == "" && context != null && context.GetWorksheet("", Sheet) == null && context.GetWorkbook(Sheet) != null) {
+                Book = Sheet;
+                Sheet = "";
+            }
+        }
+
         private ExcelReference( // just used in chaining methods without evaluation demands
             FormulaStyle style, string name, string book, string sheet, string sheet2, string path, string prefix) {
             Style = style; Name = name; Book = book; Sheet = sheet; Sheet2 = sheet2; Path = path;
@@ -250,7 +302,7 @@ namespace Lormevia.Common {
             return new ExcelReference(Style, Name!, context, newBook ?? Book!, newSheet ?? Sheet!, newSheet2 ?? (newSheet == null ? Sheet2 : ""), newPath ?? (newBook == null ? Path : ""));
         }
 
-        public ExcelReference ChangeStyle(FormulaStyle newStyle, Point relativeTo, IBookContext context)
+        public ExcelReference ChangeStyle(FormulaStyle newStyle, Point relativeTo = default, IBookContext? context = null)
         {
             // An equal style leaves nothing to translate. An empty reference is returned as is.
             if (newStyle == Style || IsEmpty)

@@ -137,7 +137,7 @@ namespace Lormevia.Common
 					? SplitMode.Vertically
 					: SplitMode.Horizontally;
 
-			if (mode == SplitMode.Auto)
+			if (mode == SplitMode.LongerSide)
 				mode = rect.Width > rect.Height ? SplitMode.Vertically : SplitMode.Horizontally;
 
 			// Odd sides give the extra line to the second part: a height of 5 splits into 2 and 3.
@@ -247,7 +247,7 @@ namespace Lormevia.Common
 				height: this.Rectangle.Height + ((direction == Direction.Down || direction == Direction.Up) ? 1 : 0)), this);
 
 		public IEnumerable<FastRange> GetNonOverlappingParts(Rectangle other) =>
-			DrawingUtils.GetNonOverlappingParts(Rectangle, other)
+			RectangleSplit.GetNonOverlappingParts(Rectangle, other)
 				.Select(r => r == Rectangle ? this : new FastRange(r, this));
 
 		public FastRange GetUsedRange(Rectangle usedRect = default)
@@ -400,7 +400,7 @@ namespace Lormevia.Common
 						System.Array aFormula = null, vValues = null, rFormula = null;
 						Lormevia.Common.PropStore.RangeSinglePropStore sValues = null;
 
-						if (options != CellContentOptions.None)
+						if (options != CellContentOptions.Nothing)
 						{
 							var fr = new FastRange(new Rectangle(srng.Rectangle.X + section.X, srng.Rectangle.Y + section.Y, section.Width, section.Height), srng);
 							var range = fr.ExcelRange ?? throw new MessageException("Cells not accessible");

@@ -1,4 +1,3 @@
-using Lormevia.Premium;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections;
@@ -295,7 +294,7 @@ namespace Lormevia.Common
                         if (r.Rectangle.IntersectsWith(rect))
                         {
                             ranges.RemoveAt(i);
-                            foreach (Rectangle nonOverlappingRectangle in DrawingUtils.GetNonOverlappingParts(r.Rectangle, rect).Skip(1))
+                            foreach (Rectangle nonOverlappingRectangle in RectangleSplit.GetNonOverlappingParts(r.Rectangle, rect).Skip(1))
                             {
                                 ranges.Add(new FastRange(nonOverlappingRectangle, r));
                             }

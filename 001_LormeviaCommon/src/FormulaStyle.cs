@@ -51,7 +51,7 @@ namespace Lormevia.Common
         public FormulaStyle(XlReferenceStyle referenceStyle, bool isLocal) : this(referenceStyle == XlReferenceStyle.xlR1C1, isLocal) { }
 
         /// <summary>Gets the CellContentOptions describing the current FormulaStyle.</summary>
-        public CellContentOptions CellContentOptions => (IsR1C1 ? CellContentOptions.R1C1 : CellContentOptions.A1) | (IsLocal ? CellContentOptions.Local : 0);
+        public CellContentOptions CellContentOptions => (IsR1C1 ? CellContentOptions.FormulasR1C1 : CellContentOptions.FormulasA1) | (IsLocal ? CellContentOptions.LocalFormulas : 0);
 
         public override string ToString()
         {

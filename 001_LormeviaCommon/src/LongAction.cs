@@ -143,6 +143,7 @@ namespace Lormevia.Common
                     // Set CancellationTokenSources in the form
                     _form.CancelCTS = _cancelCTS;
                     _form.StopCTS = _stopCTS;
+                    _progress.ReportAction = _form.ReportProgress;
 
                     // Set form events
 

@@ -65,7 +65,7 @@ namespace Lormevia.Common.PropStore
         {
             return other is BookViewProp b
                 && b.DisplayWorkbookTabs == this.DisplayWorkbookTabs
-                && ExcelSheet.AreTheSame(ActiveSheet, b.ActiveSheet)
+                && (bool)ExcelSheet.AreTheSame(ActiveSheet, b.ActiveSheet)
                 && (SelectedSheets == b.SelectedSheets 
                     || SelectedSheets.Select(s => OleAPI.GetComObjectId(s)).ToHashSet().SetEquals(b.SelectedSheets.Select(s => OleAPI.GetComObjectId(s))));
         }

@@ -56,11 +56,16 @@ namespace Lormevia.Common.PropStore
         }
 
         /// <summary>
-        /// The setter writes every slot whose flag is in edges. The read through
-        /// this[BorderEdges.All] in ApplyProp needs a getter not defined here.
+        /// The setter writes every slot whose flag is in edges. The getter returns the style those
+        /// slots share, or an invalid default when they differ.
         /// </summary>
         public ExcelBorder this[BorderEdges edges]
         {
+            get
+            {
+                var selected = Enumerable.Range(0, _borders.Length).Where(i => edges.HasFlag(Indices[i])).Select(i => _borders[i]).ToList();
+                return selected.Count > 0 && selected.All(b => b == selected[0]) ? selected[0] : default;
+            }
             set
             {
                 for (int i = 0; i < _borders.Length; i++)

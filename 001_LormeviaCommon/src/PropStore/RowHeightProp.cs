@@ -38,9 +38,8 @@ namespace Lormevia.Common.PropStore
         public override int GetHashCode()
         {
             int hashCode = 446575754;
+            // OutlineLevel is left out: Equals ignores it unless both sides include it.
             hashCode = hashCode * -1521134295 + Height.GetHashCode();
-            if (IncludeOutline)
-                hashCode = hashCode * -1521134295 + OutlineLevel.GetHashCode();
             return hashCode;
         }
 

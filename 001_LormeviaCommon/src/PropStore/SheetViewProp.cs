@@ -58,7 +58,7 @@ namespace Lormevia.Common.PropStore
             this.Data.ActivePaneIndex = window.ActivePane.Index;
 
             this.Data.RangeSelectionAddress = ExcelRange.GetAddress(
-               window.RangeSelection, FormulaStyle.InvariantA1);
+               window.RangeSelection, FormulaStyle.InvariantA1, false);
 
             return true;
         }
@@ -152,6 +152,7 @@ namespace Lormevia.Common.PropStore
             return new SheetViewProp()
             {
                 DerivedFrom = this.DerivedFrom,
+                DerivedFromWorksheet = this.DerivedFromWorksheet,
                 Data = this.Data with { },
                 Panes = Panes.Select(p => p with { }).ToList()
             };

@@ -142,7 +142,7 @@ public class SheetData : IXmlSerializable, IEquatable<SheetData>
 		unchecked // Overflow is fine, just wrap
 		{
 			int hash = -1449085980;
-			hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Name);
+			hash = hash * -1521134295 + StringComparer.InvariantCultureIgnoreCase.GetHashCode(Name);
 			foreach (var highlight in Highlights)
 			{
 				// XOR of per-entry hashes is order-independent, because two equal dictionaries may

@@ -1,0 +1,31 @@
+using System;
+using System.Drawing;
+using System.Xml;
+
+namespace Lormevia.Common
+{
+    public static class DrawingUtils
+    {
+        /// <summary>
+        /// Reads the four space-separated numbers WriteXml writes: x, y, width, height.
+        /// </summary>
+        public static Rectangle RectangleFromXml(XmlReader reader)
+        {
+            string[] array = (string[])reader.ReadContentAs(typeof(string[]), null);
+            if (array.Length != 4)
+                throw new FormatException("Invalid Rectangle XML");
+            return new Rectangle(XmlConvert.ToInt32(array[0]), XmlConvert.ToInt32(array[1]), XmlConvert.ToInt32(array[2]), XmlConvert.ToInt32(array[3]));
+        }
+
+        public static void WriteXml(Rectangle rectangle, XmlWriter writer)
+        {
+            writer.WriteValue(rectangle.X);
+            writer.WriteWhitespace(" ");
+            writer.WriteValue(rectangle.Y);
+            writer.WriteWhitespace(" ");
+            writer.WriteValue(rectangle.Width);
+            writer.WriteWhitespace(" ");
+            writer.WriteValue(rectangle.Height);
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+using log4net;
+
+namespace Lormevia.Common
+{
+    public static class ErrorHandler
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        // RPC_E_DISCONNECTED, RPC_E_SERVER_DIED_DNE and "Object required": the COM object is gone.
+        private static readonly int[] _objectDisposedHResults = { unchecked((int)0x80010108), unchecked((int)0x80010012), unchecked((int)0x800A01A8) };
+
+        public static bool IsObjectDisposedHResult(int hResult) => Array.IndexOf(_objectDisposedHResults, hResult) >= 0;
+
+        /// <summary>
+        /// Logs the exception and tells the user: a MessageException's text as it is, anything else as
+        /// an unexpected error.
+        /// </summary>
+        public static void Handle(Exception ex)
+        {
+            if (ex is AggregateException aggregate && aggregate.InnerExceptions.Count == 1)
+                ex = aggregate.InnerException;
+            if (ex is OperationCanceledException)
+            {
+                log.Info("Operation cancelled", ex);
+                return;
+            }
+            if (ex is MessageException)
+            {
+                log.Warn(ex.Message, ex);
+                MessageBox.Show(App.Window, ex.Message, App.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            log.Error("Unexpected error", ex);
+            MessageBox.Show(App.Window, JoinErrorMessages("Unexpected error.", ex.Message), App.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>
+        /// Rethrows the exception with its original stack trace; the caller's throw is never reached.
+        /// </summary>
+        public static Exception PrepareForRethrow(Exception ex)
+        {
+            ExceptionDispatchInfo.Capture(ex).Throw();
+            return ex;
+        }
+
+        public static string JoinErrorMessages(string message, string detail)
+        {
+            if (string.IsNullOrWhiteSpace(detail))
+                return message;
+            if (string.IsNullOrWhiteSpace(message))
+                return detail;
+            message = message.TrimEnd();
+            return message + (message.EndsWith(".") || message.EndsWith(":") ? " " : ". ") + detail.Trim();
+        }
+    }
+}
