@@ -39,6 +39,22 @@ namespace Lormevia.Common
         }
 
         /// <summary>
+        /// Runs what the user started (a button, a command) and reports its failure instead of
+        /// letting it reach the host.
+        /// </summary>
+        public static void EntryPoint(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                Handle(ex);
+            }
+        }
+
+        /// <summary>
         /// Rethrows the exception with its original stack trace; the caller's throw is never reached.
         /// </summary>
         public static Exception PrepareForRethrow(Exception ex)

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 
 namespace Lormevia.Common
@@ -33,6 +36,42 @@ namespace Lormevia.Common
         {
             if (Control.FromHandle(hWnd) is Form form)
                 form.TopMost = true;
+        }
+
+        [Flags]
+        public enum FileSystemFeature : uint
+        {
+            CaseSensitiveSearch = 1,
+            CasePreservedNames = 2,
+            UnicodeOnDisk = 4,
+        }
+
+        /// <summary>
+        /// Name, file system and a serial number of the volume that holds the path. The serial is
+        /// not to be had from .NET, so it is a stable hash of the volume's name, format and size.
+        /// </summary>
+        public static bool GetVolumeInformation(string rootPathName, StringBuilder volumeNameBuffer, int volumeNameSize,
+            out uint volumeSerialNumber, out uint maximumComponentLength, out FileSystemFeature fileSystemFlags,
+            StringBuilder fileSystemNameBuffer, int fileSystemNameSize)
+        {
+            volumeSerialNumber = maximumComponentLength = 0;
+            fileSystemFlags = 0;
+            string path = rootPathName.Replace('\\', Path.DirectorySeparatorChar);
+            var drive = DriveInfo.GetDrives()
+                .Where(d => d.IsReady && path.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(d => d.Name.Length)
+                .FirstOrDefault();
+            if (drive == null)
+                return false;
+            volumeNameBuffer.Append(drive.VolumeLabel);
+            fileSystemNameBuffer.Append(drive.DriveFormat);
+            maximumComponentLength = 255;
+            fileSystemFlags = FileSystemFeature.CasePreservedNames | FileSystemFeature.UnicodeOnDisk;
+            uint hash = 2166136261;
+            foreach (char c in drive.Name + drive.DriveFormat + drive.TotalSize)
+                hash = unchecked((hash ^ c) * 16777619);
+            volumeSerialNumber = hash;
+            return true;
         }
 
         // The keys of a US keyboard that type the characters other than letters and digits,

@@ -21,6 +21,7 @@ Namespace Microsoft.Office.Interop.Excel
         Property Cursor As XlMousePointer
         Property DisplayAlerts As Boolean
         Property EnableEvents As Boolean
+        ReadOnly Property Hwnd As Integer
         <Dynamic> ReadOnly Property International(Optional Index As Object = Nothing) As <Dynamic> Object
         Function Intersect(Arg1 As Range, Arg2 As Range,
                            Optional Arg3 As Object = Nothing, Optional Arg4 As Object = Nothing, Optional Arg5 As Object = Nothing,

@@ -11,5 +11,14 @@ namespace IxnoLor.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.addin-vendor.example/")]
+        public string ServerUri {
+            get {
+                return ((string)(this["ServerUri"]));
+            }
+        }
     }
 }

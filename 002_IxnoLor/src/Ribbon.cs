@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using IxnoLor.Licensing;
+using log4net;
+using Lormevia.Common;
+using Microsoft.Office.Core;
+
+namespace IxnoLor
+{
+    /// <summary>
+    /// Ribbon control ids; a command's id is its control's id.
+    /// </summary>
+    public enum RibbonId
+    {
+        LormeviaTab,
+        ExplorePrecedentsButton,
+        ExploreDependentsButton,
+        GoBackButton,
+        MapButton,
+        CalcFlowButton,
+        RemoveFlowHighlightButton,
+        KeepFlowHighlightButton,
+        SelectForCompareButton,
+        CompareButton,
+        ExplorerOptionsButton,
+        UtilitiesMenu,
+        SetupUtilities,
+        UtilityCommand,
+        RunUtilityCycle,
+        LicenceButton,
+        AboutButton,
+    }
+
+    /// <summary>
+    /// The add-in's ribbon: its XML and the callbacks the XML names.
+    /// </summary>
+    [ComVisible(true)]
+    public class Ribbon : IRibbonExtensibility
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        private static readonly Dictionary<RibbonId, (string Label, string Name, string Description)> Texts = new()
+        {
+            [RibbonId.LormeviaTab] = ("IxnoLor", "IxnoLor tab", "Show the IxnoLor tab."),
+            [RibbonId.ExplorePrecedentsButton] = ("Precedents", "Explore Precedents", "Explore the cells the selected formulas refer to."),
+            [RibbonId.ExploreDependentsButton] = ("Dependents", "Explore Dependents", "Explore the formulas that refer to the selected cells."),
+            [RibbonId.GoBackButton] = ("Go Back", "Go Back", "Go back to the cells or window you came from."),
+            [RibbonId.MapButton] = ("Formula Map", "Formula Map", "Colour the cells of the selection or sheet by their content; press again to hide."),
+            [RibbonId.CalcFlowButton] = ("Calculation Flow", "Calculation Flow", "Show how values flow through the formulas of a scope."),
+            [RibbonId.RemoveFlowHighlightButton] = ("Restore Colors", "Restore Colors", "Remove the calculation flow colours and restore the cells' own."),
+            [RibbonId.KeepFlowHighlightButton] = ("Keep Colors", "Keep Colors", "Keep the calculation flow colours as the cells' own."),
+            [RibbonId.SelectForCompareButton] = ("Select for Compare", "Select for Compare", "Choose the workbooks, sheets or ranges to compare."),
+            [RibbonId.CompareButton] = ("Compare", "Compare", "Compare the selected workbooks, sheets or ranges."),
+            [RibbonId.ExplorerOptionsButton] = ("Options", "Explorer Options", "Set up how formulas are explored."),
+            [RibbonId.UtilitiesMenu] = ("Utilities", "Utilities", "Run a utility on the selection."),
+            [RibbonId.SetupUtilities] = ("Set Up Utilities...", "Set Up Utilities", "Choose the utilities of this menu and their shortcuts."),
+            [RibbonId.LicenceButton] = ("License", "License", "Activate IxnoLor or see the licence details."),
+            [RibbonId.AboutButton] = ("About", "About IxnoLor", "Version and contact information."),
+        };
+
+        private IRibbonUI _ui;
+
+        /// <summary>
+        /// The label of a button; the licence button's follows the licence status.
+        /// </summary>
+        public static string GetLabel(RibbonId id) =>
+            id == RibbonId.LicenceButton && Licence.Status == LicenceStatus.NotActivated ? "Activate" : Texts[id].Label;
+
+        public static string GetName(RibbonId id) => Texts[id].Name;
+
+        public void InvalidateControl(RibbonId id) => _ui?.InvalidateControl(id.ToString());
+
+        public string GetCustomUI(string ribbonID)
+        {
+            using var stream = typeof(Ribbon).Assembly.GetManifestResourceStream("IxnoLor.Ribbon.xml")
+                ?? throw new UnexpectedException("Ribbon XML resource not found");
+            using var reader = new StreamReader(stream);
+            return reader.ReadToEnd();
+        }
+
+        // ---- callbacks named in the ribbon XML
+
+        public void OnLoad(IRibbonUI ui) => _ui = ui;
+
+        public void OnAction(IRibbonControl control)
+        {
+            ErrorHandler.EntryPoint(() => App.Run(new Command(control.Id)));
+        }
+
+        public string GetLabel(IRibbonControl control) => GetLabel(new Command(control.Id).Id);
+
+        public string GetScreentip(IRibbonControl control) => GetName(new Command(control.Id).Id);
+
+        public string GetSupertip(IRibbonControl control) => Texts[new Command(control.Id).Id].Description;
+
+        public Image GetImage(IRibbonControl control) => App.GetDpiScaledImage(new Command(control.Id).Id.ToString(), 32);
+    }
+}
