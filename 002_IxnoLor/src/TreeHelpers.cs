@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Lormevia.Common;
 
 namespace IxnoLor
 {
@@ -97,7 +98,7 @@ namespace IxnoLor
         }
 
 
-        public static IEnumerable<T> ThisAndUp<T>(this T start) where T : class, IRootedItem<T>
+        public static IEnumerable<T> ThisAndUp<T>(this T start) where T : class, IChildItem<T>
         {
             while (start != null)
             {
@@ -110,7 +111,7 @@ namespace IxnoLor
         /// Follows Parent until null; item must not be null, since Last throws on an empty
         /// sequence.
         /// </summary>
-        public static T GetRoot<T>(this T item) where T : class, IRootedItem<T>
+        public static T GetRoot<T>(this T item) where T : class, IChildItem<T>
         {
             return item.ThisAndUp().Last();
         }

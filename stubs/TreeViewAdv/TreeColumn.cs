@@ -59,40 +59,46 @@ namespace Aga.Controls.Tree
         public override string ToString() => Header;
     }
 
-    public sealed class TreeColumnCollection : Collection<TreeColumn>
+    /// <summary>Columns and NodeControls of a tree: tells each item its tree and updates the tree on change.</summary>
+    internal sealed class OwnedCollection<T> : Collection<T> where T : class
     {
-        private readonly TreeViewAdv _owner;
+        private readonly Action<T, bool> _attach;
+        private readonly Action _changed;
 
-        internal TreeColumnCollection(TreeViewAdv owner) => _owner = owner;
-
-        protected override void InsertItem(int index, TreeColumn item)
+        internal OwnedCollection(Action<T, bool> attach, Action changed)
         {
-            base.InsertItem(index, item ?? throw new ArgumentNullException(nameof(item)));
-            item.Owner = _owner;
-            _owner.FullUpdate();
+            _attach = attach;
+            _changed = changed;
         }
 
-        protected override void SetItem(int index, TreeColumn item)
+        protected override void InsertItem(int index, T item)
         {
-            this[index].Owner = null;
+            base.InsertItem(index, item ?? throw new ArgumentNullException(nameof(item)));
+            _attach(item, true);
+            _changed();
+        }
+
+        protected override void SetItem(int index, T item)
+        {
+            _attach(this[index], false);
             base.SetItem(index, item ?? throw new ArgumentNullException(nameof(item)));
-            item.Owner = _owner;
-            _owner.FullUpdate();
+            _attach(item, true);
+            _changed();
         }
 
         protected override void RemoveItem(int index)
         {
-            this[index].Owner = null;
+            _attach(this[index], false);
             base.RemoveItem(index);
-            _owner.FullUpdate();
+            _changed();
         }
 
         protected override void ClearItems()
         {
-            foreach (var column in this)
-                column.Owner = null;
+            foreach (var item in this)
+                _attach(item, false);
             base.ClearItems();
-            _owner.FullUpdate();
+            _changed();
         }
     }
 }

@@ -13,7 +13,9 @@ namespace Aga.Controls.Tree
     public partial class TreeViewAdv
     {
         private readonly ToolTip _toolTip = new ToolTip();
-        private object _toolTipKey;
+        private object _toolTipKey;                   // cell or column under the mouse
+        private string _toolTipText;
+        private readonly Timer _toolTipTimer = new Timer { Interval = 500 };
         private TreeColumn _resizing, _pressed;
         private int _resizeStartX, _resizeStartWidth;
         private string _searchText = "";
@@ -38,7 +40,7 @@ namespace Aga.Controls.Tree
         }
 
         /// <summary>The column that holds the indentation and expand boxes: that of the first node control.</summary>
-        private TreeColumn TreeColumn => NodeControls.Select(nc => nc.ParentColumn).FirstOrDefault(c => c != null && Columns.Contains(c))
+        private TreeColumn IndentColumn => NodeControls.Select(nc => nc.ParentColumn).FirstOrDefault(c => c != null && Columns.Contains(c))
                                          ?? Columns.FirstOrDefault();
 
         private Rectangle RowBounds(int row) =>
@@ -63,7 +65,7 @@ namespace Aga.Controls.Tree
         private List<(NodeControl control, Rectangle bounds)> GetCells(TreeNodeAdv node, Rectangle row, out Rectangle glyph)
         {
             var cells = new List<(NodeControl, Rectangle)>();
-            var treeColumn = TreeColumn;
+            var treeColumn = UseColumns ? IndentColumn : null;
             glyph = Rectangle.Empty;
             foreach (var (column, left, width) in ColumnSpans())
             {
@@ -214,6 +216,7 @@ namespace Aga.Controls.Tree
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
+            _toolTip.Hide(this);
             if (!Focused)
                 Focus();
             if (InHeader(e.Location))
@@ -287,8 +290,17 @@ namespace Aga.Controls.Tree
         protected override void OnMouseLeave(EventArgs e)
         {
             base.OnMouseLeave(e);
-            _toolTipKey = null;
-            _toolTip.SetToolTip(this, null);
+            _toolTipKey = _toolTipText = null;
+            _toolTipTimer.Stop();
+            _toolTip.Hide(this);
+        }
+
+        private void ShowToolTip()
+        {
+            _toolTipTimer.Stop();
+            var p = PointToClient(Cursor.Position);
+            if (!string.IsNullOrEmpty(_toolTipText) && ClientRectangle.Contains(p))
+                _toolTip.Show(_toolTipText, this, p.X, p.Y + 20);
         }
 
         private void UpdateToolTip(Point p)
@@ -323,8 +335,13 @@ namespace Aga.Controls.Tree
             }
             if (Equals(key, _toolTipKey))
                 return;
+            // A new cell or header: hide the old tip and wait for the mouse to rest again.
             _toolTipKey = key;
-            _toolTip.SetToolTip(this, string.IsNullOrEmpty(text) ? null : text);
+            _toolTipText = text;
+            _toolTip.Hide(this);
+            _toolTipTimer.Stop();
+            if (!string.IsNullOrEmpty(text))
+                _toolTipTimer.Start();
         }
 
         #endregion

@@ -29,8 +29,8 @@ namespace Aga.Controls.Tree
         private bool _layoutPending, _selectionChangedPending;
         private int _firstRow, _hOffset;
         private Rectangle _view;                      // header and rows, inside border and scroll bars
-        private readonly VScrollBar _vBar = new VScrollBar { TabStop = false, Visible = false };
-        private readonly HScrollBar _hBar = new HScrollBar { TabStop = false, Visible = false };
+        private readonly VScrollBar _vBar = new VBar { TabStop = false, Visible = false };
+        private readonly HScrollBar _hBar = new HBar { TabStop = false, Visible = false };
 
         private bool _useColumns, _fullRowSelect;
         private int _columnHeaderHeight = 20;
@@ -46,13 +46,14 @@ namespace Aga.Controls.Tree
         {
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint
                      | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
-            Columns = new TreeColumnCollection(this);
-            NodeControls = new NodeControlCollection(this);
+            Columns = new OwnedCollection<TreeColumn>((c, add) => c.Owner = add ? this : null, FullUpdate);
+            NodeControls = new OwnedCollection<NodeControl>((c, add) => c.Parent = add ? this : null, FullUpdate);
             SelectedNodes = _selection.AsReadOnly();
             Root = new TreeNodeAdv(this, null, null) { IsExpanded = true };
             BackColor = SystemColors.Window;
             _vBar.ValueChanged += (s, e) => { if (_firstRow != _vBar.Value) { _firstRow = _vBar.Value; Invalidate(); } };
             _hBar.ValueChanged += (s, e) => { if (_hOffset != _hBar.Value) { _hOffset = _hBar.Value; Invalidate(); } };
+            _toolTipTimer.Tick += (s, e) => ShowToolTip();
             Controls.Add(_vBar);
             Controls.Add(_hBar);
             FullUpdate();
@@ -76,9 +77,9 @@ namespace Aga.Controls.Tree
 
         #region Appearance properties
 
-        public TreeColumnCollection Columns { get; }
+        public Collection<TreeColumn> Columns { get; }
 
-        public NodeControlCollection NodeControls { get; }
+        public Collection<NodeControl> NodeControls { get; }
 
         /// <summary>Lays the node controls out in Columns under a header row; otherwise side by side.</summary>
         public bool UseColumns { get => _useColumns; set => Set(ref _useColumns, value); }
@@ -158,8 +159,8 @@ namespace Aga.Controls.Tree
                     _model.NodesRemoved += OnModelChanged;
                     _model.StructureChanged += OnModelChanged;
                 }
-                Detach(Root);
                 _selection.Clear();
+                Detach(Root);
                 _current = _anchor = null;
                 Root = new TreeNodeAdv(this, null, null) { IsExpanded = true };
                 _firstRow = _hOffset = 0;
@@ -303,7 +304,8 @@ namespace Aga.Controls.Tree
             node.SetChildren(list);
         }
 
-        /// <summary>Marks a node and its loaded descendants as gone and drops them from the selection.</summary>
+        /// <summary>Marks a node and its loaded descendants as gone and drops them from the selection;
+        /// their IsSelected and IsExpanded still tell the state they had.</summary>
         private void Detach(TreeNodeAdv node)
         {
             var stack = new Stack<TreeNodeAdv>();
@@ -313,10 +315,7 @@ namespace Aga.Controls.Tree
                 var n = stack.Pop();
                 n.Removed = true;
                 if (n.Selected)
-                {
-                    n.Selected = false;
-                    _selection.Remove(n);
-                }
+                    _selection.Remove(n);   // the node keeps its own flags: callers compare old and new nodes
                 if (n == _current)
                     _current = null;
                 if (n == _anchor)
@@ -564,6 +563,7 @@ namespace Aga.Controls.Tree
             {
                 Model = null;
                 _toolTip.Dispose();
+                _toolTipTimer.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -571,40 +571,7 @@ namespace Aga.Controls.Tree
         #endregion
     }
 
-    public sealed class NodeControlCollection : Collection<NodeControl>
-    {
-        private readonly TreeViewAdv _owner;
-
-        internal NodeControlCollection(TreeViewAdv owner) => _owner = owner;
-
-        protected override void InsertItem(int index, NodeControl item)
-        {
-            base.InsertItem(index, item ?? throw new ArgumentNullException(nameof(item)));
-            item.Parent = _owner;
-            _owner.FullUpdate();
-        }
-
-        protected override void SetItem(int index, NodeControl item)
-        {
-            this[index].Parent = null;
-            base.SetItem(index, item ?? throw new ArgumentNullException(nameof(item)));
-            item.Parent = _owner;
-            _owner.FullUpdate();
-        }
-
-        protected override void RemoveItem(int index)
-        {
-            this[index].Parent = null;
-            base.RemoveItem(index);
-            _owner.FullUpdate();
-        }
-
-        protected override void ClearItems()
-        {
-            foreach (var control in this)
-                control.Parent = null;
-            base.ClearItems();
-            _owner.FullUpdate();
-        }
-    }
+    // Scroll bars that leave the keyboard focus with the tree.
+    internal sealed class VBar : VScrollBar { public VBar() => SetStyle(ControlStyles.Selectable, false); }
+    internal sealed class HBar : HScrollBar { public HBar() => SetStyle(ControlStyles.Selectable, false); }
 }

@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+
+namespace Lormevia.Common
+{
+    /// <summary>
+    /// Matching of two sequences by their longest common subsequence (Myers' difference algorithm).
+    /// </summary>
+    public static class StringMatch
+    {
+        /// <summary>
+        /// The index pairs of the elements the two sequences have in common, in order. distance is
+        /// the number of elements only one side has; past maxDistance the search stops and no pair
+        /// is returned.
+        /// </summary>
+        public static List<Sided<int>> GetLCSIndices(Sided<IMatchString> strings, out int distance, int maxDistance)
+        {
+            IMatchString a = strings.Left, b = strings.Right;
+            int n = a.Length, m = b.Length, offset = n + m + 1;
+            var v = new int[2 * offset + 1];
+            var trace = new List<int[]>();
+            var result = new List<Sided<int>>();
+
+            for (int d = 0; d <= n + m; d++)
+            {
+                if (d > maxDistance)
+                {
+                    distance = d;
+                    return result;
+                }
+                trace.Add((int[])v.Clone());
+                for (int k = -d; k <= d; k += 2)
+                {
+                    int x = k == -d || k != d && v[offset + k - 1] < v[offset + k + 1]
+                        ? v[offset + k + 1]
+                        : v[offset + k - 1] + 1;
+                    int y = x - k;
+                    while (x < n && y < m && a.ElementsMatch(x, b, y))
+                    {
+                        x++;
+                        y++;
+                    }
+                    v[offset + k] = x;
+                    if (x >= n && y >= m)
+                    {
+                        distance = d;
+                        Backtrack(trace, offset, n, m, result);
+                        return result;
+                    }
+                }
+            }
+            distance = n + m;
+            return result;
+        }
+
+        private static void Backtrack(List<int[]> trace, int offset, int x, int y, List<Sided<int>> result)
+        {
+            for (int d = trace.Count - 1; d >= 0; d--)
+            {
+                var v = trace[d];
+                int k = x - y;
+                int prevK = k == -d || k != d && v[offset + k - 1] < v[offset + k + 1] ? k + 1 : k - 1;
+                int prevX = v[offset + prevK];
+                int prevY = prevX - prevK;
+                while (x > prevX && y > prevY)
+                {
+                    x--;
+                    y--;
+                    result.Add(new Sided<int>(x, y));
+                }
+                x = prevX;
+                y = prevY;
+            }
+            result.Reverse();
+        }
+    }
+}
