@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Extensibility;
 using IxnoLor.Licensing;
@@ -39,8 +40,9 @@ namespace IxnoLor
             App.Ribbon = this;
             log.Info($"{App.NameAndVersion} connected to Excel {App.Excel.Version}");
 
+            // Started from the thread pool, so the queue's work never waits for Excel's UI thread.
             _backgroundService = new QueuedHostedService(App.BackgroundTaskQueue);
-            _backgroundService.StartAsync(CancellationToken.None);
+            Task.Run(() => _backgroundService.StartAsync(CancellationToken.None)).Wait();
 
             Licence.CheckActivation();
             App.BackgroundTaskQueue.QueueBackgroundWork(Manager.BackgroundCheck);

@@ -10,7 +10,7 @@ namespace IxnoLor.Licensing
     /// Takes a licence key and has the server validate it; closes with OK once the key has
     /// activated this copy.
     /// </summary>
-    internal class ActivateForm : Form
+    internal class ActivateForm : LicenceDialog
     {
         private readonly TextBox _textKey;
         private readonly Label _labelStatus;
@@ -22,15 +22,8 @@ namespace IxnoLor.Licensing
         public string ResultMessage { get; private set; }
 
         public ActivateForm()
+            : base("Activate IxnoLor")
         {
-            Text = "Activate IxnoLor";
-            Icon = App.Icon;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(12);
 
             var labelKey = new Label { AutoSize = true, Text = "Licence key:", Margin = new Padding(0, 0, 0, 4) };
             _textKey = new TextBox { Name = "textKey", Width = 360 };
@@ -40,16 +33,7 @@ namespace IxnoLor.Licensing
             _textKey.TextChanged += (s, e) => _buttonActivate.Enabled = _textKey.Text.Trim().Length > 0;
             _buttonActivate.Click += (s, e) => ErrorHandler.EntryPoint(ActivateKey);
 
-            var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
-            buttons.Controls.Add(buttonCancel);
-            buttons.Controls.Add(_buttonActivate);
-
-            var layout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill };
-            layout.Controls.Add(labelKey);
-            layout.Controls.Add(_textKey);
-            layout.Controls.Add(_labelStatus);
-            layout.Controls.Add(buttons);
-            Controls.Add(layout);
+            Arrange(new Control[] { labelKey, _textKey, _labelStatus }, buttonCancel, _buttonActivate);
             AcceptButton = _buttonActivate;
             CancelButton = buttonCancel;
         }

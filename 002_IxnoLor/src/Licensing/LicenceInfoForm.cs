@@ -7,20 +7,13 @@ namespace IxnoLor.Licensing
     /// <summary>
     /// Shows the licence this copy holds and lets the user enter another key.
     /// </summary>
-    internal class LicenceInfoForm : Form
+    internal class LicenceInfoForm : LicenceDialog
     {
         private readonly TableLayoutPanel _details;
 
         public LicenceInfoForm()
+            : base("IxnoLor Licence")
         {
-            Text = "IxnoLor Licence";
-            Icon = App.Icon;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(12);
 
             _details = new TableLayoutPanel { Name = "details", AutoSize = true, ColumnCount = 2 };
             var buttonNewKey = new Button { Name = "buttonNewKey", Text = "Enter Another Key...", AutoSize = true };
@@ -31,14 +24,7 @@ namespace IxnoLor.Licensing
                 ShowDetails();
             });
 
-            var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
-            buttons.Controls.Add(buttonClose);
-            buttons.Controls.Add(buttonNewKey);
-
-            var layout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill };
-            layout.Controls.Add(_details);
-            layout.Controls.Add(buttons);
-            Controls.Add(layout);
+            Arrange(new Control[] { _details }, buttonClose, buttonNewKey);
             AcceptButton = CancelButton = buttonClose;
             ShowDetails();
         }

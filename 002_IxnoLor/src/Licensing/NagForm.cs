@@ -10,11 +10,10 @@ namespace IxnoLor.Licensing
     /// for a Regular nag, after a short wait for RegularNoButtons, and for LicenceRequired only once
     /// a licence has been activated from the form.
     /// </summary>
-    internal class NagForm : Form
+    internal class NagForm : LicenceDialog
     {
         private const int WaitSeconds = 5;
 
-        private readonly NagOption _option;
         private readonly Label _labelMessage;
         private readonly Button _buttonContinue;
         private readonly Button _buttonActivate;
@@ -23,17 +22,8 @@ namespace IxnoLor.Licensing
         private int _secondsLeft = WaitSeconds;
 
         public NagForm(NagOption option)
+            : base("IxnoLor - Trial Copy")
         {
-            _option = option;
-            Text = "IxnoLor - Trial Copy";
-            Icon = App.Icon;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(12);
-
             _labelMessage = new Label
             {
                 Name = "labelMessage",
@@ -47,18 +37,12 @@ namespace IxnoLor.Licensing
             _buttonContinue = new Button { Name = "buttonContinue", Text = "Continue Trial", AutoSize = true, DialogResult = DialogResult.OK };
             _buttonActivate = new Button { Name = "buttonActivate", Text = "Activate...", AutoSize = true };
             _buttonClose = new Button { Name = "buttonClose", Text = "Close", AutoSize = true, DialogResult = DialogResult.Cancel };
-            _buttonActivate.Click += (s, e) => ErrorHandler.EntryPoint(Activate);
+            _buttonActivate.Click += (s, e) => ErrorHandler.EntryPoint(ActivateLicence);
 
-            var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
-            buttons.Controls.Add(_buttonClose);
-            if (option != NagOption.LicenceRequired)
-                buttons.Controls.Add(_buttonContinue);
-            buttons.Controls.Add(_buttonActivate);
-
-            var layout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill };
-            layout.Controls.Add(_labelMessage);
-            layout.Controls.Add(buttons);
-            Controls.Add(layout);
+            if (option == NagOption.LicenceRequired)
+                Arrange(new Control[] { _labelMessage }, _buttonClose, _buttonActivate);
+            else
+                Arrange(new Control[] { _labelMessage }, _buttonClose, _buttonContinue, _buttonActivate);
             CancelButton = _buttonClose;
 
             if (option == NagOption.RegularNoButtons)
@@ -89,7 +73,7 @@ namespace IxnoLor.Licensing
             AcceptButton = _buttonContinue;
         }
 
-        private new void Activate()
+        private void ActivateLicence()
         {
             if (Manager.ActivateLicence(checkWithServerFirst: false) && Licence.Status == LicenceStatus.Activated)
             {
