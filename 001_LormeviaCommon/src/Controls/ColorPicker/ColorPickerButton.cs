@@ -9,18 +9,16 @@ namespace Lormevia.Controls.ColorPicker
     /// </summary>
     public class ColorPickerButton : ToolStripDropDownButton
     {
-        private readonly ToolStripControlHost _host;
         private Bitmap? _swatch;
 
         public ColorPickerButton()
         {
             ColorPicker = new ColorPicker();
-            _host = new ToolStripControlHost(ColorPicker) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty };
-            var dropDown = new ToolStripDropDown { Padding = Padding.Empty };
-            dropDown.Items.Add(_host);
+            var host = new ToolStripControlHost(ColorPicker) { Margin = Padding.Empty, Padding = Padding.Empty };
+            var dropDown = new ToolStripDropDown();
+            dropDown.Items.Add(host);
             DropDown = dropDown;
 
-            ColorPicker.SizeChanged += (s, e) => _host.Size = ColorPicker.Size;
             ColorPicker.ColorChanged += (s, e) => UpdateSwatch();
             ColorPicker.ColorSelected += (s, e) => HideDropDown();
             DropDownOpened += (s, e) => ColorPicker.Focus();
