@@ -10,5 +10,10 @@ public enum ArrowFlags
 {
     None = 0,
     Right = 1,
-    Down = 2
+    Down = 2,
+    /// <summary>
+    /// The corner's axes: X is the right side, Y the bottom.
+    /// </summary>
+    X = Right,
+    Y = Down
 }

@@ -17,6 +17,12 @@ namespace Lormevia.Common
             return new Rectangle(XmlConvert.ToInt32(array[0]), XmlConvert.ToInt32(array[1]), XmlConvert.ToInt32(array[2]), XmlConvert.ToInt32(array[3]));
         }
 
+        /// <summary>
+        /// The offset of a rectangle's corner from its top left: the right side for X, the bottom for Y.
+        /// </summary>
+        public static Size CornerOffset(Rectangle rectangle, ArrowFlags corner) =>
+            new Size(corner.HasFlag(ArrowFlags.X) ? rectangle.Width - 1 : 0, corner.HasFlag(ArrowFlags.Y) ? rectangle.Height - 1 : 0);
+
         public static void WriteXml(Rectangle rectangle, XmlWriter writer)
         {
             writer.WriteValue(rectangle.X);

@@ -71,6 +71,20 @@ public enum StateFlags
     /// NoScreenUpdating | WaitCursor | ManualCalculation, 1 + 4 + 8 = 13.
     /// </summary>
     NoScreenUpdatingManualWait = 0b_0000_1101,
+
+    // The names newer callers use for the same settings
+    ScreenUpdating = NoScreenUpdating,
+    DisableEvents = NoEvents,
+    Calculation = ManualCalculation,
+    XlCalculation = ManualCalculation,
+    Select = RememberSelection,
+    Alerts = NoAlerts,
+    DoNotAskOk = NoAlerts,
+    /// <summary>
+    /// No screen updating, events or automatic calculation while the work runs.
+    /// </summary>
+    Fast = NoScreenUpdating | NoEvents | ManualCalculation,
+    All = NoScreenUpdating | NoEvents | WaitCursor | ManualCalculation | RememberSelection | NoAlerts,
 }
 
 public enum ValueComparison

@@ -28,10 +28,10 @@ namespace Lormevia.Common
                 log.Info("Operation cancelled", ex);
                 return;
             }
-            if (ex is MessageException)
+            if (ex is MessageException me)
             {
                 log.Warn(ex.Message, ex);
-                MessageBox.Show(App.Window, ex.Message, App.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(me.Owner ?? App.Window, ex.Message, me.Header ?? App.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             log.Error("Unexpected error", ex);
@@ -51,6 +51,26 @@ namespace Lormevia.Common
             catch (Exception ex)
             {
                 Handle(ex);
+            }
+        }
+
+        /// <summary>
+        /// EntryPoint with the controllers' events off while the action runs, so what the action
+        /// changes does not call back into it; each controller gets its own state back.
+        /// </summary>
+        public static void EntryPointWithoutEvents(Action action, params IEventController[] controllers)
+        {
+            var states = Array.ConvertAll(controllers, c => c.EventsEnabled);
+            try
+            {
+                foreach (var controller in controllers)
+                    controller.EventsEnabled = false;
+                EntryPoint(action);
+            }
+            finally
+            {
+                for (int i = 0; i < controllers.Length; i++)
+                    controllers[i].EventsEnabled = states[i];
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 
 namespace Lormevia.Common
 {
@@ -14,6 +15,16 @@ namespace Lormevia.Common
         public MessageException(string message, Exception innerException) : base(message, innerException)
         {
         }
+
+        /// <summary>
+        /// The window the message box belongs to; Excel's when null.
+        /// </summary>
+        public IWin32Window? Owner { get; set; }
+
+        /// <summary>
+        /// The message box's caption; the add-in's name when null.
+        /// </summary>
+        public string? Header { get; set; }
     }
 
     /// <summary>

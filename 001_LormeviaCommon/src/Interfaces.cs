@@ -25,6 +25,31 @@ public interface IEventController
     bool EventsEnabled { get; set; }
 }
 
+/// <summary>
+/// What a tree node selects in Excel: a range, a sheet or a workbook, or null.
+/// </summary>
+public interface ISelectable
+{
+    object? ExcelLocation { get; }
+}
+
+/// <summary>
+/// A selection of cells, with the other sheets of a grouped selection.
+/// </summary>
+public interface ISelectableCells
+{
+    Excel.Range? Selection { get; }
+    IReadOnlyList<object> ExtraSelectedSheets { get; }
+}
+
+/// <summary>
+/// An event switch and nothing else; events are on until turned off.
+/// </summary>
+public class SimpleEventController : IEventController
+{
+    public bool EventsEnabled { get; set; } = true;
+}
+
 public interface IHidable
 {
     bool IsHidden { get; }

@@ -336,4 +336,43 @@ namespace Lormevia.Common
         }
 
     }
+
+    /// <summary>
+    /// Runs work with the progress form its info creates: the work gets the stop and cancel tokens,
+    /// the info and a way to report it. Stopped or cancelled work returns the result's default.
+    /// </summary>
+    public static class LongAction<TInfo> where TInfo : IProgressFormFactory<TInfo>
+    {
+        public static TResult Run<TResult>(TInfo info, Func<ActionProgress<TInfo>, TResult> action) =>
+            Run(info, 2000, action);
+
+        public static TResult Run<TResult>(TInfo info, int millisecondsDelay, Func<ActionProgress<TInfo>, TResult> action) =>
+            new LongAction<ProgressForm<TInfo>, TInfo>(info.CreateForm, millisecondsDelay)
+                .Run((stop, cancel, progress) => action(new ActionProgress<TInfo>(stop, cancel, info, progress)));
+    }
+
+    /// <summary>
+    /// What a LongAction's work holds: its tokens, its progress info and the sink that shows it.
+    /// </summary>
+    public class ActionProgress<TInfo>
+    {
+        private readonly IProgress<TInfo> _progress;
+
+        public ActionProgress(CancellationToken stop, CancellationToken cancel, TInfo info, IProgress<TInfo> progress)
+        {
+            Stop = stop;
+            Cancel = cancel;
+            Info = info;
+            _progress = progress;
+        }
+
+        public CancellationToken Stop { get; }
+        public CancellationToken Cancel { get; }
+        public TInfo Info { get; }
+
+        /// <summary>
+        /// Shows the info as it is now.
+        /// </summary>
+        public void Report() => _progress.Report(Info);
+    }
 }

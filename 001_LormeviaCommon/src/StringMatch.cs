@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 
 namespace Lormevia.Common
 {
@@ -50,6 +52,32 @@ namespace Lormevia.Common
             }
             distance = n + m;
             return result;
+        }
+
+        /// <summary>
+        /// The runs of each sequence that the other does not have, from their longest common
+        /// subsequence; past maxDistance each whole sequence is one run.
+        /// </summary>
+        public static Sided<List<StringPart>> GetUnmatchedParts(Sided<IMatchString> strings, out int distance, int maxDistance = 2000, CancellationToken ct = default)
+        {
+            ct.ThrowIfCancellationRequested();
+            var common = GetLCSIndices(strings, out distance, maxDistance);
+            return new Sided<List<StringPart>>(
+                Unmatched(common.Select(c => c.Left), strings.Left.Length),
+                Unmatched(common.Select(c => c.Right), strings.Right.Length));
+        }
+
+        private static List<StringPart> Unmatched(IEnumerable<int> matched, int length)
+        {
+            var parts = new List<StringPart>();
+            int next = 0;
+            foreach (int i in matched.Append(length))
+            {
+                if (i > next)
+                    parts.Add(new StringPart(next, i - next));
+                next = i + 1;
+            }
+            return parts;
         }
 
         private static void Backtrack(List<int[]> trace, int offset, int x, int y, List<Sided<int>> result)

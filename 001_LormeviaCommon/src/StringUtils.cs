@@ -1,10 +1,31 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace Lormevia.Common
 {
     public static class StringUtils
     {
+        /// <summary>
+        /// "1 item", "3 items".
+        /// </summary>
+        public static string ToQuantityText(string noun, long count) => $"{count:#,##0} {noun}{(count == 1 ? "" : "s")}";
+
+        /// <summary>
+        /// The string with each part replaced by its text; the parts must not overlap.
+        /// </summary>
+        public static string ReplaceStringParts(this string s, IList<(StringPart Part, string Text)> parts)
+        {
+            var result = new System.Text.StringBuilder();
+            int next = 0;
+            foreach (var (part, text) in parts.OrderBy(p => p.Part.Start))
+            {
+                result.Append(s, next, part.Start - next).Append(text);
+                next = part.End;
+            }
+            return result.Append(s, next, s.Length - next).ToString();
+        }
+
         public static string[] Split(string s, string[] separators) => s.Split(separators, StringSplitOptions.None);
 
         /// <summary>

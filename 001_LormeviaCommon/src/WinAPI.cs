@@ -38,6 +38,56 @@ namespace Lormevia.Common
                 form.TopMost = true;
         }
 
+        public enum GWLParameter
+        {
+            /// <summary>
+            /// The window's owner
+            /// </summary>
+            HwndParent = -8,
+        }
+
+        /// <summary>
+        /// The owner's handle of a form (GWLParameter.HwndParent), zero for anything else.
+        /// </summary>
+        public static IntPtr GetWindowLong(IntPtr hWnd, GWLParameter parameter) =>
+            parameter == GWLParameter.HwndParent && Control.FromHandle(hWnd) is Form { Owner: { } owner } ? owner.Handle : IntPtr.Zero;
+
+        /// <summary>
+        /// Sets a form's owner (GWLParameter.HwndParent) to the form of the handle.
+        /// </summary>
+        public static void SetWindowLong(IntPtr hWnd, GWLParameter parameter, IntPtr value)
+        {
+            if (parameter == GWLParameter.HwndParent && Control.FromHandle(hWnd) is Form form)
+                form.Owner = Control.FromHandle(value) as Form;
+        }
+
+        private static Control? _lockedWindow;
+
+        /// <summary>
+        /// Stops a window's drawing until it is called again with a zero handle.
+        /// </summary>
+        public static bool LockWindowUpdate(IntPtr hWnd)
+        {
+            _lockedWindow?.ResumeLayout();
+            _lockedWindow?.Invalidate(true);
+            _lockedWindow = Control.FromHandle(hWnd);
+            _lockedWindow?.SuspendLayout();
+            return true;
+        }
+
+        /// <summary>
+        /// Hands a message to the window procedure of a control.
+        /// </summary>
+        public static IntPtr SendMessage(IntPtr hWnd, uint msg, uint wParam, uint lParam)
+        {
+            if (Control.FromHandle(hWnd) is not Control control)
+                return IntPtr.Zero;
+            var message = Message.Create(hWnd, (int)msg, (IntPtr)wParam, (IntPtr)lParam);
+            var args = new object[] { message };
+            typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(control, args);
+            return ((Message)args[0]).Result;
+        }
+
         [Flags]
         public enum FileSystemFeature : uint
         {

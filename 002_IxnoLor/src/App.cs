@@ -4,6 +4,7 @@ using System.IO;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Windows.Forms;
+using IxnoLor.Features;
 using IxnoLor.Licensing;
 using Lormevia.Common;
 using Lormevia.Common.BackgroundService;
@@ -89,10 +90,19 @@ namespace IxnoLor
         /// <summary>
         /// Runs a command of the ribbon, a shortcut or a window.
         /// </summary>
-        public static void Run(Command command, UndoStack undo = null)
+        public static void Run(Command command, UndoStack undo = null, ModelessForm form = null)
         {
             switch (command.Id)
             {
+                case RibbonId.LormeviaTab:
+                    // The tab's key tip reaches here from inside a window: there is nothing to run.
+                    break;
+                case RibbonId.GoBackButton:
+                    History.GoBack();
+                    break;
+                case RibbonId.CloseAllButton:
+                    ModelessForm.CloseAll();
+                    break;
                 case RibbonId.AboutButton:
                     AboutForm.ShowWindow();
                     break;

@@ -33,6 +33,7 @@ namespace IxnoLor
         RunUtilityCycle,
         LicenceButton,
         AboutButton,
+        CloseAllButton,
     }
 
     /// <summary>
@@ -60,6 +61,7 @@ namespace IxnoLor
             [RibbonId.SetupUtilities] = ("Set Up Utilities...", "Set Up Utilities", "Choose the utilities of this menu and their shortcuts."),
             [RibbonId.LicenceButton] = ("License", "License", "Activate IxnoLor or see the licence details."),
             [RibbonId.AboutButton] = ("About", "About IxnoLor", "Version and contact information."),
+            [RibbonId.CloseAllButton] = ("Close All", "Close All Windows", "Close all IxnoLor windows."),
         };
 
         private IRibbonUI _ui;

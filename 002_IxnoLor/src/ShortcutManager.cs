@@ -10,8 +10,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using log4net;
 using static Lormevia.Common.StringMatch;
-using VBIDE = Microsoft.Vbe.Interop;
-using VBA = Microsoft.Vbe.Interop;
 using Excel = Microsoft.Office.Interop.Excel;
 using Lormevia.Common;
 using Lormevia.Controls;
@@ -19,7 +17,6 @@ using WinFormsTT = System.Windows.Forms.ToolTip;
 using IxnoLor.Features.Utilities;
 using System.Windows.Forms.VisualStyles;
 
-using static Lormevia.Common.UIUtils;
 using System.Text.Encodings.Web;
 
 namespace IxnoLor

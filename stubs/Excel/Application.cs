@@ -30,6 +30,25 @@ namespace ExcelStandIn
         public object ActiveSheet => _active?.Window.Active;
         public object Selection => _active?.Window.RangeSelection;
 
+        /// <summary>The active cell: the one activated in the selection, else the selection's first cell.</summary>
+        public X.Range ActiveCell => _active == null ? null
+            : _active.Window.ActiveCells.TryGetValue(_active.Window.Active, out var cell) ? cell : (X.Range)_active.Window.RangeSelection.Cells[1, 1];
+
+        /// <summary>The range marked by Range.Copy(), as Excel's marching ants mark it.</summary>
+        internal Range CopiedRange;
+
+        /// <summary>Excel's key table: key code (^ % + {NAME}) to the macro it runs.</summary>
+        internal readonly Dictionary<string, string> KeyTable = new Dictionary<string, string>();
+
+        /// <summary>Without a procedure, the key gets Excel's own behaviour back.</summary>
+        public void OnKey(string Key, object Procedure = null)
+        {
+            if (Xl.IsMissing(Procedure))
+                KeyTable.Remove(Key);
+            else
+                KeyTable[Key] = (string)Procedure;
+        }
+
         internal void Activate(Workbook book) => _active = book;
 
         internal void Close(Workbook book)

@@ -158,6 +158,7 @@ namespace ExcelStandIn
             if (Sheet.Book.App.ActiveWorkbook != Sheet.Book || window.Active != Sheet)
                 throw Xl.Error("Select method of Range class failed");
             window.Selections[Sheet] = this;
+            window.ActiveCells.Remove(Sheet);
             return true;
         }
 
@@ -553,6 +554,30 @@ namespace ExcelStandIn
                         for (int c = a.C1; c <= a.C2; c++) yield return Cell(r, c);
         }
 
+        /// <summary>Makes the first cell the active cell when it lies in the selection of the active sheet;
+        /// otherwise selects the range, as Excel does.</summary>
+        public object Activate()
+        {
+            var window = Sheet.Book.Window;
+            if (Sheet.Book.App.ActiveWorkbook == Sheet.Book && window.Active == Sheet
+                && window.Selections.TryGetValue(Sheet, out var selection) && selection.AreaList.Any(a => a.Contains(First.R1, First.C1)))
+                window.ActiveCells[Sheet] = Cell(First.R1, First.C1);
+            else
+                Select();
+            return true;
+        }
+
+        /// <summary>Without a destination the range becomes the one Excel marks as copied; with one, its
+        /// contents and formats are pasted there, relative references moved as Excel moves them.</summary>
+        public object Copy(object Destination = null)
+        {
+            if (Xl.IsMissing(Destination))
+                Sheet.Book.App.CopiedRange = this;
+            else
+                S.Range(First.R1, First.C1, First.R2, First.C2).CopyTo(((Range)Destination).Sheet.S.Cell(((Range)Destination).First.R1, ((Range)Destination).First.C1));
+            return true;
+        }
+
         /// <summary>Two range objects are the same range when they cover the same areas of the same sheet.</summary>
         public override bool Equals(object obj) => obj is Range r && r.Sheet == Sheet && r.AreaList.SequenceEqual(AreaList);
         public override int GetHashCode() => Sheet.GetHashCode() * 31 + First.GetHashCode();
@@ -563,7 +588,7 @@ namespace ExcelStandIn
         private readonly Range _range;
         internal Areas(Range range) { _range = range; }
         public int Count => _range.AreaList.Length;
-        public Range this[int Index] => new Range(_range.Sheet, _range.AreaList[Index - 1]);
+        public X.Range this[int Index] => new Range(_range.Sheet, _range.AreaList[Index - 1]);
         public IEnumerator GetEnumerator() => _range.AreaList.Select(a => new Range(_range.Sheet, a)).GetEnumerator();
     }
 }

@@ -203,6 +203,7 @@ namespace ExcelStandIn
         internal Worksheet Active;
         internal List<Worksheet> Selected;
         internal readonly Dictionary<Worksheet, Range> Selections = new Dictionary<Worksheet, Range>();
+        internal readonly Dictionary<Worksheet, Range> ActiveCells = new Dictionary<Worksheet, Range>();
         internal int ActivePaneIndex = 1;
 
         internal Window(Workbook book, Worksheet active)

@@ -12,6 +12,7 @@ Namespace Microsoft.Office.Interop.Excel
         ' App.ExcelApp[reference]: Excel's evaluate member (DISPID_EVALUATE), as square brackets in VBA.
         <DispId(-5)>
         <Dynamic> Default ReadOnly Property _Evaluate(Name As Object) As <Dynamic> Object
+        ReadOnly Property ActiveCell As Range
         <Dynamic> ReadOnly Property ActiveSheet As <Dynamic> Object
         ReadOnly Property ActiveWindow As Window
         ReadOnly Property ActiveWorkbook As Workbook
@@ -35,6 +36,7 @@ Namespace Microsoft.Office.Interop.Excel
                            Optional Arg27 As Object = Nothing, Optional Arg28 As Object = Nothing, Optional Arg29 As Object = Nothing,
                            Optional Arg30 As Object = Nothing) As Range
         ReadOnly Property LanguageSettings As LanguageSettings
+        Sub OnKey(Key As String, Optional Procedure As Object = Nothing)
         Property ReferenceStyle As XlReferenceStyle
         Property ScreenUpdating As Boolean
         <Dynamic> ReadOnly Property Selection As <Dynamic> Object

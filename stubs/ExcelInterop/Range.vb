@@ -12,6 +12,7 @@ Namespace Microsoft.Office.Interop.Excel
     Public Interface Range
         Inherits IEnumerable
         <Dynamic> Default ReadOnly Property Item(RowIndex As Object, Optional ColumnIndex As Object = Nothing) As <Dynamic> Object
+        Function Activate() As <Dynamic> Object
         <Dynamic> Property AddIndent As <Dynamic> Object
         ReadOnly Property Address(Optional RowAbsolute As Object = Nothing, Optional ColumnAbsolute As Object = Nothing,
                                   Optional ReferenceStyle As XlReferenceStyle = XlReferenceStyle.xlA1,
@@ -26,6 +27,7 @@ Namespace Microsoft.Office.Interop.Excel
         Function ClearContents() As <Dynamic> Object
         ReadOnly Property Column As Integer
         <Dynamic> Property ColumnWidth As <Dynamic> Object
+        Function Copy(Optional Destination As Object = Nothing) As <Dynamic> Object
         ReadOnly Property Count As Integer
         <Dynamic> ReadOnly Property CountLarge As <Dynamic> Object
         ReadOnly Property CurrentArray As Range
@@ -69,6 +71,8 @@ Namespace Microsoft.Office.Interop.Excel
     <Guid("00020860-0000-0000-C000-000000000046")>
     Public Interface Areas
         Inherits IEnumerable
+        ReadOnly Property Count As Integer
+        Default ReadOnly Property Item(Index As Integer) As Range
         <DispId(-4)>
         Shadows Function GetEnumerator() As IEnumerator
     End Interface

@@ -19,7 +19,7 @@ namespace IxnoLor.Features
   [Obsolete("Designer only", true)]
   protected ModelessForm()
   {
-   Undo = new UndoStack(null, enableNotifications: false);
+   Undo = new UndoStack(null, false);
   }
   public ModelessForm(ModelessForm parent, IntPtr excelWindow)
   {
@@ -29,7 +29,7 @@ namespace IxnoLor.Features
    // own parameters for each form type.
    _paramKey = (ExcelWindow, GetType().FullName ?? throw new UnexpectedException("Invalid ModelessForm type"));
    _locationKey = (ExcelWindow, LocationSettingsKey);
-   Undo = new UndoStack(parent?.Undo, enableNotifications: false);
+   Undo = new UndoStack(parent?.Undo, false);
    // Every action pushed onto this stack reports back to this form, which lets OnUndo refresh the
    // form when the host later runs it.
    Undo.OnUndoPushed += delegate (UndoAction action)

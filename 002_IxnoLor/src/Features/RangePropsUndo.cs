@@ -2,7 +2,7 @@ using System;
 using Microsoft.Office.Interop.Excel;
 using Lormevia.Common;
 using System.Linq;
-using static Lormevia.Common.PropStore;
+using Lormevia.Common.PropStore;
 using System.Windows.Forms;
 
 namespace IxnoLor.Features

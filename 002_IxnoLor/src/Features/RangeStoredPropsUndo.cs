@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Office.Interop.Excel;
 using Lormevia.Common;
-using static Lormevia.Common.PropStore;
+using Lormevia.Common.PropStore;
 using System.Windows.Forms;
 
 namespace IxnoLor.Features

@@ -1,0 +1,11 @@
+namespace IxnoLor
+{
+    /// <summary>
+    /// The shortcuts registered together: the ribbon's commands, and the utilities'.
+    /// </summary>
+    public enum ShortcutGroup
+    {
+        Main,
+        Utility,
+    }
+}
