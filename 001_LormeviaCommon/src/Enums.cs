@@ -8,7 +8,9 @@ namespace Lormevia.Common;
 /// Flags; options combine, for example Values | FormulasA1 is 3.
 /// </summary>
 [Flags]
-public enum CellContentOptions { Nothing = 0, Values = 1, FormulasA1 = 2, FormulasR1C1 = 4, LocalFormulas = 8, ValuesWithTypedDates = 16 }
+public enum CellContentOptions { Nothing = 0, Values = 1, FormulasA1 = 2, FormulasR1C1 = 4, LocalFormulas = 8, ValuesWithTypedDates = 16,
+    /// <summary>The least a reader needs to tell cells apart: their A1 formulas.</summary>
+    MinimalContent = FormulasA1 }
 
 public enum DateOrderOption
 {
@@ -23,6 +25,10 @@ public enum DateOrderOption
 [Flags]
 public enum ExcelValueDisplayFormat { None = 0, QuoteStrings = 1, ThousandsSeparator = 2, FixedDecimals = 4 }
 
+/// <summary>
+/// The order matters to callers that only ever widen an expected type (a higher value wins).
+/// The second names are the ones the formula explorer uses for the same members.
+/// </summary>
 public enum ExcelValueType
 {
     Variant = 0,
@@ -32,7 +38,19 @@ public enum ExcelValueType
     Text = 4,
     Reference = 5,
     Function = 6,
-    LinkedDataSource = 7
+    LinkedDataSource = 7,
+    Any = 8,
+    Array = 9,
+    Range = 10,
+    CellError = 11,
+    NA = 12,
+
+    Unknown = Variant,
+    Nothing = Variant,
+    Bool = Boolean,
+    String = Text,
+    LambdaFunction = Function,
+    Label = LinkedDataSource,
 }
 
 public enum GridRefType { Invalid = 0, EntireRow = 1, EntireColumn = 2, Regular = 3 }
@@ -80,7 +98,15 @@ public enum ValueComparison
     MoreOrEquals,
     Less,
     LessOrEquals,
-    NotEquals
+    NotEquals,
+
+    Equal = Equals,
+    Exact = Equals,
+    NotEqual = NotEquals,
+    LessThan = Less,
+    GreaterThan = More,
+    NotLessThan = MoreOrEquals,
+    NotGreaterThan = LessOrEquals,
 }
 
 /// <summary>
@@ -122,6 +148,23 @@ public enum FormulaType
     SpilledArray = 3,
     SpillError = 4,
     DataTable = 5,
+    /// <summary>A 2021 static array: an array formula that is not a legacy (CSE) one.</summary>
+    StaticArray = 6,
+    /// <summary>A formula that decides whether a menu item shows; it has no cell of its own.</summary>
+    MenuItemVisibilityFormula = 7,
+
+    Normal = Regular,
+    Formula = Regular,
+    Data = Constant,
+    Array = LegacyArray,
+    CSEArrayFormula = LegacyArray,
+    DynamicArray = SpilledArray,
+    DynamicArrayFormula = SpilledArray,
+    SpillFormula = SpilledArray,
+    DynamicArrayPart = SpillError,
+    TableArray = DataTable,
+    Table = DataTable,
+    MultipleOperationDataTableFormula = DataTable,
 }
 
 public delegate string FormulaTranslator(string formula, FormulaStyle style, FormulaType type, ISheetContext context, Point location, FormulaStyle toStyle, Point toLocation);

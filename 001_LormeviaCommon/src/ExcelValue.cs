@@ -14,7 +14,7 @@ namespace Lormevia.Common
         /// Any int that maps to a known error code counts as an error. Every other int, including
         /// plain numbers boxed as int, does not.
         /// </summary>
-        public static bool IsError(object? v)
+        public static bool IsError(this object? v)
         {
             return v is int && (int) AsCVError(v)! != 0;
         }
@@ -81,7 +81,7 @@ namespace Lormevia.Common
         /// parsed give null. Text is tried first as a number, then as a date. For example, a date
         /// string gives its OA serial number.
         /// </summary>
-        public static double? AsDouble(object? v, ExcelLocale locale)
+        public static double? AsDouble(this object? v, ExcelLocale locale)
         {
             if (v == null)
             {
@@ -130,7 +130,7 @@ namespace Lormevia.Common
         /// Null counts as false and any nonzero number as true. Text must match the locale's TRUE
         /// or FALSE word, case-insensitively. Anything else gives null.
         /// </summary>
-        public static bool? AsBoolean(object? value, ExcelLocale locale)
+        public static bool? AsBoolean(this object? value, ExcelLocale locale)
         {
             if (value == null)
             {
@@ -210,7 +210,7 @@ namespace Lormevia.Common
         /// Maps the int codes that Excel uses for error values. Any other value, including a
         /// non-int, gives None.
         /// </summary>
-        public static CVErr AsCVError(object? v)
+        public static CVErr AsCVError(this object? v)
         {
             if (v is not int i)
             {

@@ -154,7 +154,7 @@ namespace Lormevia.Common
             return formula.Substring(openingBracket + 1, closingBracket - openingBracket - 1);
         }
 
-        public static string FilterChars(string input, string chars, bool filterInvalid, bool escapeAmpersands, bool preserveQuotedParts, ExcelLocale locale)
+        public static string FilterChars(this string input, string chars, bool filterInvalid, bool escapeAmpersands, bool preserveQuotedParts, ExcelLocale locale)
         {
             var builder = new StringBuilder(input.Length);
             for (int i = 0; i < input.Length; i++)

@@ -1,8 +1,10 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Windows.Forms;
 using IxnoLor.Licensing;
 using Lormevia.Common;
@@ -29,7 +31,38 @@ namespace IxnoLor
         public static JsonSerializerOptions DefaultJsonOptions { get; } = new JsonSerializerOptions
         {
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+            Converters = { new ColorJsonConverter() },
         };
+
+        /// <summary>
+        /// A colour as its ARGB number: System.Text.Json would write Color's read-only properties
+        /// and read back Color.Empty.
+        /// </summary>
+        private class ColorJsonConverter : JsonConverter<Color>
+        {
+            public override Color Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+                => Color.FromArgb(reader.GetInt32());
+
+            public override void Write(Utf8JsonWriter writer, Color value, JsonSerializerOptions options)
+                => writer.WriteNumberValue(value.ToArgb());
+        }
+
+        /// <summary>
+        /// An embedded resource of this assembly, gzipped JSON, read as T
+        /// </summary>
+        public static T GetZippedResource<T>(string name)
+        {
+            using var stream = typeof(App).Assembly.GetManifestResourceStream(name)
+                ?? throw new UnexpectedException($"Resource {name} not found");
+            using var zip = new GZipStream(stream, CompressionMode.Decompress);
+            return JsonSerializer.Deserialize<T>(zip, DefaultJsonOptions);
+        }
+
+        /// <summary>
+        /// The font family of the add-in's trees and formula boxes. The Aptos font file (resource
+        /// AptosFont) is not shipped, so the generic sans serif family stands in.
+        /// </summary>
+        public static FontFamily AptosFont => FontFamily.GenericSansSerif;
 
         /// <summary>
         /// Settings under HKCU\Software\Lormevia\Explorer\Settings, each call opening its own key

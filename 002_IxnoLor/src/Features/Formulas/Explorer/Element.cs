@@ -216,12 +216,12 @@ namespace IxnoLor.Features.Formulas.Explorer
                     else
                     {
                         var error = CVErrHelpers.FromString(_formula, _parsingStyle.Locale);
-                        if(error != CVErr.Error_None)
+                        if(error != CVErr.None)
                             _info.LocalePart = error.AsLocalePart();
                         else
                         {
                             if (ExcelValue.StringAsBoolean(_formula, _parsingStyle.Locale) is { } b)
-                                _info.LocalePart = b ? LocalePart.TrueConstant : LocalePart.FalseConstant;
+                                _info.LocalePart = b ? LocalePart.TrueValue : LocalePart.FalseValue;
                         }
                     }
                 }

@@ -650,17 +650,17 @@ namespace IxnoLor.Features.Formulas.Explorer
             // "=A1" with caret 2.
             if (_formulaOffset > 0)
             {
-                string s = _model.DisplayStyle.Locale[LocalePart.ArrayFormulaStart];
+                string s = _model.DisplayStyle.Locale[LocalePart.LeftBrace];
                 if (_textAtEditStart.StartsWith(s))
                 {
-                    _textAtEditStart = _textAtEditStart[s.Length..];
+                    _textAtEditStart = _textAtEditStart.Substring(s.Length);
                     selectionStart -= s.Length;
                 }
 
-                s = _model.DisplayStyle.Locale[LocalePart.ArrayFormulaEnd];
+                s = _model.DisplayStyle.Locale[LocalePart.RightBrace];
                 if (_textAtEditStart.EndsWith(s))
                 {
-                    _textAtEditStart = _textAtEditStart[..^s.Length];
+                    _textAtEditStart = _textAtEditStart.Substring(0, _textAtEditStart.Length - s.Length);
                 }
 
                 selectionStart = Math.Max(0, Math.Min(selectionStart, _textAtEditStart.Length));

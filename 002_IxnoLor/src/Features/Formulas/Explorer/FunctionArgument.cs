@@ -93,7 +93,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 
                     //"+" marks the value added by default, "!" marks the default value
                     bool add = value.EndsWith("+");
-                    if (add) value = value[..^1];
+                    if (add) value = value.Substring(0, value.Length - 1);
 
                     object key;
                     bool def;
@@ -112,7 +112,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                         def = value.EndsWith("!") && err == 0;
                         if (def)
                         {
-                            value = value[..^1];
+                            value = value.Substring(0, value.Length - 1);
                             err = CVErrHelpers.FromString(value, App.Excel.InvariantLocale);
                         }
                         if (err == 0)
@@ -263,7 +263,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                         {
                             //2cm3 ("cm3")
                             prefix = kv.Value;
-                            key = key[kv.Key.Length..];
+                            key = key.Substring(kv.Key.Length);
                             break;
                         }
                 }
@@ -348,7 +348,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 else
                     break;
             }
-            text = text[..endIndex];
+            text = text.Substring(0, endIndex);
 
             // CONVERT unit arguments use the unit list and not a "{...}" value list.
             if (syntax.Function.Name == "CONVERT" && text.EndsWith("unit"))
@@ -361,7 +361,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                     int iValueEnd = text.IndexOf('}', iValue);
                     if (iValueEnd < 0)
                         throw new UnexpectedException("Missing '}' in function argument code");
-                    string key = text[..(iValueEnd + 1)];
+                    string key = text.Substring(0, iValueEnd + 1);
                     if (!Data.TryGetValue(key, out ValueList? vl))
                         throw new UnexpectedException("Unknown value list " + key);
                     _descriptor = vl;
@@ -370,14 +370,14 @@ namespace IxnoLor.Features.Formulas.Explorer
                     if (ValueType == ExcelValueType.Unknown && ArrayType != ArgumentArrayType.Inherited && ArrayType != ArgumentArrayType.InheritedIfPropagatingDown)
                         ValueType = _descriptor.ValueType;
 
-                    text = text[..iValue] + (iValueEnd >= 0 && iValueEnd < text.Length - 1 ? text[(iValueEnd+1)..] : "");
+                    text = text.Substring(0, iValue) + (iValueEnd >= 0 && iValueEnd < text.Length - 1 ? text.Substring(iValueEnd+1) : "");
                 }
             }
             endIndex = text.Length;
             if (syntax.Function.HasUnlimitedArguments)
                 for (; endIndex > 0 && "123456789".IndexOf(text[endIndex - 1]) >= 0; --endIndex) ;
             Name = text;
-            PureName = text[..endIndex];
+            PureName = text.Substring(0, endIndex);
             IsFilteringCriteria = ArrayType == ArgumentArrayType.SingleValue && PureName == "criteria";
             if (text.Length > 0 && endIndex < text.Length)
                 NameIndex = text[endIndex] - '0';

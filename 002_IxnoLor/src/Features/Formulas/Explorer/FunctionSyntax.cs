@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Lormevia.Common;
 
 namespace IxnoLor.Features.Formulas.Explorer
 {
@@ -12,9 +13,9 @@ namespace IxnoLor.Features.Formulas.Explorer
         {
             int pos = syntax.IndexOf('(');
             if (pos <= 0 || !syntax.EndsWith(")"))
-                throw new Common.UnexpectedException("Invalid local function syntax: " + syntax);
+                throw new UnexpectedException("Invalid local function syntax: " + syntax);
 
-            Name = syntax[..pos];
+            Name = syntax.Substring(0, pos);
             Args = syntax.Substring(pos + 1, syntax.Length - pos - 2).Split(',');
         }
 
@@ -84,7 +85,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                         HaveInheritedArgs = true;
                     else if (arg.ArrayType == ArgumentArrayType.SingleValue)
                         HaveSingleValueArgs = true;
-                    if (arg.ValueType == Common.ExcelValueType.LambdaFunction)
+                    if (arg.ValueType == ExcelValueType.LambdaFunction)
                         HaveLambda = true;
                     if (arg.IsImportant)
                         _lastImportant = i;

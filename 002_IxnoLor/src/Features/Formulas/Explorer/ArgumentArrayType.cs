@@ -3,7 +3,7 @@ namespace IxnoLor.Features.Formulas.Explorer
     /// <summary>
     /// How a function argument accepts values: single value, array, or taken from elsewhere.
     /// </summary>
-    internal enum FunctionArgumentType
+    internal enum ArgumentArrayType
     {
         SingleValue,
         CanBeArray,
