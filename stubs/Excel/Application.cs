@@ -15,7 +15,7 @@ using O = Microsoft.Office.Core;
 
 namespace ExcelStandIn
 {
-    public sealed class Application : X.Application
+    public sealed partial class Application : X.Application
     {
         internal readonly List<Workbook> Books = new List<Workbook>();
         private Workbook _active;

@@ -140,7 +140,7 @@ namespace ExcelStandIn
             }
         }
 
-        public object MergeArea
+        public X.Range MergeArea
         {
             get
             {
@@ -563,7 +563,7 @@ namespace ExcelStandIn
         private readonly Range _range;
         internal Areas(Range range) { _range = range; }
         public int Count => _range.AreaList.Length;
-        public Range this[int Index] => new Range(_range.Sheet, _range.AreaList[Index - 1]);
+        public X.Range this[int Index] => new Range(_range.Sheet, _range.AreaList[Index - 1]);
         public IEnumerator GetEnumerator() => _range.AreaList.Select(a => new Range(_range.Sheet, a)).GetEnumerator();
     }
 }

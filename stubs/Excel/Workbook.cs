@@ -112,7 +112,7 @@ namespace ExcelStandIn
 
         public int Count => _app.Books.Count;
         public X.Workbook Add(object Template = null) => _app.NewWorkbook();
-        public Workbook Open(string Filename) => _app.OpenWorkbook(Filename);
+        public X.Workbook Open(string Filename) => _app.OpenWorkbook(Filename);
         public IEnumerator GetEnumerator() => _app.Books.ToList().GetEnumerator();
     }
 

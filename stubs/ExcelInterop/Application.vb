@@ -54,6 +54,8 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Version As String
         ReadOnly Property Workbooks As Workbooks
         ReadOnly Property WorksheetFunction As WorksheetFunction
+        ReadOnly Property ActiveCell As Range
+        Function Evaluate(Name As Object) As <Dynamic> Object
     End Interface
 
     <Guid("000208D4-0000-0000-C000-000000000046")>

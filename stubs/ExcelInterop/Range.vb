@@ -64,6 +64,10 @@ Namespace Microsoft.Office.Interop.Excel
         <Dynamic> Property VerticalAlignment As <Dynamic> Object
         ReadOnly Property Worksheet As Worksheet
         <Dynamic> Property WrapText As <Dynamic> Object
+        ReadOnly Property MergeArea As Range
+        <Dynamic> Property NumberFormat As <Dynamic> Object
+        ReadOnly Property Rows As Range
+        ReadOnly Property Columns As Range
     End Interface
 
     <Guid("00020860-0000-0000-C000-000000000046")>
@@ -71,6 +75,8 @@ Namespace Microsoft.Office.Interop.Excel
         Inherits IEnumerable
         <DispId(-4)>
         Shadows Function GetEnumerator() As IEnumerator
+        ReadOnly Property Count As Integer
+        Default ReadOnly Property Item(Index As Integer) As Range
     End Interface
 
     <Guid("00020878-0000-0000-C000-000000000046")>

@@ -12,6 +12,7 @@ Namespace Microsoft.Office.Interop.Excel
         Inherits IEnumerable
         Default ReadOnly Property _Default(Index As Object) As Workbook
         Function Add(Optional Template As Object = Nothing) As Workbook
+        Function Open(Filename As String) As Workbook
     End Interface
 
     Public Interface Workbook
@@ -48,6 +49,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Rows As Range
         ReadOnly Property UsedRange As Range
         Property Visible As XlSheetVisibility
+        ReadOnly Property Index As Integer
     End Interface
 
     Public Interface Chart

@@ -57,7 +57,7 @@ namespace IxnoLor.Features.Formulas
             // A selection equal to the active cell's merged area counts as a single formula.
             IsSingleFormula = (selection.CountLarge == 1 || ActiveCell.MergeArea.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing] == selection.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing]);
 
-            if (launchType == LaunchType.Selection)
+            if (launchType == LaunchType.Precedents)
             {
                 if (App.Excel.DynamicArrays
                     && ((dynamic)ActiveCell).HasSpill is true)
@@ -67,7 +67,7 @@ namespace IxnoLor.Features.Formulas
                 }
                 else if (ActiveCell.HasArray is true)
                 {
-                    var formulaA1 = ActiveCell.GetFormulaA1();
+                    var formulaA1 = (string)ActiveCell.GetFormulaA1();
                     FormulaType = Explorer.ExcelFunction.IsDataTableFormula(formulaA1) ? FormulaType.TableArray : FormulaType.Array;
                     // CurrentArray is used only when the sheet is unprotected; data-table arrays
                     // and protected sheets are instead located by scanning for identical formulas.
@@ -91,7 +91,7 @@ namespace IxnoLor.Features.Formulas
                     }
                 }
                 else if (App.Excel.DynamicArrays
-                    && ExcelValue.AsCVError(ActiveCell.SafeValue()) == ExcelError.xlErrSpill)
+                    && ExcelValue.AsCVError(ActiveCell.SafeValue()) == CVErr.Spill)
                 {
                     FormulaType = FormulaType.DynamicArrayPart;
                 }

@@ -1,33 +1,23 @@
 using System;
 using System.Windows.Forms;
-using IxnoLor.Features.Formulas.Data;
-using IxnoLor.Features.Enterprise;
-using IxnoLor.UI;
-using Lormevia.Interop;
-using Lormevia.SQL;
 using Lormevia.Common;
-using Microsoft.Vbe.Interop;
-using SpreadsheetLib.Xl;
-using Lormevia.Common.Json;
-using IxnoLor.Features.Audit;
-using IxnoLor.Features.Logging;
-using IxnoLor.Features.Settings;
-using IxnoLor.Diagnostic;
-using IxnoLor.Features.Compare;
-using IxnoLor.Features.Global;
 using Microsoft.Office.Core;
 using System.Security.Principal;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace IxnoLor.Features.Formulas
 {
-    using static ArxFunctionLibrary;
-    using static ExplorerProperties;
-
     internal abstract partial class LaunchParams : IEquatable<LaunchParams>
     {
         public LaunchType LaunchType { get; protected set; }
         public nint ExcelWindow { get; protected set; }
+        public FastRangeStore Sources { get; protected set; }
+        public ISheetContext RootWorksheet { get; protected set; }
+
+        /// <summary>
+        /// The style a window shows the formulas in; null for the window's own default.
+        /// </summary>
+        public FormulaStyle? FormulaStyle { get; set; }
 
         /// <summary>
         /// ExcelWindow is left out of the comparison, so the same launch made from another host

@@ -416,7 +416,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 if(!_proInfo.IsArray)
                 {
                     var isLabel = false;
-                    _value = _range.GetValueOrDataSourceLabel(ref isLabel);
+                    _value = _range.GetValueOrDataSourceLabel(out isLabel);
                     if(isLabel)
                         ExpectedValueType = ExcelValueType.Label;
                 }

@@ -14,8 +14,6 @@ using Aga.Controls.Tree.NodeControls;
 using Lormevia.Common;
 using Lormevia.Common.PropStore;
 using Lormevia.Controls;
-using IxnoLor.Dependents;
-using IxnoLor.Features.Formulas.Parser;
 
 using log4net;
 
@@ -37,7 +35,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
       EntireArray = RootRange.Area > 1 && sl.Sources.First() == RootRange;
       // Compares the merge area's A1 address with the cell's own. Any difference means the cell is
       // merged, which later disables precise array evaluation.
-      _isMergedCell = RootCell.MergeArea[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing] != RootCell[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing];
+      _isMergedCell = RootCell.MergeArea.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing] != RootCell.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing];
 
       _displayStyle = sl.FormulaStyle ?? new FormulaStyle(App.ExcelApp.ReferenceStyle, ExplorerOptions.ShowLocalFormulas);
       if (!App.Excel.DynamicArrays) {
@@ -45,7 +43,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
       }
       FormulaStyle = FormulaStyle.InvariantA1; // we're safe to do this now (because array problem was fixed above)
       FormulaStyle style = FormulaStyle;
-      Formula = RootCell.GetFormula(ref style);
+      Formula = (string)RootCell.GetFormula(ref style);
 
       FormulaType type = sl.FormulaType;
       if (type == FormulaType.Normal) {
@@ -79,9 +77,9 @@ namespace IxnoLor.Features.Formulas.Explorer {
 
         // In R1C1 mode, reference style and auto-calc are saved and restored around processing.
         using (var state = new ExcelState(App.ExcelApp.ReferenceStyle == XlReferenceStyle.xlR1C1 ?
-          StateFlags.ReferenceStyle | StateFlags.AutoCalc : 0))
+          StateFlags.A1ReferenceStyle | StateFlags.ManualCalculation : 0))
         using (var cellState = _cellState = new CellState(this)) {
-          _root = new Element(Formula, FormulaStyle, new SheetContext(RootRange.Worksheet), FormulaType);
+          _root = new Element(Formula, FormulaStyle, new SheetContext(RootRange), FormulaType);
           _root.Process(this);
         }
         return true;
@@ -146,7 +144,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
         if (!App.Excel.DynamicArrays) {
           App.ExcelApp.Evaluate("1"); // fix required for 2021 static arrays (sometimes legacy array formulas evaluate wrong value)
         }
-        formula = RootCell.GetFormula(ref _displayStyle);
+        formula = (string)RootCell.GetFormula(ref _displayStyle);
       }
       catch(Exception exc) {
         log.Warn($"Could not check display formula in style {_displayStyle}", exc); // hm...how can that even happen?!
