@@ -27,5 +27,10 @@ namespace Lormevia.Common
             writer.WriteWhitespace(" ");
             writer.WriteValue(rectangle.Height);
         }
+
+        /// <summary>
+        /// The number of cells (points) the rectangle covers.
+        /// </summary>
+        public static long Area(this Rectangle rectangle) => (long)rectangle.Width * rectangle.Height;
     }
 }

@@ -76,6 +76,12 @@ public enum StateFlags
     R1C1ReferenceStyle = 0b_1_0000_0000,
     NoAutoFillFormulasInList = 0b_10_0000_0000,
     NoAlerts = 0b_100_0000_0000,
+    /// <summary>The active cell's style, number formats, horizontal alignment and border line style</summary>
+    Style = 0b_1000_0000_0000,
+    NumberFormat = 0b_1_0000_0000_0000,
+    NumberFormatLocal = 0b_10_0000_0000_0000,
+    HorizontalAlignment = 0b_100_0000_0000_0000,
+    BorderLineStyle = 0b_1000_0000_0000_0000,
 
     /// <summary>
     /// NoScreenUpdating | WaitCursor, 1 + 4 = 5.

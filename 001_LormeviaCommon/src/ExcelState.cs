@@ -33,6 +33,8 @@ namespace Lormevia.Common
         private readonly List<dynamic?>? _selectedSheets;
         private readonly Window? _activeWindow;
         private readonly dynamic? _activeSheet;
+        private readonly Range? _cell;
+        private readonly object? _style, _numberFormat, _numberFormatLocal, _horizontalAlignment, _borderLineStyle;
 
         public ExcelState(StateFlags flags)
         {
@@ -141,7 +143,19 @@ namespace Lormevia.Common
                 _displayAlerts = App.ExcelApp.DisplayAlerts;
                 App.ExcelApp.DisplayAlerts = false;
             }
+
+            // The cell settings are those of the active cell, recorded as they are.
+            if ((flags & CellFlags) != 0 && (_cell = App.ExcelApp.ActiveCell) != null)
+            {
+                if (flags.HasFlag(StateFlags.Style)) _style = _cell.Style?.Name;
+                if (flags.HasFlag(StateFlags.NumberFormat)) _numberFormat = _cell.NumberFormat;
+                if (flags.HasFlag(StateFlags.NumberFormatLocal)) _numberFormatLocal = _cell.NumberFormatLocal;
+                if (flags.HasFlag(StateFlags.HorizontalAlignment)) _horizontalAlignment = _cell.HorizontalAlignment;
+                if (flags.HasFlag(StateFlags.BorderLineStyle)) _borderLineStyle = _cell.Borders.LineStyle;
+            }
         }
+
+        private const StateFlags CellFlags = StateFlags.Style | StateFlags.NumberFormat | StateFlags.NumberFormatLocal | StateFlags.HorizontalAlignment | StateFlags.BorderLineStyle;
 
         /// <summary>
         /// Both overloads restore everything named by the constructor flags. Restore(StateFlags)
@@ -157,6 +171,15 @@ namespace Lormevia.Common
         public void Restore(StateFlags flags)
         {
             if (App.ExcelApp == null) return;
+
+            if (_cell != null)
+            {
+                if (flags.HasFlag(StateFlags.Style) && _style != null) _cell.Style = _style;
+                if (flags.HasFlag(StateFlags.NumberFormat) && _numberFormat != null) _cell.NumberFormat = _numberFormat;
+                if (flags.HasFlag(StateFlags.NumberFormatLocal) && _numberFormatLocal != null) _cell.NumberFormatLocal = _numberFormatLocal;
+                if (flags.HasFlag(StateFlags.HorizontalAlignment) && _horizontalAlignment != null) _cell.HorizontalAlignment = _horizontalAlignment;
+                if (flags.HasFlag(StateFlags.BorderLineStyle) && _borderLineStyle != null) _cell.Borders.LineStyle = _borderLineStyle;
+            }
 
             if (flags.HasFlag(StateFlags.ExcelToForegroundWindow) && _foregroundWindow != null)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 
 namespace Lormevia.Common
 {
@@ -24,6 +25,17 @@ namespace Lormevia.Common
             {
                 controller.EventsEnabled = enabled;
             }
+        }
+
+        /// <summary>
+        /// The control that has the focus inside the form, down through nested containers.
+        /// </summary>
+        public static Control? ActiveLeafControl(this ContainerControl container)
+        {
+            Control? active = container.ActiveControl;
+            while (active is ContainerControl inner && inner.ActiveControl != null)
+                active = inner.ActiveControl;
+            return active;
         }
     }
 }

@@ -90,6 +90,21 @@ namespace IxnoLor
         /// take over expansion, selection and the current node. If nothing ends up selected, the
         /// first top-level node is selected.
         /// </summary>
+        /// <summary>
+        /// Swaps the model, matching old and new nodes by the keys <paramref name="tagKey"/> gives
+        /// their tags; with <paramref name="ignoreSelection"/> nothing of the old tree is kept.
+        /// </summary>
+        public static void ResetModel(this TreeViewAdv tree, ITreeModel newModel, Func<object, object?> tagKey, bool ignoreSelection = false)
+            => tree.ResetModel(newModel, ignoreSelection ? null! : new KeyComparer(tagKey));
+
+        private class KeyComparer : IEqualityComparer<object>
+        {
+            private readonly Func<object, object?> _key;
+            public KeyComparer(Func<object, object?> key) => _key = key;
+            public new bool Equals(object x, object y) => object.Equals(_key(x), _key(y));
+            public int GetHashCode(object obj) => _key(obj)?.GetHashCode() ?? 0;
+        }
+
         public static void ResetModel(this TreeViewAdv tree, ITreeModel newModel, IEqualityComparer<object> tagComparer, Action<object?, object?>? tagsMatched = null)
         {
             TreeNodeAdv? sel = null;

@@ -43,6 +43,7 @@ namespace IxnoLor.Features
  internal partial class ExploreLocationModel : TreeModel<ExploreLocationItem>
  {
   private readonly ExploreLocationItem _root;
+  private FormulaStyle _formulaStyle;
   public override ExploreLocationItem Root => _root;
 
   public bool OnlyRangesAreSelectable => true;

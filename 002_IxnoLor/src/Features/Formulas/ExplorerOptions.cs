@@ -82,7 +82,7 @@ namespace IxnoLor.Features.Formulas
 				if (_invariantFormulasLocked)
 					return false;
 				if (_options.ShowLocalFormulas && !App.Excel.UserLocale.FullyConstructed)
-					if (!App.Excel.UserLocale.FinishConstruction(VbaAddin.Open(showErrors: false), _showLocaleConstructionError))
+					if (!App.Excel.UserLocale.FinishConstruction(VbaAddin.Open(fullLog: false), _showLocaleConstructionError))
 					{
 						// Later attempts in this session still retry the construction but pass
 						// false, so no further error is shown.
@@ -361,7 +361,7 @@ namespace IxnoLor.Features.Formulas
 				if (_invariantFormulasLocked
 				    || !checkLocalFormulas.Checked
 				    || App.Excel.UserLocale.FullyConstructed
-				    || App.Excel.UserLocale.FinishConstruction(VbaAddin.Open(showErrors: false), showError: true)
+				    || App.Excel.UserLocale.FinishConstruction(VbaAddin.Open(fullLog: false), showErrorMessage: true)
 				   )
 				{
 					ReadForm();

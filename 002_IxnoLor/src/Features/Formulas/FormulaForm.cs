@@ -2,9 +2,7 @@ using Aga.Controls.Tree;
 
 using Lormevia.Common;
 using IxnoLor.Features.Formulas.Dependents;
-using IxnoLor.KeyboardShortcuts;
 using IxnoLor.Licensing;
-using IxnoLor.Options;
 
 using Microsoft.Office.Interop.Excel;
 
@@ -100,7 +98,7 @@ namespace IxnoLor.Features.Formulas {
             }
             // When highlighting is off, ranges stays null, so earlier highlights are cleared
             // rather than kept.
-            HighlightRanges(ranges, selectThenHandle: true);
+            HighlightRanges(ranges, cancellable: true);
             base.SelectOnSheet();
 
             var hasActiveNode = treeView.CurrentNode != null && treeView.SelectedNodes.Any(n => n.Tag is IElement elem && elem.Range != null);
@@ -174,7 +172,7 @@ namespace IxnoLor.Features.Formulas {
                 // A reference style given at launch wins. Otherwise the style follows Excel's
                 // current setting each time the user comes back.
                 if (!LaunchParams.FormulaStyle.HasValue) {
-                    FormulaStyle = new(App.ExcelApp!.ReferenceStyle);
+                    FormulaStyle = new(App.ExcelApp!.ReferenceStyle, FormulaStyle.IsLocal);
                 }
                 // Coming back from another window puts this window's cells on the sheet again. The
                 // work runs without events, so the reselection is not handled as a user change.

@@ -3,7 +3,6 @@ namespace IxnoLor.Features.Formulas {
 
     using IxnoLor.Features.Formulas.Dependents;
     using IxnoLor.Licensing;
-    using IxnoLor.Options;
 
     internal static class Manager {
         public static void ExploreCells(LaunchType launchType, ModelessForm parentWindow) {

@@ -183,7 +183,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 						// error of any kind, otherwise the first argument itself (0). No choice is
 						// made while that argument has no value or is a lambda.
 						_children[0]._proInfo.IsChoiceFunctionCondition = true;
-						if (_children[0].HasValue && _children[0]._info.Lambda == LambdaType.None)
+						if (_children[0].HasValue && _children[0]._info.Lambda == LambdaState.None)
 							_chosenChild = _children[0]._value.IsError() ? 1 : 0;
 						break;
 
@@ -191,7 +191,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 						// Unlike IFERROR, only #N/A selects the fallback. Any other error, or a
 						// normal value, leaves the first argument chosen.
 						_children[0]._proInfo.IsChoiceFunctionCondition = true;
-						if (_children[0].HasValue && _children[0]._info.Lambda == LambdaType.None)
+						if (_children[0].HasValue && _children[0]._info.Lambda == LambdaState.None)
 							_chosenChild = _children[0]._value.AsCVError() == CVErr.NA ? 1 : 0;
 						break;
 

@@ -336,7 +336,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 
         public override void RefreshModel(bool reselect = true)
         {
-            WithoutEvents(() =>
+            this.WithoutEvents(() =>
             {
                 if (!_model.ActiveCell.IsValid())
                 {
@@ -361,7 +361,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 
         public void SelectByPath(IndexPath? path)
         {
-            WithoutEvents(() =>
+            this.WithoutEvents(() =>
             {
                 if (path != null)
                 {
@@ -389,7 +389,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 // editing are ignored.
                 if (value >= 0 && value + _formulaOffset <= txtFormula.Text.Length && !EditMode)
                 {
-                    WithoutEvents(() =>
+                    this.WithoutEvents(() =>
                     {
                         txtFormula.SelectionStart = value + _formulaOffset;
                         SelectFromFormulaBox(allowMultiSelect: false);
@@ -413,7 +413,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 // Ignored before load, during editing, or for an unchanged style.
                 if (_loaded && !EditMode && value != _model.DisplayStyle)
                 {
-                    WithoutEvents(() =>
+                    this.WithoutEvents(() =>
                     {
                         _model.DisplayStyle = value;
                         treeView.FullUpdate();
@@ -723,7 +723,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                     {
                         // The previous formula must be read before the write so the undo action
                         // can restore it.
-                        previousFormula = _model.RootCell.GetFormula(_model.DisplayStyle);
+                        previousFormula = (string)_model.RootCell.GetFormula(_model.DisplayStyle);
                         range.SetFormula(txtFormula.Text, _model.DisplayStyle, _model.FormulaType);
                     }
                     catch

@@ -77,7 +77,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
 
         // In R1C1 mode, reference style and auto-calc are saved and restored around processing.
         using (var state = new ExcelState(App.ExcelApp.ReferenceStyle == XlReferenceStyle.xlR1C1 ?
-          StateFlags.A1ReferenceStyle | StateFlags.ManualCalculation : 0))
+          StateFlags.A1ReferenceStyle : 0))
         using (var cellState = _cellState = new CellState(this)) {
           _root = new Element(Formula, FormulaStyle, new SheetContext(RootRange), FormulaType);
           _root.Process(this);

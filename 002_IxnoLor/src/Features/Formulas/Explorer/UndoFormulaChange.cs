@@ -8,6 +8,7 @@ namespace IxnoLor.Features.Formulas.Explorer
         public Excel.Range Range { get; init; }
         public string Formula { get; init; }
         public FormulaType Type { get; init; }
+        public FormulaStyle Style { get; init; }
 
         public override bool IncludesFormulaChanges => true;
 
