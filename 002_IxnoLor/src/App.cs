@@ -132,6 +132,12 @@ namespace IxnoLor
                 case RibbonId.LicenceButton:
                     Manager.ActivateOrShowDetails();
                     break;
+                case RibbonId.ExplorePrecedentsButton:
+                    Features.Formulas.Manager.ExploreCells(Features.Formulas.LaunchType.Precedents, null);
+                    break;
+                case RibbonId.ExplorerOptionsButton:
+                    Features.Formulas.ExplorerOptions.ShowForm();
+                    break;
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }
