@@ -82,6 +82,8 @@ public enum StateFlags
     NumberFormatLocal = 0b_10_0000_0000_0000,
     HorizontalAlignment = 0b_100_0000_0000_0000,
     BorderLineStyle = 0b_1000_0000_0000_0000,
+    /// <summary>Excel's status bar text, put back as it was</summary>
+    StatusBar = 0b_1_0000_0000_0000_0000,
 
     /// <summary>
     /// NoScreenUpdating | WaitCursor, 1 + 4 = 5.

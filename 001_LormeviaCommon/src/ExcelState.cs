@@ -33,6 +33,7 @@ namespace Lormevia.Common
         private readonly List<dynamic?>? _selectedSheets;
         private readonly Window? _activeWindow;
         private readonly dynamic? _activeSheet;
+        private readonly object? _statusBar;
         private readonly Range? _cell;
         private readonly object? _style, _numberFormat, _numberFormatLocal, _horizontalAlignment, _borderLineStyle;
 
@@ -144,6 +145,11 @@ namespace Lormevia.Common
                 App.ExcelApp.DisplayAlerts = false;
             }
 
+            if (flags.HasFlag(StateFlags.StatusBar))
+            {
+                _statusBar = App.ExcelApp.StatusBar;
+            }
+
             // The cell settings are those of the active cell, recorded as they are.
             if ((flags & CellFlags) != 0 && (_cell = App.ExcelApp.ActiveCell) != null)
             {
@@ -171,6 +177,11 @@ namespace Lormevia.Common
         public void Restore(StateFlags flags)
         {
             if (App.ExcelApp == null) return;
+
+            if (flags.HasFlag(StateFlags.StatusBar) && _statusBar != null)
+            {
+                App.ExcelApp.StatusBar = _statusBar;
+            }
 
             if (_cell != null)
             {

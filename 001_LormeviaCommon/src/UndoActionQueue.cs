@@ -48,6 +48,11 @@ namespace Lormevia.Common
                 _queue.Enqueue(action);
         }
 
+        /// <summary>
+        /// Enqueue, under the name a collection initializer calls.
+        /// </summary>
+        public void Add(UndoAction action) => Enqueue(action);
+
         public UndoAction Dequeue()
         {
             return _queue.Dequeue();

@@ -19,6 +19,12 @@ namespace ExcelStandIn
         }
     }
 
+    public sealed partial class Application
+    {
+        /// <summary>The status bar's text, or false while Excel shows its own.</summary>
+        public object StatusBar { get; set; } = false;
+    }
+
     public sealed partial class Worksheet
     {
         /// <summary>1 for the first sheet of the workbook, as the tabs are ordered.</summary>
