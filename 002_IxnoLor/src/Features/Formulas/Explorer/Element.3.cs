@@ -100,6 +100,15 @@ namespace IxnoLor.Features.Formulas.Explorer
             if (TryParseReference(text))
                 return;
 
+            // the minus of a sum negates its whole operand, even one with a higher operator: 1-4^2
+            if (isRolledUpMinus && text[0] == '-' && !Regex.IsMatch(text, locale.FloatNumberRegexPattern))
+            {
+                _info.IsUnaryMinus = true;
+                _info.IsValueExpression = true;
+                NewChild(text.Substring(1), start + 1, separators, variables, type);
+                return;
+            }
+
             foreach (var separator in separators)
             {
                 // a sign binds tighter than the operators above, looser than the range operators
@@ -309,6 +318,14 @@ namespace IxnoLor.Features.Formulas.Explorer
                 return;
             }
 
+            // a percentage: A1%
+            if (text.EndsWith("%") && text.Length > 1)
+            {
+                _info.IsValueExpression = true;
+                NewChild(text.Substring(0, text.Length - 1), start, rangeSeparators, variables, type);
+                return;
+            }
+
             // (expression)
             if (first == '(')
             {
@@ -386,6 +403,11 @@ namespace IxnoLor.Features.Formulas.Explorer
                 // not a name: the text is evaluated as it is
             }
         }
+
+        /// <summary>
+        /// A bracketed expression: (A1,A2)
+        /// </summary>
+        private bool IsBracketed => _info.IsValueExpression && _children.Count == 1 && _formulaTrim.Length > 0 && _formula[_formulaTrim.Start] == '(';
 
         private static int LastTopLevelOpen(string text, ExcelLocale locale)
         {
@@ -518,17 +540,22 @@ namespace IxnoLor.Features.Formulas.Explorer
             try
             {
                 object result = null;
-                if (_info.IsDefinedName && _children.Count > 0)
+                if ((_info.IsDefinedName || IsBracketed) && _children.Count > 0)
                 {
                     _range = _children[0]._range;
+                    _info.IsReference |= _range != null;
                     return;
                 }
                 if (_info.IsGridReference && !_reference.IsEmpty && !_reference.Is3D)
                     result = App.ExcelApp.Evaluate(QualifiedReference());
                 else if (_info.IsTableReference)
                     result = App.ExcelApp.Evaluate(_formulaTrim.Length > 0 ? _formula.Substring(_formulaTrim.Start, _formulaTrim.Length) : _formula);
-                else if (_info.IsSpillRangeReference || _info.ExpressionKind >= ExpressionKind.RangeUnion
-                         || _function != null && _function.ReturnType == ExcelValueType.Reference)
+                else if (_info.ExpressionKind >= ExpressionKind.RangeUnion)
+                    // the operands of a range operator stand as references
+                    result = App.ExcelApp.Evaluate("=" + RewriteFormula(c => c._range != null
+                        ? c._range.GetReference(_parsingStyle, _parsingContext).Formula
+                        : c.ReconstructFormulaFromValue()));
+                else if (_info.IsSpillRangeReference || _function != null && _function.ReturnType == ExcelValueType.Reference)
                 {
                     if (_info.Lambda == LambdaState.None)
                         result = App.ExcelApp.Evaluate("=" + ReconstructFormulaFromValue());
@@ -568,7 +595,8 @@ namespace IxnoLor.Features.Formulas.Explorer
                 _proInfo.IsEvaluationError = d._proInfo.IsEvaluationError;
                 done = true;
             }
-            else if (_info.IsReference && _range != null && !_info.IsDefinedName && _function == null && _children.Count == 0)
+            else if (_info.IsReference && _range != null && !_info.IsDefinedName && _function == null
+                     && (_children.Count == 0 || _info.ExpressionKind >= ExpressionKind.RangeUnion || IsBracketed))
             {
                 _value = _range.CountLarge > 1L ? _range.Value2 : _range.SafeValue();
                 done = true;
@@ -601,6 +629,8 @@ namespace IxnoLor.Features.Formulas.Explorer
 
             if (_value is Excel.Range r)
                 _value = r.SafeValue();
+            // an array constant is an array, whatever its size
+            _proInfo.IsArray |= _info.IsConstantArray;
             if (_value is Array array)
             {
                 if (array.Length == 1)
