@@ -236,7 +236,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 								sb.Append(')');
 								// XMATCH gives #N/A exactly when the lookup fails, and then
 								// XLOOKUP returns its if_not_found argument.
-								if (App.ExcelApp.Evaluate(sb.ToString()).AsCVError() == CVErr.NA)
+								if (((object)App.ExcelApp.Evaluate(sb.ToString())).AsCVError() == CVErr.NA)
 									_chosenChild = 3;
 							}
 						}

@@ -482,8 +482,8 @@ internal class MatchCriterion
 
     /// <summary>
     /// After escaping, "*" becomes "\*" and "?" becomes "\?". These are turned into ".*" and ".",
-    /// and then "~" before them turns back into a literal. Example: "a~*b*" becomes "^a\*b.*". The
-    /// pattern is anchored only at the start.
+    /// and then "~" before them turns back into a literal. Example: "a~*b*" becomes "^a\*b.*$". The
+    /// pattern is anchored at both ends, as a criterion matches the whole text.
     /// </summary>
     public static string WildcardToRegex(string pattern)
     {
@@ -493,7 +493,7 @@ internal class MatchCriterion
             .Replace("\\*", ".*")
             .Replace("~.*", "\\*")
             .Replace("\\?", ".")
-            .Replace("~.", "\\?");
+            .Replace("~.", "\\?") + "$";
     }
 
     private readonly ValueComparison _defaultComparison;
