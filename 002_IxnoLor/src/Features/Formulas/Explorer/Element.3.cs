@@ -515,10 +515,15 @@ namespace IxnoLor.Features.Formulas.Explorer
             var validation = _context.Validation;
             if (validation == null)
                 return;
-            foreach (var f in new[] { validation.Formula1, validation.Formula2 })
+            var cell = _context.ActiveCell.Rectangle.Location;
+            foreach (var formula in new[] { validation.Formula1, validation.Formula2 })
             {
-                if (string.IsNullOrEmpty(f))
+                if (string.IsNullOrEmpty(formula))
                     continue;
+                // validation keeps its formulas in the user's style, relative to the cell
+                string f = formula.StartsWith("=") && validation.FormulaStyle != _parsingStyle
+                    ? Model.TranslateFormula(formula, validation.FormulaStyle, FormulaType.Formula, _parsingContext, cell, _parsingStyle, cell)
+                    : formula;
                 var c = f.StartsWith("=")
                     ? NewChild(f.Substring(1), null, RegularSeparators(_parsingStyle.Locale), null, FormulaType.Formula)
                     : NewChild(f, null, null, null, FormulaType.Constant);
@@ -818,20 +823,20 @@ namespace IxnoLor.Features.Formulas.Explorer
             DisplayFormula = text;
             DisplayPositionInRoot = _info.IsExplicit || _parent == null ? new StringPart(offset, text.Length) : default;
 
+            // elements not written in the formula (defined names, 3D sheets, validation) show their own text
+            foreach (var c in _children.SelectMany(c => c._group != null ? c._children.AsEnumerable() : new[] { c }).Where(c => !c._position.HasValue))
+                c.BuildDisplay(style, toLoc, fromLoc, 0);
             // a group element spans its members
-            foreach (var head in _children.Where(c => c._group != null))
+            foreach (var head in _children.Where(c => c._group != null && c._children.Count > 0))
             {
+                head.DisplayFormula = head._children.Last().DisplayFormula;
                 var members = head._children.Where(m => m._position.HasValue).ToList();
                 if (members.Count == 0)
                     continue;
                 int s = members.Min(m => m.DisplayPositionInRoot.Start);
                 int e = members.Max(m => m.DisplayPositionInRoot.End);
                 head.DisplayPositionInRoot = new StringPart(s, e - s);
-                head.DisplayFormula = members.Last().DisplayFormula;
             }
-            // elements not written in the formula (defined names, 3D sheets, validation) show their own text
-            foreach (var c in _children.Where(c => !c._position.HasValue && c._group == null))
-                c.BuildDisplay(style, toLoc, fromLoc, 0);
             return text;
         }
 
