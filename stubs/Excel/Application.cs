@@ -1,5 +1,5 @@
 // Stands in for Microsoft Excel (written over ClosedXML): the Application object, with Evaluate (references,
-// names and tables resolved to ranges; other expressions computed by ClosedXML's evaluator on the active
+// names, tables, INDEX/OFFSET/INDIRECT and the range operators resolved to ranges; other expressions computed by ClosedXML's evaluator on the active
 // sheet), Union/Intersect, International as an en-US Excel 16.0 answers, and the small objects hanging from
 // it: AutoCorrect, WorksheetFunction and Office's LanguageSettings.
 
@@ -71,7 +71,7 @@ namespace ExcelStandIn
             string text = Convert.ToString(Name, CultureInfo.InvariantCulture).Trim();
             if (text.StartsWith("=")) text = text.Substring(1);
             var sheet = _active?.Window.Active;
-            var range = Resolve(text, _active, sheet);
+            var range = Resolve(text, _active, sheet) ?? ResolveReferenceExpression(text, _active, sheet);
             if (range != null) return range;
             if (sheet == null) return Xl.CVErr(XLError.NameNotRecognized);
             try

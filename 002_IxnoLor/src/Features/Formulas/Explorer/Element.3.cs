@@ -634,8 +634,8 @@ namespace IxnoLor.Features.Formulas.Explorer
 
             if (_value is Excel.Range r)
                 _value = r.SafeValue();
-            // an array constant is an array, whatever its size
-            _proInfo.IsArray |= _info.IsConstantArray;
+            // an array constant is an array, whatever its size; so are several areas
+            _proInfo.IsArray |= _info.IsConstantArray || _info.IsReference && _range != null && _range.Areas.Count > 1;
             if (_value is Array array)
             {
                 if (array.Length == 1)
