@@ -140,7 +140,7 @@ namespace ExcelStandIn
             }
         }
 
-        public object MergeArea
+        public X.Range MergeArea
         {
             get
             {

@@ -56,6 +56,9 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Version As String
         ReadOnly Property Workbooks As Workbooks
         ReadOnly Property WorksheetFunction As WorksheetFunction
+        ReadOnly Property ActiveCell As Range
+        <Dynamic> Property StatusBar As <Dynamic> Object
+        Function Evaluate(Name As Object) As <Dynamic> Object
     End Interface
 
     <Guid("000208D4-0000-0000-C000-000000000046")>

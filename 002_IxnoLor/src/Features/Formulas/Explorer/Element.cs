@@ -216,12 +216,12 @@ namespace IxnoLor.Features.Formulas.Explorer
                     else
                     {
                         var error = CVErrHelpers.FromString(_formula, _parsingStyle.Locale);
-                        if(error != CVErr.Error_None)
+                        if(error != CVErr.None)
                             _info.LocalePart = error.AsLocalePart();
                         else
                         {
                             if (ExcelValue.StringAsBoolean(_formula, _parsingStyle.Locale) is { } b)
-                                _info.LocalePart = b ? LocalePart.TrueConstant : LocalePart.FalseConstant;
+                                _info.LocalePart = b ? LocalePart.TrueValue : LocalePart.FalseValue;
                         }
                     }
                 }
@@ -416,7 +416,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 if(!_proInfo.IsArray)
                 {
                     var isLabel = false;
-                    _value = _range.GetValueOrDataSourceLabel(ref isLabel);
+                    _value = _range.GetValueOrDataSourceLabel(out isLabel);
                     if(isLabel)
                         ExpectedValueType = ExcelValueType.Label;
                 }
