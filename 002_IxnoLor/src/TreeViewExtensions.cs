@@ -88,9 +88,10 @@ namespace IxnoLor
         /// Swaps the model while keeping the UI state. The old and new node lists, in AllNodes
         /// order, are aligned by a longest common subsequence on tag equality. Matched nodes then
         /// take over expansion, selection and the current node. If nothing ends up selected, the
-        /// first top-level node is selected.
+        /// first top-level node is selected. With ignoreSelection, matched nodes take over only
+        /// their expansion.
         /// </summary>
-        public static void ResetModel(this TreeViewAdv tree, ITreeModel newModel, IEqualityComparer<object> tagComparer, Action<object?, object?>? tagsMatched = null)
+        public static void ResetModel(this TreeViewAdv tree, ITreeModel newModel, IEqualityComparer<object> tagComparer, Action<object?, object?>? tagsMatched = null, bool ignoreSelection = false)
         {
             TreeNodeAdv? sel = null;
             AllNodesMatchString? matchOldNodes = null;
@@ -124,12 +125,12 @@ namespace IxnoLor
                         newNode.ExpandToThis();
                     }
 
-                    if (oldNode.IsSelected)
+                    if (oldNode.IsSelected && !ignoreSelection)
                     {
                         newNode.IsSelected = true;
                     }
 
-                    if (oldNode == sel)
+                    if (oldNode == sel && !ignoreSelection)
                     {
                         tree.CurrentNode = newNode;
                     }
@@ -147,6 +148,27 @@ namespace IxnoLor
             {
                 tree.SelectedNode = tree.Root.Children.First();
             }
+        }
+
+        /// <summary>
+        /// Swaps the model as above, matching tags by the equality of the items they stand for;
+        /// a tag that is no item matches nothing.
+        /// </summary>
+        public static void ResetModel<T>(this TreeViewAdv tree, ITreeModel newModel, Func<object?, T?> asItem, bool ignoreSelection = false)
+            where T : class, IEquatable<T>
+            => tree.ResetModel(newModel, new ItemComparer<T>(asItem), null, ignoreSelection);
+
+        private class ItemComparer<T> : IEqualityComparer<object>
+            where T : class, IEquatable<T>
+        {
+            private readonly Func<object?, T?> _asItem;
+
+            public ItemComparer(Func<object?, T?> asItem) => _asItem = asItem;
+
+            public new bool Equals(object? x, object? y) => _asItem(x) is T a && _asItem(y) is T b && a.Equals(b);
+
+            // Tags are only ever compared in pairs, never hashed.
+            public int GetHashCode(object obj) => 0;
         }
 
         private class AllNodesMatchString : IMatchString

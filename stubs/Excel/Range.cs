@@ -23,7 +23,7 @@ namespace ExcelStandIn
         public Range this[object RowIndex, object ColumnIndex = null] => _get(RowIndex, ColumnIndex);
     }
 
-    public sealed class Range : X.Range
+    public sealed partial class Range : X.Range
     {
         internal readonly Worksheet Sheet;
         internal readonly Area[] AreaList;
@@ -140,7 +140,7 @@ namespace ExcelStandIn
             }
         }
 
-        public object MergeArea
+        public X.Range MergeArea
         {
             get
             {

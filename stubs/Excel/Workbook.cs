@@ -19,7 +19,7 @@ using O = Microsoft.Office.Core;
 
 namespace ExcelStandIn
 {
-    public sealed class Workbook : X.Workbook
+    public sealed partial class Workbook : X.Workbook
     {
         internal readonly Application App;
         internal readonly XLWorkbook W;

@@ -9,7 +9,7 @@ using X = Microsoft.Office.Interop.Excel;
 
 namespace ExcelStandIn
 {
-    public sealed class Worksheet : X.Worksheet
+    public sealed partial class Worksheet : X.Worksheet
     {
         internal readonly Workbook Book;
         internal readonly IXLWorksheet S;

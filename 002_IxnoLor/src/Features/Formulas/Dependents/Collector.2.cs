@@ -14,6 +14,13 @@ namespace IxnoLor.Features.Formulas.Dependents
 
 		private partial class SheetData : SheetContext
 		{
+			private readonly SparseMatrix _matrix;
+
+			/// <summary>
+			/// True while trace arrows shown on this sheet have not been removed.
+			/// </summary>
+			public bool IsDirty { get; set; }
+
 			public SheetData(FastRange anyRangeOnSheet)
 				: base(anyRangeOnSheet)
 			{
@@ -61,7 +68,7 @@ namespace IxnoLor.Features.Formulas.Dependents
 					return;
 
 				var sheetRange = new FastRange(_matrix.UsedArea, Worksheet);
-				var reader = new BlockReader(sheetRange, CellContentOptions.Range);
+				var reader = new BlockReader(sheetRange, CellContentOptions.FormulasR1C1);
 
 				// Collect contigious ranges
 				var prevP1 = Point.Empty;

@@ -20,6 +20,10 @@ namespace IxnoLor.Features.Formulas.Dependents
         /// </summary>
         private readonly bool _precedents;
 
+        private readonly FastRangeStore _sources;
+        private readonly Dictionary<IntPtr, SheetData> _sheets;
+        private readonly HashSet<FastRange> _mergeAreas;
+
         public Collector(FastRangeStore sources, bool lookForPrecedents)
         {
             _sources = sources;
@@ -64,7 +68,7 @@ namespace IxnoLor.Features.Formulas.Dependents
                             // Only cells holding a formula can have precedents, so constants are
                             // counted but never traced.
                             foreach (FastRangeCell cell in
-                                     range.Cells(CellContentOptions.HaveFormulaA1, false))
+                                     range.Cells(CellContentOptions.FormulasA1, false))
                             {
                                 // Cells without a leading '=' have nothing to trace; progress for
                                 // them is reported only every 128 cells to keep the cost of

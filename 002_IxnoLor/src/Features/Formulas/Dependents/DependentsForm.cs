@@ -163,7 +163,7 @@ internal class DependentsForm : FormulaForm
     {
         // Null when loading is off or nothing was saved. The current designer layout is then used,
         // and a save writes those defaults.
-        var loaded = load ? App.Settings.Load<ResultsFormParams>(ResultsFormParams.Key) : null;
+        var loaded = load ? IxnoLor.App.Settings.Load<ResultsFormParams>(ResultsFormParams.Key) : null;
 
         if (loaded == null)
         {
@@ -178,7 +178,7 @@ internal class DependentsForm : FormulaForm
 
         if (save)
         {
-            App.Settings.Save(loaded, ResultsFormParams.Key);
+            IxnoLor.App.Settings.Save(loaded, ResultsFormParams.Key);
         }
 
         return loaded;

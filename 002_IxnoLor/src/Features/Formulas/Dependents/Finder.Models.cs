@@ -6,12 +6,12 @@ namespace IxnoLor.Features.Formulas.Dependents
     class FinderProgressInfo
     {
         /// <summary>
-        /// Gets the <see cref="FinderStatus"/> of the <see cref="Finder"/> locating dependents.
+        /// Gets the <see cref="CollectionStatus"/> of the <see cref="Finder"/> locating dependents.
         /// </summary>
         /// <value>
         /// One of the enumeration constants to represent the current running or terminated status of <see cref="Finder"/>.
         /// </value>
-        public FinderStatus Status;
+        public CollectionStatus Status;
 
         /// <summary>
         /// Gets the total number of cells to process.

@@ -37,7 +37,7 @@ namespace IxnoLor.Features.Formulas.Dependents
         {
             // Gather all the source ranges on all selected sheets
             var info = new FinderProgressInfo();
-            info.Status = FinderStatus.Preparing;
+            info.Status = CollectionStatus.Preparing;
             progress.Report(info);
 
             var model = new Model(launchParams);
@@ -101,7 +101,7 @@ namespace IxnoLor.Features.Formulas.Dependents
                     }
 
                     // Collect all results
-                    info.Status = FinderStatus.LookingForCells;
+                    info.Status = CollectionStatus.LookingForCells;
                     progress.Report(info);
 
                     // Stopping ends the search early but keeps what was found; the model is only
@@ -122,7 +122,7 @@ namespace IxnoLor.Features.Formulas.Dependents
             cancelToken.ThrowIfCancellationRequested();
 
             // Convert results to final form
-            info.Status = FinderStatus.ProcessingResults;
+            info.Status = CollectionStatus.ProcessingResults;
             progress.Report(info);
 
             collector.Results.MergeRanges(cancelToken);

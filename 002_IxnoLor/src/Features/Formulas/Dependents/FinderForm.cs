@@ -15,7 +15,7 @@ namespace IxnoLor.Features.Formulas.Dependents
         #region Private vars
 
         private LaunchType _type;
-        private FinderStatus _oldStatus;
+        private CollectionStatus _oldStatus;
         private FinderProgressInfo _info = new FinderProgressInfo();
         private System.ComponentModel.IContainer components;
         private ProgressBar _progressBar;
@@ -48,7 +48,7 @@ namespace IxnoLor.Features.Formulas.Dependents
             if (info.Status != _oldStatus)
             {
                 _oldStatus = info.Status;
-                if (info.Status == FinderStatus.LookingForCells)
+                if (info.Status == CollectionStatus.LookingForCells)
                 {
                     _labelStatus.Text = _type == LaunchType.Dependents ? 
                         "Looking for dependent cells..." : "Looking for precedent cells...";
@@ -74,10 +74,10 @@ namespace IxnoLor.Features.Formulas.Dependents
         {
             // During the search a stop keeps what has been found, so it is requested before the
             // status is shown.
-            if (_info.Status == FinderStatus.LookingForCells)
+            if (_info.Status == CollectionStatus.LookingForCells)
             {
                 // There are currently no changes; it is safe to cancel right now
-                _info.Status = FinderStatus.Stopping;
+                _info.Status = CollectionStatus.Stopping;
                 Stop();
                 ReportProgress(_info);
             }
@@ -85,7 +85,7 @@ namespace IxnoLor.Features.Formulas.Dependents
             {
                 // Outside the search the status is shown first, then cancellation is requested,
                 // which discards the results.
-                _info.Status = FinderStatus.Cancelling;
+                _info.Status = CollectionStatus.Cancelling;
                 ReportProgress(_info);
                 Cancel();
             }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Microsoft.Office.Tools.Ribbon;
 using Lormevia.Common;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
@@ -14,6 +13,7 @@ namespace IxnoLor.Features.Formulas.Dependents
         private readonly RootItem _root;
         private readonly int _currentWorksheetIndex;
         private readonly string _currentWorkbookName;
+        private FormulaStyle _formulaStyle;
         public const string DisabledMessage = "Tracing dependents and multi-cell precedents is not possible because the ForceFullCalculation property of this workbook was set to True." +
             "\n\nTo set it to False, open Visual Basic Editor (Alt+F11) > Immediate Window (Ctrl+G) and run 'ActiveWorkbook.ForceFullCalculation = False', then restart Excel.";
 
@@ -62,7 +62,7 @@ namespace IxnoLor.Features.Formulas.Dependents
                 AddRanges(root.Sources, lp.Sources, true);
                 // The multi-root highlights every source range, collected from all descendants of
                 // the source category.
-                foreach (TreeItem i in root.Sources.DeepList(false, false, false).Cast<TreeItem>())
+                foreach (TreeItem i in root.Sources.DeepList<TreeItem>(false, false, false).Cast<TreeItem>())
                     root.HighlightAreas.AddRange(i.HighlightAreas);
                 _root = root;
             }
@@ -289,13 +289,16 @@ namespace IxnoLor.Features.Formulas.Dependents
                 if (value != _formulaStyle)
                 {
                     _formulaStyle = value;
-                    foreach (ModelItem i in _root.DeepList(true, false, false).Cast<ModelItem>())
+                    foreach (ModelItem i in _root.DeepList<TreeItem>(true, false, false).Cast<ModelItem>())
                         i.UpdateDisplay();
                 }
             }
         }
 
         public LaunchParams LaunchParams
+        { get; }
+
+        public IBookContext RootBookContext
         { get; }
 
         public static bool TracingDependentsDisabled
@@ -351,7 +354,7 @@ namespace IxnoLor.Features.Formulas.Dependents
 
                 Collector collector = new Collector(sources, launchParams.LaunchType == LaunchType.Precedents);
 
-                using (new ExcelState(StateFlags.Status | StateFlags.Events | StateFlags.DisplayAlerts))
+                using (new ExcelState(StateFlags.NoScreenUpdatingWait | StateFlags.RememberSelection | StateFlags.NoEvents | StateFlags.NoAlerts))
                 {
                     using (var unhider = new SheetUnhider())
                     {

@@ -43,7 +43,7 @@ namespace IxnoLor.Features.Formulas.Dependents
 
             // A zero total shows 0% instead of dividing by zero; 250 of 1,000 shows 25%.
             _labelCellsProcessed.Text =
-                $"{_info.CellsProcessed:#,##0} of {_info.TotalCells:#,##0} ({(_info.TotalCells > 0 ? _info.CellsProcessed * 100 / _info.TotalCells : 0):0}%)";
+                $"{_info.CellsProcessed:#,##0} of {_info.TotalCells:#,##0} ({(_info.TotalCells > 0 ? _info.CellsProcessed * 100L / _info.TotalCells : 0):0}%)";
             _labelFound.Text = $@"{_info.ReferencesFound:#,##0}";
         }
 

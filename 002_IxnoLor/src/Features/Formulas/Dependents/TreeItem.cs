@@ -26,6 +26,7 @@ namespace IxnoLor.Features.Formulas.Dependents
         public string DisplayCount { get; protected set; }
         public int Count { get; protected set; }
         public Excel.Range Range { get; protected set; }
+        public FastRange FastRange { get; protected set; }
         /// <summary>
         /// Exposes the Excel range as an untyped location.
         /// </summary>

@@ -5,7 +5,7 @@ namespace IxnoLor.Features.Formulas.Dependents
     /// <summary>
     /// The Description text is the status shown to the user.
     /// </summary>
-    internal enum FinderStatus
+    internal enum CollectionStatus
     {
         [Description("Not started.")]
         NotStarted,
