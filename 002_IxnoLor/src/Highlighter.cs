@@ -356,7 +356,7 @@ static partial class Highlighter {
 		public bool TryToApplyColor(Microsoft.Office.Interop.Excel.Range? range, ExcelColor color) {
 			if(range != null) {
 				try {
-					if(Property == HighlightProperty.BackColor) {
+					if(Property == HighlightProperty.Interior) {
 						color.Apply(range.Interior);
 					} else if(Property == HighlightProperty.Font) {
 						color.Apply(range.Font);
@@ -531,7 +531,7 @@ static partial class Highlighter {
 					if(!_blocks.ContainsKey(range.Rectangle)) {
 						var existing = _blocks.Values.FirstOrDefault(eb => eb.Place.Rectangle.IntersectsWith(range.Rectangle));
 						if(existing != null) {
-							var parts = DrawingUtils.GetNonOverlappingParts(existing.Place.Rectangle, range.Rectangle).ToList();
+							var parts = RectangleSplit.GetNonOverlappingParts(existing.Place.Rectangle, range.Rectangle).ToList();
 							if(parts.Count > 1) {
 								RemoveBlock(existing);
 								foreach(var part in parts) {

@@ -171,10 +171,8 @@ namespace IxnoLor.CustomData
       {
         int hashCode = -1449085980;
         // Map entries are combined with XOR so that their order doesn't change the hash. This
-        // matches Equals, which compares the maps as sets.
-        hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Name);
-        // The name is hashed case-sensitively while Equals ignores case, so names that differ only
-        // in case can produce different hashes.
+        // matches Equals, which compares the maps as sets and the names ignoring case.
+        hashCode = hashCode * -1521134295 + StringComparer.InvariantCultureIgnoreCase.GetHashCode(Name);
         foreach (RectangleColorMap map in _highlights)
         {
           foreach (KeyValuePair<Rectangle, (ExcelColor original, ExcelColor highlight)> pair in map)

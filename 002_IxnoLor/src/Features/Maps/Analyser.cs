@@ -47,7 +47,7 @@ namespace IxnoLor.Features.Maps
                 ++rect.Height;
             }
 
-            var reader = new BlockReader(new FastRange(rect, range), CellContentOptions.R1C1Formulas | CellContentOptions.DisplayText);
+            var reader = new BlockReader(new FastRange(rect, range), CellContentOptions.FormulasR1C1 | CellContentOptions.Values);
             BlockMap<bool>? validation_map = null;
             if (analyseDataValidation)
             {
@@ -208,7 +208,7 @@ namespace IxnoLor.Features.Maps
             // Ranking: external reference beats inter-sheet reference, which beats ordinary
             // reference, which beats no reference.
             var result = CellType.UniqueFormulaNoRefs;
-            foreach (Features.Formulas.Explorer.Element sub in element.DeepList(includeSelf: false))
+            foreach (Features.Formulas.Explorer.Element sub in element.DeepList(includeRoot: false))
             {
                 // non-reference elements don't count
                 // if any reference is to another sheet then it is external type - the rest does not matter

@@ -42,7 +42,7 @@ namespace IxnoLor.Features.Maps
                 if (types.Count > 0)
                 {
                     var colors = GetColors();
-                    Show(types.Select(a => new Map(a, colors, analysedUFs: MapColors.AnalyseUFs)), undoStack, ps);
+                    Show(types.Select(a => new Map(a, colors, analysedUF: MapColors.AnalyseUFs)), undoStack, ps);
                 }
                 return true;
             });

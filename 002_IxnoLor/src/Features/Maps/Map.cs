@@ -30,7 +30,7 @@ namespace IxnoLor.Features.Maps
 
         public int BlockCount => _blocks.Count;
 
-        public void Show(Common.ActionProgress<LongActionInfo> ps)
+        public void Show(ActionProgress<LongActionInfo> ps)
         {
             var boundRange = System.Drawing.Rectangle.Empty;
             try
@@ -67,7 +67,7 @@ namespace IxnoLor.Features.Maps
             }
         }
 
-        public void Hide(Common.ActionProgress<LongActionInfo> ps)
+        public void Hide(ActionProgress<LongActionInfo> ps)
         {
             foreach ((FastRange cell, CellType cellType) in _blocks)
             {
@@ -195,7 +195,7 @@ namespace IxnoLor.Features.Maps
                     if (interior != null)
                     {
                         ExcelColor color = default;
-                        if (ExcelColor.TryToDerive(interior, ref color))
+                        if (ExcelColor.TryToDerive(interior, out color))
                         {
                             _color = color;
                             _formatCondition = formatCondition;
