@@ -51,7 +51,9 @@ namespace ExcelStandIn
             path = Path.GetFullPath(path);
             var open = Books.FirstOrDefault(b => string.Equals(b.FullName, path, StringComparison.OrdinalIgnoreCase));
             if (open != null) { _active = open; return open; }
-            return Add(new Workbook(this, new XLWorkbook(path), Path.GetFileName(path), path));
+            var book = Add(new Workbook(this, new XLWorkbook(path), Path.GetFileName(path), path));
+            if (EnableEvents) WorkbookOpen?.Invoke(book);
+            return book;
         }
 
         private Workbook Add(Workbook book)
@@ -228,6 +230,19 @@ namespace ExcelStandIn
                 return all;
             }
             return International.TryGetValue(Convert.ToInt32(Index), out var v) ? v : null;
+        }
+
+        // ---- events ----
+
+        public event X.AppEvents_WorkbookOpenEventHandler WorkbookOpen;
+        public event X.AppEvents_WorkbookBeforeSaveEventHandler WorkbookBeforeSave;
+
+        /// <summary>WorkbookBeforeSave while events are enabled: true when a handler cancels the save.</summary>
+        internal bool CancelSave(Workbook book, bool saveAsUI)
+        {
+            bool cancel = false;
+            if (EnableEvents) WorkbookBeforeSave?.Invoke(book, saveAsUI, ref cancel);
+            return cancel;
         }
     }
 

@@ -188,10 +188,34 @@ namespace ExcelStandIn
                 }
                 found.AddRange(ToAreas(cells));
             }
+            else if (type == (int)X.XlCellType.xlCellTypeVisible)
+            {
+                // The scope's cells outside hidden rows and columns: runs of visible rows by runs of visible columns.
+                var hiddenRows = new HashSet<int>(S.Rows().Where(r => r.IsHidden).Select(r => r.RowNumber()));
+                var hiddenCols = new HashSet<int>(S.Columns().Where(c => c.IsHidden).Select(c => c.ColumnNumber()));
+                foreach (var a in scope)
+                    foreach (var (r1, r2) in VisibleRuns(a.R1, a.R2, hiddenRows))
+                        foreach (var (c1, c2) in VisibleRuns(a.C1, a.C2, hiddenCols))
+                            found.Add(new Area(r1, c1, r2, c2));
+            }
             else throw Xl.Error();
             if (found.Count == 0) throw new COMException("No cells were found.", unchecked((int)0x800A03EC));
             return new Range(Sheet, found.ToArray());
         }
+
+        /// <summary>The runs of numbers from first to last that skip the hidden ones.</summary>
+        private static IEnumerable<(int, int)> VisibleRuns(int first, int last, HashSet<int> hidden)
+        {
+            int start = first;
+            foreach (int h in hidden.Where(h => h >= first && h <= last).OrderBy(h => h))
+            {
+                if (h > start) yield return (start, h - 1);
+                start = h + 1;
+            }
+            if (start <= last) yield return (start, last);
+        }
+
+        public X.FormatConditions FormatConditions => new FormatConditions(this);
 
         /// <summary>Cells gathered into rectangles: runs along each row, runs of equal rows stacked.</summary>
         private static IEnumerable<Area> ToAreas(IEnumerable<(int r, int c)> cells)

@@ -71,6 +71,7 @@ namespace ExcelStandIn
         public void SaveAs(object Filename)
         {
             string path = Path.GetFullPath(Convert.ToString(Filename));
+            if (App.CancelSave(this, false)) return;
             foreach (var s in AllSheets())
             {
                 s.S.TabActive = s == Window.Active;

@@ -110,6 +110,8 @@ namespace ExcelStandIn
             Book.Forget(this);
             S.Delete();
         }
+
+        public int Index => S.Position;
     }
 
     public sealed class Outline : X.Outline

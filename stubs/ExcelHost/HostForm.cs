@@ -254,6 +254,14 @@ namespace ExcelHost
                         int bgr = Convert.ToInt32(color);
                         view.Style.BackColor = Color.FromArgb(bgr & 0xFF, (bgr >> 8) & 0xFF, (bgr >> 16) & 0xFF);
                     }
+                    var font = cell.Font;
+                    object fontColorIndex = font.ColorIndex, fontColor = font.Color;
+                    const int xlAutomatic = -4105;
+                    if (fontColorIndex is int index && index != xlAutomatic && fontColor is double)
+                    {
+                        int bgr = Convert.ToInt32(fontColor);
+                        view.Style.ForeColor = Color.FromArgb(bgr & 0xFF, (bgr >> 8) & 0xFF, (bgr >> 16) & 0xFF);
+                    }
                 }
         }
 

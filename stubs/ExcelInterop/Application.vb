@@ -9,6 +9,7 @@ Namespace Microsoft.Office.Interop.Excel
     ' ComImport: C# calls a non-default parameterized property (International[...]) only on a COM interface.
     <ComImport, Guid("000208D5-0000-0000-C000-000000000046")>
     Public Interface Application
+        Inherits AppEvents_Event
         ' App.ExcelApp[reference]: Excel's evaluate member (DISPID_EVALUATE), as square brackets in VBA.
         <DispId(-5)>
         <Dynamic> Default ReadOnly Property _Evaluate(Name As Object) As <Dynamic> Object

@@ -57,6 +57,7 @@ Namespace Microsoft.Office.Interop.Excel
         xlCellTypeAllValidation = -4174
         xlCellTypeFormulas = -4123
         xlCellTypeConstants = 2
+        xlCellTypeVisible = 12
     End Enum
 
     Public Enum XlColorIndex

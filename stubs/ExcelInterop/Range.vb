@@ -64,6 +64,7 @@ Namespace Microsoft.Office.Interop.Excel
         <Dynamic> Property VerticalAlignment As <Dynamic> Object
         ReadOnly Property Worksheet As Worksheet
         <Dynamic> Property WrapText As <Dynamic> Object
+        ReadOnly Property FormatConditions As FormatConditions
     End Interface
 
     <Guid("00020860-0000-0000-C000-000000000046")>

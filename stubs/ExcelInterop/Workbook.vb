@@ -48,6 +48,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Rows As Range
         ReadOnly Property UsedRange As Range
         Property Visible As XlSheetVisibility
+        ReadOnly Property Index As Integer
     End Interface
 
     Public Interface Chart
