@@ -29,6 +29,7 @@ namespace IxnoLor.Tests
         // Own fills of the test sheet
         private static readonly Color OwnA1 = ColorTranslator.FromHtml("#FF0000");
         private static readonly Color OwnD1 = ColorTranslator.FromHtml("#00B050");
+        private static readonly Color Conditional = ColorTranslator.FromHtml("#0070C0");
 
         public MapTests()
         {
@@ -85,10 +86,10 @@ namespace IxnoLor.Tests
         private void Press(string id) => _addIn.OnAction(new Control(id));
 
         /// <summary>
-        /// Sheet1: A1:A3 numbers (A1 with an own red fill), B1:B3 a formula filled down, C1 a sum, D1 text with an
+        /// Sheet1: A1:A3 numbers (A1 with an own red fill, A2:A3 with a conditional fill), B1:B3 a formula filled down, C1 a sum, D1 text with an
         /// own green fill, E1 a formula without references, F1 an empty cell with list validation, G1 a formula.
         /// </summary>
-        private X.Workbook OpenBook(string name = "book.xlsx")
+        private StandIn.Workbook OpenBook(string name = "book.xlsx")
         {
             string path = Path.Combine(_dir, name);
             using (var wb = new XLWorkbook())
@@ -106,6 +107,7 @@ namespace IxnoLor.Tests
                 ws.Cell("E1").FormulaA1 = "NOW()";
                 ws.Cell("F1").CreateDataValidation().List("\"a,b\"");
                 ws.Cell("G1").FormulaA1 = "C1+1";
+                ws.Range("A2:A3").AddConditionalFormat().WhenGreaterThan(0).Fill.SetBackgroundColor(XLColor.FromColor(Conditional));
                 wb.SaveAs(path);
             }
             return ((StandIn.Workbooks)_excel.Workbooks).Open(path);
@@ -127,6 +129,14 @@ namespace IxnoLor.Tests
 
         private static readonly string[] Cells =
             { "A1", "A2", "A3", "B1", "B2", "B3", "C1", "C2", "C3", "D1", "D2", "E1", "F1", "G1", "G3" };
+
+        /// <summary>The fill of the sheet's conditional format: null for none.</summary>
+        private static int? ConditionalFill(X.Workbook book)
+        {
+            dynamic condition = Sheet1(book).Cells.FormatConditions.Cast<object>().Single();
+            X.Interior interior = condition.Interior;
+            return Convert.ToInt32(interior.ColorIndex) == -4142 ? null : Convert.ToInt32(interior.Color);
+        }
 
         private static Dictionary<string, Color?> Fills(X.Workbook book) => Cells.ToDictionary(a => a, a => Fill(book, a));
 
@@ -161,19 +171,24 @@ namespace IxnoLor.Tests
             Cell(book, "A1:G3").Select();
             var own = Fills(book);
 
+            var conditional = ConditionalFill(book);
+
             Press("MapButton");
             AssertMapColours(book);
+            Assert.Null(ConditionalFill(book));
 
             Press("MapButton");
             Assert.Equal(own, Fills(book));
             AssertOwnFills(book);
+            Assert.NotNull(conditional);
+            Assert.Equal(conditional, ConditionalFill(book));
         }
 
         [Fact]
         public void Undo_of_the_map_gives_the_own_fills_back_and_the_next_press_shows_it_again()
         {
             var book = OpenBook();
-            Cell(book, "B2").Select();
+            Cell(book, "A1:G3").Select();
 
             Press("MapButton");
             AssertMapColours(book);
