@@ -1,7 +1,7 @@
 // Stands in for Microsoft Excel (written over ClosedXML): the Application object, with Evaluate (references,
 // names and tables resolved to ranges; other expressions computed by ClosedXML's evaluator on the active
 // sheet), Union/Intersect, International as an en-US Excel 16.0 answers, and the small objects hanging from
-// it: AutoCorrect, WorksheetFunction and Office's LanguageSettings.
+// it: AutoCorrect, WorksheetFunction and Office's LanguageSettings; the WorkbookOpen and WorkbookBeforeSave events.
 
 using System;
 using System.Collections.Generic;
