@@ -38,6 +38,8 @@ namespace IxnoLor
             App.Window = new ExcelWindow(new IntPtr(excel.Hwnd));
             App.Excel = new ExcelContext(excel, SupportedLanguages);
             App.Ribbon = this;
+            excel.WorkbookOpen += AppEvents.ExcelApp_WorkbookOpen;
+            excel.WorkbookBeforeSave += AppEvents.ExcelApp_WorkbookBeforeSave;
             log.Info($"{App.NameAndVersion} connected to Excel {App.Excel.Version}");
 
             // Started from the thread pool, so the queue's work never waits for Excel's UI thread.
@@ -54,6 +56,8 @@ namespace IxnoLor
             _backgroundService?.Dispose();
             _backgroundService = null;
             App.Undo.Clear();
+            App.ExcelApp.WorkbookOpen -= AppEvents.ExcelApp_WorkbookOpen;
+            App.ExcelApp.WorkbookBeforeSave -= AppEvents.ExcelApp_WorkbookBeforeSave;
             App.Ribbon = null;
             App.ExcelApp = null;
             log.Info("Disconnected from Excel");

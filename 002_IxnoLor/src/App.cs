@@ -103,6 +103,9 @@ namespace IxnoLor
                 case RibbonId.CloseAllButton:
                     ModelessForm.CloseAll();
                     break;
+                case RibbonId.MapButton:
+                    Features.Maps.Manager.ToggleMap(undo ?? App.Undo);
+                    break;
                 case RibbonId.AboutButton:
                     AboutForm.ShowWindow();
                     break;

@@ -183,7 +183,7 @@ namespace IxnoLor
 							var removedTotal = 0;
 							// Excel state is held for the whole removal pass, except for the sheet
 							// selection.
-							using (new ExcelState(StateFlags.All - StateFlags.SheetSelection))
+							using (new ExcelState(StateFlags.All & ~StateFlags.RememberSelection))
 								for (int i = 0; i < piles.Length; i++)
 									foreach (var range in piles[i].applied)
 									{
