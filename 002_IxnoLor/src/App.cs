@@ -136,6 +136,9 @@ namespace IxnoLor
                 case RibbonId.CloseAllButton:
                     ModelessForm.CloseAll();
                     break;
+                case RibbonId.MapButton:
+                    Features.Maps.Manager.ToggleMap(undo ?? App.Undo);
+                    break;
                 case RibbonId.AboutButton:
                     AboutForm.ShowWindow();
                     break;

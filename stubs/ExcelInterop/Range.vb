@@ -70,6 +70,7 @@ Namespace Microsoft.Office.Interop.Excel
         <Dynamic> Property NumberFormat As <Dynamic> Object
         ReadOnly Property Rows As Range
         ReadOnly Property Columns As Range
+        ReadOnly Property FormatConditions As FormatConditions
     End Interface
 
     <Guid("00020860-0000-0000-C000-000000000046")>
