@@ -120,5 +120,26 @@ namespace IxnoLor
 			public static Color Number { get; } = ColorTranslator.FromHtml("#FFFF71");
 			public static Color EmptyCell { get; } = Color.Empty;
 		}
+		/// <summary>
+		/// Default highlight colours of the calculation flow's cell types; Color.Empty leaves the
+		/// cells' own colour.
+		/// </summary>
+		public static class CalcFlow
+		{
+			public static Color Calculations { get; } = ColorTranslator.FromHtml("#FFC000");
+			public static Color CalcsSerialized { get; } = ColorTranslator.FromHtml("#FFD965");
+			public static Color CalcsPivotized { get; } = ColorTranslator.FromHtml("#F4B183");
+			public static Color CalcsArrayized { get; } = ColorTranslator.FromHtml("#FBD5B5");
+			public static Color Interstitials { get; } = ColorTranslator.FromHtml("#D8D8D8");
+			public static Color Outputs { get; } = ColorTranslator.FromHtml("#92D050");
+			public static Color Inputs { get; } = ColorTranslator.FromHtml("#FFFF71");
+			public static Color OrphanFormulas { get; } = ColorTranslator.FromHtml("#E5B9B7");
+			public static Color OrphanFormulasFont { get; } = ColorTranslator.FromHtml("#C00000");
+			public static Color InsideInflows { get; } = ColorTranslator.FromHtml("#8DB3E2");
+			public static Color InsideOutflows { get; } = ColorTranslator.FromHtml("#FFFF71");
+			public static Color OutsidePrecedents { get; } = ColorTranslator.FromHtml("#C3D69B");
+			public static Color OutsideDependents { get; } = ColorTranslator.FromHtml("#DBEEF3");
+			public static Color Font { get; } = Color.Empty;
+		}
 	}
 }

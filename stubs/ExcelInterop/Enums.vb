@@ -103,6 +103,7 @@ Namespace Microsoft.Office.Interop.Excel
 
     Public Enum XlMousePointer
         xlWait = 2
+        xlDefault = -4143
     End Enum
 
     Public Enum XlPattern

@@ -12,6 +12,7 @@ Namespace Microsoft.Office.Interop.Excel
         Inherits IEnumerable
         Default ReadOnly Property _Default(Index As Object) As Workbook
         Function Add(Optional Template As Object = Nothing) As Workbook
+        ReadOnly Property Count As Integer
     End Interface
 
     Public Interface Workbook

@@ -80,7 +80,8 @@ namespace Aga.Controls.Tree
                 {
                     x += controls[i].LeftMargin;
                     int w = i == controls.Count - 1 ? right - x
-                          : controls[i] is BaseTextControl text ? TextRenderer.MeasureText(text.GetLabel(node), Font).Width + 2 : 0;
+                          : controls[i] is BaseTextControl text ? TextRenderer.MeasureText(text.GetLabel(node), Font).Width + 2
+                          : controls[i] is NodeCheckBox check ? check.Width : 0;
                     cells.Add((controls[i], new Rectangle(x, row.Y, Math.Max(0, w), row.Height)));
                     x += w;
                 }
@@ -151,6 +152,8 @@ namespace Aga.Controls.Tree
 
             foreach (var (control, bounds) in cells)
             {
+                if (control is NodeCheckBox check)
+                    check.Draw(g, node, bounds, Enabled);
                 if (!(control is BaseTextControl text))
                     continue;
                 var color = !Enabled ? SystemColors.GrayText
@@ -234,9 +237,11 @@ namespace Aga.Controls.Tree
             if (row < 0)
                 return;
             var node = Rows[row];
-            GetCells(node, RowBounds(row), out var glyph);
+            var cells = GetCells(node, RowBounds(row), out var glyph);
             if (e.Button == MouseButtons.Left && glyph.Contains(e.Location) && node.Children.Count > 0)
                 ToggleByUser(node);
+            else if (e.Button == MouseButtons.Left && cells.Any(c => c.control is NodeCheckBox check && c.bounds.Contains(e.Location) && check.Click(node, c.bounds, e.Location)))
+                return;
             else if (e.Button == MouseButtons.Left)
                 SelectByUser(node, ModifierKeys);
             else if (e.Button == MouseButtons.Right && !node.Selected)
@@ -362,6 +367,8 @@ namespace Aga.Controls.Tree
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
+            if (!e.Handled && NodeControls.OfType<NodeCheckBox>().FirstOrDefault() is NodeCheckBox check && check.KeyDown(e))
+                e.Handled = e.SuppressKeyPress = true;
             if (e.Handled || Rows.Count == 0)
                 return;
             int row = RowOf(_current);

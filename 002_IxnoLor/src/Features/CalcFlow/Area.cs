@@ -27,7 +27,7 @@ namespace IxnoLor.Features.CalcFlow
             SheetContext = new SheetContext(range);
             Id = id;
             _isInFocus = isInFocus;
-            Reader = new BlockReader(range, CellContentOptions.Formula | CellContentOptions.Format);
+            Reader = new BlockReader(range, CellContentOptions.FormulasR1C1 | CellContentOptions.Values);
             this.Model = model;
             _grid = new(range.Rectangle);
             _highlighted = new();
@@ -208,15 +208,15 @@ namespace IxnoLor.Features.CalcFlow
                 var hlOwner = this.Model.HighlightOwner[(int)block.CellType]!;
 
 
-                var interiorColor = new ExcelColor(FlowColors.GetColor(block.CellType, HighlightProperty.Interior), noSuchColorIsEmpty: false, areaIsCheap: true);
+                var interiorColor = new ExcelColor(FlowColors.GetColor(block.CellType, HighlightProperty.Interior), false, true);
 
                 // A transparent interior skips painting but still counts as highlighted; the block
                 // is marked only if painting was applied or skipped.
                 if (!interiorColor.IsTransparent && !Highlighter.Highlight(hlOwner, block.Range, HighlightProperty.Interior, in interiorColor,
                     ct, 
                     true,
-                    merge: false,
-                    updateTypes:   false).HasFlag(Highlighter.Result.Applied))
+                    false,
+                    false).HasFlag(Highlighter.Result.Applied))
                 {
                     return false;
                 }

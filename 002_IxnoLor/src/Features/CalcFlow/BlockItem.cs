@@ -22,10 +22,10 @@ namespace IxnoLor.Features.CalcFlow
 
 		public override void UpdateLabels()
 		{
-			// Under a sheet grouping or in the planes view the bare rectangle address is enough;
+			// Under a sheet grouping or in the inputs/outputs view the bare rectangle address is enough;
 			// otherwise the reference is qualified relative to the focus sheet, or to the book
 			// when there is no focus sheet.
-			Display = Root.ViewMode == ViewMode.HighlightPlanes || GroupBySheet
+			Display = Root.ViewMode == ViewMode.InputsOutputs || GroupBySheet
 				? Block.Range.Rectangle.RectangleAddress(Model.FormulaStyle)
 				: (Model.FocusSheetContext != null ? Block.Range.GetReference(Root.Model.FormulaStyle, Model.FocusSheetContext)
                                   : Block.Range.GetReference(Root.Model.FormulaStyle, Model.Scope.BookContext)).Formula;

@@ -113,13 +113,13 @@ namespace IxnoLor.Features.CalcFlow
         {
             switch (jobType)
             {
-                case JobType.SelectedSheets:
+                case JobType.Worksheet:
                     foreach (var worksheet in Scope!.Worksheets)
                     {
                         yield return worksheet;
                     }
                     break;
-                case JobType.AllWorksheets:
+                case JobType.Workbook:
                     foreach (Worksheet worksheet in Scope!.BookContext!.Workbook.Worksheets)
                     {
                         yield return worksheet;
@@ -146,7 +146,7 @@ namespace IxnoLor.Features.CalcFlow
             // before any scanning starts.
             _ = Scope!.BookContext!.BookName;
             FastRangeStore focusRanges;
-            if (Scope.FocusArea == JobType.ActiveSheet)
+            if (Scope.FocusArea == JobType.Range)
             {
                 focusRanges = new FastRangeStore(Scope.Range).GetUsedRanges(true, ps.Stop);
             }
@@ -164,7 +164,7 @@ namespace IxnoLor.Features.CalcFlow
             // A sheet context for the focus exists only when the focus is the active sheet or
             // consists of exactly one range; otherwise it stays null and later code treats no
             // sheet as the focus sheet.
-            _focusSheetContext = Scope.FocusArea == JobType.ActiveSheet || focusRanges.Count == 1
+            _focusSheetContext = Scope.FocusArea == JobType.Range || focusRanges.Count == 1
                 ? new SheetContext(focusRanges.First())
                 : null;
             
@@ -202,7 +202,7 @@ namespace IxnoLor.Features.CalcFlow
                 // With a single active-sheet focus inside a wider scope, the focus test is
                 // geometric: only cells on the focus sheet that lie inside a focus rectangle
                 // count. In every other case a whole area is either all in focus or not at all.
-                if (Scope.FocusArea == JobType.ActiveSheet && Scope.ScopeArea > 0)
+                if (Scope.FocusArea == JobType.Range && Scope.ScopeArea > 0)
                 {
                     if (fr.SheetId != _focusSheetContext!.SheetId)
                     {

@@ -4,7 +4,6 @@
       using System.Linq;
       using System.Windows.Forms;
       using Lormevia.Common;
-      using Lormevia.Common.CalcFlow;
       using Microsoft.Office.Interop.Excel;
 
       namespace IxnoLor.Features.CalcFlow
@@ -110,9 +109,9 @@
                 };
                 // Calculation is switched off only when more than ten blocks will change; smaller
                 // changes keep the current Excel state.
-                using (new ExcelState(info.Maximum > 10 ? StateFlags.XlCalculation : StateFlags.None))
+                using (new ExcelState(info.Maximum > 10 ? StateFlags.ManualCalculation : StateFlags.None))
                 {
-                  bool isSuccessful = LongAction.Run(info, ps =>
+                  bool isSuccessful = LongAction<LongActionInfo>.Run(info, ps =>
                   {
                     bool successful = true;
                     foreach (TreeItem item in this.DeepList())
@@ -190,18 +189,18 @@
           public override void UpdateLabels()
           {
             // if just one scope
-            if (this.ViewMode == ViewMode.UsedAndLinkedTo ? this.Model.Scope.ScopeArea == Area.None : this.Model.Scope.FocusArea == Area.None)
+            if (this.ViewMode == ViewMode.InputsOutputs ? this.Model.Scope.ScopeArea == JobType.Range : this.Model.Scope.FocusArea == JobType.Range)
             {
               FormulaStyle style = Model.FormulaStyle;
               Display = this.Model.Scope.Range?.GetReference(ref style, Model.Scope.BookContext).Formula ?? "";
             }
             // else if individual cells
             else
-              Display = this.ViewMode == ViewMode.UsedAndLinkedTo ? this.Model.Scope.ScopeLabel : this.Model.Scope.FocusLabel;
+              Display = this.ViewMode == ViewMode.InputsOutputs ? this.Model.Scope.ScopeLabel : this.Model.Scope.FocusLabel;
           }
 
           // Return excel range
-          public override object ExcelLocation => (this.ViewMode == ViewMode.InflowsOutflows ? this.Model.Scope.FocusArea : this.Model.Scope.ScopeArea ) == Area.None ? this.Model.Scope.Range : null;
+          public override object ExcelLocation => (this.ViewMode == ViewMode.InflowsOutflows ? this.Model.Scope.FocusArea : this.Model.Scope.ScopeArea ) == JobType.Range ? this.Model.Scope.Range : null;
           public override bool SameAs(TreeItem other) { return other is RootItem ri ? ri.Model.Scope.Equals(this.Model.Scope) : false; }
 
         }

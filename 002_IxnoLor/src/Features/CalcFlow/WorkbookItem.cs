@@ -14,6 +14,7 @@ namespace IxnoLor.Features.CalcFlow
 		/// </summary>
 		public override bool IsHidden => Parent.Children.Count < 2;
 		public override object ExcelLocation => Context.Workbook;
+		public ISheetContext Context { get; }
 
 		public WorkbookItem(TreeItem parent, ISheetContext context)
 			: base(parent)

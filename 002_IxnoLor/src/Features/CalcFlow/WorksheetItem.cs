@@ -29,6 +29,7 @@ namespace IxnoLor.Features.CalcFlow
 		}
 
 		public override object ExcelLocation => Context.Worksheet;
+		public ISheetContext Context { get; }
 
 		public WorksheetItem(TreeItem parent, ISheetContext context)
 			: base(parent)
