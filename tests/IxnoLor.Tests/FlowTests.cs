@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Aga.Controls.Tree;
+using ClosedXML.Excel;
+using Extensibility;
+using IxnoLor.Features.CalcFlow;
+using IxnoLor.Licensing;
+using Lormevia.Common;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.Excel;
+using Xunit;
+using StandIn = ExcelStandIn;
+
+namespace IxnoLor.Tests
+{
+    /// <summary>
+    /// Calculation flow through the ribbon, on a sheet of its own: A1:A3 = 1, 2, 3; B1:B3 =A1*2
+    /// filled down; C1 =SUM(A1:A3); D1 text; E1 =NOW(); G1 =C1+1. A1 has a fill of its own.
+    /// </summary>
+    public sealed class FlowTests : IDisposable
+    {
+        private const double OwnFill = 0x0000FF;    // red, as Excel's BGR colour
+
+        private readonly LicenceServer.Refuser _server = new();
+        private readonly Form _excelWindow = new() { Text = "Excel" };
+        private readonly AddIn _addIn = new();
+        private readonly StandIn.Application _excel;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-flow-" + Guid.NewGuid().ToString("N"));
+
+        public FlowTests()
+        {
+            Directory.CreateDirectory(_dir);
+            Properties.Settings.Default["ServerUri"] = _server.Address;
+            _excelWindow.Show();
+            _excel = new StandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
+            Array custom = Array.Empty<object>();
+            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            _addIn.OnStartupComplete(ref custom);
+            // The trial nags now and then: the tests go on with the trial, as a user would.
+            Application.Idle += ContinueTrial;
+        }
+
+        public void Dispose()
+        {
+            Application.Idle -= ContinueTrial;
+            // Colours left by a failed test are restored first, so closing asks nothing.
+            _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
+            foreach (var form in Application.OpenForms.OfType<ResultsForm>().ToList())
+                form.Close();
+            Array custom = Array.Empty<object>();
+            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            _excelWindow.Dispose();
+            _server.Dispose();
+            Directory.Delete(_dir, true);
+        }
+
+        private static void ContinueTrial(object sender, EventArgs e)
+        {
+            var nag = Application.OpenForms.OfType<NagForm>().FirstOrDefault(f => f.Visible);
+            if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
+                button.PerformClick();
+        }
+
+        private sealed class Control : IRibbonControl
+        {
+            public Control(string id) => Id = id;
+            public string Id { get; }
+        }
+
+        private Worksheet OpenSheet()
+        {
+            string path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".xlsx");
+            using (var wb = new XLWorkbook())
+            {
+                var ws = wb.AddWorksheet("Sheet1");
+                for (int row = 1; row <= 3; row++)
+                {
+                    ws.Cell(row, 1).Value = row;
+                    ws.Cell(row, 2).FormulaA1 = $"A{row}*2";
+                }
+                ws.Cell("C1").FormulaA1 = "SUM(A1:A3)";
+                ws.Cell("D1").Value = "text";
+                ws.Cell("E1").FormulaA1 = "NOW()";
+                ws.Cell("G1").FormulaA1 = "C1+1";
+                ws.Cell("A1").Style.Fill.BackgroundColor = XLColor.Red;
+                wb.SaveAs(path);
+            }
+            var book = ((StandIn.Workbooks)_excel.Workbooks).Open(path);
+            return (Worksheet)book.Worksheets[1];
+        }
+
+        /// <summary>
+        /// Presses Calculation Flow, answers the scope dialog with the radios named, and gives the
+        /// results window that opens.
+        /// </summary>
+        private ResultsForm RunFlow(string scopeRadio, string focusRadio)
+        {
+            Application.Idle += Answer;
+            _addIn.OnAction(new Control("CalcFlowButton"));
+            Application.Idle -= Answer;
+            return Assert.Single(Application.OpenForms.OfType<ResultsForm>());
+
+            void Answer(object sender, EventArgs e)
+            {
+                var form = Application.OpenForms.OfType<ScopeForm>().FirstOrDefault(f => f.Visible);
+                if (form == null)
+                    return;
+                Application.Idle -= Answer;
+                ((RadioButton)form.Controls.Find(scopeRadio, true).Single()).Checked = true;
+                ((RadioButton)form.Controls.Find(focusRadio, true).Single()).Checked = true;
+                ((Button)form.Controls.Find("btnOk", true).Single()).PerformClick();
+            }
+        }
+
+        private static TreeItem Root(ResultsForm form) =>
+            ((SimpleTreeModel<TreeItem>)((TreeViewAdv)form.Controls.Find("treeView", true).Single()).Model).Root;
+
+        /// <summary>The kinds the results tree shows, each with the addresses of its blocks.</summary>
+        private static Dictionary<string, string[]> Kinds(ResultsForm form) =>
+            Root(form).DeepList().OfType<CellTypeItem>().ToDictionary(
+                kind => kind.Display,
+                kind => kind.DeepList().OfType<BlockItem>().Select(b => b.Block.Range!.Rectangle.RectangleAddress(FormulaStyle.InvariantA1)).OrderBy(a => a).ToArray());
+
+        private static CellTypeItem Kind(ResultsForm form, CellType type) =>
+            Root(form).DeepList().OfType<CellTypeItem>().Single(k => k.CellType == type);
+
+        private bool Enabled(string id) => _addIn.GetEnabled(new Control(id));
+
+        private static double Fill(Worksheet ws, string address) => (double)ws.Range[address].Interior.Color;
+
+        [Fact]
+        public void Flow_of_a_sheet_sorts_its_cells_and_Restore_gives_them_their_own_colours_back()
+        {
+            var ws = OpenSheet();
+            var form = RunFlow("radioScopeWorksheet", "radioFocusWorksheet");
+
+            Assert.Equal(new Dictionary<string, string[]>
+            {
+                ["Calculations"] = new[] { "C1" },
+                ["Outputs"] = new[] { "B1:B3", "G1" },
+                ["Inputs"] = new[] { "A1:A3" },
+                ["Orphan formulas"] = new[] { "E1" },
+            }, Kinds(form));
+            Assert.False(Enabled("RemoveFlowHighlightButton"));
+
+            // Ticking a kind colours its cells.
+            Kind(form, CellType.Inputs).DisplayHighlight = CheckState.Checked;
+            double inputs = ColorTheme.CalcFlow.Inputs.ToBgr();
+            Assert.All(new[] { "A1", "A2", "A3" }, a => Assert.Equal(inputs, Fill(ws, a)));
+            Assert.Equal(-4142, (int)ws.Range["B1"].Interior.ColorIndex);
+            Assert.True(Enabled("RemoveFlowHighlightButton"));
+            Assert.True(Enabled("KeepFlowHighlightButton"));
+
+            _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
+
+            Assert.Equal(OwnFill, Fill(ws, "A1"));
+            Assert.Equal(-4142, (int)ws.Range["A2"].Interior.ColorIndex);
+            Assert.Equal(CheckState.Unchecked, Kind(form, CellType.Inputs).DisplayHighlight);
+            Assert.False(Enabled("RemoveFlowHighlightButton"));
+        }
+
+        [Fact]
+        public void Keep_leaves_the_flow_colours_as_the_cells_own_after_the_window_closed()
+        {
+            var ws = OpenSheet();
+            var form = RunFlow("radioScopeWorksheet", "radioFocusWorksheet");
+            Kind(form, CellType.Outputs).DisplayHighlight = CheckState.Checked;
+
+            // Closing with colours asks whether to keep them: Yes leaves them to the ribbon.
+            Application.Idle += AnswerYes;
+            form.Close();
+            Assert.True(form.IsDisposed);
+            Assert.True(Enabled("KeepFlowHighlightButton"));
+
+            _addIn.OnAction(new Control("KeepFlowHighlightButton"));
+            _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
+
+            double outputs = ColorTheme.CalcFlow.Outputs.ToBgr();
+            Assert.Equal(outputs, Fill(ws, "B2"));
+            Assert.Equal(outputs, Fill(ws, "G1"));
+            Assert.False(Enabled("KeepFlowHighlightButton"));
+
+            static void AnswerYes(object sender, EventArgs e)
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+                if (box == null)
+                    return;
+                Application.Idle -= AnswerYes;
+                box.DialogResult = DialogResult.Yes;
+            }
+        }
+
+        [Fact]
+        public void With_a_block_as_focus_the_flows_view_shows_its_inside_outflows_and_outside_dependents()
+        {
+            var ws = OpenSheet();
+            ws.Range["A1:A3"].Select();
+            var form = RunFlow("radioScopeWorksheet", "radioFocusRange");
+
+            ((RadioButton)form.Controls.Find("radioInflowsOutflows", true).Single()).Checked = true;
+
+            Assert.Equal(new Dictionary<string, string[]>
+            {
+                ["Inside outflows"] = new[] { "A1:A3" },
+                ["Outside dependents"] = new[] { "B1:B3", "C1" },
+            }, Kinds(form));
+        }
+    }
+}
