@@ -112,6 +112,14 @@ public enum CVErr
 
 public enum Side { Left, Right }
 
+public static class Sides
+{
+    /// <summary>Left, then right.</summary>
+    public static readonly Side[] Both = { Side.Left, Side.Right };
+
+    public static Side Opposite(this Side side) => side == Side.Left ? Side.Right : Side.Left;
+}
+
 public enum Direction { Up, Down, Right, Left }
 
 public enum FormulaType

@@ -66,6 +66,22 @@ namespace Lormevia.Common
 			}
 		}
 
+		/// <summary>
+		/// The workbook's cell style of that name, or null when it has none.
+		/// </summary>
+		public static Style? GetStyle(this Workbook? workbook, string name)
+		{
+			dynamic? wkb = workbook;
+			try
+			{
+				return wkb?.Styles[name] as Style;
+			}
+			catch
+			{
+				return null;
+			}
+		}
+
 		public static bool SafeActivate(this Workbook? workbook)
 		{
 			if (workbook == null)

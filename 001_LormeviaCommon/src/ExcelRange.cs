@@ -137,7 +137,7 @@ namespace Lormevia.Common
 		/// <summary>
 		/// Get the address of the range in the given style.
 		/// </summary>
-		public static string GetAddress(this Range? range, FormulaStyle style, bool external)
+		public static string GetAddress(this Range? range, FormulaStyle style, bool external = false)
 		{
 			if (range != null) {
 				try {

@@ -297,7 +297,7 @@ namespace Lormevia.Common
         /// (1899-12-30) shows as "0", and earlier dates show as #NUM. Dates in between gain a day.
         /// For example, OA 1899-12-31 is serial 1 in Excel and displays as 1900-01-01.
         /// </summary>
-        public static string AsDisplayString(object? v, FormulaStyle formulaStyle, ExcelLocale userLocale, ExcelValueDisplayFormat format)
+        public static string AsDisplayString(this object? v, FormulaStyle formulaStyle, ExcelLocale userLocale, ExcelValueDisplayFormat format)
         {
             if (v == null)
             {

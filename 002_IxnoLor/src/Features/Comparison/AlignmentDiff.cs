@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using Lormevia.Common;
+using PropStore = Lormevia.Common.PropStore;
 
 namespace IxnoLor.Features.Comparison
 {
@@ -20,6 +21,10 @@ namespace IxnoLor.Features.Comparison
         public Sided<int> BeforeLine => _beforeLine;
 
         Sided<int> _extraLines;
+
+        Sided<string> _label;
+
+        public TaskItem Task { get; }
         public Sided<int> ExtraLines => _extraLines;
 
         public override Sided<string> Title => Parent.Title;
@@ -142,11 +147,11 @@ namespace IxnoLor.Features.Comparison
                 {
                     if (_extraLines[s] > 0)
                     {
-                        _label[s] = ExcelRange.EntireRowAddress(Model.Options.FormulaStyle, _beforeLine[s] - _extraLines[s], _beforeLine[s] - 1);
+                        _label[s] = Lormevia.Common.ExcelRange.EntireRowAddress(Model.Options.FormulaStyle, _beforeLine[s] - _extraLines[s], _beforeLine[s] - 1);
                     }
                     else if (_extraLines[Sides.Opposite(s)] > 0)
                     {
-                        var la = $"{(Model.Options.FormulaStyle.IsR1C1 ? Model.Options.FormulaStyle.Locale[LocalePart.RowNumberChar] : "")}" +
+                        var la = $"{(Model.Options.FormulaStyle.IsR1C1 ? Model.Options.FormulaStyle.Locale[LocalePart.RowLetter] : "")}" +
                             $"{_beforeLine[s].ToString(Model.Options.FormulaStyle.Locale.Culture)}";
                         _label[s] = $"<missing {DiffCount} row{(DiffCount == 1 ? "" : "s")} above {la}>";
                     }
@@ -159,12 +164,12 @@ namespace IxnoLor.Features.Comparison
                 {
                     if (_extraLines[s] > 0)
                     {
-                        _label[s] = ExcelRange.EntireColumnAddress(Model.Options.FormulaStyle, _beforeLine[s] - _extraLines[s], _beforeLine[s] - 1);
+                        _label[s] = Lormevia.Common.ExcelRange.EntireColumnAddress(Model.Options.FormulaStyle, _beforeLine[s] - _extraLines[s], _beforeLine[s] - 1);
                     }
                     else if (_extraLines[Sides.Opposite(s)] > 0)
                     {
-                        var la = !Model.Options.FormulaStyle.IsR1C1 ? ExcelRange.ColumnNumberToName(_beforeLine[s]) :
-                            $"{Model.Options.FormulaStyle.Locale[LocalePart.ColumnNumberChar]}" +
+                        var la = !Model.Options.FormulaStyle.IsR1C1 ? Lormevia.Common.ExcelRange.ColumnNumberToName(_beforeLine[s]) :
+                            $"{Model.Options.FormulaStyle.Locale[LocalePart.ColumnLetter]}" +
                             $"{_beforeLine[s].ToString(Model.Options.FormulaStyle.Locale.Culture)}";
                         _label[s] = $"<missing {DiffCount} column{(DiffCount == 1 ? "" : "s")} before {la}>";
                     }

@@ -128,7 +128,7 @@ namespace IxnoLor.Features.Comparison
 			}
 
 			// Hide empty worksheets and empty Workbooks
-			foreach (var item in TreeHelpers.DeepList(this, true, false, false, i => i.Object is Worksheets)) {
+			foreach (var item in TreeHelpers.DeepList(this, true, false, false, i => i.Object is Worksheet)) {
 				item.IsHidden |= item.Count == 0;
 			}
 		}

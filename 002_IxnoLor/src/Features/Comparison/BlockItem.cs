@@ -37,10 +37,10 @@ namespace IxnoLor.Features.Comparison
 		public override void UpdateLabels()
 		{
 			var side = Model.SidesSwapped ? Side.Right : Side.Left;
-			Label = FastRange[side]?.ExcelRange?.GetAddress(Model.Options.FormulaStyle) ?? CVErr.xlErrRef.AsString(Model.Options.FormulaStyle.Locale);
+			Label = FastRange[side]?.ExcelRange?.GetAddress(Model.Options.FormulaStyle) ?? CVErr.Ref.AsString(Model.Options.FormulaStyle.Locale);
 
 			var oppositeSide = Sides.Opposite(side);
-			var oppositeAddress = FastRange[oppositeSide]?.ExcelRange?.GetAddress(Model.Options.FormulaStyle) ?? CVErr.xlErrRef.AsString(Model.Options.FormulaStyle.Locale);
+			var oppositeAddress = FastRange[oppositeSide]?.ExcelRange?.GetAddress(Model.Options.FormulaStyle) ?? CVErr.Ref.AsString(Model.Options.FormulaStyle.Locale);
 
 			if (oppositeAddress != Label)
 				Label = Label + (DiffCount == 0 ? " = " : " ≠ ") + oppositeAddress;

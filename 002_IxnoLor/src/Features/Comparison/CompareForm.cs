@@ -1,9 +1,8 @@
 using Lormevia.Common;
 using Lormevia.Controls;
-using IxnoLor.Features.Editing;
+using PropStore = Lormevia.Common.PropStore;
 using IxnoLor.Features.Formulas;
 using IxnoLor.Features.Formulas.Explorer;
-using IxnoLor.Features.Ribbon;
 using System.Text.Json.Serialization;
 using Aga.Controls.Tree;
 using IxnoLor.Features.Comparison;
@@ -89,8 +88,8 @@ namespace IxnoLor.Features.Comparison
             miOptions.Image = App.GetDpiScaledImage("OptionsButton", 16);
             miRecompare.Image = App.GetDpiScaledImage(RibbonId.CompareButton.ToString(), 16);
 
-            miExplorePrecedents.Text = Ribbon.Ribbon.GetLabel(RibbonId.ExplorePrecedentsButton);
-            miExploreDependents.Text = Ribbon.Ribbon.GetLabel(RibbonId.ExploreDependentsButton);
+            miExplorePrecedents.Text = Ribbon.GetLabel(RibbonId.ExplorePrecedentsButton);
+            miExploreDependents.Text = Ribbon.GetLabel(RibbonId.ExploreDependentsButton);
 
             //-------------------------------
 
@@ -281,7 +280,7 @@ namespace IxnoLor.Features.Comparison
                 {
                     Model.Options.FormulaStyle = value;
 
-                    foreach (var item in TreeHelpers.DeepList(Model.Job))
+                    foreach (var item in TreeHelpers.DeepList(Model.Root))
                         item.UpdateLabels();
 
                     treeView.FullUpdate();
@@ -752,7 +751,7 @@ namespace IxnoLor.Features.Comparison
         private void Export()
         {
             if (Licensing.Manager.LicenceOrNag(NagOption.LicenceRequired, 1))
-                Report.Report.Generate(Model);
+                Report.Generate(Model);
         }
 
         private void RefreshUI(bool reselect)
@@ -821,11 +820,11 @@ namespace IxnoLor.Features.Comparison
                 // For example, a caret at 5 in the quoted text becomes 4.
                 if (_textAtEditStart.StartsWith("\""))
                 {
-                    _textAtEditStart = _textAtEditStart[1..^0];
+                    _textAtEditStart = _textAtEditStart.Substring(1);
                     start--;
                 }
                 if (_textAtEditStart.EndsWith("\""))
-                    _textAtEditStart = _textAtEditStart[0..^1];
+                    _textAtEditStart = _textAtEditStart.Substring(0, _textAtEditStart.Length - 1);
 
                 // Clamp the caret to 0 through the text length, because the caret may have been on
                 // a quote that was removed.
@@ -880,7 +879,7 @@ namespace IxnoLor.Features.Comparison
 
             try
             {
-                ExcelRange.SetFormula(targetRange.ExcelRange, newFormula, ref style, isArray ? FormulaType.FormulaR1C1Array : FormulaType.FormulaR1C1);
+                ExcelRange.SetFormula(targetRange.ExcelRange, newFormula, ref style, isArray ? FormulaType.LegacyArray : FormulaType.Regular);
             }
             catch
             {
@@ -895,7 +894,7 @@ namespace IxnoLor.Features.Comparison
                     // block receives exactly what Excel parsed for the first cell.
                     var enteredFormulaR1C1 = (string)ExcelRange.GetFormulaR1C1(targetRange.ExcelRange, style.IsLocal); // need to use what Excel produced
 
-                    ExcelRange.SetFormulaR1C1(item.FastRange[side].ExcelRange, enteredFormulaR1C1, style.IsLocal, FormulaType.FormulaR1C1);
+                    ExcelRange.SetFormulaR1C1(item.FastRange[side].ExcelRange, enteredFormulaR1C1, style.IsLocal, FormulaType.Regular);
                 }
                 catch (Exception ex)
                 {
@@ -1089,7 +1088,7 @@ namespace IxnoLor.Features.Comparison
                 this.WithoutEvents(() =>
                 {
                     // news always comes for all items at once so sync the entire tree
-                    if (Model.JobType == JobType.Task)
+                    if (Model.JobType == JobType.Range)
                         Model.Job.SyncWithExcel();
                     else if (Model.CurrentItem.ThisAndUp().FirstOrDefault(i => i is TaskItem) is TaskItem task)
                         task.SyncWithExcel();
@@ -1104,7 +1103,7 @@ namespace IxnoLor.Features.Comparison
         protected override void OnUserFocusOut()
         {
             // in case it's reactivated and one project isn't changed and the other gets changed, the second would be missed by lazy evaluation
-            foreach (TaskItem child in TreeHelpers.VerticalSearch(Model.Job, i => i is TaskItem))
+            foreach (TaskItem child in TreeHelpers.VerticalSearch(Model.Root, i => i is TaskItem))
                 child.IsSynced = false;
 
             base.OnUserFocusOut();

@@ -21,8 +21,8 @@ namespace IxnoLor.Features.Comparison {
     ItemData ReadData(FastRange range, BlockReader reader) {
       var data = new ItemData(reader.GetCell(range.Rectangle.Location));
       // for the first cell in a diff block, find a differing formula if any
-      if((Model.Options.Mode == CompareMode.Formula) && !data.Cell.FormulaR1C1.StartsWith("=") && (range.Area > 1))
-        foreach(var cell in range.Cells(CellContentOptions.Empty, false))
+      if((Model.Options.Mode == CompareMode.Formulas) && !data.Cell.FormulaR1C1.StartsWith("=") && (range.Area > 1))
+        foreach(var cell in range.Cells(CellContentOptions.Nothing, false))
           if(cell.Offset != Size.Empty)
             if(reader.GetCell(range.Rectangle.Location + cell.Offset).FormulaR1C1 != data.Cell.FormulaR1C1) {
               data = new ItemData(Model.DifferentInputsLabel);
@@ -55,7 +55,7 @@ namespace IxnoLor.Features.Comparison {
 
     //-------------------------------------------------------------------------------
     public void UpdateFormula(Side s, BlockReader reader, HashSet<TreeItem> dirty, Func<Sided<ItemData>, int> getDiffCount) {
-      if(FastRange[s] == null || Model.Options.Mode != CompareMode.Formula) return;
+      if(FastRange[s] == null || Model.Options.Mode != CompareMode.Formulas) return;
       SetData(s, ReadData(FastRange[s], reader));
 
       // getDiffCount decides afresh whether the two sides differ; only the change is passed up, so

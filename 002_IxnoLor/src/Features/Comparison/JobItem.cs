@@ -46,7 +46,7 @@ namespace IxnoLor.Features.Comparison
                 // Records the left sheet's own name for each pair, charts included. The later pass
                 // then lists as extra only left sheets with no same-named right sheet, ignoring
                 // case.
-                extraNames.Add(lSheet.Name);
+                extraNames.Add(((dynamic)lSheet).Name);
 
                 var leftWs = lSheet as Worksheet;
                 var rightWs = w as Worksheet;
@@ -190,7 +190,7 @@ namespace IxnoLor.Features.Comparison
         {
             // Non-default job types count sheets. Otherwise a single-cell job shows only the
             // difference count and a block job counts blocks.
-            string s = Model.JobType != default(JobType)
+            string s = Model.JobType != JobType.Range
                 ? DiffCountString(DiffCount, itemName, "on", _blockCount, "sheet")
                 : Model.Spec.IsSingleCell
                 ? DiffCountString(DiffCount, "", "", 0, "")
@@ -244,8 +244,8 @@ namespace IxnoLor.Features.Comparison
             _blockCount = 0;
             DiffCount = 0;
             WasStopped = false;
-            progress.Info.Status = Model.Options.Mode == EqualisationMode.Contents
-                ? ProgressStatus.Comparing
+            progress.Info.Status = Model.Options.Mode == CompareMode.Values
+                ? ProgressStatus.ComparingValues
                 : ProgressStatus.ComparingFormulas;
             progress.Info.Maximum = 0;
             progress.Info.Value = 0;
@@ -295,6 +295,20 @@ namespace IxnoLor.Features.Comparison
             if (Children.Count > 0 && Children.All(c => !string.IsNullOrEmpty(c.ErrorMessage)))
             {
                 throw new MessageException(Children.First().ErrorMessage);
+            }
+        }
+
+        public override void UpdateLabels()
+        {
+            // Range jobs rebuild their titles from the ranges, which may have moved; other jobs keep
+            // the titles set in their constructor.
+            if (Model.JobType == JobType.Range)
+            {
+                Title = _excelRange.Select(GetLocation);
+            }
+            else if (Model.JobType == JobType.Workbook)
+            {
+                Label = Title.Left + " vs. " + Title.Right;
             }
         }
 

@@ -26,7 +26,7 @@ namespace IxnoLor.Features.Comparison
 
     public Excel.Workbook LeftWorkbook { get; }
 
-    public Excel.Workbook RightWorkbook { get; protected init; }
+    public Excel.Workbook RightWorkbook { get; protected set; }
 
     public Sided<Excel.Workbook> Workbook { get => new Sided<Excel.Workbook>(LeftWorkbook, RightWorkbook); }
 

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Lormevia.Common;
 using Lormevia.Controls;
+using PropStore = Lormevia.Common.PropStore;
 using log4net;
 using Microsoft.Office.Interop.Excel;
 using XlLookAt = Microsoft.Office.Interop.Excel.XlLookAt;
@@ -37,8 +38,8 @@ namespace IxnoLor.Features.Comparison
         /// Values mode reads only cell values. Other modes also read displayed text and hyperlinks,
         /// and formulas in R1C1 when the local formula style is used.
         /// </summary>
-        public CellContentOptions ReadOptions => (Options.Mode != CompareMode.Values ? CellContentOptions.Displayed | CellContentOptions.Hyperlinks | (Options.FormulaStyle.IsLocal ? CellContentOptions.R1C1 : default) : default)
-            | CellContentOptions.Value;
+        public CellContentOptions ReadOptions => (Options.Mode != CompareMode.Values ? CellContentOptions.FormulasA1 | CellContentOptions.FormulasR1C1 | (Options.FormulaStyle.IsLocal ? CellContentOptions.LocalFormulas : default) : default)
+            | CellContentOptions.Values;
 
         public Model(JobSpec spec, Options options)
         {
@@ -49,14 +50,14 @@ namespace IxnoLor.Features.Comparison
             DifferentInputsLabel = Translator.Translate("<data>", options.FormulaStyle.Locale);
             log.Info($"Comparison: Type:{spec.JobType}, CheckAlignment: {options.CheckAlignment}  Mode:{Options.Mode}, IgnoreInputs:{Options.IgnoreInputs}; VT:{Options.ValueTolerance}");
             
-            using (new ExcelState(StateFlags.ScreenUpdating))
+            using (new ExcelState(StateFlags.NoScreenUpdating))
             {
                 var ps = new ProgressInfo();
                 Job = LongAction<ProgressInfo>.Run(ps, ps =>
                 {
                     ps.Info.Status = ProgressStatus.Preparing;
                     ps.Report();
-                    var job = new JobItem(this, spec, ps.Stop);
+                    var job = new JobItem(this, (dynamic)spec, ps.Stop);
                     // When alignment differences are found, the job is returned without a full
                     // comparison and CheckingAlignment stays true.
                     if (options.CheckAlignment)
@@ -107,7 +108,7 @@ namespace IxnoLor.Features.Comparison
 
                 var dirty = new HashSet<TreeItem>();
                 // By default calculation and alerts are suspended during updates.
-                var sf = stateFlags ?? StateFlags.Calculation | StateFlags.Alerts;
+                var sf = stateFlags ?? StateFlags.ManualCalculation | StateFlags.NoAlerts;
                 var undoMultipleItems = undoStack == null ? null : new UndoMultipleItems(undoProgressMessage, sf);
                 using (new ExcelState(sf))
                 {
@@ -209,7 +210,7 @@ namespace IxnoLor.Features.Comparison
             // Remember the undo depth so every entry pushed below, for sheets, formulas and
             // formats, can be merged into one undo action in the finally block.
             var topi = undoStack.Count;
-            var excelState = new ExcelState(StateFlags.Alerts);
+            var excelState = new ExcelState(StateFlags.NoAlerts);
             try
             {
                 var itemSet = selectedItems.SelectMany(i => i.VerticalSearch(c => IsCopyable(c, targetSide))).ToHashSet();
@@ -227,7 +228,7 @@ namespace IxnoLor.Features.Comparison
                 {
                     // The error is raised only when no sheets were copied either.
                     if (extraSheets.Count == 0)
-                        throw new MessageException("Nothing co copy.");
+                        throw new MessageException("Nothing to copy.");
                     return;
                 }
 
@@ -271,10 +272,10 @@ namespace IxnoLor.Features.Comparison
             var existingSheets = tsb.Sheets.Cast<dynamic>().ToDictionary(s => (string)s.Name, s => s);
             var sourceSheets = ssb.Sheets.Cast<dynamic>().Select(s => (string)s.Name).ToList();
 
-            var undoSheet = new UndoMultipleItems("Deleting sheets...", StateFlags.ScreenUpdating | StateFlags.Alerts | StateFlags.Select);
+            var undoSheet = new UndoMultipleItems("Deleting sheets...", StateFlags.NoScreenUpdating | StateFlags.NoAlerts | StateFlags.RememberSelection);
             Exception exception = null;
             int failed = 0;
-            using (new ExcelState(StateFlags.ScreenUpdating | StateFlags.Alerts | StateFlags.Select))
+            using (new ExcelState(StateFlags.NoScreenUpdating | StateFlags.NoAlerts | StateFlags.RememberSelection))
             {
                 try
                 {
@@ -284,7 +285,7 @@ namespace IxnoLor.Features.Comparison
                         {
                             // Every extra sheet must have a source sheet, and its name must not
                             // already exist in the target.
-                            var ss1b = sheetItem.ExcelSheetOrBook[ss] ?? throw new UnexpectedException("Missing source sheet.");
+                            dynamic ss1b = sheetItem.ExcelSheetOrBook[ss] ?? throw new UnexpectedException("Missing source sheet.");
                             var name = sheetItem.Label;
                             if (existingSheets.ContainsKey(name))
                                 throw new UnexpectedException($"Target workbook already contains a sheet with the name '{name}'");
@@ -394,7 +395,7 @@ namespace IxnoLor.Features.Comparison
                 var reader = new BlockReader(target, ReadOptions);   // Excel options
                 foreach (var diff in item.VerticalSearch(i => i is DiffItem).Cast<DiffItem>())
                     diff.UpdateFormula(targetSide, reader, dirty, data => 0);  // no diff after the copy
-            }, undoStack, "Restoring data...", "difference", StateFlags.Calculation | StateFlags.ScreenUpdating);
+            }, undoStack, "Restoring data...", "difference", StateFlags.ManualCalculation | StateFlags.NoScreenUpdating);
 
             return copied;
         }
@@ -437,7 +438,7 @@ namespace IxnoLor.Features.Comparison
                                 {
                                     // Screen updating is suspended only once a property actually
                                     // differs, and is restored in finally.
-                                    excelState ??= new ExcelState(StateFlags.ScreenUpdating);
+                                    excelState ??= new ExcelState(StateFlags.NoScreenUpdating);
                                     sourceProps.Apply(target);
                                     // Keeps the target's previous values only for properties that
                                     // were overwritten. These form the formatting undo entry.
@@ -467,7 +468,7 @@ namespace IxnoLor.Features.Comparison
                             Stores = preserved,
                             ProgressMessage = "Restoring cell formatting...",
                             ItemName = "formatting",
-                            StateFlags = StateFlags.ScreenUpdating
+                            StateFlags = StateFlags.NoScreenUpdating
                         });
                     }
                 }

@@ -1,5 +1,8 @@
+using System;
 using System.Drawing;
+using System.Text.Json;
 using System.Text.Json.Serialization;
+using Lormevia.Common;
 
 namespace IxnoLor.Features.Comparison
 {
@@ -12,8 +15,10 @@ namespace IxnoLor.Features.Comparison
 
         public bool HighlightCells { get; set; }
 
+        [JsonConverter(typeof(WithColors<Sided<Color>>))]
         public Lormevia.Common.Sided<Color> Highlight { get; set; }
 
+        [JsonConverter(typeof(WithColors<Color[]>))]
         public Color[] CustomColors { get; set; }
 
         public CompareMode Mode { get; set; }
@@ -30,8 +35,49 @@ namespace IxnoLor.Features.Comparison
         [JsonIgnore]
         public int MaxAlignmentDistance { get => FormulaString.MaxMatchDistance; }
 
-        public Microsoft.Office.Interop.Excel.XlReferenceStyle ComparisonStyle { get; set; }
+        public Microsoft.Office.Interop.Excel.XlReferenceStyle ComparisonStyle { get; set; } = Microsoft.Office.Interop.Excel.XlReferenceStyle.xlR1C1;
+
+        /// <summary>
+        /// How formulas and addresses are shown. Its locale cannot be saved, so it is saved as its
+        /// reference style and whether it is local.
+        /// </summary>
+        [JsonIgnore]
+        public FormulaStyle FormulaStyle
+        {
+            get => new FormulaStyle(DisplayStyle, DisplayLocal);
+            set
+            {
+                DisplayStyle = value.RefStyle;
+                DisplayLocal = value.IsLocal;
+            }
+        }
+
+        public Microsoft.Office.Interop.Excel.XlReferenceStyle DisplayStyle { get; set; }
+
+        public bool DisplayLocal { get; set; }
 
         public bool IgnoreInputs { get; set; }
+    }
+
+    /// <summary>
+    /// Saves colours as their ARGB values; the serializer would read a Color back empty.
+    /// </summary>
+    class WithColors<T> : JsonConverter<T>
+    {
+        class ColorConverter : JsonConverter<Color>
+        {
+            public override Color Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => Color.FromArgb(reader.GetInt32());
+            public override void Write(Utf8JsonWriter writer, Color value, JsonSerializerOptions options) => writer.WriteNumberValue(value.ToArgb());
+        }
+
+        static JsonSerializerOptions Inner(JsonSerializerOptions options)
+        {
+            var inner = new JsonSerializerOptions(options);
+            inner.Converters.Add(new ColorConverter());
+            return inner;
+        }
+
+        public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => JsonSerializer.Deserialize<T>(ref reader, Inner(options));
+        public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options) => JsonSerializer.Serialize(writer, value, Inner(options));
     }
 }

@@ -325,7 +325,7 @@ internal class OptionsForm : Form
         this.panelColors.SuspendLayout();
         this.tsLeft.SuspendLayout();
         this.tsRight.SuspendLayout();
-        this.errMain.BeginInit();
+        ((System.ComponentModel.ISupportInitialize)this.errMain).BeginInit();
         this.panelCompareMode.SuspendLayout();
         this.panelCompareStyle.SuspendLayout();
         this.panelDisplayStyle.SuspendLayout();
@@ -670,7 +670,7 @@ internal class OptionsForm : Form
         this.tsLeft.PerformLayout();
         this.tsRight.ResumeLayout(false);
         this.tsRight.PerformLayout();
-        this.errMain.EndInit();
+        ((System.ComponentModel.ISupportInitialize)this.errMain).EndInit();
         this.panelCompareMode.ResumeLayout(false);
         this.panelCompareMode.PerformLayout();
         this.panelCompareStyle.ResumeLayout(false);

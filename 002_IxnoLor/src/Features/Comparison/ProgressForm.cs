@@ -80,7 +80,7 @@ namespace IxnoLor.Features.Comparison
                 }
             }
 
-            if (info.Maximum > 0 && _old.Value != _oldValue)
+            if (info.Maximum > 0 && info.Value != _oldValue)
             {
                 _oldValue = info.Value;
                 // Computed in double before the cast, so the result stays between 0 and 1000 while
@@ -88,9 +88,9 @@ namespace IxnoLor.Features.Comparison
                 progressBar.Value = (int)(ScaledMax / info.Maximum * info.Value);
             }
 
-            if (_oldSkippable != (_old.SkipTask != null))
+            if (_oldSkippable != (info.SkipTask != null))
             {
-                _oldSkippable = _old.SkipTask != null;
+                _oldSkippable = info.SkipTask != null;
                 btnSkip.Enabled = _oldSkippable;
             }
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
+using IxnoLor.Features.Formulas;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Text.Json.Serialization;
 
@@ -12,6 +13,18 @@ namespace IxnoLor.Features.Comparison
   {
     public override bool IsSingleCell => LeftRange.Area == 1L;
     public override JobType JobType => JobType.Range;
+
+    public BookContext LeftBookContext { get; }
+    public FastRange LeftRange { get; }
+    public FastRangeStore RightRanges { get; private set; }
+    public Sided<FastRange> UnionRange { get; private set; }
+
+    public RangeJobSpec(BookContext leftBookContext, FastRange leftRange)
+      : base(ExcelRange.GetReference(leftRange.ExcelRangeOrThrow, new FormulaStyle(App.ExcelApp.ReferenceStyle, ExplorerOptions.ShowLocalFormulas), leftBookContext).Formula, leftBookContext.Workbook)
+    {
+      LeftBookContext = leftBookContext;
+      LeftRange = leftRange;
+    }
 
     private RangeJobSpec(RangeJobSpec source) : base(source)
     {
@@ -56,7 +69,7 @@ namespace IxnoLor.Features.Comparison
           activeResult = new Rectangle(activeResult.Location, new Size(Math.Max(activeResult.Width, leftSize.Width), Math.Max(activeResult.Height, leftSize.Height)));
         if (activeResult.Width < leftSize.Width || activeResult.Height < leftSize.Height)
           throw new MessageException("Selection must be larger than the block of cells set as reference.");
-        var activeReader = new BlockReader(new FastRange(activeResult, activeFastRange), CellContentOptions.Value);
+        var activeReader = new BlockReader(new FastRange(activeResult, activeFastRange), CellContentOptions.Values);
         unionBound = unionBound.IsEmpty ? activeResult : Rectangle.Union(unionBound, activeResult);
 
         var columnVerdict = new bool?[activeResult.Width];

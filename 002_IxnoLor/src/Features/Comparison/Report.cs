@@ -69,7 +69,7 @@ namespace IxnoLor.Features.Comparison
 			if(maxDiffRows > 1_000_000)
 				throw new MessageException("Too many differences to export.");
 
-			using(new ExcelState(StateFlags.All))
+			using(new ExcelState(StateFlags.NoScreenUpdating | StateFlags.NoEvents | StateFlags.WaitCursor | StateFlags.ManualCalculation | StateFlags.NoAlerts))
 			{
 				WinAPI.SetForegroundWindow(App.Window.Handle); // Just to verify that we don't go off when it's coming back from deactivate
 
@@ -78,7 +78,7 @@ namespace IxnoLor.Features.Comparison
 
 				wks.Name = "Comparison";
 
-				var r = wks["A1"];
+				var r = wks.Range["A1"];
 				r.Value2 = $"IxnoLor - {(model.Options.Mode == CompareMode.Formulas ? "Formula" : "Value")} Comparison Report";
 				r.Font.Bold = true;
 
@@ -129,7 +129,7 @@ namespace IxnoLor.Features.Comparison
 				headings[1, col.DiffLeft] = model.Job.Title.Left;
 				headings[1, col.DiffRight] = model.Job.Title.Right;
 
-				Excel.Range topLeftData = headings.WriteToSheet(r);
+				Excel.Range topLeftData = headings.WriteToSheet(r, CellContentOptions.Values);
 				topLeftData.Font.Bold = true;
 				topLeftData.EntireColumn.ColumnWidth = 14.43;
 				topLeftData.WrapText = true;
@@ -140,7 +140,7 @@ namespace IxnoLor.Features.Comparison
 				// Freeze after select
 				r.Offset[1].Select();
 				wb.Windows[1].FreezePanes = true;
-				wks["A1"].Select();
+				wks.Range["A1"].Select();
 
 				// Data
 				ExcelArray data = new ExcelArray(maxDiffRows, col.COUNT);
@@ -218,7 +218,7 @@ namespace IxnoLor.Features.Comparison
 
 				// Written as formulas so the apostrophe prefix is taken as a text marker. The
 				// reader then reads back the stored values, which do not include the apostrophe.
-				Excel.Range dataTable = data.WriteToSheet(r.Offset[1], CellContentOptions.Formula);
+				Excel.Range dataTable = data.WriteToSheet(r.Offset[1], CellContentOptions.FormulasA1);
 				var reader = new BlockReader(new FastRange(dataTable), CellContentOptions.Values);
 
 				// Do autofilter after writing of raw data, because it's faster!

@@ -4,6 +4,7 @@ namespace IxnoLor.Features.Comparison
     using System.Drawing;
     using System.Windows.Forms;
     using Lormevia.Common;
+    using App = IxnoLor.App;
     using Lormevia.Controls;
     using IxnoLor.Features.Formulas;
     using Excel = Microsoft.Office.Interop.Excel;
@@ -28,6 +29,10 @@ namespace IxnoLor.Features.Comparison
         public JobType JobType => _data.JobType;
 
         public JobSpec? Result { get; private set; }
+
+        private readonly BookContext? _activeBookContext;
+
+        private readonly FastRange? _range;
 
         private System.ComponentModel.IContainer? components = null;
         #region Windows Form Designer generated code
@@ -95,7 +100,7 @@ namespace IxnoLor.Features.Comparison
 
             if (enableRadioSelectedRange)
             {
-                txtRange.Text = ExcelRange.GetReference(_range!.ExcelRange!, _activeBookContext).Formula;
+                txtRange.Text = ExcelRange.GetReference(_range!.ExcelRange!, new FormulaStyle(App.ExcelApp.ReferenceStyle, ExplorerOptions.ShowLocalFormulas), _activeBookContext).Formula;
             }
             else
             {

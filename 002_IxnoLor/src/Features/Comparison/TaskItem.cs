@@ -42,6 +42,19 @@ namespace IxnoLor.Features.Comparison {
     }
 
     //-------------------------------------------------------------------------------
+    public Sided<SheetContext> SheetContext { get; }
+
+    public bool IsSynced { get; set; } = true;
+
+    //-------------------------------------------------------------------------------
+    // constructor
+    public TaskItem(TreeItem parent, int index, Sided<FastRange> fastRange) : base(parent, index) {
+      FastRange = fastRange;
+      SheetContext = fastRange.Select(fr => new SheetContext(fr));
+      UpdateLabels();
+    }
+
+    //-------------------------------------------------------------------------------
     public override void UpdateLabels() {
       var sameBook = SheetContext.Left.BookName == SheetContext.Right.BookName;
 
@@ -274,7 +287,7 @@ namespace IxnoLor.Features.Comparison {
         // blocks, hides itself so that no extra tree level is shown.
         IsHidden = Model.JobType == JobType.Range && ((Children.Count == 1 && Children[0].FastRange == FastRange) || (Children.Count == 0 && Model.Spec.IsSingleCell));
 
-        Children.Sort(Compare);
+        _children.Sort(TreeItem.Compare);
       });
     }
   }

@@ -46,7 +46,7 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 	public bool IsHidden   { get; protected set; }
 	public bool WasStopped { get; protected set; }
 
-	public Sided<ItemData>? Data {
+	public Sided<ItemData> Data {
 		get => _data;
 		protected set {
 			// The first assignment stores the value as is; later assignments merge into it, so
@@ -59,10 +59,10 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 				// value so the node no longer shows it.
 				foreach (var s in Sides.Both) {
 				// The data and value sides' formulae are different at some cells - do we need to change our node?
-					if (Model.Options.Mode == CompareMode.Contents) {
+					if (Model.Options.Mode == CompareMode.Formulas) {
 						// "if some cells had formulae but some don't, then lets mark it as 'different inputs' instead of treating it as a value"
-						if ((_data![s].Exists || _data![s].Label != null) &&
-						    _data[s].Cell.FormulaR1C1 != value![s].Cell.FormulaR1C1) {
+						if ((_data[s].Exists || _data![s].Label != null) &&
+						    _data[s].Cell.FormulaR1C1 != value[s].Cell.FormulaR1C1) {
 							// A differing formula on the new side clears this side, while a
 							// constant that differs from an old constant becomes the
 							// different-inputs label.
@@ -75,7 +75,7 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 					}	}	} else {
 						// In values mode only a differing cell value matters; formulae are
 						// ignored.
-						if (_data![s].Exists && !_data[s].Cell.Value.Equals(value![s].Cell.Value)) {
+						if (_data[s].Exists && !_data[s].Cell.Value.Equals(value[s].Cell.Value)) {
 							_data[s] = default;
 						}
 					}
@@ -84,7 +84,7 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 		}
 	}
 
-	public void SetData(Side s, ItemData data) => _data![s] = data;
+	public void SetData(Side s, ItemData data) => _data[s] = data;
 
 	public void UpdateData() {
 		if (Children.Count > 0) {
@@ -94,15 +94,15 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 			foreach (var c in Children) Data = c.Data;
 		}
 	}
-	public virtual Sided<string>? Title { get; protected set; }
+	public virtual Sided<string> Title { get; protected set; }
 
-	public virtual Sided<string> DisplayData => new(DisplayDataFor); string DisplayDataFor(Side s) => _data![s].Exists
+	public virtual Sided<string> DisplayData => new(DisplayDataFor); string DisplayDataFor(Side s) => _data[s].Exists
 		? Model.Options.Mode == CompareMode.Values
-			? _data[s].Cell.Value.AsDisplayString(Model.Options.FormulaStyle, App.Excel.UserLocale, ExcelValueDisplayFormat.RecursiveQuotes)
+			? _data[s].Cell.Value.AsDisplayString(Model.Options.FormulaStyle, App.Excel.UserLocale, ExcelValueDisplayFormat.QuoteStrings)
 			: _data[s].Cell.Formula(Model.Options.FormulaStyle.RefStyle)
 		: _data[s].Label!;
 	
-	public Sided<FastRange?>? FastRange
+	public Sided<FastRange?> FastRange
 	{
 		get => _fastRange;
 		protected set
@@ -110,21 +110,21 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 			_fastRange		 = value;
 			// The Excel range and sheet caches are rebuilt whenever the fast range is replaced, so
 			// they always follow it.
-			_excelRange		 = new(value?.Left?.ExcelRange,			value?.Right?.ExcelRange);
-			_excelSheet = new(value?.Left?.Worksheet as object, value?.Right?.Worksheet as object);
+			_excelRange		 = new(value.Left?.ExcelRange,			value.Right?.ExcelRange);
+			_excelSheet = new(value.Left?.Worksheet as object, value.Right?.Worksheet as object);
 	}	}
 
-	private Sided<Excel.Range?>?  _excelRange;
-	public virtual Sided<Excel.Range?>?  ExcelRange     => _excelRange;
+	private Sided<Excel.Range?>  _excelRange;
+	public virtual Sided<Excel.Range?>  ExcelRange     => _excelRange;
 	
-	private Sided<object?>? _excelSheet;
-	public  virtual Sided<object?>?      ExcelSheetOrBook  => _excelSheet;
+	private Sided<object?> _excelSheet;
+	public  virtual Sided<object?>      ExcelSheetOrBook  => _excelSheet;
 	
-	public object? ExcelLocation => ExcelRange![Model.ActiveSide]  ?? ExcelSheetOrBook![Model.ActiveSide];
+	public object? ExcelLocation => ExcelRange[Model.ActiveSide]  ?? ExcelSheetOrBook[Model.ActiveSide];
 	
-	public bool     FormulaEditable(Side s) => FastRange?[s] is not null
+	public bool     FormulaEditable(Side s) => FastRange[s] is not null
 											&& (this is not TaskItem)
-											&& (_data![s].Cell.FormulaR1C1 is not null || this is DiffItem);
+											&& (_data[s].Cell.FormulaR1C1 is not null || this is DiffItem);
 
 	public virtual void SyncWithExcel() {
 		// Children are synced first, so a parent's labels are refreshed after its children have
@@ -134,7 +134,7 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 		var sheetChanged = new Sided<bool>(false);
 	
 		foreach (var s in Sides.Both) {
-			var  range = _fastRange?[s];
+			var  range = _fastRange[s];
 			if (range != null) {
 				// We had a range - it might have disappeared, or moved.
 				var actualRange = range.ExcelRange is { } excelRange
@@ -143,7 +143,7 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 
 				// A changed rectangle means the range moved or was resized in Excel, for example
 				// after rows were inserted above it.
-				sheetChanged[s] = actualRange != _fastRange![s]!.Rectangle;
+				sheetChanged[s] = actualRange != _fastRange[s]!.Rectangle;
 					
 				// An empty rectangle means the range no longer exists; the sheet is dropped too
 				// only if it was deleted.
@@ -153,11 +153,11 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 					_excelRange[s] = null;
 				}
 				else if (sheetChanged[s]) {
-					_fastRange![s] = new FastRange(actualRange, range);
+					_fastRange[s] = new FastRange(actualRange, range);
 				}
 			} else {
 				// With no range, only a deleted sheet counts as a change.
-				if (_excelSheet![s] is Excel.Worksheet sheet)
+				if (_excelSheet[s] is Excel.Worksheet sheet)
 					if (!ExcelSheet.IsValid(sheet)) {
 						sheetChanged[s] = true;
 							_excelSheet[s] = null;
@@ -189,7 +189,7 @@ internal abstract partial class TreeItem : ISelectable, ITreeItem<TreeItem>, ICh
 	/// <summary>
 	/// Items are ordered by their position on the right side.
 	/// </summary>
-	protected static int Compare(TreeItem x, TreeItem y) => Lormevia.Common.FastRange.ComparePositions(x.FastRange?.Right   , y.FastRange?.Right    );
+	protected static int Compare(TreeItem x, TreeItem y) => Lormevia.Common.FastRange.ComparePositions(x.FastRange.Right   , y.FastRange.Right    );
 	
 	protected void Process(ActionProgress<ProgressInfo> progress, Action<CancellationToken> skipOrStopAction) {
 		

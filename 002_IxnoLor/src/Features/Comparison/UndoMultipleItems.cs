@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Lormevia.Common;
-using IxnoLor.Code;
-using IxnoLor.Features.ModelData;
 
 namespace IxnoLor.Features.Comparison {
     /// <summary>Stores a actiontype and tracks all affected cells and worksheets for an undo action.</summary>
@@ -54,7 +52,7 @@ namespace IxnoLor.Features.Comparison {
             // token.
             Model.UpdateMultipleItems(_progressMessage, _items, (UndoSingleItem item, HashSet<TreeItem> dirty, ref UndoSingleItem undo, CancellationToken ct) => {
                 item.Run(dirty, ct);
-            }, flags: _flags);
+            }, stateFlags: _flags);
             // Emptying the list makes CanRun false, so a successful Run cannot repeat. If
             // UpdateMultipleItems throws, the items stay and the action can run again.
             _items.Clear();

@@ -6,6 +6,7 @@ using Range = Microsoft.Office.Interop.Excel.Range;
 using Excel = Microsoft.Office.Interop.Excel;
 
 using Lormevia.Common;
+using PropStore = Lormevia.Common.PropStore;
 
 namespace IxnoLor.Features.Comparison;
 
@@ -49,7 +50,7 @@ internal class UndoCopyFormula : UndoSingleItem
 			var br = new BlockReader(currRange, parent.Model.ReadOptions);
 			// Every visible diff item under the node may cover the restored range, so each one
 			// re-reads its formula and adds itself to dirty if it changed.
-			var possibleHosts = parent.DeepList(andSelf	:true, addHidden : false);
+			var possibleHosts = parent.DeepList().Where(i => !i.IsHidden);
 			foreach (var host in possibleHosts.OfType<DiffItem>()) host.UpdateFormula(_side, br, dirty, data => 1);
 		}
 	}

@@ -1,7 +1,6 @@
 using Microsoft.Office.Interop.Excel;
 using File = System.IO.File;
 using Path = System.IO.Path;
-using static IxnoLor.AppInfo;
 using Lormevia.Common;
 
 namespace IxnoLor.Features.Comparison;

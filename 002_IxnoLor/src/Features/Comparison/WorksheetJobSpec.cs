@@ -12,6 +12,12 @@ namespace IxnoLor.Features.Comparison
 
         public List<Worksheet> RightWorksheets { get; private set; }
 
+        public WorksheetJobSpec(Worksheet leftWorksheet)
+            : base(leftWorksheet.Name, (Workbook)leftWorksheet.Parent)
+        {
+            this.LeftWorksheet = leftWorksheet;
+        }
+
         private WorksheetJobSpec(WorksheetJobSpec source)
             : base(source)
         {
@@ -41,7 +47,7 @@ namespace IxnoLor.Features.Comparison
             }
         }
 
-        public override Features.JobType JobType => Features.JobType.Worksheet;
+        public override JobType JobType => JobType.Worksheet;
 
         public override JobSpec CompleteWithActiveObject()
         {
