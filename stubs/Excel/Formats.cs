@@ -12,7 +12,7 @@ using X = Microsoft.Office.Interop.Excel;
 
 namespace ExcelStandIn
 {
-    public sealed class Style : X.Style
+    public sealed partial class Style : X.Style
     {
         internal Style(string name) { Name = name; }
         public string Name { get; }

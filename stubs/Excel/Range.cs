@@ -23,18 +23,20 @@ namespace ExcelStandIn
         public Range this[object RowIndex, object ColumnIndex = null] => _get(RowIndex, ColumnIndex);
     }
 
-    public sealed class Range : X.Range
+    public sealed partial class Range : X.Range
     {
         internal readonly Worksheet Sheet;
-        internal readonly Area[] AreaList;
+        /// <summary>The areas where they are now: cells inserted or deleted since the range was taken move it.</summary>
+        internal Area[] AreaList => Live() ?? throw Deleted();
         internal readonly Kind Kind;
 
         internal Range(Worksheet sheet, Kind kind, IEnumerable<Area> areas)
         {
             Sheet = sheet;
             Kind = kind;
-            AreaList = areas.ToArray();
-            if (AreaList.Length == 0) throw Xl.Error();
+            _areas = areas.ToArray();
+            _shiftsSeen = sheet.Shifts.Count;
+            if (_areas.Length == 0) throw Xl.Error();
         }
 
         internal Range(Worksheet sheet, params Area[] areas) : this(sheet, Kind.Cells, areas) { }
@@ -435,16 +437,12 @@ namespace ExcelStandIn
         public object Locked { get => Common(s => s.Protection.Locked); set => SetStyle(s => s.Protection.Locked = Convert.ToBoolean(value)); }
         public object FormulaHidden { get => Common(s => s.Protection.Hidden); set => SetStyle(s => s.Protection.Hidden = Convert.ToBoolean(value)); }
 
-        /// <summary>ClosedXML keeps no named cell styles: every cell has the Normal style, and setting Normal
-        /// resets the formats as Excel does.</summary>
+        /// <summary>The named cell style the cells share (null when they differ); setting one records it for
+        /// the cells (see Range.Styles.cs) and, as Excel does, resets the formats the style includes.</summary>
         public object Style
         {
-            get => new Style("Normal");
-            set
-            {
-                if ((value is X.Style st ? st.Name : Convert.ToString(value)) != "Normal") throw Xl.Error();
-                foreach (var a in AreaList) S.Range(a.R1, a.C1, a.R2, a.C2).Style = Sheet.Book.W.Style;
-            }
+            get => NamedStyle();
+            set => SetNamedStyle(value);
         }
 
         public object MergeCells
@@ -554,8 +552,8 @@ namespace ExcelStandIn
         }
 
         /// <summary>Two range objects are the same range when they cover the same areas of the same sheet.</summary>
-        public override bool Equals(object obj) => obj is Range r && r.Sheet == Sheet && r.AreaList.SequenceEqual(AreaList);
-        public override int GetHashCode() => Sheet.GetHashCode() * 31 + First.GetHashCode();
+        public override bool Equals(object obj) => obj is Range r && r.Sheet == Sheet && r.Live() is Area[] a && Live() is Area[] b && a.SequenceEqual(b);
+        public override int GetHashCode() => Sheet.GetHashCode() * 31 + (Live()?[0].GetHashCode() ?? 0);
     }
 
     public sealed class Areas : X.Areas

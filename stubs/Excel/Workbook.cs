@@ -19,7 +19,7 @@ using O = Microsoft.Office.Core;
 
 namespace ExcelStandIn
 {
-    public sealed class Workbook : X.Workbook
+    public sealed partial class Workbook : X.Workbook
     {
         internal readonly Application App;
         internal readonly XLWorkbook W;
@@ -276,13 +276,13 @@ namespace ExcelStandIn
         public X.Panes Panes => new Panes(this);
         public X.Pane ActivePane => new Pane(this, Math.Min(ActivePaneIndex, Panes.Count));
 
-        internal int ScrollRow
+        public int ScrollRow
         {
             get => S.SheetView.TopLeftCellAddress?.RowNumber > 0 ? S.SheetView.TopLeftCellAddress.RowNumber : 1;
             set => S.SheetView.TopLeftCellAddress = S.Cell(value, ScrollColumn).Address;
         }
 
-        internal int ScrollColumn
+        public int ScrollColumn
         {
             get => S.SheetView.TopLeftCellAddress?.ColumnNumber > 0 ? S.SheetView.TopLeftCellAddress.ColumnNumber : 1;
             set => S.SheetView.TopLeftCellAddress = S.Cell(ScrollRow, value).Address;

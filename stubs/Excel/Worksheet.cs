@@ -9,7 +9,7 @@ using X = Microsoft.Office.Interop.Excel;
 
 namespace ExcelStandIn
 {
-    public sealed class Worksheet : X.Worksheet
+    public sealed partial class Worksheet : X.Worksheet
     {
         internal readonly Workbook Book;
         internal readonly IXLWorksheet S;
@@ -144,7 +144,7 @@ namespace ExcelStandIn
         public IEnumerator GetEnumerator() => _sheet.S.Tables.Select(t => new ListObject(_sheet, t)).ToList().GetEnumerator();
     }
 
-    public sealed class ListObject : X.ListObject
+    public sealed partial class ListObject : X.ListObject
     {
         internal readonly Worksheet Sheet;
         internal readonly IXLTable Table;

@@ -99,10 +99,12 @@ Namespace Microsoft.Office.Interop.Excel
 
     Public Enum XlLineStyle
         xlLineStyleNone = -4142
+        xlContinuous = 1
     End Enum
 
     Public Enum XlMousePointer
         xlWait = 2
+        xlDefault = -4143
     End Enum
 
     Public Enum XlPattern
