@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 
 namespace Lormevia.Common
 {
@@ -10,9 +11,9 @@ namespace Lormevia.Common
         /// <summary>
         /// The index pairs of the elements the two sequences have in common, in order. distance is
         /// the number of elements only one side has; past maxDistance the search stops and no pair
-        /// is returned.
+        /// is returned. A cancelled token ends the search with OperationCanceledException.
         /// </summary>
-        public static List<Sided<int>> GetLCSIndices(Sided<IMatchString> strings, out int distance, int maxDistance)
+        public static List<Sided<int>> GetLCSIndices(Sided<IMatchString> strings, out int distance, int maxDistance, CancellationToken cancel = default)
         {
             IMatchString a = strings.Left, b = strings.Right;
             int n = a.Length, m = b.Length, offset = n + m + 1;
@@ -27,6 +28,7 @@ namespace Lormevia.Common
                     distance = d;
                     return result;
                 }
+                cancel.ThrowIfCancellationRequested();
                 trace.Add((int[])v.Clone());
                 for (int k = -d; k <= d; k += 2)
                 {

@@ -99,6 +99,15 @@ namespace IxnoLor
                 case RibbonId.LicenceButton:
                     Manager.ActivateOrShowDetails();
                     break;
+                case RibbonId.SelectForCompareButton:
+                    Features.Comparison.Manager.SelectForCompare();
+                    break;
+                case RibbonId.CompareButton:
+                    Features.Comparison.Manager.Compare();
+                    break;
+                case RibbonId.RemoveAlignmentButton:
+                    Features.Comparison.Manager.RemoveAlignmentRows();
+                    break;
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }

@@ -102,10 +102,10 @@ namespace ExcelHost
                 catch (Exception e) { Report($"Opening {path}", e); }
             }
             if (!_excel.Workbooks.Cast<object>().Any()) _excel.Workbooks.Add(); // Excel starts with a blank Book1
-            if (_options.Select != null)
+            foreach (var step in _options.Steps.TakeWhile(s => s.Option == "--select"))
             {
-                try { SelectAddress(_options.Select); }
-                catch (Exception e) { Report($"Selecting {_options.Select}", e); }
+                try { SelectAddress(step.Arg); }
+                catch (Exception e) { Report($"Selecting {step.Arg}", e); }
             }
             RefreshSheet();
         }
@@ -146,10 +146,17 @@ namespace ExcelHost
 
         private void PressAll()
         {
-            foreach (string id in _options.Presses)
+            foreach (var (option, arg) in _options.Steps.SkipWhile(s => s.Option == "--select"))
             {
-                try { _ribbon?.Press(id); }
-                catch (Exception e) { Report($"Pressing {id}", e); }
+                if (option == "--select")
+                {
+                    try { SelectAddress(arg); }
+                    catch (Exception e) { Report($"Selecting {arg}", e); }
+                    RefreshSheet();
+                    continue;
+                }
+                try { _ribbon?.Press(arg); }
+                catch (Exception e) { Report($"Pressing {arg}", e); }
                 RefreshSheet();
             }
         }

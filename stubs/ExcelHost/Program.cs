@@ -2,6 +2,9 @@
 // the main window, which loads the add-in as Excel would.
 //
 //   ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]...
+//
+// --select and --press are applied in the order given; a --select may name another open workbook
+// ([b.xlsx]Sheet1!A1) and activates it; --press reaches a button inside a menu too.
 
 using System;
 using System.Collections.Generic;
@@ -16,6 +19,8 @@ namespace ExcelHost
         public readonly List<string> Workbooks = new List<string>();
         public string Select;
         public readonly List<string> Presses = new List<string>();
+        /// <summary>The --select and --press options in the order given.</summary>
+        public readonly List<(string Option, string Arg)> Steps = new List<(string, string)>();
     }
 
     internal static class Program
@@ -33,6 +38,7 @@ namespace ExcelHost
                 {
                     if (arg == "--select") options.Select = args[++i];
                     else options.Presses.Add(args[++i]);
+                    options.Steps.Add((arg, args[i]));
                 }
                 else if (arg.StartsWith("--"))
                 {

@@ -32,6 +32,7 @@ namespace ExcelHost
         private readonly Action _afterAction;
         private readonly ToolTip _tips = new ToolTip();
         private readonly Dictionary<string, (XElement Xml, Control Control)> _controls = new Dictionary<string, (XElement, Control)>();
+        private XElement _root;
 
         public RibbonHost(object addIn, Control window, Action afterAction)
         {
@@ -64,7 +65,7 @@ namespace ExcelHost
         /// <summary>Shows the ribbon's tabs, groups and controls, then calls its onLoad callback with this IRibbonUI.</summary>
         public void Build(string customUI, TabControl tabs)
         {
-            var root = XDocument.Parse(customUI).Root;
+            var root = _root = XDocument.Parse(customUI).Root;
             foreach (var tab in root.Descendants().Where(e => e.Name.LocalName == "tab"))
             {
                 var page = new TabPage();
@@ -188,7 +189,20 @@ namespace ExcelHost
         public void Press(string id)
         {
             if (!_controls.TryGetValue(id, out var c) || !(c.Control is Button))
-                throw new ArgumentException($"The ribbon has no button or menu '{id}'");
+            {
+                // A button inside a menu: as if its menu were opened and the button clicked
+                var item = _root?.Descendants().FirstOrDefault(e => e.Name.LocalName == "button" && (string)e.Attribute("id") == id && e.Ancestors().Any(IsMenu))
+                    ?? throw new ArgumentException($"The ribbon has no button or menu '{id}'");
+                if (!Describe(item).Enabled)
+                    log.Warn($"Ribbon: {id} is disabled");
+                else
+                {
+                    log.Info($"Ribbon: {id} pressed");
+                    TryCall(item, "onAction", new RibbonControl(id));
+                    _afterAction();
+                }
+                return;
+            }
             if (!c.Control.Enabled)
                 log.Warn($"Ribbon: {id} is disabled");
             else

@@ -132,7 +132,7 @@ namespace IxnoLor.Features.Comparison
         if (!completed)
           throw new OperationCanceledException();
         if (found.Count == 0)
-          throw new MessageException("No alignment rows or columns have been found.") { Owner = Owner, InfoOnly = true };
+          throw new MessageException("No alignment rows or columns have been found.") { Owner = Owner };
         if (!LongAction<LongActionInfo>.Run(new LongActionInfo("Processing results..."), 3000, progress =>
         {
           found.MergeRanges(progress.Cancel);

@@ -861,7 +861,7 @@ namespace IxnoLor.Features.Comparison
             // when changing A1 in a range, everything should be offsetted
             var targetRange = item.FastRange[side].Area == 1 || isArray || style.IsR1C1 || !newFormula.StartsWith("=")
                 ? item.FastRange[side]
-                : item.FastRange[side].SingleCell();
+                : item.FastRange[side].SingleCell(0);
 
             // The old formula is read only in the single-cell-first case, because only that path
             // may need a manual restore when the block-wide write fails.

@@ -15,6 +15,10 @@ namespace IxnoLor.Features.Comparison {
     public override Sided<string> Title => Parent.Title;
 
     //-------------------------------------------------------------------------------
+    /// <summary>The item's row in the report's data table (1-based), set while the report is written.</summary>
+    public int ReportRow { get; set; }
+
+    //-------------------------------------------------------------------------------
     public override string DisplayCount => (Parent.IsHidden && !Model.Spec.IsSingleCell) || DiffCount == 0 ? DiffCount.ToString() : "";
 
     //-------------------------------------------------------------------------------

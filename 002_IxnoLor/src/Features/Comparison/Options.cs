@@ -1,6 +1,4 @@
-using System;
 using System.Drawing;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Lormevia.Common;
 
@@ -15,10 +13,8 @@ namespace IxnoLor.Features.Comparison
 
         public bool HighlightCells { get; set; }
 
-        [JsonConverter(typeof(WithColors<Sided<Color>>))]
         public Lormevia.Common.Sided<Color> Highlight { get; set; }
 
-        [JsonConverter(typeof(WithColors<Color[]>))]
         public Color[] CustomColors { get; set; }
 
         public CompareMode Mode { get; set; }
@@ -57,27 +53,5 @@ namespace IxnoLor.Features.Comparison
         public bool DisplayLocal { get; set; }
 
         public bool IgnoreInputs { get; set; }
-    }
-
-    /// <summary>
-    /// Saves colours as their ARGB values; the serializer would read a Color back empty.
-    /// </summary>
-    class WithColors<T> : JsonConverter<T>
-    {
-        class ColorConverter : JsonConverter<Color>
-        {
-            public override Color Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => Color.FromArgb(reader.GetInt32());
-            public override void Write(Utf8JsonWriter writer, Color value, JsonSerializerOptions options) => writer.WriteNumberValue(value.ToArgb());
-        }
-
-        static JsonSerializerOptions Inner(JsonSerializerOptions options)
-        {
-            var inner = new JsonSerializerOptions(options);
-            inner.Converters.Add(new ColorConverter());
-            return inner;
-        }
-
-        public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => JsonSerializer.Deserialize<T>(ref reader, Inner(options));
-        public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options) => JsonSerializer.Serialize(writer, value, Inner(options));
     }
 }

@@ -104,7 +104,7 @@ namespace IxnoLor.Features.Comparison
         {
             // A press before real work starts, while already stopping, or after a stop cancels
             // outright. Any other press asks for a graceful stop and turns the button into Cancel.
-            if (Stopped || _old.Status == ProgressStatus.NA || _old.Status == ProgressStatus.Preparing || _old.Status == ProgressStatus.Stopping)
+            if (Stopped || _old.Status == ProgressStatus.NotStarted || _old.Status == ProgressStatus.Preparing || _old.Status == ProgressStatus.Stopping)
             {
                 _old.Status = ProgressStatus.Cancelling;
                 ReportProgress(_old);

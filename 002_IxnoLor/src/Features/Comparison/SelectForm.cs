@@ -63,10 +63,10 @@ namespace IxnoLor.Features.Comparison
             this.MaximumSize = new Size(2000, this.Height);
             this.MinimumSize = this.Size;
 
-            _data = App.Settings.Load(FormData.Key, () => new FormData
+            _data = App.Settings.Load<FormData>(FormData.Key) ?? new FormData
             {
                 JobType = JobType.Workbook
-            });
+            };
 
             _activeBookContext = new BookContext(
                 App.ExcelApp.ActiveWorkbook
