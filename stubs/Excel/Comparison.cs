@@ -344,3 +344,168 @@ namespace ExcelStandIn
         }
     }
 }
+
+namespace ExcelStandIn
+{
+    using DocumentFormat.OpenXml;
+    using DocumentFormat.OpenXml.Packaging;
+    using DocumentFormat.OpenXml.Spreadsheet;
+
+    /// <summary>Named cell styles in the file, which ClosedXML neither reads nor writes: read with the Open XML SDK
+    /// when the workbook is opened, written into the package after ClosedXML has saved it (the styles part's
+    /// cellStyles and cellStyleXfs, and the cells, rows and columns that have them).</summary>
+    public sealed partial class Workbook
+    {
+        private void LoadNamedStyles(SpreadsheetDocument doc)
+        {
+            var sheetInfo = doc.WorkbookPart.WorkbookStylesPart?.Stylesheet;
+            if (sheetInfo?.CellStyles == null || sheetInfo.CellFormats == null) return;
+            var byXfId = new Dictionary<uint, Style>();
+            var styleXfs = sheetInfo.CellStyleFormats?.Elements<CellFormat>().ToList() ?? new List<CellFormat>();
+            foreach (var cs in sheetInfo.CellStyles.Elements<CellStyle>())
+            {
+                string name = cs.Name?.Value;
+                if (string.IsNullOrEmpty(name) || cs.FormatId == null || string.Equals(name, "Normal", StringComparison.OrdinalIgnoreCase)) continue;
+                var style = StyleNamed(name) ?? AddStyle(name);
+                if (cs.FormatId.Value < styleXfs.Count)
+                {
+                    var xf = styleXfs[(int)cs.FormatId.Value];
+                    style.IncludeNumber = xf.ApplyNumberFormat?.Value ?? true;
+                    style.IncludeFont = xf.ApplyFont?.Value ?? true;
+                    style.IncludePatterns = xf.ApplyFill?.Value ?? true;
+                    style.IncludeBorder = xf.ApplyBorder?.Value ?? true;
+                    style.IncludeAlignment = xf.ApplyAlignment?.Value ?? true;
+                    style.IncludeProtection = xf.ApplyProtection?.Value ?? true;
+                }
+                byXfId[cs.FormatId.Value] = style;
+            }
+            if (byXfId.Count == 0) return;
+            var cellXfs = sheetInfo.CellFormats.Elements<CellFormat>().Select(x => x.FormatId != null && byXfId.TryGetValue(x.FormatId.Value, out var st) ? st : null).ToList();
+            Style Of(UInt32Value index) => index != null && index.Value < cellXfs.Count ? cellXfs[(int)index.Value] : null;
+
+            foreach (var entry in doc.WorkbookPart.Workbook.Sheets.Elements<Sheet>())
+            {
+                if (!(doc.WorkbookPart.GetPartById(entry.Id) is WorksheetPart part) || !W.TryGetWorksheet(entry.Name, out var xs)) continue;
+                var sheet = Wrap(xs);
+                foreach (var col in part.Worksheet.Elements<Columns>().SelectMany(c => c.Elements<Column>()))
+                    if (Of(col.Style) is Style st) sheet.CellStyles.Add((new Area(1, (int)col.Min.Value, Xl.MaxRow, (int)col.Max.Value), st));
+                var data = part.Worksheet.GetFirstChild<SheetData>();
+                if (data == null) continue;
+                foreach (var row in data.Elements<Row>())
+                {
+                    int r = (int)row.RowIndex.Value;
+                    if (row.CustomFormat?.Value == true && Of(row.StyleIndex) is Style rs) sheet.CellStyles.Add((new Area(r, 1, r, Xl.MaxCol), rs));
+                    foreach (var cell in row.Elements<Cell>())
+                    {
+                        var st = Of(cell.StyleIndex);
+                        if (st == null) continue;
+                        int c = XLHelper.GetColumnNumberFromAddress(cell.CellReference.Value);
+                        var last = sheet.CellStyles.Count > 0 ? sheet.CellStyles[sheet.CellStyles.Count - 1] : default;
+                        // A cell next to the last one with the same style widens it, so a styled row is one entry.
+                        if (last.Style == st && last.Area.R1 == r && last.Area.R2 == r && last.Area.C2 == c - 1)
+                            sheet.CellStyles[sheet.CellStyles.Count - 1] = (new Area(r, last.Area.C1, r, c), st);
+                        else if (!(last.Style == st && last.Area.Contains(r, c)))
+                            sheet.CellStyles.Add((new Area(r, c, r, c), st));
+                    }
+                }
+            }
+        }
+
+        private void SaveNamedStyles(SpreadsheetDocument doc)
+        {
+            var named = AllStyles.Where(s => !string.Equals(s.Name, "Normal", StringComparison.OrdinalIgnoreCase)).ToList();
+            if (named.Count == 0) return;
+            var stylesPart = doc.WorkbookPart.WorkbookStylesPart ?? doc.WorkbookPart.AddNewPart<WorkbookStylesPart>();
+            var sheetInfo = stylesPart.Stylesheet;
+            var styleXfs = sheetInfo.CellStyleFormats ??= new CellStyleFormats(new CellFormat { NumberFormatId = 0, FontId = 0, FillId = 0, BorderId = 0 });
+            var cellStyles = sheetInfo.CellStyles ??= new CellStyles(new CellStyle { Name = "Normal", FormatId = 0, BuiltinId = 0 });
+            var cellXfs = sheetInfo.CellFormats;
+            var xfIdOf = new Dictionary<Style, uint>();
+            foreach (var style in named)
+            {
+                var existing = cellStyles.Elements<CellStyle>().FirstOrDefault(cs => string.Equals(cs.Name?.Value, style.Name, StringComparison.OrdinalIgnoreCase));
+                if (existing != null) { xfIdOf[style] = existing.FormatId.Value; continue; }
+                styleXfs.Append(new CellFormat
+                {
+                    NumberFormatId = 0, FontId = 0, FillId = 0, BorderId = 0,
+                    ApplyNumberFormat = style.IncludeNumber, ApplyFont = style.IncludeFont, ApplyFill = style.IncludePatterns,
+                    ApplyBorder = style.IncludeBorder, ApplyAlignment = style.IncludeAlignment, ApplyProtection = style.IncludeProtection,
+                });
+                xfIdOf[style] = (uint)styleXfs.Elements<CellFormat>().Count() - 1;
+                cellStyles.Append(new CellStyle { Name = style.Name, FormatId = xfIdOf[style] });
+            }
+            styleXfs.Count = (uint)styleXfs.Elements<CellFormat>().Count();
+            cellStyles.Count = (uint)cellStyles.Elements<CellStyle>().Count();
+
+            // A cell format like the one a cell has, with the named style under it
+            var derived = new Dictionary<(uint, uint), uint>();
+            uint Restyle(UInt32Value index, Style style)
+            {
+                uint from = index?.Value ?? 0, xfId = xfIdOf[style];
+                if (derived.TryGetValue((from, xfId), out var to)) return to;
+                var xf = (CellFormat)cellXfs.Elements<CellFormat>().ElementAt((int)from).CloneNode(true);
+                xf.FormatId = xfId;
+                cellXfs.Append(xf);
+                to = (uint)cellXfs.Elements<CellFormat>().Count() - 1;
+                cellXfs.Count = to + 1;
+                return derived[(from, xfId)] = to;
+            }
+
+            foreach (var entry in doc.WorkbookPart.Workbook.Sheets.Elements<Sheet>())
+            {
+                if (!(doc.WorkbookPart.GetPartById(entry.Id) is WorksheetPart part) || !W.TryGetWorksheet(entry.Name, out var xs)) continue;
+                var sheet = Wrap(xs);
+                var data = part.Worksheet.GetFirstChild<SheetData>();
+                foreach (var (area, style) in sheet.CellStyles.Where(e => e.Style.Name != "Normal"))
+                {
+                    if (area.FullCols)
+                    {
+                        var cols = part.Worksheet.GetFirstChild<Columns>() ?? part.Worksheet.InsertBefore(new Columns(), data);
+                        cols.Append(new Column { Min = (uint)area.C1, Max = (uint)area.C2, Style = Restyle(null, style), Width = 8.43, CustomWidth = false });
+                        foreach (var cell in data.Elements<Row>().SelectMany(r => r.Elements<Cell>()))
+                        {
+                            int c = XLHelper.GetColumnNumberFromAddress(cell.CellReference.Value);
+                            if (c >= area.C1 && c <= area.C2) cell.StyleIndex = Restyle(cell.StyleIndex, style);
+                        }
+                        continue;
+                    }
+                    for (int r = area.R1; r <= area.R2; r++)
+                    {
+                        var row = RowOf(data, r);
+                        if (area.FullRows)
+                        {
+                            row.StyleIndex = Restyle(row.StyleIndex, style);
+                            row.CustomFormat = true;
+                            foreach (var cell in row.Elements<Cell>()) cell.StyleIndex = Restyle(cell.StyleIndex, style);
+                            continue;
+                        }
+                        for (int c = area.C1; c <= area.C2; c++)
+                        {
+                            var cell = CellOf(row, r, c);
+                            cell.StyleIndex = Restyle(cell.StyleIndex, style);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static Row RowOf(SheetData data, int r)
+        {
+            var after = data.Elements<Row>().LastOrDefault(x => x.RowIndex.Value <= r);
+            if (after?.RowIndex.Value == r) return after;
+            var row = new Row { RowIndex = (uint)r };
+            if (after == null) data.PrependChild(row); else data.InsertAfter(row, after);
+            return row;
+        }
+
+        private static Cell CellOf(Row row, int r, int c)
+        {
+            var after = row.Elements<Cell>().LastOrDefault(x => XLHelper.GetColumnNumberFromAddress(x.CellReference.Value) <= c);
+            if (after != null && XLHelper.GetColumnNumberFromAddress(after.CellReference.Value) == c) return after;
+            var cell = new Cell { CellReference = Xl.ColumnName(c) + r };
+            row.Spans = null;
+            if (after == null) row.PrependChild(cell); else row.InsertAfter(cell, after);
+            return cell;
+        }
+    }
+}

@@ -36,9 +36,12 @@ namespace ExcelStandIn
             FullName = path ?? name;
             if (path != null)
                 using (var doc = SpreadsheetDocument.Open(path, false))
+                {
                     foreach (var part in doc.WorkbookPart.CustomXmlParts)
                         using (var reader = new StreamReader(part.GetStream()))
                             Parts.Add(new CustomXMLPart(this, reader.ReadToEnd()));
+                    LoadNamedStyles(doc);
+                }
             var active = VisibleSheets().FirstOrDefault(s => s.S.TabActive) ?? VisibleSheets().First();
             Window = new Window(this, active);
         }
@@ -88,6 +91,7 @@ namespace ExcelStandIn
                     using (var writer = new StreamWriter(stream, new UTF8Encoding(false)))
                         writer.Write(part.XML);
                 }
+                SaveNamedStyles(doc);
             }
             FullName = path;
             _name = Path.GetFileName(path);
