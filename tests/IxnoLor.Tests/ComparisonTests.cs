@@ -1,0 +1,229 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Aga.Controls.Tree;
+using ClosedXML.Excel;
+using Extensibility;
+using IxnoLor.Features.Comparison;
+using IxnoLor.Licensing;
+using Lormevia.Common;
+using Microsoft.Office.Core;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace IxnoLor.Tests
+{
+    /// <summary>
+    /// Comparing workbooks, with the add-in connected to the Excel stand-in on workbooks written with ClosedXML:
+    /// a.xlsx and b.xlsx differ in the formula of Sheet1!A2, and b.xlsx has a sheet "Extra".
+    /// </summary>
+    public sealed class ComparisonTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-compare-" + Guid.NewGuid().ToString("N"));
+        private readonly LicenceServer.Refuser _server = new();
+        private readonly Form _excelWindow = new() { Text = "Excel" };
+        private readonly ExcelStandIn.Application _excel;
+        private readonly AddIn _addIn = new();
+
+        public ComparisonTests()
+        {
+            Directory.CreateDirectory(_dir);
+            Properties.Settings.Default["ServerUri"] = _server.Address;
+            _excelWindow.Show();
+            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
+            Array custom = Array.Empty<object>();
+            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            _addIn.OnStartupComplete(ref custom);
+        }
+
+        public void Dispose()
+        {
+            foreach (var form in Application.OpenForms.OfType<Form>().Where(f => f != _excelWindow).ToList())
+                form.Close();
+            Array custom = Array.Empty<object>();
+            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            _excelWindow.Dispose();
+            _server.Dispose();
+            Directory.Delete(_dir, true);
+        }
+
+        private sealed class Control : IRibbonControl
+        {
+            public Control(string id) => Id = id;
+            public string Id { get; }
+        }
+
+        private Excel.Workbook Open(string name, Action<XLWorkbook> build)
+        {
+            string path = Path.Combine(_dir, name);
+            using (var wb = new XLWorkbook())
+            {
+                build(wb);
+                wb.SaveAs(path);
+            }
+            return ((ExcelStandIn.Workbooks)_excel.Workbooks).Open(path);
+        }
+
+        /// <summary>a.xlsx, then b.xlsx (active).</summary>
+        private (Excel.Workbook A, Excel.Workbook B) OpenPair()
+        {
+            void Sheet1(XLWorkbook wb, string a2)
+            {
+                var ws = wb.AddWorksheet("Sheet1");
+                ws.Cell("A1").Value = 1;
+                ws.Cell("A2").FormulaA1 = a2;
+                ws.Cell("A3").FormulaA1 = "SUM(A1:A2)";
+            }
+            var a = Open("a.xlsx", wb => Sheet1(wb, "A1*2"));
+            var b = Open("b.xlsx", wb =>
+            {
+                Sheet1(wb, "A1*3");
+                wb.AddWorksheet("Extra").Cell("A1").Value = "more";
+            });
+            return (a, b);
+        }
+
+        private static string Formula(Excel.Workbook book, string sheet, string cell) =>
+            (string)((Excel.Worksheet)book.Worksheets[sheet]).Range[cell].Formula;
+
+        /// <summary>Answers the next dialog of the given type, once it shows, as a user would.</summary>
+        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
+        {
+            void OnIdle(object sender, EventArgs e)
+            {
+                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
+                if (form == null)
+                    return;
+                Application.Idle -= OnIdle;
+                answer(form);
+            }
+            Application.Idle += OnIdle;
+        }
+
+        /// <summary>Runs the action, answering the trial nag with Continue Trial if it shows.</summary>
+        private static void ContinuingTrial(Action action)
+        {
+            void OnIdle(object sender, EventArgs e)
+            {
+                var nag = Application.OpenForms.OfType<NagForm>().FirstOrDefault(f => f.Visible);
+                if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
+                    button.PerformClick();
+            }
+            Application.Idle += OnIdle;
+            try { action(); }
+            finally { Application.Idle -= OnIdle; }
+        }
+
+        private Model Compare(Excel.Workbook left, Options options) =>
+            new(new WorkbookJobSpec(left).CompleteWithActiveObject(), options);
+
+        [Fact]
+        public void Select_for_compare_then_compare_through_the_ribbon_shows_the_differing_cell()
+        {
+            var (a, b) = OpenPair();
+            ((Excel.Worksheet)a.Worksheets[1]).Activate();
+            Answer<SelectForm>(form =>
+            {
+                ((RadioButton)form.Controls.Find("radioWorkbook", true).Single()).Checked = true;
+                ((Button)form.Controls.Find("btnOk", true).Single()).PerformClick();
+            });
+            _addIn.OnAction(new Control("SelectForCompareButton"));
+
+            ((Excel.Worksheet)b.Worksheets[1]).Activate();
+            ContinuingTrial(() => _addIn.OnAction(new Control("CompareButton")));
+
+            var form = Application.OpenForms.OfType<CompareForm>().Single();
+            var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
+            tree.Root.ExpandAll();
+            var items = tree.AllNodes.Select(n => (TreeItem)n.Tag).ToList();
+            Assert.Equal("a.xlsx vs. b.xlsx", form.Model.Job.Label);
+            Assert.Equal("A2", Assert.Single(items.OfType<DiffItem>()).Label);
+            Assert.Equal("Extra", Assert.Single(items.OfType<SheetItem>()).Label);
+
+            // Swapping the sides puts the right workbook's title in the left pane.
+            tree.SelectedNode = tree.FindNodeByTag(items.OfType<DiffItem>().Single());
+            var leftTitle = form.Controls.Find("txtLeftTitle", true).Single();
+            Assert.Equal("a.xlsx", leftTitle.Text);
+            ((Lormevia.Controls.MenuButton)form.Controls.Find("btnMenu", true).Single()).Menu.Items["miSwap"].PerformClick();
+            Assert.Equal("b.xlsx", leftTitle.Text);
+        }
+
+        [Fact]
+        public void Copying_a_formula_across_makes_the_sides_equal_undo_restores_it_and_the_report_lists_it()
+        {
+            var (a, _) = OpenPair();
+            var model = Compare(a, new Options { Mode = CompareMode.Formulas });
+            var diff = model.Job.DeepList().OfType<DiffItem>().Single();
+            Assert.Equal(1, model.Job.DiffCount);
+
+            Report.Generate(model);
+            var report = (Excel.Worksheet)_excel.ActiveWorkbook.Worksheets["Comparison"];
+            var row = Enumerable.Range(1, 10).Single(r => (string)report.Cells[r, 3].Value2 == "A2");
+            Assert.Equal(new object[] { "Sheet1", "A2", "=A1*2", "=A1*3" },
+                new[] { 1, 5, 6, 7 }.Select(c => report.Cells[row, c].Value2).Cast<object>().ToArray());
+
+            var undo = new UndoStack();
+            model.CopyData(Side.Left, new TreeItem[] { diff }, undo);
+            Assert.Equal("=A1*3", Formula(a, "Sheet1", "A2"));
+            Assert.Equal(0, model.Job.DiffCount);
+
+            undo.RunUndo();
+            Assert.Equal("=A1*2", Formula(a, "Sheet1", "A2"));
+            Assert.Equal(1, diff.DiffCount);
+        }
+
+        [Fact]
+        public void A_shifted_row_is_found_aligned_with_a_styled_row_and_removed_again()
+        {
+            string[] labels = { "Name", "Alpha", "Bravo", "Charlie", "Delta" };
+            var a = Open("a.xlsx", wb =>
+            {
+                var ws = wb.AddWorksheet("Sheet1");
+                for (int i = 0; i < labels.Length; i++) ws.Cell(i + 1, 1).Value = labels[i];
+            });
+            Open("b.xlsx", wb =>
+            {
+                var ws = wb.AddWorksheet("Sheet1");
+                var rows = labels.Take(2).Append("Inserted").Concat(labels.Skip(2)).ToList();
+                for (int i = 0; i < rows.Count; i++) ws.Cell(i + 1, 1).Value = rows[i];
+            });
+
+            var model = Compare(a, new Options { Mode = CompareMode.Formulas, CheckAlignment = true });
+            Assert.True(model.CheckingAlignment);
+            var alignment = Assert.Single(model.Job.DeepList().OfType<AlignmentDiff>());
+            Assert.Equal(Side.Right, alignment.ExtraSide);
+
+            Model.Align(new TreeItem[] { model.Job }, new UndoStack());
+            var sheet = (Excel.Worksheet)a.Worksheets["Sheet1"];
+            Assert.Equal("Lormevia Alignment", ((Excel.Style)sheet.Range["A3"].Style).Name);
+            Assert.Equal("Bravo", (string)sheet.Range["A4"].Value2);
+
+            var found = new AlignmentModel();
+            var rows = found.Root.DeepList().Where(i => i.Object is FastRange).ToList();
+            Assert.Equal("$3:$3", Assert.Single(rows).Label);
+            found.RemoveAlignment(rows);
+            Assert.Equal(labels, Enumerable.Range(1, labels.Length).Select(r => (string)sheet.Cells[r, 1].Value2).ToArray());
+        }
+
+        [Fact]
+        public void Options_are_saved_and_read_back()
+        {
+            var options = new Options
+            {
+                Mode = CompareMode.Values,
+                Highlight = new Sided<Color>(Color.FromArgb(255, 200, 0, 0), Color.FromArgb(255, 0, 0, 200)),
+                FormulaStyle = FormulaStyle.InvariantR1C1,
+                ComparisonStyle = Excel.XlReferenceStyle.xlA1,
+            };
+            App.Settings.Save(options, Options.SettingsKey);
+            var read = App.Settings.Load<Options>(Options.SettingsKey);
+
+            Assert.Equal(CompareMode.Values, read.Mode);
+            Assert.Equal(options.Highlight.Select(c => c.ToArgb()), read.Highlight.Select(c => c.ToArgb()));
+            Assert.Equal(FormulaStyle.InvariantR1C1, read.FormulaStyle);
+            Assert.Equal(Excel.XlReferenceStyle.xlA1, read.ComparisonStyle);
+        }
+    }
+}
