@@ -9,7 +9,8 @@ namespace Lormevia.Common
     public static class StringMatch
     {
         /// <summary>
-        /// The index pairs of the elements the two sequences have in common, in order. distance is
+        /// The index pairs of the elements the two sequences have in common, from the last pair to the
+        /// first (comparison's alignment check walks them back from the end of the list). distance is
         /// the number of elements only one side has; past maxDistance the search stops and no pair
         /// is returned. A cancelled token ends the search with OperationCanceledException.
         /// </summary>
@@ -72,7 +73,6 @@ namespace Lormevia.Common
                 x = prevX;
                 y = prevY;
             }
-            result.Reverse();
         }
     }
 }
