@@ -155,7 +155,7 @@ namespace IxnoLor.Tests
         {
             var (a, _) = OpenPair();
             var model = Compare(a, new Options { Mode = CompareMode.Formulas });
-            var diff = model.Job.DeepList().OfType<DiffItem>().Single();
+            var diff = model.Root.DeepList().OfType<DiffItem>().Single();
             Assert.Equal(1, model.Job.DiffCount);
 
             Report.Generate(model);
@@ -164,7 +164,7 @@ namespace IxnoLor.Tests
             Assert.Equal(new object[] { "Sheet1", "A2", "=A1*2", "=A1*3" },
                 new[] { 1, 5, 6, 7 }.Select(c => report.Cells[row, c].Value2).Cast<object>().ToArray());
 
-            var undo = new UndoStack();
+            var undo = new UndoStack(null);
             model.CopyData(Side.Left, new TreeItem[] { diff }, undo);
             Assert.Equal("=A1*3", Formula(a, "Sheet1", "A2"));
             Assert.Equal(0, model.Job.DiffCount);
@@ -192,17 +192,17 @@ namespace IxnoLor.Tests
 
             var model = Compare(a, new Options { Mode = CompareMode.Formulas, CheckAlignment = true });
             Assert.True(model.CheckingAlignment);
-            var alignment = Assert.Single(model.Job.DeepList().OfType<AlignmentDiff>());
+            var alignment = Assert.Single(model.Root.DeepList().OfType<AlignmentDiff>());
             Assert.Equal(Side.Right, alignment.ExtraSide);
 
-            Model.Align(new TreeItem[] { model.Job }, new UndoStack());
+            Model.Align(new TreeItem[] { model.Job }, new UndoStack(null));
             var sheet = (Excel.Worksheet)a.Worksheets["Sheet1"];
             Assert.Equal("Lormevia Alignment", ((Excel.Style)sheet.Range["A3"].Style).Name);
             Assert.Equal("Bravo", (string)sheet.Range["A4"].Value2);
 
             var found = new AlignmentModel();
             var rows = found.Root.DeepList().Where(i => i.Object is FastRange).ToList();
-            Assert.Equal("$3:$3", Assert.Single(rows).Label);
+            Assert.Equal("3:3", Assert.Single(rows).Label);
             found.RemoveAlignment(rows);
             Assert.Equal(labels, Enumerable.Range(1, labels.Length).Select(r => (string)sheet.Cells[r, 1].Value2).ToArray());
         }
