@@ -151,6 +151,15 @@ namespace IxnoLor
                 case RibbonId.ExplorerOptionsButton:
                     Features.Formulas.ExplorerOptions.ShowForm();
                     break;
+                case RibbonId.SelectForCompareButton:
+                    Features.Comparison.Manager.SelectForCompare();
+                    break;
+                case RibbonId.CompareButton:
+                    Features.Comparison.Manager.Compare();
+                    break;
+                case RibbonId.RemoveAlignmentButton:
+                    Features.Comparison.Manager.RemoveAlignmentRows();
+                    break;
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }

@@ -36,9 +36,12 @@ namespace ExcelStandIn
             FullName = path ?? name;
             if (path != null)
                 using (var doc = SpreadsheetDocument.Open(path, false))
+                {
                     foreach (var part in doc.WorkbookPart.CustomXmlParts)
                         using (var reader = new StreamReader(part.GetStream()))
                             Parts.Add(new CustomXMLPart(this, reader.ReadToEnd()));
+                    LoadNamedStyles(doc);
+                }
             var active = VisibleSheets().FirstOrDefault(s => s.S.TabActive) ?? VisibleSheets().First();
             Window = new Window(this, active);
         }
@@ -89,6 +92,7 @@ namespace ExcelStandIn
                     using (var writer = new StreamWriter(stream, new UTF8Encoding(false)))
                         writer.Write(part.XML);
                 }
+                SaveNamedStyles(doc);
             }
             FullName = path;
             _name = Path.GetFileName(path);
@@ -278,13 +282,13 @@ namespace ExcelStandIn
         public X.Panes Panes => new Panes(this);
         public X.Pane ActivePane => new Pane(this, Math.Min(ActivePaneIndex, Panes.Count));
 
-        internal int ScrollRow
+        public int ScrollRow
         {
             get => S.SheetView.TopLeftCellAddress?.RowNumber > 0 ? S.SheetView.TopLeftCellAddress.RowNumber : 1;
             set => S.SheetView.TopLeftCellAddress = S.Cell(value, ScrollColumn).Address;
         }
 
-        internal int ScrollColumn
+        public int ScrollColumn
         {
             get => S.SheetView.TopLeftCellAddress?.ColumnNumber > 0 ? S.SheetView.TopLeftCellAddress.ColumnNumber : 1;
             set => S.SheetView.TopLeftCellAddress = S.Cell(ScrollRow, value).Address;

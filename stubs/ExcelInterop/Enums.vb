@@ -100,6 +100,7 @@ Namespace Microsoft.Office.Interop.Excel
 
     Public Enum XlLineStyle
         xlLineStyleNone = -4142
+        xlContinuous = 1
     End Enum
 
     Public Enum XlMousePointer

@@ -80,7 +80,7 @@ namespace IxnoLor.Features.Comparison
                 }
             }
 
-            if (info.Maximum > 0 && _old.Value != _oldValue)
+            if (info.Maximum > 0 && info.Value != _oldValue)
             {
                 _oldValue = info.Value;
                 // Computed in double before the cast, so the result stays between 0 and 1000 while
@@ -88,9 +88,9 @@ namespace IxnoLor.Features.Comparison
                 progressBar.Value = (int)(ScaledMax / info.Maximum * info.Value);
             }
 
-            if (_oldSkippable != (_old.SkipTask != null))
+            if (_oldSkippable != (info.SkipTask != null))
             {
-                _oldSkippable = _old.SkipTask != null;
+                _oldSkippable = info.SkipTask != null;
                 btnSkip.Enabled = _oldSkippable;
             }
 
@@ -104,7 +104,7 @@ namespace IxnoLor.Features.Comparison
         {
             // A press before real work starts, while already stopping, or after a stop cancels
             // outright. Any other press asks for a graceful stop and turns the button into Cancel.
-            if (Stopped || _old.Status == ProgressStatus.NA || _old.Status == ProgressStatus.Preparing || _old.Status == ProgressStatus.Stopping)
+            if (Stopped || _old.Status == ProgressStatus.NotStarted || _old.Status == ProgressStatus.Preparing || _old.Status == ProgressStatus.Stopping)
             {
                 _old.Status = ProgressStatus.Cancelling;
                 ReportProgress(_old);
