@@ -13,6 +13,7 @@ namespace Lormevia.Common {
     /// </summary>
     public static class Clipboard {
         private const string CF_LINKSOURCE_ID = "Link Source";
+        private const string CF_LINK_ID = "Link";
 
         /// <summary>
         /// Returns null when the clipboard has no link source, or when any step fails; failures are
@@ -21,7 +22,9 @@ namespace Lormevia.Common {
         public static Range GetRange() {
             try {
                 if (!System.Windows.Forms.Clipboard.ContainsData(CF_LINKSOURCE_ID)) {
-                    return null;
+                    // Where OLE is missing (Mono) there is no link source; the DDE "Link" format Excel
+                    // also puts there names the same cells.
+                    return System.Windows.Forms.Clipboard.GetData(CF_LINK_ID) is System.IO.MemoryStream link ? RangeFromLink(link) : null;
                 }
 
                 // The Windows Forms data object is cast to the COM IDataObject so the link source
@@ -148,6 +151,28 @@ namespace Lormevia.Common {
             } catch (Exception innerException) {
                 throw new ApplicationException($"Failed to get range from moniker: display name: '{displayName}', sheet name: '{sheetName}', addressR1C1: '{text}', addressA1: {name}", innerException);
             }
+        }
+
+        /// <summary>
+        /// Excel's DDE link: "Excel", the topic "[Book.xlsx]Sheet" (the workbook's folder before it once
+        /// saved) and the R1C1 address, each ended by a zero character. Another program's link gives null.
+        /// </summary>
+        private static Range RangeFromLink(System.IO.MemoryStream stream) {
+            string[] parts = System.Text.Encoding.Default.GetString(stream.ToArray()).Split('\0');
+            if (parts.Length < 3 || parts[0] != "Excel") {
+                return null;
+            }
+            int open = parts[1].IndexOf('['), close = parts[1].LastIndexOf(']');
+            if (open < 0 || close < open) {
+                throw new UnexpectedException("Invalid link topic: " + parts[1]);
+            }
+            Workbook workbook = ExcelBook.Get(parts[1].Substring(open + 1, close - open - 1))
+                ?? throw new UnexpectedException("Cannot access workbook with copied cells");
+            string sheetName = parts[1].Substring(close + 1);
+            Worksheet worksheet = ExcelBook.GetWorksheet(workbook, sheetName)
+                ?? throw new UnexpectedException("Invalid worksheet in link: " + sheetName);
+            string name = new ExcelReference(parts[2], FormulaStyle.LocalR1C1).ChangeStyle(FormulaStyle.InvariantA1).Name;
+            return worksheet.get_Range(name);
         }
 
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

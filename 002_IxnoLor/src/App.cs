@@ -99,6 +99,24 @@ namespace IxnoLor
                 case RibbonId.LicenceButton:
                     Manager.ActivateOrShowDetails();
                     break;
+                case RibbonId.SetupUtilities:
+                    Features.Utilities.Manager.ShowSetupForm();
+                    break;
+                case RibbonId.UtilityCommand:
+                {
+                    var stack = undo ?? Undo;
+                    Features.Utilities.Manager.RunUtility(command.Index ?? -1, stack, out var repeat);
+                    stack.Repeat = repeat;
+                    break;
+                }
+                case RibbonId.RunUtilityCycle:
+                {
+                    var cycles = Features.Utilities.Manager.ActiveCycles.Items;
+                    if (command.Index is not int i || i < 0 || i >= cycles.Count)
+                        throw new UnexpectedException($"Command {command} is not available");
+                    Run(cycles[i].Next(), undo);
+                    break;
+                }
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }

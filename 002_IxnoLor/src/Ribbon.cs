@@ -98,5 +98,14 @@ namespace IxnoLor
         public string GetSupertip(IRibbonControl control) => Texts[new Command(control.Id).Id].Description;
 
         public Image GetImage(IRibbonControl control) => App.GetDpiScaledImage(new Command(control.Id).Id.ToString(), 32);
+
+        /// <summary>
+        /// The content of a dynamic menu: the utilities menu's
+        /// </summary>
+        public string GetContent(IRibbonControl control) => new Command(control.Id).Id switch
+        {
+            RibbonId.UtilitiesMenu => Features.Utilities.Manager.GetMenu(),
+            _ => throw new UnexpectedException($"Control {control.Id} has no content")
+        };
     }
 }

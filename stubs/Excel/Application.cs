@@ -206,6 +206,13 @@ namespace ExcelStandIn
         public X.WorksheetFunction WorksheetFunction => new WorksheetFunction();
         public O.LanguageSettings LanguageSettings => new LanguageSettings();
 
+        /// <summary>The range last copied without a destination (Range.Copy), which PasteSpecial pastes.</summary>
+        internal Range CopiedRange;
+
+        /// <summary>The active window's active cell: the one last activated inside the selection, else the
+        /// selection's first cell.</summary>
+        public X.Range ActiveCell => _active?.Window.ActiveCell;
+
         /// <summary>There is no keyboard to send keys to.</summary>
         public void SendKeys(object Keys, object Wait = null) { }
 

@@ -553,6 +553,64 @@ namespace ExcelStandIn
                         for (int c = a.C1; c <= a.C2; c++) yield return Cell(r, c);
         }
 
+        // ---- active cell, copy and paste ----
+
+        /// <summary>A cell inside the selection becomes the active cell; any other range is selected, its first
+        /// cell active.</summary>
+        public object Activate()
+        {
+            var window = Sheet.Book.Window;
+            var selection = (Range)window.RangeSelection;
+            if (!(window.Active == Sheet && selection.Sheet == Sheet && selection.AreaList.Any(a => a.Contains(First.R1, First.C1))))
+                Select();
+            window.ActiveCells[Sheet] = Cell(First.R1, First.C1);
+            return true;
+        }
+
+        /// <summary>Without Destination, the range is copied as Excel copies it: marked as the copied range and put
+        /// on the clipboard as text and as Excel's DDE "Link" format (application, workbook and sheet, R1C1
+        /// address). With Destination, contents and formats are copied there, formulas moved along.</summary>
+        public object Copy(object Destination = null)
+        {
+            if (!Xl.IsMissing(Destination))
+            {
+                var to = Destination as Range ?? throw Xl.Error("Copy method of Range class failed");
+                var a = First;
+                S.Range(a.R1, a.C1, a.R2, a.C2).CopyTo(to.S.Cell(to.First.R1, to.First.C1));
+                return true;
+            }
+            if (AreaList.Length > 1) throw Xl.Error("This action won't work on multiple selections.");
+            Sheet.Book.App.CopiedRange = this;
+            string book = Sheet.Book.FullName;
+            string folder = System.IO.Path.IsPathRooted(book) ? System.IO.Path.GetDirectoryName(book) + System.IO.Path.DirectorySeparatorChar : "";
+            string link = "Excel\0" + folder + "[" + Sheet.Book.Name + "]" + Sheet.Name + "\0" + get_Address(true, true, X.XlReferenceStyle.xlR1C1) + "\0\0";
+            var text = string.Join("\r\n", Enumerable.Range(First.R1, First.Rows).Select(r =>
+                string.Join("\t", Enumerable.Range(First.C1, First.Cols).Select(c => S.Cell(r, c).GetFormattedString())))) + "\r\n";
+            var data = new System.Windows.Forms.DataObject();
+            data.SetData("Link", new System.IO.MemoryStream(System.Text.Encoding.Default.GetBytes(link)));
+            data.SetText(text);
+            System.Windows.Forms.Clipboard.SetDataObject(data, false);
+            return true;
+        }
+
+        /// <summary>Pastes the copied range's formats (xlPasteFormats): filling each area that holds the copied
+        /// block a whole number of times, else once at the area's top-left corner.</summary>
+        public object PasteSpecial(X.XlPasteType Paste = X.XlPasteType.xlPasteAll)
+        {
+            var from = Sheet.Book.App.CopiedRange ?? throw Xl.Error("PasteSpecial method of Range class failed");
+            if (Paste != X.XlPasteType.xlPasteFormats) throw Xl.Error("PasteSpecial method of Range class failed");
+            var src = from.First;
+            foreach (var a in AreaList)
+            {
+                bool fill = a.Rows % src.Rows == 0 && a.Cols % src.Cols == 0;
+                int rows = fill ? a.Rows : src.Rows, cols = fill ? a.Cols : src.Cols;
+                for (int r = 0; r < rows; r++)
+                    for (int c = 0; c < cols; c++)
+                        S.Cell(a.R1 + r, a.C1 + c).Style = from.S.Cell(src.R1 + r % src.Rows, src.C1 + c % src.Cols).Style;
+            }
+            return true;
+        }
+
         /// <summary>Two range objects are the same range when they cover the same areas of the same sheet.</summary>
         public override bool Equals(object obj) => obj is Range r && r.Sheet == Sheet && r.AreaList.SequenceEqual(AreaList);
         public override int GetHashCode() => Sheet.GetHashCode() * 31 + First.GetHashCode();

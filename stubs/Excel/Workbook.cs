@@ -287,6 +287,21 @@ namespace ExcelStandIn
             get => S.SheetView.TopLeftCellAddress?.ColumnNumber > 0 ? S.SheetView.TopLeftCellAddress.ColumnNumber : 1;
             set => S.SheetView.TopLeftCellAddress = S.Cell(ScrollRow, value).Address;
         }
+
+        /// <summary>The cell Range.Activate made active, per sheet; it counts while it is inside the selection.</summary>
+        internal readonly Dictionary<Worksheet, Range> ActiveCells = new Dictionary<Worksheet, Range>();
+
+        internal X.Range ActiveCell
+        {
+            get
+            {
+                var selection = (Range)RangeSelection;
+                if (ActiveCells.TryGetValue(Active, out var cell) && selection.AreaList.Any(a => a.Contains(cell.Row, cell.Column)))
+                    return cell;
+                var first = selection.AreaList[0];
+                return new Range(selection.Sheet, new Area(first.R1, first.C1, first.R1, first.C1));
+            }
+        }
     }
 
     public sealed class Panes : X.Panes

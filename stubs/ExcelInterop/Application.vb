@@ -54,6 +54,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Version As String
         ReadOnly Property Workbooks As Workbooks
         ReadOnly Property WorksheetFunction As WorksheetFunction
+        ReadOnly Property ActiveCell As Range
     End Interface
 
     <Guid("000208D4-0000-0000-C000-000000000046")>

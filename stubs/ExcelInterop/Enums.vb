@@ -95,6 +95,10 @@ Namespace Microsoft.Office.Interop.Excel
 
     Public Enum XlHAlign
         xlHAlignGeneral = 1
+        xlHAlignCenterAcrossSelection = 7
+        xlHAlignCenter = -4108
+        xlHAlignLeft = -4131
+        xlHAlignRight = -4152
     End Enum
 
     Public Enum XlLineStyle
@@ -128,6 +132,11 @@ Namespace Microsoft.Office.Interop.Excel
 
     Public Enum XlWindowView
         xlNormalView = 1
+    End Enum
+
+    Public Enum XlPasteType
+        xlPasteAll = -4104
+        xlPasteFormats = -4122
     End Enum
 
 End Namespace

@@ -64,6 +64,9 @@ Namespace Microsoft.Office.Interop.Excel
         <Dynamic> Property VerticalAlignment As <Dynamic> Object
         ReadOnly Property Worksheet As Worksheet
         <Dynamic> Property WrapText As <Dynamic> Object
+        Function Activate() As <Dynamic> Object
+        Function Copy(Optional Destination As Object = Nothing) As <Dynamic> Object
+        Function PasteSpecial(Optional Paste As XlPasteType = XlPasteType.xlPasteAll) As <Dynamic> Object
     End Interface
 
     <Guid("00020860-0000-0000-C000-000000000046")>

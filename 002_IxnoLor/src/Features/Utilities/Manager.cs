@@ -174,8 +174,8 @@ namespace IxnoLor.Features.Utilities {
                     else
                         shortcuts.Add(new Shortcut(
                                 command: new Command(RibbonId.UtilityCommand, u.IndexInActiveList),
-                                description: u.Label,
-                                descriptionCategory: "utility") {
+                                label: u.Label,
+                                type: "utility") {
                             Keys = u.Keys
                         });
                 }
@@ -186,8 +186,8 @@ namespace IxnoLor.Features.Utilities {
                 var cycle = cycles.Items[i];
                 shortcuts.Add(new Shortcut(
                         command: new Command(RibbonId.RunUtilityCycle, i),
-                        description: $"{(ExcelKeys)cycle.Tag} cycle",
-                        descriptionCategory: "utility cycle") {
+                        label: $"{(ExcelKeys)cycle.Tag} cycle",
+                        type: "utility cycle") {
                     Keys = (ExcelKeys)cycle.Tag
                 });
 
@@ -256,9 +256,9 @@ namespace IxnoLor.Features.Utilities {
             // leaves the active list, shortcuts and cycles unchanged.
             if (!ShortcutManager.TrySetupGroup(
                     group: ShortcutGroup.Utility,
-                    newShortcuts: newShortcuts,
-                    oldShortcuts: ActiveShortcuts,
-                    featureName: "Utility manager",
+                    newList: newShortcuts,
+                    originalList: ActiveShortcuts,
+                    context: "Utility manager",
                     error: out var error)) {
 
                 throw new MessageException(error);

@@ -457,7 +457,7 @@ namespace IxnoLor.Features.Utilities
         {
             if (_methodInfo == null)
                 throw new MessageException("Invalid or obsolete utility: " + Name + ". Please delete it via Excel Ribbon > Lormevia > Utilities > Setup...");
-            if (!Explorer.Licensing.Manager.LicenceOrNag(NagOption.Regular, 1))
+            if (!Licensing.Manager.LicenceOrNag(NagOption.Regular, 1))
                 return;
 
             log.Info($"Running utility: {Label}{(Suffix?.StartsWith("[") == true ? " (" + Name + ")" : "")}");
