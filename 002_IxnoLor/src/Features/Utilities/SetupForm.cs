@@ -26,7 +26,7 @@ namespace IxnoLor.Features.Utilities
         private bool _showing;
 
         private readonly ListBox listUtilities = new ListBox { Name = "listUtilities", IntegralHeight = false };
-        private readonly Button buttonAdd = new Button { Name = "buttonAdd", Text = "&Add..." };
+        private readonly MenuButton buttonAdd = new MenuButton { Name = "buttonAdd", Text = "&Add" };
         private readonly ContextMenuStrip menuAdd = new ContextMenuStrip { Name = "menuAdd" };
         private readonly Button buttonRemove = new Button { Name = "buttonRemove", Text = "&Remove" };
         private readonly Button buttonDuplicate = new Button { Name = "buttonDuplicate", Text = "Du&plicate" };
@@ -92,6 +92,7 @@ namespace IxnoLor.Features.Utilities
                 panelParams, labelError, buttonOK, buttonCancel });
 
             _keys = new ExcelKeysInputPair(comboModifiers, comboKey);
+            buttonAdd.Menu = menuAdd;
 
             foreach (var id in Manager.GetAllUtilityIds())
             {
@@ -106,7 +107,6 @@ namespace IxnoLor.Features.Utilities
                 if (!_showing)
                     ErrorHandler.EntryPoint(ShowSelected);
             };
-            buttonAdd.Click += (s, e) => menuAdd.Show(buttonAdd, new Point(0, buttonAdd.Height));
             buttonRemove.Click += (s, e) => ErrorHandler.EntryPoint(RemoveSelected);
             buttonDuplicate.Click += (s, e) => ErrorHandler.EntryPoint(DuplicateSelected);
             buttonUp.Click += (s, e) => ErrorHandler.EntryPoint(() => MoveSelected(-1));
@@ -152,22 +152,23 @@ namespace IxnoLor.Features.Utilities
             }
         }
 
-        private void RefreshSelected()
+        /// <summary>
+        /// Shows the utility's new text in the list, and its error.
+        /// </summary>
+        private void RefreshItem(Utility u)
         {
-            int i = listUtilities.SelectedIndex;
-            if (i >= 0)
+            int i = _list.IndexOf(u);
+            _showing = true;
+            try
             {
-                _showing = true;
-                try
-                {
-                    listUtilities.Items[i] = listUtilities.Items[i];
-                }
-                finally
-                {
-                    _showing = false;
-                }
+                listUtilities.Items[i] = u;
+                listUtilities.SelectedIndex = i;
             }
-            labelError.Text = Selected?.Error ?? "";
+            finally
+            {
+                _showing = false;
+            }
+            labelError.Text = u.Error;
         }
 
         /// <summary>
@@ -193,7 +194,7 @@ namespace IxnoLor.Features.Utilities
                 {
                     _showing = false;
                 }
-                RefreshSelected();
+                RefreshItem(u);
             });
         }
 
