@@ -254,6 +254,14 @@ namespace ExcelHost
                         int bgr = Convert.ToInt32(color);
                         view.Style.BackColor = Color.FromArgb(bgr & 0xFF, (bgr >> 8) & 0xFF, (bgr >> 16) & 0xFF);
                     }
+                    // Left, centred (also across the selection) and right aligned text, as the cell's format has it
+                    object alignment = cell.HorizontalAlignment;
+                    switch (Convert.ToInt32(alignment ?? 1))
+                    {
+                        case -4131: view.Style.Alignment = DataGridViewContentAlignment.MiddleLeft; break;
+                        case -4108: case 7: view.Style.Alignment = DataGridViewContentAlignment.MiddleCenter; break;
+                        case -4152: view.Style.Alignment = DataGridViewContentAlignment.MiddleRight; break;
+                    }
                 }
         }
 

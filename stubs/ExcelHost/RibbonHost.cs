@@ -188,11 +188,31 @@ namespace ExcelHost
         public void Press(string id)
         {
             if (!_controls.TryGetValue(id, out var c) || !(c.Control is Button))
-                throw new ArgumentException($"The ribbon has no button or menu '{id}'");
+            {
+                PressInMenu(id);
+                return;
+            }
             if (!c.Control.Enabled)
                 log.Warn($"Ribbon: {id} is disabled");
             else
                 Click(c.Xml, c.Control);
+        }
+
+        /// <summary>Presses a button inside a menu, a dynamic menu's content asked for as Excel asks when it opens.</summary>
+        private void PressInMenu(string id)
+        {
+            foreach (var (xml, _) in _controls.Values.Where(c => IsMenu(c.Xml)).ToList())
+            {
+                var menu = xml.Name.LocalName == "dynamicMenu" && TryCall(xml, "getContent", new RibbonControl((string)xml.Attribute("id"))) is string content
+                    ? XDocument.Parse(content).Root : xml;
+                var button = menu.Descendants().FirstOrDefault(e => e.Name.LocalName == "button" && (string)e.Attribute("id") == id);
+                if (button == null) continue;
+                log.Info($"Ribbon: {id} pressed");
+                TryCall(button, "onAction", new RibbonControl(id));
+                _afterAction();
+                return;
+            }
+            throw new ArgumentException($"The ribbon has no button or menu '{id}'");
         }
 
         // ---- IRibbonUI: the add-in may call these from any thread
