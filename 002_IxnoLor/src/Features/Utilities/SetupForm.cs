@@ -25,7 +25,7 @@ namespace IxnoLor.Features.Utilities
         private Color[] _customColors = new Color[0];
         private bool _showing;
 
-        private readonly ListBox listUtilities = new ListBox { Name = "listUtilities", IntegralHeight = false };
+        private readonly ListBox listUtilities = new ListBox { Name = "listUtilities", IntegralHeight = false, FormattingEnabled = true };
         private readonly MenuButton buttonAdd = new MenuButton { Name = "buttonAdd", Text = "&Add" };
         private readonly ContextMenuStrip menuAdd = new ContextMenuStrip { Name = "menuAdd" };
         private readonly Button buttonRemove = new Button { Name = "buttonRemove", Text = "&Remove" };
@@ -38,7 +38,7 @@ namespace IxnoLor.Features.Utilities
         private readonly ComboBox comboModifiers = new ComboBox { Name = "comboModifiers" };
         private readonly ComboBox comboKey = new ComboBox { Name = "comboKey" };
         private readonly CheckBox checkHidden = new CheckBox { Name = "checkHidden", Text = "&Hidden from the menu", AutoSize = true };
-        private readonly TableLayoutPanel panelParams = new TableLayoutPanel { Name = "panelParams", ColumnCount = 2, AutoScroll = true };
+        private readonly Panel panelParams = new Panel { Name = "panelParams", AutoScroll = true };
         private readonly Label labelError = new Label { Name = "labelError", AutoSize = false, ForeColor = Color.Red };
         private readonly Button buttonOK = new Button { Name = "buttonOK", Text = "OK" };
         private readonly Button buttonCancel = new Button { Name = "buttonCancel", Text = "Cancel", DialogResult = DialogResult.Cancel };
@@ -81,8 +81,6 @@ namespace IxnoLor.Features.Utilities
             comboKey.SetBounds(516, 115, 112, 23);
             checkHidden.Location = new Point(360, 145);
             panelParams.SetBounds(276, 172, 352, 150);
-            panelParams.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
-            panelParams.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             labelError.SetBounds(276, 326, 352, 46);
             buttonOK.SetBounds(472, 384, 75, 25);
             buttonCancel.SetBounds(553, 384, 75, 25);
@@ -236,8 +234,6 @@ namespace IxnoLor.Features.Utilities
                 foreach (Control c in panelParams.Controls.Cast<Control>().ToList())
                     c.Dispose();
                 panelParams.Controls.Clear();
-                panelParams.RowStyles.Clear();
-                panelParams.RowCount = 0;
 
                 bool editable = u != null && !u.IsSeparator;
                 textSuffix.Enabled = editable;
@@ -271,7 +267,7 @@ namespace IxnoLor.Features.Utilities
         /// </summary>
         private void AddParamControl(Utility.Param param)
         {
-            Control label = new Label { Text = param.Label + ":", AutoSize = true, Anchor = AnchorStyles.Left };
+            Control label = new Label { Text = param.Label + ":", AutoSize = true };
             Control editor;
             switch (param)
             {
@@ -314,10 +310,11 @@ namespace IxnoLor.Features.Utilities
                 tips.SetToolTip(label, param.SuperTip);
                 tips.SetToolTip(editor, param.SuperTip);
             }
-            panelParams.RowCount++;
-            panelParams.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            panelParams.Controls.Add(label, 0, panelParams.RowCount - 1);
-            panelParams.Controls.Add(editor, 1, panelParams.RowCount - 1);
+            int top = panelParams.Controls.Count / 2 * 30;
+            label.Location = new Point(0, top + 4);
+            editor.Location = new Point(84, top);
+            panelParams.Controls.Add(label);
+            panelParams.Controls.Add(editor);
         }
 
         private void Insert(int index, Utility u)
