@@ -80,6 +80,14 @@ namespace ExcelHost
             // The user's selection, by mouse or keyboard, is the stand-in's (the grid's own changes are not)
             _grid.MouseUp += (s, e) => SelectFromGrid();
             _grid.KeyUp += (s, e) => SelectFromGrid();
+            // Ctrl+C copies the selection, as in Excel
+            _grid.KeyDown += (s, e) =>
+            {
+                if (e.KeyData != (Keys.Control | Keys.C)) return;
+                e.Handled = true;
+                try { ((X.Range)_excel.Selection).Copy(); }
+                catch (Exception ex) { Report("Copy", ex); }
+            };
             Activated += (s, e) => RefreshSheet(); // modeless add-in windows may have changed cells
             Shown += (s, e) =>
             {
