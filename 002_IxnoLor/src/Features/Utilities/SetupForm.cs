@@ -71,7 +71,7 @@ namespace IxnoLor.Features.Utilities
             buttonDown.SetBounds(140, y + 30, 122, 25);
 
             var labelSuffix = new Label { Text = "&Suffix:", AutoSize = true };
-            var labelKeys = new Label { Text = "S&hortcut:", AutoSize = true };
+            var labelKeys = new Label { Text = "Shor&tcut:", AutoSize = true };
             labelName.SetBounds(276, 12, 352, 20);
             labelDescription.SetBounds(276, 34, 352, 44);
             labelSuffix.Location = new Point(276, 88);
