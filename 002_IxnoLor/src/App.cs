@@ -146,7 +146,7 @@ namespace IxnoLor
                     Manager.ActivateOrShowDetails();
                     break;
                 case RibbonId.ExplorePrecedentsButton:
-                    Features.Formulas.Manager.ExploreCells(Features.Formulas.LaunchType.Precedents, null);
+                    Features.Formulas.Manager.ExploreCells(Features.Formulas.LaunchType.Precedents, form);
                     break;
                 case RibbonId.ExplorerOptionsButton:
                     Features.Formulas.ExplorerOptions.ShowForm();
@@ -160,6 +160,24 @@ namespace IxnoLor
                 case RibbonId.RemoveAlignmentButton:
                     Features.Comparison.Manager.RemoveAlignmentRows();
                     break;
+                case RibbonId.SetupUtilities:
+                    Features.Utilities.Manager.ShowSetupForm();
+                    break;
+                case RibbonId.UtilityCommand:
+                {
+                    var stack = undo ?? Undo;
+                    Features.Utilities.Manager.RunUtility(command.Index ?? -1, stack, out var repeat);
+                    stack.Repeat = repeat;
+                    break;
+                }
+                case RibbonId.RunUtilityCycle:
+                {
+                    var cycles = Features.Utilities.Manager.ActiveCycles.Items;
+                    if (command.Index is not int i || i < 0 || i >= cycles.Count)
+                        throw new UnexpectedException($"Command {command} is not available");
+                    Run(cycles[i].Next(), undo);
+                    break;
+                }
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }

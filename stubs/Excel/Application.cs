@@ -30,13 +30,6 @@ namespace ExcelStandIn
         public object ActiveSheet => _active?.Window.Active;
         public object Selection => _active?.Window.RangeSelection;
 
-        /// <summary>The active cell: the one activated in the selection, else the selection's first cell.</summary>
-        public X.Range ActiveCell => _active == null ? null
-            : _active.Window.ActiveCells.TryGetValue(_active.Window.Active, out var cell) ? cell : (X.Range)_active.Window.RangeSelection.Cells[1, 1];
-
-        /// <summary>The range marked by Range.Copy(), as Excel's marching ants mark it.</summary>
-        internal Range CopiedRange;
-
         /// <summary>Excel's key table: key code (^ % + {NAME}) to the macro it runs.</summary>
         internal readonly Dictionary<string, string> KeyTable = new Dictionary<string, string>();
 
@@ -226,6 +219,13 @@ namespace ExcelStandIn
         public X.AutoCorrect AutoCorrect => _autoCorrect;
         public X.WorksheetFunction WorksheetFunction => new WorksheetFunction();
         public O.LanguageSettings LanguageSettings => new LanguageSettings();
+
+        /// <summary>The range last copied without a destination (Range.Copy), which PasteSpecial pastes.</summary>
+        internal Range CopiedRange;
+
+        /// <summary>The active window's active cell: the one last activated inside the selection, else the
+        /// selection's first cell.</summary>
+        public X.Range ActiveCell => _active?.Window.ActiveCell;
 
         /// <summary>There is no keyboard to send keys to.</summary>
         public void SendKeys(object Keys, object Wait = null) { }

@@ -208,7 +208,6 @@ namespace ExcelStandIn
         internal Worksheet Active;
         internal List<Worksheet> Selected;
         internal readonly Dictionary<Worksheet, Range> Selections = new Dictionary<Worksheet, Range>();
-        internal readonly Dictionary<Worksheet, Range> ActiveCells = new Dictionary<Worksheet, Range>();
         internal int ActivePaneIndex = 1;
 
         internal Window(Workbook book, Worksheet active)
@@ -292,6 +291,21 @@ namespace ExcelStandIn
         {
             get => S.SheetView.TopLeftCellAddress?.ColumnNumber > 0 ? S.SheetView.TopLeftCellAddress.ColumnNumber : 1;
             set => S.SheetView.TopLeftCellAddress = S.Cell(ScrollRow, value).Address;
+        }
+
+        /// <summary>The cell Range.Activate made active, per sheet; it counts while it is inside the selection.</summary>
+        internal readonly Dictionary<Worksheet, Range> ActiveCells = new Dictionary<Worksheet, Range>();
+
+        internal X.Range ActiveCell
+        {
+            get
+            {
+                var selection = (Range)RangeSelection;
+                if (ActiveCells.TryGetValue(Active, out var cell) && selection.AreaList.Any(a => a.Contains(cell.Row, cell.Column)))
+                    return cell;
+                var first = selection.AreaList[0];
+                return new Range(selection.Sheet, new Area(first.R1, first.C1, first.R1, first.C1));
+            }
         }
     }
 

@@ -80,6 +80,14 @@ namespace ExcelHost
             // The user's selection, by mouse or keyboard, is the stand-in's (the grid's own changes are not)
             _grid.MouseUp += (s, e) => SelectFromGrid();
             _grid.KeyUp += (s, e) => SelectFromGrid();
+            // Ctrl+C copies the selection, as in Excel
+            _grid.KeyDown += (s, e) =>
+            {
+                if (e.KeyData != (Keys.Control | Keys.C)) return;
+                e.Handled = true;
+                try { ((X.Range)_excel.Selection).Copy(); }
+                catch (Exception ex) { Report("Copy", ex); }
+            };
             Activated += (s, e) => RefreshSheet(); // modeless add-in windows may have changed cells
             Shown += (s, e) =>
             {
@@ -268,6 +276,14 @@ namespace ExcelHost
                     {
                         int bgr = Convert.ToInt32(fontColor);
                         view.Style.ForeColor = Color.FromArgb(bgr & 0xFF, (bgr >> 8) & 0xFF, (bgr >> 16) & 0xFF);
+                    }
+                    // Left, centred (also across the selection) and right aligned text, as the cell's format has it
+                    object alignment = cell.HorizontalAlignment;
+                    switch (Convert.ToInt32(alignment ?? 1))
+                    {
+                        case -4131: view.Style.Alignment = DataGridViewContentAlignment.MiddleLeft; break;
+                        case -4108: case 7: view.Style.Alignment = DataGridViewContentAlignment.MiddleCenter; break;
+                        case -4152: view.Style.Alignment = DataGridViewContentAlignment.MiddleRight; break;
                     }
                 }
         }

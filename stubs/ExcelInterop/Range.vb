@@ -71,6 +71,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Rows As Range
         ReadOnly Property Columns As Range
         ReadOnly Property FormatConditions As FormatConditions
+        Function PasteSpecial(Optional Paste As XlPasteType = XlPasteType.xlPasteAll) As <Dynamic> Object
     End Interface
 
     <Guid("00020860-0000-0000-C000-000000000046")>
