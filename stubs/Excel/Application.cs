@@ -15,7 +15,7 @@ using O = Microsoft.Office.Core;
 
 namespace ExcelStandIn
 {
-    public sealed class Application : X.Application
+    public sealed partial class Application : X.Application
     {
         internal readonly List<Workbook> Books = new List<Workbook>();
         private Workbook _active;
@@ -35,6 +35,7 @@ namespace ExcelStandIn
         internal void Close(Workbook book)
         {
             Books.Remove(book);
+            AddIns.Remove(book);
             if (_active == book) _active = Books.LastOrDefault();
         }
 
@@ -49,6 +50,7 @@ namespace ExcelStandIn
         internal Workbook OpenWorkbook(string path)
         {
             path = Path.GetFullPath(path);
+            if (IsAddInFile(path)) return OpenAddIn(path);
             var open = Books.FirstOrDefault(b => string.Equals(b.FullName, path, StringComparison.OrdinalIgnoreCase));
             if (open != null) { _active = open; return open; }
             return Add(new Workbook(this, new XLWorkbook(path), Path.GetFileName(path), path));

@@ -99,6 +99,12 @@ namespace ExcelStandIn
             App.Close(this);
             W.Dispose();
         }
+
+        /// <summary>The folder of the workbook's file; "" before it is saved.</summary>
+        string X.Workbook.Path => Path.IsPathRooted(FullName) ? Path.GetDirectoryName(FullName) : "";
+
+        /// <summary>The macros of the workbook's VBA project, by name: only an add-in workbook stood in for has any.</summary>
+        internal IReadOnlyDictionary<string, Func<object[], object>> Macros { get; set; } = new Dictionary<string, Func<object[], object>>();
     }
 
     public sealed class Workbooks : X.Workbooks
@@ -106,13 +112,14 @@ namespace ExcelStandIn
         private readonly Application _app;
         internal Workbooks(Application app) { _app = app; }
 
+        /// <summary>By name, add-in workbooks included, or by 1-based position among the others, as Excel has it.</summary>
         public X.Workbook this[object Index] =>
-            (Index is string name ? _app.Books.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase))
+            (Index is string name ? _app.Books.Concat(_app.AddIns).FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase))
                 : _app.Books.ElementAtOrDefault(Convert.ToInt32(Index) - 1)) ?? throw Xl.BadIndex();
 
         public int Count => _app.Books.Count;
         public X.Workbook Add(object Template = null) => _app.NewWorkbook();
-        public Workbook Open(string Filename) => _app.OpenWorkbook(Filename);
+        public X.Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null) => _app.OpenWorkbook(Filename);
         public IEnumerator GetEnumerator() => _app.Books.ToList().GetEnumerator();
     }
 

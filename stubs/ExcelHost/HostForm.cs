@@ -1,7 +1,8 @@
 // Stand-in for Excel's program window: it creates the Excel stand-in's Application, loads the add-in class by
 // its ProgId from IxnoLor.dll and connects it as Excel does (OnConnection, GetCustomUI, onLoad,
 // OnStartupComplete; OnBeginShutdown and OnDisconnection on close), then opens the command line's workbooks.
-// It shows the ribbon, a name box, a sheet selector, Save, and the active sheet as a grid.
+// It shows the ribbon, a name box, a sheet selector, Save, and the active sheet as a grid. A key pressed in the
+// window that Application.OnKey has given a macro runs that macro.
 
 using System;
 using System.Drawing;
@@ -152,6 +153,31 @@ namespace ExcelHost
                 catch (Exception e) { Report($"Pressing {id}", e); }
                 RefreshSheet();
             }
+            foreach (string code in _options.Keys)
+            {
+                try
+                {
+                    log.Info($"Key {code} sent");
+                    if (!SendKey(ExcelStandIn.Application.KeyOf(code))) log.Info($"Key {code}: no macro, Excel's own");
+                }
+                catch (Exception e) { Report($"Key {code}", e); }
+            }
+        }
+
+        /// <summary>Excel's keys: a key that OnKey gave a macro runs it, before any control of the window sees it.</summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData) => SendKey(keyData) || base.ProcessCmdKey(ref msg, keyData);
+
+        private bool SendKey(Keys keyData)
+        {
+            bool handled;
+            try { handled = _excel.RunKey(keyData); }
+            catch (Exception e)
+            {
+                Report($"The macro of key {keyData}", e);
+                handled = true;
+            }
+            if (handled) RefreshSheet();
+            return handled;
         }
 
         /// <summary>Selects a reference (Sheet1!B2:C4, B2:C4, a name) as the name box does, activating its sheet.</summary>

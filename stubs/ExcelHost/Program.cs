@@ -1,7 +1,9 @@
 // Stand-in for Excel's program (the host): reads the command line, starts log4net on the console and shows
 // the main window, which loads the add-in as Excel would.
 //
-//   ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]...
+//   ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]... [--key <code>]...
+//
+// --key sends a key to Excel's window, after the presses, as Excel's key code (^q, ^+{F2}, ^{BACKSPACE}).
 
 using System;
 using System.Collections.Generic;
@@ -16,6 +18,7 @@ namespace ExcelHost
         public readonly List<string> Workbooks = new List<string>();
         public string Select;
         public readonly List<string> Presses = new List<string>();
+        public readonly List<string> Keys = new List<string>();
     }
 
     internal static class Program
@@ -29,14 +32,15 @@ namespace ExcelHost
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
-                if ((arg == "--select" || arg == "--press") && i + 1 < args.Length)
+                if ((arg == "--select" || arg == "--press" || arg == "--key") && i + 1 < args.Length)
                 {
                     if (arg == "--select") options.Select = args[++i];
+                    else if (arg == "--key") options.Keys.Add(args[++i]);
                     else options.Presses.Add(args[++i]);
                 }
                 else if (arg.StartsWith("--"))
                 {
-                    Console.Error.WriteLine("Usage: ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]...");
+                    Console.Error.WriteLine("Usage: ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]... [--key <code>]...");
                     return 2;
                 }
                 else options.Workbooks.Add(arg);

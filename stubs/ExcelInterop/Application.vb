@@ -35,7 +35,19 @@ Namespace Microsoft.Office.Interop.Excel
                            Optional Arg27 As Object = Nothing, Optional Arg28 As Object = Nothing, Optional Arg29 As Object = Nothing,
                            Optional Arg30 As Object = Nothing) As Range
         ReadOnly Property LanguageSettings As LanguageSettings
+        Sub OnKey(Key As String, Optional Procedure As Object = Nothing)
         Property ReferenceStyle As XlReferenceStyle
+        Function Run(Optional Macro As Object = Nothing,
+                         Optional Arg1 As Object = Nothing, Optional Arg2 As Object = Nothing, Optional Arg3 As Object = Nothing,
+                         Optional Arg4 As Object = Nothing, Optional Arg5 As Object = Nothing, Optional Arg6 As Object = Nothing,
+                         Optional Arg7 As Object = Nothing, Optional Arg8 As Object = Nothing, Optional Arg9 As Object = Nothing,
+                         Optional Arg10 As Object = Nothing, Optional Arg11 As Object = Nothing, Optional Arg12 As Object = Nothing,
+                         Optional Arg13 As Object = Nothing, Optional Arg14 As Object = Nothing, Optional Arg15 As Object = Nothing,
+                         Optional Arg16 As Object = Nothing, Optional Arg17 As Object = Nothing, Optional Arg18 As Object = Nothing,
+                         Optional Arg19 As Object = Nothing, Optional Arg20 As Object = Nothing, Optional Arg21 As Object = Nothing,
+                         Optional Arg22 As Object = Nothing, Optional Arg23 As Object = Nothing, Optional Arg24 As Object = Nothing,
+                         Optional Arg25 As Object = Nothing, Optional Arg26 As Object = Nothing, Optional Arg27 As Object = Nothing,
+                         Optional Arg28 As Object = Nothing, Optional Arg29 As Object = Nothing, Optional Arg30 As Object = Nothing) As <Dynamic> Object
         Property ScreenUpdating As Boolean
         <Dynamic> ReadOnly Property Selection As <Dynamic> Object
         Sub SendKeys(Keys As Object, Optional Wait As Object = Nothing)

@@ -12,12 +12,15 @@ Namespace Microsoft.Office.Interop.Excel
         Inherits IEnumerable
         Default ReadOnly Property _Default(Index As Object) As Workbook
         Function Add(Optional Template As Object = Nothing) As Workbook
+        Function Open(Filename As String, Optional UpdateLinks As Object = Nothing, Optional [ReadOnly] As Object = Nothing) As Workbook
     End Interface
 
     Public Interface Workbook
+        Sub Close(Optional SaveChanges As Object = Nothing)
         ReadOnly Property CustomXMLParts As CustomXMLParts
         ReadOnly Property Name As String
         ReadOnly Property Names As Names
+        ReadOnly Property Path As String
         ReadOnly Property Sheets As Sheets
         ReadOnly Property Windows As Windows
         ReadOnly Property Worksheets As Sheets
