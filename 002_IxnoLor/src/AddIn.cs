@@ -46,6 +46,17 @@ namespace IxnoLor
 
             Licence.CheckActivation();
             App.BackgroundTaskQueue.QueueBackgroundWork(Manager.BackgroundCheck);
+
+            // Excel's keys run the companion workbook's macro, which calls this object back: the
+            // workbook is opened and linked before the shortcuts are registered.
+            ErrorHandler.EntryPoint(() =>
+            {
+                var addin = VbaAddin.Open(true);
+                App.Excel.CheckDynamicArraySupport(addin);
+                App.Excel.UserLocale.FinishConstruction(addin, false);
+                if (!ShortcutManager.SetupAll("Startup", out var error))
+                    throw new MessageException(error);
+            });
         }
 
         public void OnDisconnection(ext_DisconnectMode removeMode, ref Array custom)

@@ -99,6 +99,9 @@ namespace IxnoLor
                 case RibbonId.LicenceButton:
                     Manager.ActivateOrShowDetails();
                     break;
+                case RibbonId.Shortcuts:
+                    ShortcutManager.ShowSetupForm();
+                    break;
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }

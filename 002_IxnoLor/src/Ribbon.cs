@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using IxnoLor.Licensing;
@@ -33,6 +34,7 @@ namespace IxnoLor
         RunUtilityCycle,
         LicenceButton,
         AboutButton,
+        Shortcuts,
     }
 
     /// <summary>
@@ -60,6 +62,7 @@ namespace IxnoLor
             [RibbonId.SetupUtilities] = ("Set Up Utilities...", "Set Up Utilities", "Choose the utilities of this menu and their shortcuts."),
             [RibbonId.LicenceButton] = ("License", "License", "Activate IxnoLor or see the licence details."),
             [RibbonId.AboutButton] = ("About", "About IxnoLor", "Version and contact information."),
+            [RibbonId.Shortcuts] = ("Shortcuts", "Keyboard Shortcuts", "Choose the keys of the main commands."),
         };
 
         private IRibbonUI _ui;
@@ -93,10 +96,25 @@ namespace IxnoLor
 
         public string GetLabel(IRibbonControl control) => GetLabel(new Command(control.Id).Id);
 
-        public string GetScreentip(IRibbonControl control) => GetName(new Command(control.Id).Id);
+        /// <summary>
+        /// The button's name, with its keys when it is a main command whose shortcut is set.
+        /// </summary>
+        public string GetScreentip(IRibbonControl control)
+        {
+            var id = new Command(control.Id).Id;
+            string keys = ShortcutManager.MainList.Any(s => s.Id == id) ? ShortcutManager.MainShortcutText(id) : "";
+            return GetName(id) + (keys == "" ? "" : $" ({keys})");
+        }
 
         public string GetSupertip(IRibbonControl control) => Texts[new Command(control.Id).Id].Description;
 
         public Image GetImage(IRibbonControl control) => App.GetDpiScaledImage(new Command(control.Id).Id.ToString(), 32);
+
+        // ---- called by the companion workbook's macro, which Excel runs for a key set with OnKey
+
+        public void RunCommand(string command)
+        {
+            ErrorHandler.EntryPoint(() => App.Run(new Command(command)));
+        }
     }
 }
