@@ -102,6 +102,9 @@ namespace IxnoLor
                 case RibbonId.Shortcuts:
                     ShortcutManager.ShowSetupForm();
                     break;
+                case RibbonId.LormeviaTab:
+                    // The tab's key is its key tip in Excel's ribbon; pressed in a window it does nothing.
+                    break;
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }
