@@ -178,6 +178,9 @@ namespace IxnoLor
                     Run(cycles[i].Next(), undo);
                     break;
                 }
+                case RibbonId.Shortcuts:
+                    ShortcutManager.ShowSetupForm();
+                    break;
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }
