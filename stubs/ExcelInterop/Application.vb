@@ -56,7 +56,6 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Version As String
         ReadOnly Property Workbooks As Workbooks
         ReadOnly Property WorksheetFunction As WorksheetFunction
-        ReadOnly Property ActiveCell As Range
         <Dynamic> Property StatusBar As <Dynamic> Object
         Function Evaluate(Name As Object) As <Dynamic> Object
     End Interface

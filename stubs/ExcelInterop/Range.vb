@@ -79,8 +79,6 @@ Namespace Microsoft.Office.Interop.Excel
         Default ReadOnly Property Item(Index As Integer) As Range
         <DispId(-4)>
         Shadows Function GetEnumerator() As IEnumerator
-        ReadOnly Property Count As Integer
-        Default ReadOnly Property Item(Index As Integer) As Range
     End Interface
 
     <Guid("00020878-0000-0000-C000-000000000046")>
