@@ -20,6 +20,24 @@ namespace Lormevia.Common
 
         public int Length => _indices.Length;
 
+        /// <summary>
+        /// The index at each level, from the root's child down
+        /// </summary>
+        public int[] Indices => _indices.ToArray();
+
+        /// <summary>
+        /// The path of an item in its tree: the indices of the item and its ancestors below the root.
+        /// </summary>
+        public static IndexPath Build<T>(T item) where T : class, IChildItem<T>, IIndexedItem
+        {
+            var indices = new System.Collections.Generic.List<int>();
+            for (var i = item; i.Parent != null; i = i.Parent)
+                indices.Insert(0, i.Index);
+            return new IndexPath(indices.ToArray());
+        }
+
+        private IndexPath(int[] indices) => _indices = indices;
+
         public int CompareTo(IndexPath? other)
         {
             if (other == null)
