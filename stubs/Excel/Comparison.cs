@@ -1,7 +1,7 @@
 // Stands in for Microsoft Excel (written over ClosedXML): what comparing workbooks calls of it. Inserting and
 // deleting rows, columns and cells with shifting, where a Range taken before reports its moved address
 // afterwards and fails once its cells are deleted; named cell styles per workbook; copying a sheet into
-// another workbook; Replace, AutoFilter and Copy of a range; the active sheet of a workbook, a sheet's index,
+// another workbook; Replace and AutoFilter of a range; the active sheet of a workbook,
 // a table's data and header rows, and a sheet's pivot tables.
 
 using System;
@@ -71,8 +71,6 @@ namespace ExcelStandIn
                 if (moved is Area a) CellStyles[i] = (a, CellStyles[i].Style); else CellStyles.RemoveAt(i);
             }
         }
-
-        public int Index => S.Position;
 
         public object PivotTables(object Index = null)
         {
@@ -193,13 +191,6 @@ namespace ExcelStandIn
             var a = First;
             if (!S.AutoFilter.IsEnabled) S.Range(a.R1, a.C1, a.R2, a.C2).SetAutoFilter();
             if (!Xl.IsMissing(Field) && Xl.IsMissing(Criteria1)) S.AutoFilter.Column(Convert.ToInt32(Field)).Clear();
-            return true;
-        }
-
-        /// <summary>Without a destination Excel copies to the clipboard, which this Excel has not.</summary>
-        public object Copy(object Destination = null)
-        {
-            if (!Xl.IsMissing(Destination)) throw Xl.Error("Copy method of Range class failed");
             return true;
         }
 

@@ -11,7 +11,6 @@ Namespace Microsoft.Office.Interop.Excel
         Function AutoFilter(Optional Field As Object = Nothing, Optional Criteria1 As Object = Nothing,
                             Optional [Operator] As XlAutoFilterOperator = XlAutoFilterOperator.xlAnd,
                             Optional Criteria2 As Object = Nothing, Optional VisibleDropDown As Object = Nothing) As <Dynamic> Object
-        Function Copy(Optional Destination As Object = Nothing) As <Dynamic> Object
         Function Delete(Optional Shift As Object = Nothing) As <Dynamic> Object
         Function Insert(Optional Shift As Object = Nothing, Optional CopyOrigin As Object = Nothing) As <Dynamic> Object
         ReadOnly Property Offset(Optional RowOffset As Object = Nothing, Optional ColumnOffset As Object = Nothing) As Range
@@ -44,7 +43,6 @@ Namespace Microsoft.Office.Interop.Excel
     End Interface
 
     Partial Public Interface Worksheet
-        ReadOnly Property Index As Integer
         Function PivotTables(Optional Index As Object = Nothing) As Object
     End Interface
 
