@@ -10,11 +10,12 @@ namespace Lormevia.Common
     public static class StringMatch
     {
         /// <summary>
-        /// The index pairs of the elements the two sequences have in common, in order. distance is
+        /// The index pairs of the elements the two sequences have in common, from the last pair to the
+        /// first (comparison's alignment check walks them back from the end of the list). distance is
         /// the number of elements only one side has; past maxDistance the search stops and no pair
-        /// is returned.
+        /// is returned. A cancelled token ends the search with OperationCanceledException.
         /// </summary>
-        public static List<Sided<int>> GetLCSIndices(Sided<IMatchString> strings, out int distance, int maxDistance)
+        public static List<Sided<int>> GetLCSIndices(Sided<IMatchString> strings, out int distance, int maxDistance, CancellationToken cancel = default)
         {
             IMatchString a = strings.Left, b = strings.Right;
             int n = a.Length, m = b.Length, offset = n + m + 1;
@@ -29,6 +30,7 @@ namespace Lormevia.Common
                     distance = d;
                     return result;
                 }
+                cancel.ThrowIfCancellationRequested();
                 trace.Add((int[])v.Clone());
                 for (int k = -d; k <= d; k += 2)
                 {
@@ -61,7 +63,8 @@ namespace Lormevia.Common
         public static Sided<List<StringPart>> GetUnmatchedParts(Sided<IMatchString> strings, out int distance, int maxDistance = 2000, CancellationToken ct = default)
         {
             ct.ThrowIfCancellationRequested();
-            var common = GetLCSIndices(strings, out distance, maxDistance);
+            var common = GetLCSIndices(strings, out distance, maxDistance, ct);
+            common.Reverse();
             return new Sided<List<StringPart>>(
                 Unmatched(common.Select(c => c.Left), strings.Left.Length),
                 Unmatched(common.Select(c => c.Right), strings.Right.Length));
@@ -98,7 +101,6 @@ namespace Lormevia.Common
                 x = prevX;
                 y = prevY;
             }
-            result.Reverse();
         }
     }
 }
