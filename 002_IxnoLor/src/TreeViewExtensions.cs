@@ -88,10 +88,24 @@ namespace IxnoLor
         /// Swaps the model while keeping the UI state. The old and new node lists, in AllNodes
         /// order, are aligned by a longest common subsequence on tag equality. Matched nodes then
         /// take over expansion, selection and the current node. If nothing ends up selected, the
-        /// first top-level node is selected. With ignoreSelection, matched nodes take over only
-        /// their expansion.
+        /// first top-level node is selected.
         /// </summary>
-        public static void ResetModel(this TreeViewAdv tree, ITreeModel newModel, IEqualityComparer<object> tagComparer, Action<object?, object?>? tagsMatched = null, bool ignoreSelection = false)
+        /// <summary>
+        /// Swaps the model, matching old and new nodes by the keys <paramref name="tagKey"/> gives
+        /// their tags; with <paramref name="ignoreSelection"/> nothing of the old tree is kept.
+        /// </summary>
+        public static void ResetModel(this TreeViewAdv tree, ITreeModel newModel, Func<object, object?> tagKey, bool ignoreSelection = false)
+            => tree.ResetModel(newModel, ignoreSelection ? null! : new KeyComparer(tagKey));
+
+        private class KeyComparer : IEqualityComparer<object>
+        {
+            private readonly Func<object, object?> _key;
+            public KeyComparer(Func<object, object?> key) => _key = key;
+            public new bool Equals(object x, object y) => object.Equals(_key(x), _key(y));
+            public int GetHashCode(object obj) => _key(obj)?.GetHashCode() ?? 0;
+        }
+
+        public static void ResetModel(this TreeViewAdv tree, ITreeModel newModel, IEqualityComparer<object> tagComparer, Action<object?, object?>? tagsMatched = null)
         {
             TreeNodeAdv? sel = null;
             AllNodesMatchString? matchOldNodes = null;
@@ -125,12 +139,12 @@ namespace IxnoLor
                         newNode.ExpandToThis();
                     }
 
-                    if (oldNode.IsSelected && !ignoreSelection)
+                    if (oldNode.IsSelected)
                     {
                         newNode.IsSelected = true;
                     }
 
-                    if (oldNode == sel && !ignoreSelection)
+                    if (oldNode == sel)
                     {
                         tree.CurrentNode = newNode;
                     }
@@ -148,27 +162,6 @@ namespace IxnoLor
             {
                 tree.SelectedNode = tree.Root.Children.First();
             }
-        }
-
-        /// <summary>
-        /// Swaps the model as above, matching tags by the equality of the items they stand for;
-        /// a tag that is no item matches nothing.
-        /// </summary>
-        public static void ResetModel<T>(this TreeViewAdv tree, ITreeModel newModel, Func<object?, T?> asItem, bool ignoreSelection = false)
-            where T : class, IEquatable<T>
-            => tree.ResetModel(newModel, new ItemComparer<T>(asItem), null, ignoreSelection);
-
-        private class ItemComparer<T> : IEqualityComparer<object>
-            where T : class, IEquatable<T>
-        {
-            private readonly Func<object?, T?> _asItem;
-
-            public ItemComparer(Func<object?, T?> asItem) => _asItem = asItem;
-
-            public new bool Equals(object? x, object? y) => _asItem(x) is T a && _asItem(y) is T b && a.Equals(b);
-
-            // Tags are only ever compared in pairs, never hashed.
-            public int GetHashCode(object obj) => 0;
         }
 
         private class AllNodesMatchString : IMatchString

@@ -336,14 +336,14 @@ namespace IxnoLor.Features.Formulas.Explorer
 
         public override void RefreshModel(bool reselect = true)
         {
-            WithoutEvents(() =>
+            this.WithoutEvents(() =>
             {
                 if (!_model.ActiveCell.IsValid())
                 {
                     throw new MessageException("The cell is no longer accessible.");
                 }
 
-                using (ExcelState state = new(StateFlags.ScreenUpdating | StateFlags.StatusBar))
+                using (ExcelState state = new(StateFlags.NoScreenUpdating | StateFlags.StatusBar))
                 {
                     // The checkbox decides precision only while it is shown. Otherwise the global
                     // option does.
@@ -361,7 +361,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 
         public void SelectByPath(IndexPath? path)
         {
-            WithoutEvents(() =>
+            this.WithoutEvents(() =>
             {
                 if (path != null)
                 {
@@ -389,7 +389,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 // editing are ignored.
                 if (value >= 0 && value + _formulaOffset <= txtFormula.Text.Length && !EditMode)
                 {
-                    WithoutEvents(() =>
+                    this.WithoutEvents(() =>
                     {
                         txtFormula.SelectionStart = value + _formulaOffset;
                         SelectFromFormulaBox(allowMultiSelect: false);
@@ -413,7 +413,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 // Ignored before load, during editing, or for an unchanged style.
                 if (_loaded && !EditMode && value != _model.DisplayStyle)
                 {
-                    WithoutEvents(() =>
+                    this.WithoutEvents(() =>
                     {
                         _model.DisplayStyle = value;
                         treeView.FullUpdate();
@@ -650,17 +650,17 @@ namespace IxnoLor.Features.Formulas.Explorer
             // "=A1" with caret 2.
             if (_formulaOffset > 0)
             {
-                string s = _model.DisplayStyle.Locale[LocalePart.ArrayFormulaStart];
+                string s = _model.DisplayStyle.Locale[LocalePart.LeftBrace];
                 if (_textAtEditStart.StartsWith(s))
                 {
-                    _textAtEditStart = _textAtEditStart[s.Length..];
+                    _textAtEditStart = _textAtEditStart.Substring(s.Length);
                     selectionStart -= s.Length;
                 }
 
-                s = _model.DisplayStyle.Locale[LocalePart.ArrayFormulaEnd];
+                s = _model.DisplayStyle.Locale[LocalePart.RightBrace];
                 if (_textAtEditStart.EndsWith(s))
                 {
-                    _textAtEditStart = _textAtEditStart[..^s.Length];
+                    _textAtEditStart = _textAtEditStart.Substring(0, _textAtEditStart.Length - s.Length);
                 }
 
                 selectionStart = Math.Max(0, Math.Min(selectionStart, _textAtEditStart.Length));
@@ -723,7 +723,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                     {
                         // The previous formula must be read before the write so the undo action
                         // can restore it.
-                        previousFormula = _model.RootCell.GetFormula(_model.DisplayStyle);
+                        previousFormula = (string)_model.RootCell.GetFormula(_model.DisplayStyle);
                         range.SetFormula(txtFormula.Text, _model.DisplayStyle, _model.FormulaType);
                     }
                     catch
