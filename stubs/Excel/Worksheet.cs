@@ -146,7 +146,7 @@ namespace ExcelStandIn
         public IEnumerator GetEnumerator() => _sheet.S.Tables.Select(t => new ListObject(_sheet, t)).ToList().GetEnumerator();
     }
 
-    public sealed class ListObject : X.ListObject
+    public sealed partial class ListObject : X.ListObject
     {
         internal readonly Worksheet Sheet;
         internal readonly IXLTable Table;

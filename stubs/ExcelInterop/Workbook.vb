@@ -13,6 +13,7 @@ Namespace Microsoft.Office.Interop.Excel
         Default ReadOnly Property _Default(Index As Object) As Workbook
         Function Add(Optional Template As Object = Nothing) As Workbook
         Function Open(Filename As String) As Workbook
+        ReadOnly Property Count As Integer
     End Interface
 
     Public Interface Workbook

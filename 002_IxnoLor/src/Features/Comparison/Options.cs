@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Text.Json.Serialization;
+using Lormevia.Common;
 
 namespace IxnoLor.Features.Comparison
 {
@@ -30,7 +31,26 @@ namespace IxnoLor.Features.Comparison
         [JsonIgnore]
         public int MaxAlignmentDistance { get => FormulaString.MaxMatchDistance; }
 
-        public Microsoft.Office.Interop.Excel.XlReferenceStyle ComparisonStyle { get; set; }
+        public Microsoft.Office.Interop.Excel.XlReferenceStyle ComparisonStyle { get; set; } = Microsoft.Office.Interop.Excel.XlReferenceStyle.xlR1C1;
+
+        /// <summary>
+        /// How formulas and addresses are shown. Its locale cannot be saved, so it is saved as its
+        /// reference style and whether it is local.
+        /// </summary>
+        [JsonIgnore]
+        public FormulaStyle FormulaStyle
+        {
+            get => new FormulaStyle(DisplayStyle, DisplayLocal);
+            set
+            {
+                DisplayStyle = value.RefStyle;
+                DisplayLocal = value.IsLocal;
+            }
+        }
+
+        public Microsoft.Office.Interop.Excel.XlReferenceStyle DisplayStyle { get; set; }
+
+        public bool DisplayLocal { get; set; }
 
         public bool IgnoreInputs { get; set; }
     }
