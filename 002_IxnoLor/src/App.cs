@@ -148,6 +148,9 @@ namespace IxnoLor
                 case RibbonId.ExplorePrecedentsButton:
                     Features.Formulas.Manager.ExploreCells(Features.Formulas.LaunchType.Precedents, null);
                     break;
+                case RibbonId.ExploreDependentsButton:
+                    Features.Formulas.Manager.ExploreCells(Features.Formulas.LaunchType.Dependents, form);
+                    break;
                 case RibbonId.ExplorerOptionsButton:
                     Features.Formulas.ExplorerOptions.ShowForm();
                     break;

@@ -103,6 +103,12 @@ namespace IxnoLor
 
         public string GetSupertip(IRibbonControl control) => Texts[new Command(control.Id).Id].Description;
 
+        /// <summary>
+        /// Explore Dependents greys once a workbook that forces full calculation has refused tracing.
+        /// </summary>
+        public bool GetEnabled(IRibbonControl control) =>
+            new Command(control.Id).Id != RibbonId.ExploreDependentsButton || !Features.Formulas.Dependents.Model.TracingDependentsDisabled;
+
         public Image GetImage(IRibbonControl control) => App.GetDpiScaledImage(new Command(control.Id).Id.ToString(), 32);
     }
 }
