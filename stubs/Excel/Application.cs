@@ -30,30 +30,14 @@ namespace ExcelStandIn
         public object ActiveSheet => _active?.Window.Active;
         public object Selection => _active?.Window.RangeSelection;
 
-        /// <summary>The active cell: the one activated in the selection, else the selection's first cell.</summary>
-        public X.Range ActiveCell => _active == null ? null
-            : _active.Window.ActiveCells.TryGetValue(_active.Window.Active, out var cell) ? cell : (X.Range)_active.Window.RangeSelection.Cells[1, 1];
 
-        /// <summary>The range marked by Range.Copy(), as Excel's marching ants mark it.</summary>
-        internal Range CopiedRange;
-
-        /// <summary>Excel's key table: key code (^ % + {NAME}) to the macro it runs.</summary>
-        internal readonly Dictionary<string, string> KeyTable = new Dictionary<string, string>();
-
-        /// <summary>Without a procedure, the key gets Excel's own behaviour back.</summary>
-        public void OnKey(string Key, object Procedure = null)
-        {
-            if (Xl.IsMissing(Procedure))
-                KeyTable.Remove(Key);
-            else
-                KeyTable[Key] = (string)Procedure;
-        }
 
         internal void Activate(Workbook book) => _active = book;
 
         internal void Close(Workbook book)
         {
             Books.Remove(book);
+            AddIns.Remove(book);
             if (_active == book) _active = Books.LastOrDefault();
         }
 
@@ -68,6 +52,7 @@ namespace ExcelStandIn
         internal Workbook OpenWorkbook(string path)
         {
             path = Path.GetFullPath(path);
+            if (IsAddInFile(path)) return OpenAddIn(path);
             var open = Books.FirstOrDefault(b => string.Equals(b.FullName, path, StringComparison.OrdinalIgnoreCase));
             if (open != null) { _active = open; return open; }
             var book = Add(new Workbook(this, new XLWorkbook(path), Path.GetFileName(path), path));
@@ -226,6 +211,13 @@ namespace ExcelStandIn
         public X.AutoCorrect AutoCorrect => _autoCorrect;
         public X.WorksheetFunction WorksheetFunction => new WorksheetFunction();
         public O.LanguageSettings LanguageSettings => new LanguageSettings();
+
+        /// <summary>The range last copied without a destination (Range.Copy), which PasteSpecial pastes.</summary>
+        internal Range CopiedRange;
+
+        /// <summary>The active window's active cell: the one last activated inside the selection, else the
+        /// selection's first cell.</summary>
+        public X.Range ActiveCell => _active?.Window.ActiveCell;
 
         /// <summary>There is no keyboard to send keys to.</summary>
         public void SendKeys(object Keys, object Wait = null) { }

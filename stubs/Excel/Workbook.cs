@@ -104,6 +104,12 @@ namespace ExcelStandIn
             App.Close(this);
             W.Dispose();
         }
+
+        /// <summary>The folder of the workbook's file; "" before it is saved.</summary>
+        string X.Workbook.Path => Path.IsPathRooted(FullName) ? Path.GetDirectoryName(FullName) : "";
+
+        /// <summary>The macros of the workbook's VBA project, by name: only an add-in workbook stood in for has any.</summary>
+        internal IReadOnlyDictionary<string, Func<object[], object>> Macros { get; set; } = new Dictionary<string, Func<object[], object>>();
     }
 
     public sealed class Workbooks : X.Workbooks
@@ -111,13 +117,14 @@ namespace ExcelStandIn
         private readonly Application _app;
         internal Workbooks(Application app) { _app = app; }
 
+        /// <summary>By name, add-in workbooks included, or by 1-based position among the others, as Excel has it.</summary>
         public X.Workbook this[object Index] =>
-            (Index is string name ? _app.Books.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase))
+            (Index is string name ? _app.Books.Concat(_app.AddIns).FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase))
                 : _app.Books.ElementAtOrDefault(Convert.ToInt32(Index) - 1)) ?? throw Xl.BadIndex();
 
         public int Count => _app.Books.Count;
         public X.Workbook Add(object Template = null) => _app.NewWorkbook();
-        public X.Workbook Open(string Filename) => _app.OpenWorkbook(Filename);
+        public X.Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null) => _app.OpenWorkbook(Filename);
         public IEnumerator GetEnumerator() => _app.Books.ToList().GetEnumerator();
     }
 
@@ -208,7 +215,6 @@ namespace ExcelStandIn
         internal Worksheet Active;
         internal List<Worksheet> Selected;
         internal readonly Dictionary<Worksheet, Range> Selections = new Dictionary<Worksheet, Range>();
-        internal readonly Dictionary<Worksheet, Range> ActiveCells = new Dictionary<Worksheet, Range>();
         internal int ActivePaneIndex = 1;
 
         internal Window(Workbook book, Worksheet active)
@@ -292,6 +298,21 @@ namespace ExcelStandIn
         {
             get => S.SheetView.TopLeftCellAddress?.ColumnNumber > 0 ? S.SheetView.TopLeftCellAddress.ColumnNumber : 1;
             set => S.SheetView.TopLeftCellAddress = S.Cell(ScrollRow, value).Address;
+        }
+
+        /// <summary>The cell Range.Activate made active, per sheet; it counts while it is inside the selection.</summary>
+        internal readonly Dictionary<Worksheet, Range> ActiveCells = new Dictionary<Worksheet, Range>();
+
+        internal X.Range ActiveCell
+        {
+            get
+            {
+                var selection = (Range)RangeSelection;
+                if (ActiveCells.TryGetValue(Active, out var cell) && selection.AreaList.Any(a => a.Contains(cell.Row, cell.Column)))
+                    return cell;
+                var first = selection.AreaList[0];
+                return new Range(selection.Sheet, new Area(first.R1, first.C1, first.R1, first.C1));
+            }
         }
     }
 

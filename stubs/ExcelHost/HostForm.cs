@@ -1,7 +1,8 @@
 // Stand-in for Excel's program window: it creates the Excel stand-in's Application, loads the add-in class by
 // its ProgId from IxnoLor.dll and connects it as Excel does (OnConnection, GetCustomUI, onLoad,
 // OnStartupComplete; OnBeginShutdown and OnDisconnection on close), then opens the command line's workbooks.
-// It shows the ribbon, a name box, a sheet selector, Save, and the active sheet as a grid.
+// It shows the ribbon, a name box, a sheet selector, Save, and the active sheet as a grid. A key pressed in the
+// window that Application.OnKey has given a macro runs that macro.
 
 using System;
 using System.Drawing;
@@ -80,6 +81,14 @@ namespace ExcelHost
             // The user's selection, by mouse or keyboard, is the stand-in's (the grid's own changes are not)
             _grid.MouseUp += (s, e) => SelectFromGrid();
             _grid.KeyUp += (s, e) => SelectFromGrid();
+            // Ctrl+C copies the selection, as in Excel
+            _grid.KeyDown += (s, e) =>
+            {
+                if (e.KeyData != (Keys.Control | Keys.C)) return;
+                e.Handled = true;
+                try { ((X.Range)_excel.Selection).Copy(); }
+                catch (Exception ex) { Report("Copy", ex); }
+            };
             Activated += (s, e) => RefreshSheet(); // modeless add-in windows may have changed cells
             Shown += (s, e) =>
             {
@@ -155,10 +164,37 @@ namespace ExcelHost
                     RefreshSheet();
                     continue;
                 }
+                if (option == "--key")
+                {
+                    try
+                    {
+                        log.Info($"Key {arg} sent");
+                        if (!SendKey(ExcelStandIn.Application.KeyOf(arg))) log.Info($"Key {arg}: no macro, Excel's own");
+                    }
+                    catch (Exception e) { Report($"Key {arg}", e); }
+                    RefreshSheet();
+                    continue;
+                }
                 try { _ribbon?.Press(arg); }
                 catch (Exception e) { Report($"Pressing {arg}", e); }
                 RefreshSheet();
             }
+        }
+
+        /// <summary>Excel's keys: a key that OnKey gave a macro runs it, before any control of the window sees it.</summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData) => SendKey(keyData) || base.ProcessCmdKey(ref msg, keyData);
+
+        private bool SendKey(Keys keyData)
+        {
+            bool handled;
+            try { handled = _excel.RunKey(keyData); }
+            catch (Exception e)
+            {
+                Report($"The macro of key {keyData}", e);
+                handled = true;
+            }
+            if (handled) RefreshSheet();
+            return handled;
         }
 
         /// <summary>Selects a reference (Sheet1!B2:C4, B2:C4, a name) as the name box does, activating its sheet.</summary>
@@ -268,6 +304,14 @@ namespace ExcelHost
                     {
                         int bgr = Convert.ToInt32(fontColor);
                         view.Style.ForeColor = Color.FromArgb(bgr & 0xFF, (bgr >> 8) & 0xFF, (bgr >> 16) & 0xFF);
+                    }
+                    // Left, centred (also across the selection) and right aligned text, as the cell's format has it
+                    object alignment = cell.HorizontalAlignment;
+                    switch (Convert.ToInt32(alignment ?? 1))
+                    {
+                        case -4131: view.Style.Alignment = DataGridViewContentAlignment.MiddleLeft; break;
+                        case -4108: case 7: view.Style.Alignment = DataGridViewContentAlignment.MiddleCenter; break;
+                        case -4152: view.Style.Alignment = DataGridViewContentAlignment.MiddleRight; break;
                     }
                 }
         }

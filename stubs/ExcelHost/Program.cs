@@ -1,10 +1,11 @@
 // Stand-in for Excel's program (the host): reads the command line, starts log4net on the console and shows
 // the main window, which loads the add-in as Excel would.
 //
-//   ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]...
+//   ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]... [--key <code>]...
 //
-// --select and --press are applied in the order given; a --select may name another open workbook
-// ([b.xlsx]Sheet1!A1) and activates it; --press reaches a button inside a menu too.
+// --select, --press and --key are applied in the order given; a --select may name another open workbook
+// ([b.xlsx]Sheet1!A1) and activates it; --press reaches a button inside a menu too; --key sends a key to
+// Excel's window as Excel's key code (^q, ^+{F2}, ^{BACKSPACE}).
 
 using System;
 using System.Collections.Generic;
@@ -19,7 +20,7 @@ namespace ExcelHost
         public readonly List<string> Workbooks = new List<string>();
         public string Select;
         public readonly List<string> Presses = new List<string>();
-        /// <summary>The --select and --press options in the order given.</summary>
+        /// <summary>The --select, --press and --key options in the order given.</summary>
         public readonly List<(string Option, string Arg)> Steps = new List<(string, string)>();
     }
 
@@ -34,15 +35,16 @@ namespace ExcelHost
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
-                if ((arg == "--select" || arg == "--press") && i + 1 < args.Length)
+                if ((arg == "--select" || arg == "--press" || arg == "--key") && i + 1 < args.Length)
                 {
                     if (arg == "--select") options.Select = args[++i];
+                    else if (arg == "--key") ++i;
                     else options.Presses.Add(args[++i]);
                     options.Steps.Add((arg, args[i]));
                 }
                 else if (arg.StartsWith("--"))
                 {
-                    Console.Error.WriteLine("Usage: ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]...");
+                    Console.Error.WriteLine("Usage: ExcelHost.exe [workbook.xlsx...] [--select <address>] [--press <controlId>]... [--key <code>]...");
                     return 2;
                 }
                 else options.Workbooks.Add(arg);

@@ -66,11 +66,11 @@ Namespace Microsoft.Office.Interop.Excel
         <Dynamic> Property VerticalAlignment As <Dynamic> Object
         ReadOnly Property Worksheet As Worksheet
         <Dynamic> Property WrapText As <Dynamic> Object
-        ReadOnly Property MergeArea As Range
         <Dynamic> Property NumberFormat As <Dynamic> Object
         ReadOnly Property Rows As Range
         ReadOnly Property Columns As Range
         ReadOnly Property FormatConditions As FormatConditions
+        Function PasteSpecial(Optional Paste As XlPasteType = XlPasteType.xlPasteAll) As <Dynamic> Object
     End Interface
 
     <Guid("00020860-0000-0000-C000-000000000046")>
@@ -80,8 +80,6 @@ Namespace Microsoft.Office.Interop.Excel
         Default ReadOnly Property Item(Index As Integer) As Range
         <DispId(-4)>
         Shadows Function GetEnumerator() As IEnumerator
-        ReadOnly Property Count As Integer
-        Default ReadOnly Property Item(Index As Integer) As Range
     End Interface
 
     <Guid("00020878-0000-0000-C000-000000000046")>
