@@ -139,6 +139,15 @@ namespace IxnoLor
                 case RibbonId.MapButton:
                     Features.Maps.Manager.ToggleMap(undo ?? App.Undo);
                     break;
+                case RibbonId.CalcFlowButton:
+                    Features.CalcFlow.Manager.AnalyzeCalculationFlow();
+                    break;
+                case RibbonId.RemoveFlowHighlightButton:
+                    Features.CalcFlow.Manager.RemoveAllHighlights(false);
+                    break;
+                case RibbonId.KeepFlowHighlightButton:
+                    Features.CalcFlow.Manager.RemoveAllHighlights(true);
+                    break;
                 case RibbonId.AboutButton:
                     AboutForm.ShowWindow();
                     break;

@@ -115,10 +115,15 @@ namespace IxnoLor
         public string GetSupertip(IRibbonControl control) => Texts[new Command(control.Id).Id].Description;
 
         /// <summary>
-        /// Explore Dependents greys once a workbook that forces full calculation has refused tracing.
+        /// Explore Dependents greys once a workbook that forces full calculation has refused tracing;
+        /// Restore and Keep Colors are on only while there are calculation flow colours.
         /// </summary>
-        public bool GetEnabled(IRibbonControl control) =>
-            new Command(control.Id).Id != RibbonId.ExploreDependentsButton || !Features.Formulas.Dependents.Model.TracingDependentsDisabled;
+        public bool GetEnabled(IRibbonControl control) => new Command(control.Id).Id switch
+        {
+            RibbonId.ExploreDependentsButton => !Features.Formulas.Dependents.Model.TracingDependentsDisabled,
+            RibbonId.RemoveFlowHighlightButton or RibbonId.KeepFlowHighlightButton => Features.CalcFlow.Manager.HaveHighlights,
+            _ => true,
+        };
 
         public Image GetImage(IRibbonControl control) => App.GetDpiScaledImage(new Command(control.Id).Id.ToString(), 32);
 
