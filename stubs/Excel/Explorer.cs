@@ -126,10 +126,4 @@ namespace ExcelStandIn
             return parts;
         }
     }
-
-    public sealed partial class Worksheet
-    {
-        /// <summary>1 for the first sheet of the workbook, as the tabs are ordered.</summary>
-        public int Index => Book.AllSheets().ToList().FindIndex(s => s.S == S) + 1;
-    }
 }

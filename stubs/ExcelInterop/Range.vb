@@ -46,6 +46,7 @@ Namespace Microsoft.Office.Interop.Excel
         <Dynamic> Property IndentLevel As <Dynamic> Object
         ReadOnly Property Interior As Interior
         ReadOnly Property ListObject As ListObject
+        ReadOnly Property MergeArea As Range
         <Dynamic> Property Locked As <Dynamic> Object
         <Dynamic> Property MergeCells As <Dynamic> Object
         <Dynamic> Property NumberFormatLocal As <Dynamic> Object
