@@ -96,6 +96,28 @@ namespace IxnoLor.Tests
             Application.Idle += OnIdle;
         }
 
+        /// <summary>
+        /// Runs the action, going on with the trial when the nag asks (after its wait, if it has one).
+        /// </summary>
+        private static void ContinuingTrial(Action action)
+        {
+            void OnIdle(object sender, EventArgs e)
+            {
+                var nag = Application.OpenForms.OfType<Licensing.NagForm>().FirstOrDefault(f => f.Visible);
+                if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
+                    button.PerformClick();
+            }
+            Application.Idle += OnIdle;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Application.Idle -= OnIdle;
+            }
+        }
+
         private static Element Find(Element root, string text) => root.DeepList().Single(e => e.DisplayElement == text);
 
         [Fact]
@@ -104,7 +126,7 @@ namespace IxnoLor.Tests
             var sheet = Open("IF(A1>1,SUM(A1:A2)*2,0)");
             sheet.Range["B1"].Select();
 
-            _addIn.OnAction(new Control("ExplorePrecedentsButton"));
+            ContinuingTrial(() => _addIn.OnAction(new Control("ExplorePrecedentsButton")));
 
             var form = Application.OpenForms.OfType<ExplorerForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
