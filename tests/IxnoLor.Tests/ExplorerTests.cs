@@ -154,17 +154,30 @@ namespace IxnoLor.Tests
         [Fact]
         public void Explorer_options_save_the_chosen_colour()
         {
-            Answer<ExplorerOptions>(form =>
+            void Choose(Color color)
             {
-                var picker = Field<ColorPickerButton>(form, "cpMain").ColorPicker;
-                picker.Setup(Color.FromArgb(255, 10, 20, 30), ColorTheme.ColorPickerPalettes, picker.CustomColors, ColorPickerMode.Normal);
-                ((Button)form.Controls.Find("btnOK", true).Single()).PerformClick();
-            });
-            _addIn.OnAction(new Control("ExplorerOptionsButton"));
+                Answer<ExplorerOptions>(form =>
+                {
+                    var picker = Field<ColorPickerButton>(form, "cpMain").ColorPicker;
+                    picker.Setup(color, ColorTheme.ColorPickerPalettes, picker.CustomColors, ColorPickerMode.Normal);
+                    ((Button)form.Controls.Find("btnOK", true).Single()).PerformClick();
+                });
+                _addIn.OnAction(new Control("ExplorerOptionsButton"));
+            }
 
-            Assert.True(App.Settings.TryLoad<SavedOptions>("ExplorerOptions", out var saved));
-            Assert.Equal(Color.FromArgb(255, 10, 20, 30).ToArgb(), saved.HighlightColorRoot.ToArgb());
-            Assert.Equal(ExplorerOptions.HighlightColorPrecedents.ToArgb(), saved.HighlightColorPrecedents.ToArgb());
+            var before = ExplorerOptions.HighlightColorRoot;
+            var chosen = Color.FromArgb(255, 10, 20, 30);
+            Choose(chosen);
+            try
+            {
+                Assert.True(App.Settings.TryLoad<SavedOptions>("ExplorerOptions", out var saved));
+                Assert.Equal(chosen.ToArgb(), saved.HighlightColorRoot.ToArgb());
+                Assert.Equal(ExplorerOptions.HighlightColorPrecedents.ToArgb(), saved.HighlightColorPrecedents.ToArgb());
+            }
+            finally
+            {
+                Choose(before);
+            }
         }
 
         private class SavedOptions
