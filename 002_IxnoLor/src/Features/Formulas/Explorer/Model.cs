@@ -75,7 +75,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
         StopToken = ps.Stop;
         CancelToken = ps.Cancel;
 
-        // In R1C1 mode, reference style and auto-calc are saved and restored around processing.
+        // In R1C1 mode, the reference style is set to A1 and restored around processing.
         using (var state = new ExcelState(App.ExcelApp.ReferenceStyle == XlReferenceStyle.xlR1C1 ?
           StateFlags.A1ReferenceStyle : 0))
         using (var cellState = _cellState = new CellState(this)) {
