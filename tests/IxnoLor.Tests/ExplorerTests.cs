@@ -20,7 +20,7 @@ namespace IxnoLor.Tests
 {
     /// <summary>
     /// The formula explorer: Explore Precedents and Explorer Options through the ribbon of the
-    /// connected add-in, and the rules of its formula parser.
+    /// connected add-in.
     /// </summary>
     public sealed class ExplorerTests : IDisposable
     {
@@ -62,9 +62,11 @@ namespace IxnoLor.Tests
         /// Sheet1 of a workbook written with ClosedXML: A1 = 2, A2 = 3, a sheet Data with A1 = 10,
         /// a name MyName for Sheet1!$A$2, and the formulas given for column B.
         /// </summary>
-        private X.Worksheet Open(params string[] formulas)
+        private X.Worksheet Open(params string[] formulas) => Open(_excel, _dir, formulas);
+
+        internal static X.Worksheet Open(ExcelStandIn.Application excel, string dir, params string[] formulas)
         {
-            string path = Path.Combine(_dir, "book.xlsx");
+            string path = Path.Combine(dir, "book.xlsx");
             using (var wb = new XLWorkbook())
             {
                 var s = wb.AddWorksheet("Sheet1");
@@ -76,7 +78,7 @@ namespace IxnoLor.Tests
                     s.Cell(i + 1, 2).FormulaA1 = formulas[i];
                 wb.SaveAs(path);
             }
-            var book = ((ExcelStandIn.Workbooks)_excel.Workbooks).Open(path);
+            var book = ((ExcelStandIn.Workbooks)excel.Workbooks).Open(path);
             return (X.Worksheet)book.Worksheets["Sheet1"];
         }
 
@@ -185,6 +187,32 @@ namespace IxnoLor.Tests
             public Color HighlightColorRoot { get; set; }
             public Color HighlightColorPrecedents { get; set; }
         }
+    }
+
+    /// <summary>
+    /// The rules of the explorer's formula parser, on workbooks opened in the Excel stand-in.
+    /// </summary>
+    public sealed class ExplorerParserTests : IDisposable
+    {
+        private readonly ExcelStandIn.Application _excel = new();
+        private readonly ExcelContext _before = App.Excel;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-parser-" + Guid.NewGuid().ToString("N"));
+
+        public ExplorerParserTests()
+        {
+            Directory.CreateDirectory(_dir);
+            App.ExcelApp = _excel;
+            App.Excel = new ExcelContext(_excel, new[] { "en-US" });
+        }
+
+        public void Dispose()
+        {
+            App.ExcelApp = null;
+            App.Excel = _before;
+            Directory.Delete(_dir, true);
+        }
+
+        private X.Worksheet Open(params string[] formulas) => ExplorerTests.Open(_excel, _dir, formulas);
 
         private Element Parse(X.Worksheet sheet, string cell, FormulaStyle style)
         {
