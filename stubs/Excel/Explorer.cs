@@ -1,6 +1,5 @@
 // Stands in for Microsoft Excel (written over ClosedXML): the members the formula explorer calls on the
-// Application (the status bar, Evaluate of expressions that give a reference) and on a
-// worksheet (its position among the workbook's sheets).
+// Application: the status bar, and Evaluate of expressions that give a reference.
 
 using System;
 using System.Collections.Generic;
