@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Extensibility;
@@ -20,14 +21,15 @@ namespace IxnoLor.Tests
         private readonly LicenceServer.Refuser _server = new();
         private readonly Form _excelWindow = new() { Text = "Excel" };
         private readonly AddIn _addIn = new();
+        private readonly ExcelStandIn.Application _excel;
 
         public AddInTests()
         {
             Properties.Settings.Default["ServerUri"] = _server.Address;
             _excelWindow.Show();
-            var excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
+            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
             Array custom = Array.Empty<object>();
-            _addIn.OnConnection(excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
             _addIn.OnStartupComplete(ref custom);
         }
 
@@ -59,6 +61,16 @@ namespace IxnoLor.Tests
                 answer(form);
             }
             Application.Idle += OnIdle;
+        }
+
+        /// <summary>
+        /// The trial's nag count is the process's, as it is Excel's session: other tests have used
+        /// features before. A fresh session starts at no use.
+        /// </summary>
+        private static void FreshTrialSession()
+        {
+            typeof(Manager).GetField("_nagCount", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
+            typeof(Manager).GetField("_lastNagResult", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
         }
 
         private static string TextOf(Form form, string name) => form.Controls.Find(name, true).Single().Text;
@@ -106,6 +118,7 @@ namespace IxnoLor.Tests
         [Fact]
         public void Trial_use_goes_on_at_first_then_the_nag_asks()
         {
+            FreshTrialSession();
             bool nagged = false;
             Answer<NagForm>(form =>
             {
@@ -120,5 +133,52 @@ namespace IxnoLor.Tests
             Assert.False(Manager.LicenceOrNag(NagOption.LicenceRequired));
             Assert.True(nagged);
         }
-    }
+    
+        [Fact]
+        public void Go_back_returns_to_the_selection_explored_last_then_to_the_one_before()
+        {
+            var book = _excel.Workbooks.Add();
+            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)book.Worksheets[1];
+            sheet.get_Range("B1").Formula = "=A1*2";
+            sheet.get_Range("B2").Formula = "=A2+1";
+            FreshTrialSession();
+            void Explore(string address)
+            {
+                sheet.get_Range(address).Select();
+                _addIn.OnAction(new Control("ExplorePrecedentsButton"));
+                _addIn.OnAction(new Control("CloseAllButton"));
+            }
+            Explore("B1");
+            Explore("B2");
+            sheet.get_Range("D5").Select();
+
+            _addIn.OnAction(new Control("GoBackButton"));
+            Assert.Equal("$B$2", ((Microsoft.Office.Interop.Excel.Range)_excel.Selection).get_Address());
+            _addIn.OnAction(new Control("GoBackButton"));
+            Assert.Equal("$B$1", ((Microsoft.Office.Interop.Excel.Range)_excel.Selection).get_Address());
+            Assert.Empty(Features.ModelessForm.VisibleForms);
+        }
+
+        [Theory]
+        [InlineData("Stop")]
+        [InlineData("Cancel")]
+        public void A_long_action_stopped_or_cancelled_in_its_window_returns_the_default(string button)
+        {
+            var info = new Lormevia.Common.LongActionInfo("Working...") { Stoppable = true };
+            int result = Lormevia.Common.LongAction<Lormevia.Common.LongActionInfo>.Run(info, 0, ps =>
+            {
+                var waited = System.Diagnostics.Stopwatch.StartNew();
+                Form form;
+                while ((form = Application.OpenForms.OfType<Lormevia.Common.LongActionForm>().FirstOrDefault(f => f.Visible)) == null && waited.ElapsedMilliseconds < 10000)
+                    System.Threading.Thread.Sleep(10);
+                form.Invoke(new Action(() => form.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick()));
+                while (!ps.Stop.IsCancellationRequested && !ps.Cancel.IsCancellationRequested)
+                    System.Threading.Thread.Sleep(10);
+                ps.Stop.ThrowIfCancellationRequested();
+                ps.Cancel.ThrowIfCancellationRequested();
+                return 42;
+            });
+            Assert.Equal(0, result);
+        }
+}
 }
