@@ -12,6 +12,7 @@ using Lormevia.Common;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using Xunit;
+using Application = System.Windows.Forms.Application;
 using StandIn = ExcelStandIn;
 
 namespace IxnoLor.Tests
@@ -122,10 +123,39 @@ namespace IxnoLor.Tests
         private static Dictionary<string, string[]> Kinds(ResultsForm form) =>
             Root(form).DeepList().OfType<CellTypeItem>().ToDictionary(
                 kind => kind.Display,
-                kind => kind.DeepList().OfType<BlockItem>().Select(b => b.Block.Range!.Rectangle.RectangleAddress(FormulaStyle.InvariantA1)).OrderBy(a => a).ToArray());
+                kind => ((TreeItem)kind).DeepList().OfType<BlockItem>().Select(b => b.Block.Range!.Rectangle.RectangleAddress(FormulaStyle.InvariantA1)).OrderBy(a => a).ToArray());
+
+        /// <summary>The kinds the results tree shows, each with the cells of its blocks.</summary>
+        private static Dictionary<string, string[]> KindCells(ResultsForm form) =>
+            Root(form).DeepList().OfType<CellTypeItem>().ToDictionary(
+                kind => kind.Display,
+                kind => ((TreeItem)kind).DeepList().OfType<BlockItem>()
+                    .SelectMany(b => b.Block.Range!.ExcelRange.Cells.Cast<Range>().Select(c => (string)c.Address[false, false]))
+                    .OrderBy(a => a).ToArray());
 
         private static CellTypeItem Kind(ResultsForm form, CellType type) =>
             Root(form).DeepList().OfType<CellTypeItem>().Single(k => k.CellType == type);
+
+        /// <summary>Closes the results window, answering its question about the colours.</summary>
+        private static void CloseAnswering(ResultsForm form, DialogResult answer)
+        {
+            bool asked = false;
+            Application.Idle += Answer;
+            form.Close();
+            Application.Idle -= Answer;
+            Assert.True(asked);
+            Assert.True(form.IsDisposed);
+
+            void Answer(object sender, EventArgs e)
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+                if (box == null)
+                    return;
+                Application.Idle -= Answer;
+                asked = true;
+                box.DialogResult = answer;
+            }
+        }
 
         private bool Enabled(string id) => _addIn.GetEnabled(new Control(id));
 
@@ -170,9 +200,7 @@ namespace IxnoLor.Tests
             Kind(form, CellType.Outputs).DisplayHighlight = CheckState.Checked;
 
             // Closing with colours asks whether to keep them: Yes leaves them to the ribbon.
-            Application.Idle += AnswerYes;
-            form.Close();
-            Assert.True(form.IsDisposed);
+            CloseAnswering(form, DialogResult.Yes);
             Assert.True(Enabled("KeepFlowHighlightButton"));
 
             _addIn.OnAction(new Control("KeepFlowHighlightButton"));
@@ -182,15 +210,36 @@ namespace IxnoLor.Tests
             Assert.Equal(outputs, Fill(ws, "B2"));
             Assert.Equal(outputs, Fill(ws, "G1"));
             Assert.False(Enabled("KeepFlowHighlightButton"));
+        }
 
-            static void AnswerYes(object sender, EventArgs e)
-            {
-                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
-                if (box == null)
-                    return;
-                Application.Idle -= AnswerYes;
-                box.DialogResult = DialogResult.Yes;
-            }
+        [Fact]
+        public void Closing_the_window_without_keeping_the_colours_restores_the_cells()
+        {
+            var ws = OpenSheet();
+            var form = RunFlow("radioScopeWorksheet", "radioFocusWorksheet");
+            Kind(form, CellType.Inputs).DisplayHighlight = CheckState.Checked;
+
+            CloseAnswering(form, DialogResult.No);
+
+            Assert.Equal(OwnFill, Fill(ws, "A1"));
+            Assert.Equal(-4142, (int)ws.Range["A3"].Interior.ColorIndex);
+            Assert.False(Enabled("RemoveFlowHighlightButton"));
+        }
+
+        [Fact]
+        public void Refresh_keeps_the_ticked_kinds_coloured_and_ticked()
+        {
+            var ws = OpenSheet();
+            var form = RunFlow("radioScopeWorksheet", "radioFocusWorksheet");
+            Kind(form, CellType.Inputs).DisplayHighlight = CheckState.Checked;
+
+            ((Button)form.Controls.Find("btnRefresh", true).Single()).PerformClick();
+
+            Assert.Equal(CheckState.Checked, Kind(form, CellType.Inputs).DisplayHighlight);
+            Assert.Equal(CheckState.Unchecked, Kind(form, CellType.Outputs).DisplayHighlight);
+            Assert.Equal((double)ColorTheme.CalcFlow.Inputs.ToBgr(), Fill(ws, "A2"));
+            _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
+            Assert.Equal(OwnFill, Fill(ws, "A1"));
         }
 
         [Fact]
@@ -204,9 +253,9 @@ namespace IxnoLor.Tests
 
             Assert.Equal(new Dictionary<string, string[]>
             {
-                ["Inside outflows"] = new[] { "A1:A3" },
-                ["Outside dependents"] = new[] { "B1:B3", "C1" },
-            }, Kinds(form));
+                ["Inside outflows"] = new[] { "A1", "A2", "A3" },
+                ["Outside dependents"] = new[] { "B1", "B2", "B3", "C1" },
+            }, KindCells(form));
         }
     }
 }

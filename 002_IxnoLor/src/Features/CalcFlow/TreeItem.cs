@@ -58,10 +58,9 @@
           // loading a tree, when the current DisplayHighlight is unspecified
           public void SyncHighlightState(bool checkBlocks)
           {
-            // DeepList is walked parent-first, so a parent is computed from children that have not
-            // been updated yet in this pass; run this more than once or from the leaves if exact
-            // parent state matters.
-            foreach (TreeItem item in this.DeepList())
+            // DeepList is walked from the leaves up, so a parent is computed from children that
+            // are already up to date.
+            foreach (TreeItem item in this.DeepList(bottomUp: true))
             {
               // Blocks read the real cell highlight only when checkBlocks is set; otherwise they
               // keep their state, and a block that has no children stays unchanged.
