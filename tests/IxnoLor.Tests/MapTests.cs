@@ -110,7 +110,7 @@ namespace IxnoLor.Tests
                 ws.Range("A2:A3").AddConditionalFormat().WhenGreaterThan(0).Fill.SetBackgroundColor(XLColor.FromColor(Conditional));
                 wb.SaveAs(path);
             }
-            return ((StandIn.Workbooks)_excel.Workbooks).Open(path);
+            return (StandIn.Workbook)((StandIn.Workbooks)_excel.Workbooks).Open(path);
         }
 
         private static X.Worksheet Sheet1(X.Workbook book) => (X.Worksheet)book.Worksheets["Sheet1"];
