@@ -67,8 +67,11 @@ namespace IxnoLor
             _backgroundService?.Dispose();
             _backgroundService = null;
             App.Undo.Clear();
-            App.ExcelApp.WorkbookOpen -= AppEvents.ExcelApp_WorkbookOpen;
-            App.ExcelApp.WorkbookBeforeSave -= AppEvents.ExcelApp_WorkbookBeforeSave;
+            if (App.ExcelApp != null)
+            {
+                App.ExcelApp.WorkbookOpen -= AppEvents.ExcelApp_WorkbookOpen;
+                App.ExcelApp.WorkbookBeforeSave -= AppEvents.ExcelApp_WorkbookBeforeSave;
+            }
             App.Ribbon = null;
             App.ExcelApp = null;
             log.Info("Disconnected from Excel");
