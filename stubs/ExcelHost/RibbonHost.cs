@@ -228,11 +228,14 @@ namespace ExcelHost
             if (_controls.TryGetValue(ControlID, out var c)) Show(c.Xml, c.Control);
         });
 
+        /// <summary>
+        /// Later, on the window's thread: as Excel, which asks the callbacks again only after the
+        /// add-in's code that invalidated has returned.
+        /// </summary>
         private void OnWindowThread(Action action)
         {
             if (_window.IsDisposed || !_window.IsHandleCreated) return;
-            if (_window.InvokeRequired) _window.BeginInvoke(action);
-            else action();
+            _window.BeginInvoke(action);
         }
     }
 }

@@ -49,12 +49,13 @@ namespace Aga.Controls.Tree.NodeControls
         internal void Draw(Graphics g, TreeNodeAdv node, Rectangle cell, bool enabled)
         {
             var state = GetCheckState(node);
-            var style = state == CheckState.Checked ? ButtonState.Checked
-                      : state == CheckState.Indeterminate ? ButtonState.Checked | ButtonState.Inactive
-                      : ButtonState.Normal;
+            var style = (state == CheckState.Unchecked ? ButtonState.Normal : ButtonState.Checked) | ButtonState.Flat;
             if (!enabled || !EditEnabled)
                 style |= ButtonState.Inactive;
-            ControlPaint.DrawCheckBox(g, BoxBounds(cell), style | ButtonState.Flat);
+            if (state == CheckState.Indeterminate)
+                ControlPaint.DrawMixedCheckBox(g, BoxBounds(cell), style);
+            else
+                ControlPaint.DrawCheckBox(g, BoxBounds(cell), style);
         }
 
         /// <summary>A left click on the box: writes the node's next state.</summary>

@@ -178,6 +178,7 @@ namespace IxnoLor.Tests
 
             // Ticking a kind colours its cells.
             Kind(form, CellType.Inputs).DisplayHighlight = CheckState.Checked;
+            Assert.Equal(CheckState.Indeterminate, Root(form).DisplayHighlight);
             double inputs = ColorTheme.CalcFlow.Inputs.ToBgr();
             Assert.All(new[] { "A1", "A2", "A3" }, a => Assert.Equal(inputs, Fill(ws, a)));
             Assert.Equal(-4142, (int)ws.Range["B1"].Interior.ColorIndex);
@@ -213,21 +214,7 @@ namespace IxnoLor.Tests
         }
 
         [Fact]
-        public void Closing_the_window_without_keeping_the_colours_restores_the_cells()
-        {
-            var ws = OpenSheet();
-            var form = RunFlow("radioScopeWorksheet", "radioFocusWorksheet");
-            Kind(form, CellType.Inputs).DisplayHighlight = CheckState.Checked;
-
-            CloseAnswering(form, DialogResult.No);
-
-            Assert.Equal(OwnFill, Fill(ws, "A1"));
-            Assert.Equal(-4142, (int)ws.Range["A3"].Interior.ColorIndex);
-            Assert.False(Enabled("RemoveFlowHighlightButton"));
-        }
-
-        [Fact]
-        public void Refresh_keeps_the_ticked_kinds_coloured_and_ticked()
+        public void Refresh_keeps_the_ticked_kinds_and_closing_without_keeping_restores_the_cells()
         {
             var ws = OpenSheet();
             var form = RunFlow("radioScopeWorksheet", "radioFocusWorksheet");
@@ -238,8 +225,12 @@ namespace IxnoLor.Tests
             Assert.Equal(CheckState.Checked, Kind(form, CellType.Inputs).DisplayHighlight);
             Assert.Equal(CheckState.Unchecked, Kind(form, CellType.Outputs).DisplayHighlight);
             Assert.Equal((double)ColorTheme.CalcFlow.Inputs.ToBgr(), Fill(ws, "A2"));
-            _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
+
+            // Closing without keeping the colours gives the cells their own back.
+            CloseAnswering(form, DialogResult.No);
             Assert.Equal(OwnFill, Fill(ws, "A1"));
+            Assert.Equal(-4142, (int)ws.Range["A3"].Interior.ColorIndex);
+            Assert.False(Enabled("RemoveFlowHighlightButton"));
         }
 
         [Fact]
