@@ -7,7 +7,6 @@ Imports System.Runtime.CompilerServices
 Namespace Microsoft.Office.Interop.Excel
 
     Partial Public Interface Range
-        ReadOnly Property MergeArea As Range
         Function NavigateArrow(Optional TowardPrecedent As Object = Nothing, Optional ArrowNumber As Object = Nothing,
                                Optional LinkNumber As Object = Nothing) As <Dynamic> Object
         Function ShowDependents(Optional Remove As Object = Nothing) As <Dynamic> Object
