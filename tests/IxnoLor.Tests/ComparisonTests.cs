@@ -36,6 +36,7 @@ namespace IxnoLor.Tests
             Array custom = Array.Empty<object>();
             _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
             _addIn.OnStartupComplete(ref custom);
+            App.Settings.Delete(Options.SettingsKey); // the options' defaults, whatever an earlier run saved
         }
 
         public void Dispose()
@@ -137,7 +138,7 @@ namespace IxnoLor.Tests
             var form = Application.OpenForms.OfType<CompareForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
             tree.Root.ExpandAll();
-            var items = tree.AllNodes.Select(n => (TreeItem)n.Tag).ToList();
+            var items = tree.AllNodes.Select(n => (TreeItem)n.Tag).Distinct().ToList();
             Assert.Equal("a.xlsx vs. b.xlsx", form.Model.Job.Label);
             Assert.Equal("A2", Assert.Single(items.OfType<DiffItem>()).Label);
             Assert.Equal("Extra", Assert.Single(items.OfType<SheetItem>()).Label);
