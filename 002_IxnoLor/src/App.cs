@@ -148,6 +148,9 @@ namespace IxnoLor
                 case RibbonId.ExplorePrecedentsButton:
                     Features.Formulas.Manager.ExploreCells(Features.Formulas.LaunchType.Precedents, form);
                     break;
+                case RibbonId.ExploreDependentsButton:
+                    Features.Formulas.Manager.ExploreCells(Features.Formulas.LaunchType.Dependents, form);
+                    break;
                 case RibbonId.ExplorerOptionsButton:
                     Features.Formulas.ExplorerOptions.ShowForm();
                     break;
@@ -178,6 +181,9 @@ namespace IxnoLor
                     Run(cycles[i].Next(), undo);
                     break;
                 }
+                case RibbonId.Shortcuts:
+                    ShortcutManager.ShowSetupForm();
+                    break;
                 default:
                     throw new UnexpectedException($"Command {command} is not available");
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using IxnoLor.Licensing;
@@ -36,6 +37,7 @@ namespace IxnoLor
         LicenceButton,
         AboutButton,
         CloseAllButton,
+        Shortcuts,
     }
 
     /// <summary>
@@ -66,6 +68,7 @@ namespace IxnoLor
             [RibbonId.LicenceButton] = ("License", "License", "Activate IxnoLor or see the licence details."),
             [RibbonId.AboutButton] = ("About", "About IxnoLor", "Version and contact information."),
             [RibbonId.CloseAllButton] = ("Close All", "Close All Windows", "Close all IxnoLor windows."),
+            [RibbonId.Shortcuts] = ("Shortcuts", "Keyboard Shortcuts", "Choose the keys of the main commands."),
         };
 
         private IRibbonUI _ui;
@@ -99,9 +102,23 @@ namespace IxnoLor
 
         public string GetLabel(IRibbonControl control) => GetLabel(new Command(control.Id).Id);
 
-        public string GetScreentip(IRibbonControl control) => GetName(new Command(control.Id).Id);
+        /// <summary>
+        /// The button's name, with its keys when it is a main command whose shortcut is set.
+        /// </summary>
+        public string GetScreentip(IRibbonControl control)
+        {
+            var id = new Command(control.Id).Id;
+            string keys = ShortcutManager.MainList.Any(s => s.Id == id) ? ShortcutManager.MainShortcutText(id) : "";
+            return GetName(id) + (keys == "" ? "" : $" ({keys})");
+        }
 
         public string GetSupertip(IRibbonControl control) => Texts[new Command(control.Id).Id].Description;
+
+        /// <summary>
+        /// Explore Dependents greys once a workbook that forces full calculation has refused tracing.
+        /// </summary>
+        public bool GetEnabled(IRibbonControl control) =>
+            new Command(control.Id).Id != RibbonId.ExploreDependentsButton || !Features.Formulas.Dependents.Model.TracingDependentsDisabled;
 
         public Image GetImage(IRibbonControl control) => App.GetDpiScaledImage(new Command(control.Id).Id.ToString(), 32);
 
@@ -113,5 +130,12 @@ namespace IxnoLor
             RibbonId.UtilitiesMenu => Features.Utilities.Manager.GetMenu(),
             _ => throw new UnexpectedException($"Control {control.Id} has no content")
         };
+
+        // ---- called by the companion workbook's macro, which Excel runs for a key set with OnKey
+
+        public void RunCommand(string command)
+        {
+            ErrorHandler.EntryPoint(() => App.Run(new Command(command)));
+        }
     }
 }

@@ -30,23 +30,14 @@ namespace ExcelStandIn
         public object ActiveSheet => _active?.Window.Active;
         public object Selection => _active?.Window.RangeSelection;
 
-        /// <summary>Excel's key table: key code (^ % + {NAME}) to the macro it runs.</summary>
-        internal readonly Dictionary<string, string> KeyTable = new Dictionary<string, string>();
 
-        /// <summary>Without a procedure, the key gets Excel's own behaviour back.</summary>
-        public void OnKey(string Key, object Procedure = null)
-        {
-            if (Xl.IsMissing(Procedure))
-                KeyTable.Remove(Key);
-            else
-                KeyTable[Key] = (string)Procedure;
-        }
 
         internal void Activate(Workbook book) => _active = book;
 
         internal void Close(Workbook book)
         {
             Books.Remove(book);
+            AddIns.Remove(book);
             if (_active == book) _active = Books.LastOrDefault();
         }
 
@@ -61,6 +52,7 @@ namespace ExcelStandIn
         internal Workbook OpenWorkbook(string path)
         {
             path = Path.GetFullPath(path);
+            if (IsAddInFile(path)) return OpenAddIn(path);
             var open = Books.FirstOrDefault(b => string.Equals(b.FullName, path, StringComparison.OrdinalIgnoreCase));
             if (open != null) { _active = open; return open; }
             var book = Add(new Workbook(this, new XLWorkbook(path), Path.GetFileName(path), path));

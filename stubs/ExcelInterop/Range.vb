@@ -46,6 +46,7 @@ Namespace Microsoft.Office.Interop.Excel
         <Dynamic> Property IndentLevel As <Dynamic> Object
         ReadOnly Property Interior As Interior
         ReadOnly Property ListObject As ListObject
+        ReadOnly Property MergeArea As Range
         <Dynamic> Property Locked As <Dynamic> Object
         <Dynamic> Property MergeCells As <Dynamic> Object
         <Dynamic> Property NumberFormatLocal As <Dynamic> Object
@@ -66,7 +67,6 @@ Namespace Microsoft.Office.Interop.Excel
         <Dynamic> Property VerticalAlignment As <Dynamic> Object
         ReadOnly Property Worksheet As Worksheet
         <Dynamic> Property WrapText As <Dynamic> Object
-        ReadOnly Property MergeArea As Range
         <Dynamic> Property NumberFormat As <Dynamic> Object
         ReadOnly Property Rows As Range
         ReadOnly Property Columns As Range
@@ -81,8 +81,6 @@ Namespace Microsoft.Office.Interop.Excel
         Default ReadOnly Property Item(Index As Integer) As Range
         <DispId(-4)>
         Shadows Function GetEnumerator() As IEnumerator
-        ReadOnly Property Count As Integer
-        Default ReadOnly Property Item(Index As Integer) As Range
     End Interface
 
     <Guid("00020878-0000-0000-C000-000000000046")>
