@@ -178,7 +178,7 @@ namespace IxnoLor
                     var cycles = Features.Utilities.Manager.ActiveCycles.Items;
                     if (command.Index is not int i || i < 0 || i >= cycles.Count)
                         throw new UnexpectedException($"Command {command} is not available");
-                    Run(cycles[i].Next(), undo);
+                    Run(cycles[i].Next(), undo, form);
                     break;
                 }
                 case RibbonId.Shortcuts:
