@@ -20,7 +20,7 @@ namespace IxnoLor.Tests
 {
     /// <summary>
     /// The formula explorer: Explore Precedents and Explorer Options through the ribbon of the
-    /// connected add-in, and the rules of its formula parser.
+    /// connected add-in.
     /// </summary>
     public sealed class ExplorerTests : IDisposable
     {
@@ -62,9 +62,11 @@ namespace IxnoLor.Tests
         /// Sheet1 of a workbook written with ClosedXML: A1 = 2, A2 = 3, a sheet Data with A1 = 10,
         /// a name MyName for Sheet1!$A$2, and the formulas given for column B.
         /// </summary>
-        private X.Worksheet Open(params string[] formulas)
+        private X.Worksheet Open(params string[] formulas) => Open(_excel, _dir, formulas);
+
+        internal static X.Worksheet Open(ExcelStandIn.Application excel, string dir, params string[] formulas)
         {
-            string path = Path.Combine(_dir, "book.xlsx");
+            string path = Path.Combine(dir, "book.xlsx");
             using (var wb = new XLWorkbook())
             {
                 var s = wb.AddWorksheet("Sheet1");
@@ -76,7 +78,7 @@ namespace IxnoLor.Tests
                     s.Cell(i + 1, 2).FormulaA1 = formulas[i];
                 wb.SaveAs(path);
             }
-            var book = ((ExcelStandIn.Workbooks)_excel.Workbooks).Open(path);
+            var book = ((ExcelStandIn.Workbooks)excel.Workbooks).Open(path);
             return (X.Worksheet)book.Worksheets["Sheet1"];
         }
 
@@ -96,6 +98,28 @@ namespace IxnoLor.Tests
             Application.Idle += OnIdle;
         }
 
+        /// <summary>
+        /// Runs the action, going on with the trial when the nag asks (after its wait, if it has one).
+        /// </summary>
+        private static void ContinuingTrial(Action action)
+        {
+            void OnIdle(object sender, EventArgs e)
+            {
+                var nag = Application.OpenForms.OfType<Licensing.NagForm>().FirstOrDefault(f => f.Visible);
+                if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
+                    button.PerformClick();
+            }
+            Application.Idle += OnIdle;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Application.Idle -= OnIdle;
+            }
+        }
+
         private static Element Find(Element root, string text) => root.DeepList().Single(e => e.DisplayElement == text);
 
         [Fact]
@@ -104,7 +128,7 @@ namespace IxnoLor.Tests
             var sheet = Open("IF(A1>1,SUM(A1:A2)*2,0)");
             sheet.Range["B1"].Select();
 
-            _addIn.OnAction(new Control("ExplorePrecedentsButton"));
+            ContinuingTrial(() => _addIn.OnAction(new Control("ExplorePrecedentsButton")));
 
             var form = Application.OpenForms.OfType<ExplorerForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
@@ -132,17 +156,30 @@ namespace IxnoLor.Tests
         [Fact]
         public void Explorer_options_save_the_chosen_colour()
         {
-            Answer<ExplorerOptions>(form =>
+            void Choose(Color color)
             {
-                var picker = Field<ColorPickerButton>(form, "cpMain").ColorPicker;
-                picker.Setup(Color.FromArgb(255, 10, 20, 30), ColorTheme.ColorPickerPalettes, picker.CustomColors, ColorPickerMode.Normal);
-                ((Button)form.Controls.Find("btnOK", true).Single()).PerformClick();
-            });
-            _addIn.OnAction(new Control("ExplorerOptionsButton"));
+                Answer<ExplorerOptions>(form =>
+                {
+                    var picker = Field<ColorPickerButton>(form, "cpMain").ColorPicker;
+                    picker.Setup(color, ColorTheme.ColorPickerPalettes, picker.CustomColors, ColorPickerMode.Normal);
+                    ((Button)form.Controls.Find("btnOK", true).Single()).PerformClick();
+                });
+                _addIn.OnAction(new Control("ExplorerOptionsButton"));
+            }
 
-            Assert.True(App.Settings.TryLoad<SavedOptions>("ExplorerOptions", out var saved));
-            Assert.Equal(Color.FromArgb(255, 10, 20, 30).ToArgb(), saved.HighlightColorRoot.ToArgb());
-            Assert.Equal(ExplorerOptions.HighlightColorPrecedents.ToArgb(), saved.HighlightColorPrecedents.ToArgb());
+            var before = ExplorerOptions.HighlightColorRoot;
+            var chosen = Color.FromArgb(255, 10, 20, 30);
+            Choose(chosen);
+            try
+            {
+                Assert.True(App.Settings.TryLoad<SavedOptions>("ExplorerOptions", out var saved));
+                Assert.Equal(chosen.ToArgb(), saved.HighlightColorRoot.ToArgb());
+                Assert.Equal(ExplorerOptions.HighlightColorPrecedents.ToArgb(), saved.HighlightColorPrecedents.ToArgb());
+            }
+            finally
+            {
+                Choose(before);
+            }
         }
 
         private class SavedOptions
@@ -150,6 +187,32 @@ namespace IxnoLor.Tests
             public Color HighlightColorRoot { get; set; }
             public Color HighlightColorPrecedents { get; set; }
         }
+    }
+
+    /// <summary>
+    /// The rules of the explorer's formula parser, on workbooks opened in the Excel stand-in.
+    /// </summary>
+    public sealed class ExplorerParserTests : IDisposable
+    {
+        private readonly ExcelStandIn.Application _excel = new();
+        private readonly ExcelContext _before = App.Excel;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-parser-" + Guid.NewGuid().ToString("N"));
+
+        public ExplorerParserTests()
+        {
+            Directory.CreateDirectory(_dir);
+            App.ExcelApp = _excel;
+            App.Excel = new ExcelContext(_excel, new[] { "en-US" });
+        }
+
+        public void Dispose()
+        {
+            App.ExcelApp = null;
+            App.Excel = _before;
+            Directory.Delete(_dir, true);
+        }
+
+        private X.Worksheet Open(params string[] formulas) => ExplorerTests.Open(_excel, _dir, formulas);
 
         private Element Parse(X.Worksheet sheet, string cell, FormulaStyle style)
         {
