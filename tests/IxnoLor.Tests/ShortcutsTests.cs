@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ClosedXML.Excel;
 using Extensibility;
@@ -35,16 +36,18 @@ namespace IxnoLor.Tests
                 wb.SaveAs(_book);
             }
             Properties.Settings.Default["ServerUri"] = _server.Address;
+            Application.Idle += ContinueTrial;
             _excelWindow.Show();
             _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
             Array custom = Array.Empty<object>();
             _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
             _addIn.OnStartupComplete(ref custom);
-            ((X.Range)_excel.Workbooks.Open(_book).Worksheets["Sheet1"].Range["D7"]).Select();
+            ((X.Worksheet)_excel.Workbooks.Open(_book).Worksheets["Sheet1"]).Range["D7"].Select();
         }
 
         public void Dispose()
         {
+            Application.Idle -= ContinueTrial;
             foreach (var form in Application.OpenForms.OfType<Form>().Where(f => f != _excelWindow).ToList())
                 form.Close();
             Array custom = Array.Empty<object>();
@@ -58,6 +61,17 @@ namespace IxnoLor.Tests
         {
             public Control(string id) => Id = id;
             public string Id { get; }
+        }
+
+        /// <summary>
+        /// The trial's nag may ask before a command runs: the user goes on with the trial once the
+        /// dialog lets them.
+        /// </summary>
+        private static void ContinueTrial(object sender, EventArgs e)
+        {
+            foreach (var nag in Application.OpenForms.OfType<Licensing.NagForm>().Where(f => f.Visible).ToList())
+                if (nag.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
+                    button.PerformClick();
         }
 
         private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
@@ -92,6 +106,27 @@ namespace IxnoLor.Tests
             Assert.True(_excel.RunKey(ExcelStandIn.Application.KeyOf("^q")));
 
             Assert.Contains(Application.OpenForms.OfType<ExplorerForm>(), f => f.Visible);
+        }
+
+        [Fact]
+        public void A_key_in_an_explorer_window_runs_its_command_with_the_window_s_undo()
+        {
+            _excel.RunKey(ExcelStandIn.Application.KeyOf("^q"));
+            var tree = Application.OpenForms.OfType<ExplorerForm>().Single(f => f.Visible).Controls.Find("treeView", true).Single();
+            var d7 = ((X.Worksheet)_excel.ActiveSheet).Range["D7"];
+            object before = d7.Interior.Color;
+
+            // The keys reach the window's handler as they do from its tree
+            void Press(Keys keys) => typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(tree, new object[] { new KeyEventArgs(keys) });
+            Press(Keys.Control | Keys.Shift | Keys.M);
+            object mapped = d7.Interior.Color;
+            int excelUndo = App.Undo.Count;
+            Press(Keys.Control | Keys.Z);
+
+            Assert.NotEqual(before, mapped);
+            Assert.Equal(0, excelUndo);
+            Assert.Equal(before, (object)d7.Interior.Color);
         }
 
         [Fact]
