@@ -247,6 +247,10 @@ namespace IxnoLor.Tests
                 ["Inside outflows"] = new[] { "A1", "A2", "A3" },
                 ["Outside dependents"] = new[] { "B1", "B2", "B3", "C1" },
             }, KindCells(form));
+
+            // Grouped by sheet, the one sheet's kinds are the same.
+            ((CheckBox)form.Controls.Find("chkGroupBySheet", true).Single()).Checked = true;
+            Assert.Equal(new[] { "Inside outflows", "Outside dependents" }, KindCells(form).Keys.OrderBy(k => k));
         }
     }
 }
