@@ -184,11 +184,16 @@ namespace IxnoLor.Tests
             Assert.Equal(-4142, (int)ws.Range["B1"].Interior.ColorIndex);
             Assert.True(Enabled("RemoveFlowHighlightButton"));
             Assert.True(Enabled("KeepFlowHighlightButton"));
+            // Orphan formulas take a font colour too.
+            double font = (double)ws.Range["E1"].Font.Color;
+            Kind(form, CellType.OrphanFormulas).DisplayHighlight = CheckState.Checked;
+            Assert.Equal((double)ColorTheme.CalcFlow.OrphanFormulasFont.ToBgr(), (double)ws.Range["E1"].Font.Color);
 
             _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
 
             Assert.Equal(OwnFill, Fill(ws, "A1"));
             Assert.Equal(-4142, (int)ws.Range["A2"].Interior.ColorIndex);
+            Assert.Equal(font, (double)ws.Range["E1"].Font.Color);
             Assert.Equal(CheckState.Unchecked, Kind(form, CellType.Inputs).DisplayHighlight);
             Assert.False(Enabled("RemoveFlowHighlightButton"));
         }
