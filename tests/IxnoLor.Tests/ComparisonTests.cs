@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using ClosedXML.Excel;
@@ -103,18 +104,24 @@ namespace IxnoLor.Tests
             Application.Idle += OnIdle;
         }
 
-        /// <summary>Runs the action, answering the trial nag with Continue Trial if it shows.</summary>
-        private static void ContinuingTrial(Action action)
+        /// <summary>Runs the action, answering the trial nag with Continue Trial (once its wait is over) if it
+        /// shows; true if it showed. A timer looks for it, as the nag's wait may end with no event after it.</summary>
+        private static bool ContinuingTrial(Action action)
         {
-            void OnIdle(object sender, EventArgs e)
+            bool answered = false;
+            using var timer = new Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
             {
                 var nag = Application.OpenForms.OfType<NagForm>().FirstOrDefault(f => f.Visible);
                 if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
+                {
+                    answered = true;
                     button.PerformClick();
-            }
-            Application.Idle += OnIdle;
-            try { action(); }
-            finally { Application.Idle -= OnIdle; }
+                }
+            };
+            timer.Start();
+            action();
+            return answered;
         }
 
         private Model Compare(Excel.Workbook left, Options options) =>
@@ -133,7 +140,10 @@ namespace IxnoLor.Tests
             _addIn.OnAction(new Control("SelectForCompareButton"));
 
             ((Excel.Worksheet)b.Worksheets[1]).Activate();
-            ContinuingTrial(() => _addIn.OnAction(new Control("CompareButton")));
+            // The nag's count is the process's, which other tests have used: after a declined nag it
+            // always asks, so the nag shows here whatever ran before.
+            typeof(Licensing.Manager).GetField("_lastNagResult", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Assert.True(ContinuingTrial(() => _addIn.OnAction(new Control("CompareButton"))));
 
             var form = Application.OpenForms.OfType<CompareForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
