@@ -37,10 +37,12 @@ namespace IxnoLor.Tests
             Array custom = Array.Empty<object>();
             _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
             _addIn.OnStartupComplete(ref custom);
+            Application.Idle += ContinueTrial;
         }
 
         public void Dispose()
         {
+            Application.Idle -= ContinueTrial;
             foreach (var form in Application.OpenForms.OfType<FormulaForm>().ToList())
                 form.Close();
             // A refused workbook disables tracing for the session: the next test starts a new one
@@ -56,6 +58,14 @@ namespace IxnoLor.Tests
         {
             public Control(string id) => Id = id;
             public string Id { get; }
+        }
+
+        /// <summary>The trial nag, when it shows, is answered with Continue Trial.</summary>
+        private static void ContinueTrial(object sender, EventArgs e)
+        {
+            var nag = Application.OpenForms.OfType<Licensing.NagForm>().FirstOrDefault(f => f.Visible);
+            if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
+                button.PerformClick();
         }
 
         /// <summary>
@@ -104,10 +114,10 @@ namespace IxnoLor.Tests
 
             Assert.Equal("IxnoLor - Dependents", form.Text);
             // C1 refers to A1 only through B1:B2; B1 and B2 stay apart, their formulas differ
-            Assert.Equal(new[] { "$A$1", "$B$1", "$B$2", "$D$5", "Sheet2!$C$2", "Sheet2!$B$3" }, rows);
+            Assert.Equal(new[] { "A1", "B1", "B2", "D5", "Sheet2!C2", "Sheet2!B3" }, rows);
             Assert.Equal("5", ((TreeItem)tree.Root.Children.Single().Tag).DisplayCount);
 
-            tree.SelectedNode = tree.AllNodes.Single(n => ((TreeItem)n.Tag).Display == "Sheet2!$B$3");
+            tree.SelectedNode = tree.AllNodes.Single(n => ((TreeItem)n.Tag).Display == "Sheet2!B3");
             var selection = (X.Range)_excel.Selection;
             Assert.Equal("Sheet2", selection.Worksheet.Name);
             Assert.Equal("$B$3", selection.Address[true, true]);
@@ -122,7 +132,7 @@ namespace IxnoLor.Tests
 
             Assert.Equal("IxnoLor - Precedents", form.Text);
             // C1's B1:B2 loses B1, which is a source itself
-            Assert.Equal(new[] { "$B$1:$C$1", "$A$1", "$B$2" }, rows);
+            Assert.Equal(new[] { "B1:C1", "A1", "B2" }, rows);
         }
 
         [Fact]
@@ -132,7 +142,7 @@ namespace IxnoLor.Tests
 
             var (_, _, rows) = Press("ExploreDependentsButton");
 
-            Assert.Equal(new[] { "$E$1", "No direct dependents found." }, rows);
+            Assert.Equal(new[] { "E1", "No direct dependents found." }, rows);
         }
 
         [Fact]
