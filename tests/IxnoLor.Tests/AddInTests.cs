@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using Extensibility;
 using IxnoLor.Licensing;
 using Microsoft.Office.Core;
 using Xunit;
@@ -13,66 +11,10 @@ using Xunit;
 namespace IxnoLor.Tests
 {
     /// <summary>
-    /// The add-in as Excel starts it: connected to the Excel stand-in, its licence server setting
-    /// pointing at the refusing stand-in.
+    /// The add-in's start: its ribbon, About, the licence, the trial, Go back and long actions.
     /// </summary>
-    public sealed class AddInTests : IDisposable
+    public sealed class AddInTests : AddInSession
     {
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly ExcelStandIn.Application _excel;
-
-        public AddInTests()
-        {
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
-        }
-
-        public void Dispose()
-        {
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
-        }
-
-        /// <summary>
-        /// Answers the next dialog of the given type, once it shows, as a user would.
-        /// </summary>
-        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
-                if (form == null)
-                    return;
-                Application.Idle -= OnIdle;
-                answer(form);
-            }
-            Application.Idle += OnIdle;
-        }
-
-        /// <summary>
-        /// The trial's nag count is the process's, as it is Excel's session: other tests have used
-        /// features before. A fresh session starts at no use.
-        /// </summary>
-        private static void FreshTrialSession()
-        {
-            typeof(Manager).GetField("_nagCount", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
-            typeof(Manager).GetField("_lastNagResult", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-        }
-
         private static string TextOf(Form form, string name) => form.Controls.Find(name, true).Single().Text;
 
         [Fact]
@@ -91,7 +33,7 @@ namespace IxnoLor.Tests
                 version = TextOf(form, "labelVersion");
                 form.Close();
             });
-            _addIn.OnAction(new Control("AboutButton"));
+            Press("AboutButton");
 
             Assert.Equal("IxnoLor - TRIAL COPY", software);
             Assert.Equal("Version " + typeof(AddIn).Assembly.GetName().Version.ToString(3), version);
@@ -108,7 +50,7 @@ namespace IxnoLor.Tests
                 status = TextOf(form, "labelStatus");
                 form.Close();
             });
-            _addIn.OnAction(new Control("LicenceButton"));
+            Press("LicenceButton");
 
             Assert.Equal(LicenceServer.Refuser.Refusal, status);
             Assert.Equal(LicenceStatus.NotActivated, Licence.Status);
@@ -118,7 +60,7 @@ namespace IxnoLor.Tests
         [Fact]
         public void Trial_use_goes_on_at_first_then_the_nag_asks()
         {
-            FreshTrialSession();
+            ContinueTrialOnNag = false;
             bool nagged = false;
             Answer<NagForm>(form =>
             {
@@ -141,20 +83,19 @@ namespace IxnoLor.Tests
             var sheet = (Microsoft.Office.Interop.Excel.Worksheet)book.Worksheets[1];
             sheet.get_Range("B1").Formula = "=A1*2";
             sheet.get_Range("B2").Formula = "=A2+1";
-            FreshTrialSession();
             void Explore(string address)
             {
                 sheet.get_Range(address).Select();
-                _addIn.OnAction(new Control("ExplorePrecedentsButton"));
-                _addIn.OnAction(new Control("CloseAllButton"));
+                Press("ExplorePrecedentsButton");
+                Press("CloseAllButton");
             }
             Explore("B1");
             Explore("B2");
             sheet.get_Range("D5").Select();
 
-            _addIn.OnAction(new Control("GoBackButton"));
+            Press("GoBackButton");
             Assert.Equal("$B$2", ((Microsoft.Office.Interop.Excel.Range)_excel.Selection).get_Address());
-            _addIn.OnAction(new Control("GoBackButton"));
+            Press("GoBackButton");
             Assert.Equal("$B$1", ((Microsoft.Office.Interop.Excel.Range)_excel.Selection).get_Address());
             Assert.Empty(Features.ModelessForm.VisibleForms);
         }

@@ -6,13 +6,11 @@ using System.Reflection;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using ClosedXML.Excel;
-using Extensibility;
 using IxnoLor.Features.Formulas;
 using IxnoLor.Features.Formulas.Explorer;
 using Lormevia.Common;
 using Lormevia.Controls;
 using Lormevia.Controls.ColorPicker;
-using Microsoft.Office.Core;
 using Xunit;
 using X = Microsoft.Office.Interop.Excel;
 
@@ -22,40 +20,19 @@ namespace IxnoLor.Tests
     /// The formula explorer: Explore Precedents and Explorer Options through the ribbon of the
     /// connected add-in.
     /// </summary>
-    public sealed class ExplorerTests : IDisposable
+    public sealed class ExplorerTests : AddInSession
     {
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly ExcelStandIn.Application _excel;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-explorer-" + Guid.NewGuid().ToString("N"));
 
         public ExplorerTests()
         {
             Directory.CreateDirectory(_dir);
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            foreach (var form in Application.OpenForms.OfType<FormulaForm>().ToList())
-                form.Close();
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
+            base.Dispose();
             Directory.Delete(_dir, true);
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
         }
 
         /// <summary>
@@ -85,41 +62,6 @@ namespace IxnoLor.Tests
         private static T Field<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o);
 
-        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
-                if (form == null)
-                    return;
-                Application.Idle -= OnIdle;
-                answer(form);
-            }
-            Application.Idle += OnIdle;
-        }
-
-        /// <summary>
-        /// Runs the action, going on with the trial when the nag asks (after its wait, if it has one).
-        /// </summary>
-        private static void ContinuingTrial(Action action)
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var nag = Application.OpenForms.OfType<Licensing.NagForm>().FirstOrDefault(f => f.Visible);
-                if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
-                    button.PerformClick();
-            }
-            Application.Idle += OnIdle;
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Application.Idle -= OnIdle;
-            }
-        }
-
         private static Element Find(Element root, string text) => root.DeepList().Single(e => e.DisplayElement == text);
 
         [Fact]
@@ -128,7 +70,7 @@ namespace IxnoLor.Tests
             var sheet = Open("IF(A1>1,SUM(A1:A2)*2,0)");
             sheet.Range["B1"].Select();
 
-            ContinuingTrial(() => _addIn.OnAction(new Control("ExplorePrecedentsButton")));
+            Press("ExplorePrecedentsButton");
 
             var form = Application.OpenForms.OfType<ExplorerForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
@@ -164,7 +106,7 @@ namespace IxnoLor.Tests
                     picker.Setup(color, ColorTheme.ColorPickerPalettes, picker.CustomColors, ColorPickerMode.Normal);
                     ((Button)form.Controls.Find("btnOK", true).Single()).PerformClick();
                 });
-                _addIn.OnAction(new Control("ExplorerOptionsButton"));
+                Press("ExplorerOptionsButton");
             }
 
             var before = ExplorerOptions.HighlightColorRoot;

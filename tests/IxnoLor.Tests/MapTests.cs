@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
-using Extensibility;
 using Microsoft.Office.Core;
 using Xunit;
 using X = Microsoft.Office.Interop.Excel;
@@ -18,13 +17,9 @@ namespace IxnoLor.Tests
     /// Formula map on and off through the ribbon, its undo, and its temporary colours kept across save and open,
     /// with the add-in connected to the Excel stand-in as Excel connects it.
     /// </summary>
-    public sealed class MapTests : IDisposable
+    public sealed class MapTests : AddInSession
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-map-" + Guid.NewGuid().ToString("N"));
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly StandIn.Application _excel;
-        private readonly AddIn _addIn = new();
 
         // Own fills of the test sheet
         private static readonly Color OwnA1 = ColorTranslator.FromHtml("#FF0000");
@@ -34,37 +29,12 @@ namespace IxnoLor.Tests
         public MapTests()
         {
             Directory.CreateDirectory(_dir);
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new StandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
-            System.Windows.Forms.Application.Idle += ContinueTrial;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            System.Windows.Forms.Application.Idle -= ContinueTrial;
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
+            base.Dispose();
             Directory.Delete(_dir, true);
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
-        }
-
-        /// <summary>The trial's nag may show on any use: the user goes on with the trial.</summary>
-        private static void ContinueTrial(object sender, EventArgs e)
-        {
-            var nag = System.Windows.Forms.Application.OpenForms.OfType<Licensing.NagForm>().FirstOrDefault(f => f.Visible);
-            if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
-                button.PerformClick();
         }
 
         /// <summary>Answers the next message box with the given button, once it shows, and keeps its text.</summary>
@@ -82,8 +52,6 @@ namespace IxnoLor.Tests
             }
             System.Windows.Forms.Application.Idle += OnIdle;
         }
-
-        private void Press(string id) => _addIn.OnAction(new Control(id));
 
         /// <summary>
         /// Sheet1: A1:A3 numbers (A1 with an own red fill, A2:A3 with a conditional fill), B1:B3 a formula filled down, C1 a sum, D1 text with an

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using ClosedXML.Excel;
-using Extensibility;
 using IxnoLor.Features.Formulas.Explorer;
 using Lormevia.Common;
-using Microsoft.Office.Core;
 using Xunit;
 using X = Microsoft.Office.Interop.Excel;
 
@@ -17,12 +15,8 @@ namespace IxnoLor.Tests
     /// Keyboard shortcuts: registered with Excel at the start, run by Excel through the companion
     /// workbook's macro, and set up in the shortcuts form.
     /// </summary>
-    public sealed class ShortcutsTests : IDisposable
+    public sealed class ShortcutsTests : AddInSession
     {
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly ExcelStandIn.Application _excel;
         private readonly string _book = Path.Combine(Path.GetTempPath(), $"shortcuts-{Guid.NewGuid():N}.xlsx");
 
         public ShortcutsTests()
@@ -35,56 +29,13 @@ namespace IxnoLor.Tests
                 sheet.Cell("D7").FormulaA1 = "B2+B3";
                 wb.SaveAs(_book);
             }
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            Application.Idle += ContinueTrial;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
             ((X.Worksheet)_excel.Workbooks.Open(_book).Worksheets["Sheet1"]).Range["D7"].Select();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            Application.Idle -= ContinueTrial;
-            foreach (var form in Application.OpenForms.OfType<Form>().Where(f => f != _excelWindow).ToList())
-                form.Close();
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
+            base.Dispose();
             File.Delete(_book);
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
-        }
-
-        /// <summary>
-        /// The trial's nag may ask before a command runs: the user goes on with the trial once the
-        /// dialog lets them.
-        /// </summary>
-        private static void ContinueTrial(object sender, EventArgs e)
-        {
-            foreach (var nag in Application.OpenForms.OfType<Licensing.NagForm>().Where(f => f.Visible).ToList())
-                if (nag.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
-                    button.PerformClick();
-        }
-
-        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
-                if (form == null)
-                    return;
-                Application.Idle -= OnIdle;
-                answer(form);
-            }
-            Application.Idle += OnIdle;
         }
 
         private static T Find<T>(Form form, string name) where T : System.Windows.Forms.Control => (T)form.Controls.Find(name, true).Single();
@@ -140,7 +91,7 @@ namespace IxnoLor.Tests
                     SetKeys(form, RibbonId.ExplorePrecedentsButton, "Ctrl+", "e");
                     Find<Button>(form, "buttonOK").PerformClick();
                 });
-                _addIn.OnAction(new Control("Shortcuts"));
+                Press("Shortcuts");
 
                 Assert.Equal(VbaAddin.CommandCall(new Command(RibbonId.ExplorePrecedentsButton)), _excel.KeyProcedure("^e"));
                 Assert.Null(_excel.KeyProcedure("^q"));
@@ -166,7 +117,7 @@ namespace IxnoLor.Tests
                 okEnabled = Find<Button>(form, "buttonOK").Enabled;
                 form.Close();
             });
-            _addIn.OnAction(new Control("Shortcuts"));
+            Press("Shortcuts");
 
             Assert.Equal("Also the key of Explore Dependents", precedents);
             Assert.Equal("Also the key of Explore Precedents", dependents);

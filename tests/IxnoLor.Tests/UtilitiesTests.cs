@@ -4,12 +4,10 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using Extensibility;
 using IxnoLor.Features.Utilities;
 using IxnoLor.Licensing;
 using Lormevia.Common;
 using Lormevia.Controls;
-using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using Xunit;
 using Application = System.Windows.Forms.Application;
@@ -22,75 +20,26 @@ namespace IxnoLor.Tests
     /// commands and cycles, on a sheet of the Excel stand-in: A1 "Title", A3:A6 numbers, B3:B6
     /// =A3*2, =A4*2, =A5+1, =A6*2.
     /// </summary>
-    public sealed class UtilitiesTests : IDisposable
+    public sealed class UtilitiesTests : AddInSession
     {
         private const int xlCenterAcrossSelection = 7, xlLeft = -4131, xlRight = -4152, xlGeneral = 1;
 
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly ExcelStandIn.Application _excel;
         private readonly Worksheet _sheet;
 
         public UtilitiesTests()
         {
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
-
             _excel.Workbooks.Add();
             _sheet = (Worksheet)_excel.ActiveSheet;
             _sheet.get_Range("A1").Value2 = "Title";
             _sheet.get_Range("A3:A6").Value2 = 3.0;
             foreach (var (cell, formula) in new[] { ("B3", "=A3*2"), ("B4", "=A4*2"), ("B5", "=A5+1"), ("B6", "=A6*2") })
                 _sheet.get_Range(cell).Formula = formula;
-            Application.Idle += ContinueTrial;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            Application.Idle -= ContinueTrial;
             Manager.SetActiveUtilities(new List<Utility>());
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
-        }
-
-        /// <summary>
-        /// The trial's nag may ask before a utility runs: the user goes on with the trial once
-        /// the dialog lets them.
-        /// </summary>
-        private static void ContinueTrial(object sender, EventArgs e)
-        {
-            foreach (var nag in Application.OpenForms.OfType<NagForm>().Where(f => f.Visible).ToList())
-            {
-                var button = (Button)nag.Controls.Find("buttonContinue", true).Single();
-                if (button.Enabled)
-                    button.PerformClick();
-            }
-        }
-
-        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
-                if (form == null)
-                    return;
-                Application.Idle -= OnIdle;
-                answer(form);
-            }
-            Application.Idle += OnIdle;
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
+            base.Dispose();
         }
 
         /// <summary>
@@ -121,7 +70,7 @@ namespace IxnoLor.Tests
             Assert.Equal("Text Control - Center Across Selection", (string)buttons[1].Attribute("label"));
 
             Select("A1:D1");
-            _addIn.OnAction(new Control("UtilityCommand_0"));
+            Press("UtilityCommand_0");
             Assert.Equal(xlCenterAcrossSelection, Alignment("A1:D1"));
 
             App.Undo.RunUndo();
@@ -134,14 +83,14 @@ namespace IxnoLor.Tests
             SetUtilities("""[{"Id":"JumpTo","Params":{"destination":"Next"}},{"Id":"JumpTo","Params":{"destination":"Prev"}}]""");
 
             Select("B3");
-            _addIn.OnAction(new Control("UtilityCommand_0"));
+            Press("UtilityCommand_0");
             Assert.Equal("B5", Selection);
 
             Select("B6");
-            _addIn.OnAction(new Control("UtilityCommand_0"));
+            Press("UtilityCommand_0");
             Assert.Equal("B3", Selection);
 
-            _addIn.OnAction(new Control("UtilityCommand_1"));
+            Press("UtilityCommand_1");
             Assert.Equal("B6", Selection);
         }
 
@@ -153,7 +102,7 @@ namespace IxnoLor.Tests
 
             Select("D1");
             _excel.Union(_sheet.get_Range("D1"), _sheet.get_Range("F1:F4")).Select();
-            _addIn.OnAction(new Control("UtilityCommand_0"));
+            Press("UtilityCommand_0");
             Assert.Equal(new[] { "=A5+1", "=A6*2" }, new[] { Formula("D1"), Formula("D2") });
             Assert.Equal(new[] { "=A5+1", "=A6*2", "=A5+1", "=A6*2" }, new[] { "F1", "F2", "F3", "F4" }.Select(Formula));
 
@@ -207,7 +156,7 @@ namespace IxnoLor.Tests
                 key.Text = "J";
                 ((Button)form.Controls.Find("buttonOK", true).Single()).PerformClick();
             });
-            _addIn.OnAction(new Control("SetupUtilities"));
+            Press("SetupUtilities");
 
             Assert.StartsWith("The shortcut", refusal);
             var saved = App.Settings.Load<JsonArray>(Manager.SettingsKey).Single();
