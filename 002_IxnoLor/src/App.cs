@@ -139,6 +139,15 @@ namespace IxnoLor
                 case RibbonId.MapButton:
                     Features.Maps.Manager.ToggleMap(undo ?? App.Undo);
                     break;
+                case RibbonId.CalcFlowButton:
+                    Features.CalcFlow.Manager.AnalyzeCalculationFlow();
+                    break;
+                case RibbonId.RemoveFlowHighlightButton:
+                    Features.CalcFlow.Manager.RemoveAllHighlights(false);
+                    break;
+                case RibbonId.KeepFlowHighlightButton:
+                    Features.CalcFlow.Manager.RemoveAllHighlights(true);
+                    break;
                 case RibbonId.AboutButton:
                     AboutForm.ShowWindow();
                     break;
@@ -178,7 +187,7 @@ namespace IxnoLor
                     var cycles = Features.Utilities.Manager.ActiveCycles.Items;
                     if (command.Index is not int i || i < 0 || i >= cycles.Count)
                         throw new UnexpectedException($"Command {command} is not available");
-                    Run(cycles[i].Next(), undo);
+                    Run(cycles[i].Next(), undo, form);
                     break;
                 }
                 case RibbonId.Shortcuts:

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using Extensibility;
 using IxnoLor.Licensing;
 using Microsoft.Office.Core;
 using Xunit;
@@ -12,55 +11,10 @@ using Xunit;
 namespace IxnoLor.Tests
 {
     /// <summary>
-    /// The add-in as Excel starts it: connected to the Excel stand-in, its licence server setting
-    /// pointing at the refusing stand-in.
+    /// The add-in's start: its ribbon, About, the licence, the trial, Go back and long actions.
     /// </summary>
-    public sealed class AddInTests : IDisposable
+    public sealed class AddInTests : AddInSession
     {
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-
-        public AddInTests()
-        {
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            var excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
-        }
-
-        public void Dispose()
-        {
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
-        }
-
-        /// <summary>
-        /// Answers the next dialog of the given type, once it shows, as a user would.
-        /// </summary>
-        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
-                if (form == null)
-                    return;
-                Application.Idle -= OnIdle;
-                answer(form);
-            }
-            Application.Idle += OnIdle;
-        }
-
         private static string TextOf(Form form, string name) => form.Controls.Find(name, true).Single().Text;
 
         [Fact]
@@ -79,7 +33,7 @@ namespace IxnoLor.Tests
                 version = TextOf(form, "labelVersion");
                 form.Close();
             });
-            _addIn.OnAction(new Control("AboutButton"));
+            Press("AboutButton");
 
             Assert.Equal("IxnoLor - TRIAL COPY", software);
             Assert.Equal("Version " + typeof(AddIn).Assembly.GetName().Version.ToString(3), version);
@@ -96,7 +50,7 @@ namespace IxnoLor.Tests
                 status = TextOf(form, "labelStatus");
                 form.Close();
             });
-            _addIn.OnAction(new Control("LicenceButton"));
+            Press("LicenceButton");
 
             Assert.Equal(LicenceServer.Refuser.Refusal, status);
             Assert.Equal(LicenceStatus.NotActivated, Licence.Status);
@@ -106,6 +60,7 @@ namespace IxnoLor.Tests
         [Fact]
         public void Trial_use_goes_on_at_first_then_the_nag_asks()
         {
+            ContinueTrialOnNag = false;
             bool nagged = false;
             Answer<NagForm>(form =>
             {
@@ -120,5 +75,51 @@ namespace IxnoLor.Tests
             Assert.False(Manager.LicenceOrNag(NagOption.LicenceRequired));
             Assert.True(nagged);
         }
-    }
+    
+        [Fact]
+        public void Go_back_returns_to_the_selection_explored_last_then_to_the_one_before()
+        {
+            var book = _excel.Workbooks.Add();
+            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)book.Worksheets[1];
+            sheet.get_Range("B1").Formula = "=A1*2";
+            sheet.get_Range("B2").Formula = "=A2+1";
+            void Explore(string address)
+            {
+                sheet.get_Range(address).Select();
+                Press("ExplorePrecedentsButton");
+                Press("CloseAllButton");
+            }
+            Explore("B1");
+            Explore("B2");
+            sheet.get_Range("D5").Select();
+
+            Press("GoBackButton");
+            Assert.Equal("$B$2", ((Microsoft.Office.Interop.Excel.Range)_excel.Selection).get_Address());
+            Press("GoBackButton");
+            Assert.Equal("$B$1", ((Microsoft.Office.Interop.Excel.Range)_excel.Selection).get_Address());
+            Assert.Empty(Features.ModelessForm.VisibleForms);
+        }
+
+        [Theory]
+        [InlineData("Stop")]
+        [InlineData("Cancel")]
+        public void A_long_action_stopped_or_cancelled_in_its_window_returns_the_default(string button)
+        {
+            var info = new Lormevia.Common.LongActionInfo("Working...") { Stoppable = true };
+            int result = Lormevia.Common.LongAction<Lormevia.Common.LongActionInfo>.Run(info, 0, ps =>
+            {
+                var waited = System.Diagnostics.Stopwatch.StartNew();
+                Form form;
+                while ((form = Application.OpenForms.OfType<Lormevia.Common.LongActionForm>().FirstOrDefault(f => f.Visible)) == null && waited.ElapsedMilliseconds < 10000)
+                    System.Threading.Thread.Sleep(10);
+                form.Invoke(new Action(() => form.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick()));
+                while (!ps.Stop.IsCancellationRequested && !ps.Cancel.IsCancellationRequested)
+                    System.Threading.Thread.Sleep(10);
+                ps.Stop.ThrowIfCancellationRequested();
+                ps.Cancel.ThrowIfCancellationRequested();
+                return 42;
+            });
+            Assert.Equal(0, result);
+        }
+}
 }

@@ -6,13 +6,11 @@ using System.Reflection;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using ClosedXML.Excel;
-using Extensibility;
 using IxnoLor.Features.Formulas;
 using IxnoLor.Features.Formulas.Explorer;
 using Lormevia.Common;
 using Lormevia.Controls;
 using Lormevia.Controls.ColorPicker;
-using Microsoft.Office.Core;
 using Xunit;
 using X = Microsoft.Office.Interop.Excel;
 
@@ -20,51 +18,32 @@ namespace IxnoLor.Tests
 {
     /// <summary>
     /// The formula explorer: Explore Precedents and Explorer Options through the ribbon of the
-    /// connected add-in, and the rules of its formula parser.
+    /// connected add-in.
     /// </summary>
-    public sealed class ExplorerTests : IDisposable
+    public sealed class ExplorerTests : AddInSession
     {
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly ExcelStandIn.Application _excel;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-explorer-" + Guid.NewGuid().ToString("N"));
 
         public ExplorerTests()
         {
             Directory.CreateDirectory(_dir);
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            foreach (var form in Application.OpenForms.OfType<FormulaForm>().ToList())
-                form.Close();
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
+            base.Dispose();
             Directory.Delete(_dir, true);
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
         }
 
         /// <summary>
         /// Sheet1 of a workbook written with ClosedXML: A1 = 2, A2 = 3, a sheet Data with A1 = 10,
         /// a name MyName for Sheet1!$A$2, and the formulas given for column B.
         /// </summary>
-        private X.Worksheet Open(params string[] formulas)
+        private X.Worksheet Open(params string[] formulas) => Open(_excel, _dir, formulas);
+
+        internal static X.Worksheet Open(ExcelStandIn.Application excel, string dir, params string[] formulas)
         {
-            string path = Path.Combine(_dir, "book.xlsx");
+            string path = Path.Combine(dir, "book.xlsx");
             using (var wb = new XLWorkbook())
             {
                 var s = wb.AddWorksheet("Sheet1");
@@ -76,25 +55,12 @@ namespace IxnoLor.Tests
                     s.Cell(i + 1, 2).FormulaA1 = formulas[i];
                 wb.SaveAs(path);
             }
-            var book = ((ExcelStandIn.Workbooks)_excel.Workbooks).Open(path);
+            var book = ((ExcelStandIn.Workbooks)excel.Workbooks).Open(path);
             return (X.Worksheet)book.Worksheets["Sheet1"];
         }
 
         private static T Field<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o);
-
-        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
-                if (form == null)
-                    return;
-                Application.Idle -= OnIdle;
-                answer(form);
-            }
-            Application.Idle += OnIdle;
-        }
 
         private static Element Find(Element root, string text) => root.DeepList().Single(e => e.DisplayElement == text);
 
@@ -104,7 +70,7 @@ namespace IxnoLor.Tests
             var sheet = Open("IF(A1>1,SUM(A1:A2)*2,0)");
             sheet.Range["B1"].Select();
 
-            _addIn.OnAction(new Control("ExplorePrecedentsButton"));
+            Press("ExplorePrecedentsButton");
 
             var form = Application.OpenForms.OfType<ExplorerForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
@@ -132,17 +98,30 @@ namespace IxnoLor.Tests
         [Fact]
         public void Explorer_options_save_the_chosen_colour()
         {
-            Answer<ExplorerOptions>(form =>
+            void Choose(Color color)
             {
-                var picker = Field<ColorPickerButton>(form, "cpMain").ColorPicker;
-                picker.Setup(Color.FromArgb(255, 10, 20, 30), ColorTheme.ColorPickerPalettes, picker.CustomColors, ColorPickerMode.Normal);
-                ((Button)form.Controls.Find("btnOK", true).Single()).PerformClick();
-            });
-            _addIn.OnAction(new Control("ExplorerOptionsButton"));
+                Answer<ExplorerOptions>(form =>
+                {
+                    var picker = Field<ColorPickerButton>(form, "cpMain").ColorPicker;
+                    picker.Setup(color, ColorTheme.ColorPickerPalettes, picker.CustomColors, ColorPickerMode.Normal);
+                    ((Button)form.Controls.Find("btnOK", true).Single()).PerformClick();
+                });
+                Press("ExplorerOptionsButton");
+            }
 
-            Assert.True(App.Settings.TryLoad<SavedOptions>("ExplorerOptions", out var saved));
-            Assert.Equal(Color.FromArgb(255, 10, 20, 30).ToArgb(), saved.HighlightColorRoot.ToArgb());
-            Assert.Equal(ExplorerOptions.HighlightColorPrecedents.ToArgb(), saved.HighlightColorPrecedents.ToArgb());
+            var before = ExplorerOptions.HighlightColorRoot;
+            var chosen = Color.FromArgb(255, 10, 20, 30);
+            Choose(chosen);
+            try
+            {
+                Assert.True(App.Settings.TryLoad<SavedOptions>("ExplorerOptions", out var saved));
+                Assert.Equal(chosen.ToArgb(), saved.HighlightColorRoot.ToArgb());
+                Assert.Equal(ExplorerOptions.HighlightColorPrecedents.ToArgb(), saved.HighlightColorPrecedents.ToArgb());
+            }
+            finally
+            {
+                Choose(before);
+            }
         }
 
         private class SavedOptions
@@ -150,6 +129,32 @@ namespace IxnoLor.Tests
             public Color HighlightColorRoot { get; set; }
             public Color HighlightColorPrecedents { get; set; }
         }
+    }
+
+    /// <summary>
+    /// The rules of the explorer's formula parser, on workbooks opened in the Excel stand-in.
+    /// </summary>
+    public sealed class ExplorerParserTests : IDisposable
+    {
+        private readonly ExcelStandIn.Application _excel = new();
+        private readonly ExcelContext _before = App.Excel;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-parser-" + Guid.NewGuid().ToString("N"));
+
+        public ExplorerParserTests()
+        {
+            Directory.CreateDirectory(_dir);
+            App.ExcelApp = _excel;
+            App.Excel = new ExcelContext(_excel, new[] { "en-US" });
+        }
+
+        public void Dispose()
+        {
+            App.ExcelApp = null;
+            App.Excel = _before;
+            Directory.Delete(_dir, true);
+        }
+
+        private X.Worksheet Open(params string[] formulas) => ExplorerTests.Open(_excel, _dir, formulas);
 
         private Element Parse(X.Worksheet sheet, string cell, FormulaStyle style)
         {

@@ -1,12 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ClosedXML.Excel;
-using Extensibility;
 using IxnoLor.Features.Formulas.Explorer;
 using Lormevia.Common;
-using Microsoft.Office.Core;
 using Xunit;
 using X = Microsoft.Office.Interop.Excel;
 
@@ -16,12 +15,8 @@ namespace IxnoLor.Tests
     /// Keyboard shortcuts: registered with Excel at the start, run by Excel through the companion
     /// workbook's macro, and set up in the shortcuts form.
     /// </summary>
-    public sealed class ShortcutsTests : IDisposable
+    public sealed class ShortcutsTests : AddInSession
     {
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly ExcelStandIn.Application _excel;
         private readonly string _book = Path.Combine(Path.GetTempPath(), $"shortcuts-{Guid.NewGuid():N}.xlsx");
 
         public ShortcutsTests()
@@ -34,43 +29,13 @@ namespace IxnoLor.Tests
                 sheet.Cell("D7").FormulaA1 = "B2+B3";
                 wb.SaveAs(_book);
             }
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
-            ((X.Range)_excel.Workbooks.Open(_book).Worksheets["Sheet1"].Range["D7"]).Select();
+            ((X.Worksheet)_excel.Workbooks.Open(_book).Worksheets["Sheet1"]).Range["D7"].Select();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            foreach (var form in Application.OpenForms.OfType<Form>().Where(f => f != _excelWindow).ToList())
-                form.Close();
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
+            base.Dispose();
             File.Delete(_book);
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
-        }
-
-        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
-                if (form == null)
-                    return;
-                Application.Idle -= OnIdle;
-                answer(form);
-            }
-            Application.Idle += OnIdle;
         }
 
         private static T Find<T>(Form form, string name) where T : System.Windows.Forms.Control => (T)form.Controls.Find(name, true).Single();
@@ -95,6 +60,27 @@ namespace IxnoLor.Tests
         }
 
         [Fact]
+        public void A_key_in_an_explorer_window_runs_its_command_with_the_window_s_undo()
+        {
+            _excel.RunKey(ExcelStandIn.Application.KeyOf("^q"));
+            var tree = Application.OpenForms.OfType<ExplorerForm>().Single(f => f.Visible).Controls.Find("treeView", true).Single();
+            var d7 = ((X.Worksheet)_excel.ActiveSheet).Range["D7"];
+            object before = d7.Interior.Color;
+
+            // The keys reach the window's handler as they do from its tree
+            void Press(Keys keys) => typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(tree, new object[] { new KeyEventArgs(keys) });
+            Press(Keys.Control | Keys.Shift | Keys.M);
+            object mapped = d7.Interior.Color;
+            int excelUndo = App.Undo.Count;
+            Press(Keys.Control | Keys.Z);
+
+            Assert.NotEqual(before, mapped);
+            Assert.Equal(0, excelUndo);
+            Assert.Equal(before, (object)d7.Interior.Color);
+        }
+
+        [Fact]
         public void A_key_changed_in_the_form_is_registered_at_once_and_the_old_key_released()
         {
             var original = ShortcutManager.MainList.ToList();
@@ -105,7 +91,7 @@ namespace IxnoLor.Tests
                     SetKeys(form, RibbonId.ExplorePrecedentsButton, "Ctrl+", "e");
                     Find<Button>(form, "buttonOK").PerformClick();
                 });
-                _addIn.OnAction(new Control("Shortcuts"));
+                Press("Shortcuts");
 
                 Assert.Equal(VbaAddin.CommandCall(new Command(RibbonId.ExplorePrecedentsButton)), _excel.KeyProcedure("^e"));
                 Assert.Null(_excel.KeyProcedure("^q"));
@@ -131,7 +117,7 @@ namespace IxnoLor.Tests
                 okEnabled = Find<Button>(form, "buttonOK").Enabled;
                 form.Close();
             });
-            _addIn.OnAction(new Control("Shortcuts"));
+            Press("Shortcuts");
 
             Assert.Equal("Also the key of Explore Dependents", precedents);
             Assert.Equal("Also the key of Explore Precedents", dependents);
