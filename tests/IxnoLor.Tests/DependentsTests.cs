@@ -1,15 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using ClosedXML.Excel;
-using Extensibility;
 using IxnoLor.Features.Formulas;
 using IxnoLor.Features.Formulas.Dependents;
 using Lormevia.Common;
-using Microsoft.Office.Core;
 using Xunit;
 using X = Microsoft.Office.Interop.Excel;
 
@@ -20,52 +17,21 @@ namespace IxnoLor.Tests
     /// connected add-in: the collector follows the stand-in's trace arrows and the window shows the
     /// tree the model builds.
     /// </summary>
-    public sealed class DependentsTests : IDisposable
+    public sealed class DependentsTests : AddInSession
     {
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly ExcelStandIn.Application _excel;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-dependents-" + Guid.NewGuid().ToString("N"));
 
         public DependentsTests()
         {
             Directory.CreateDirectory(_dir);
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
-            Application.Idle += ContinueTrial;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            Application.Idle -= ContinueTrial;
-            foreach (var form in Application.OpenForms.OfType<FormulaForm>().ToList())
-                form.Close();
             // A refused workbook disables tracing for the session: the next test starts a new one
             typeof(Model).GetProperty(nameof(Model.TracingDependentsDisabled))!.SetValue(null, false);
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
+            base.Dispose();
             Directory.Delete(_dir, true);
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
-        }
-
-        /// <summary>The trial nag, when it shows, is answered with Continue Trial.</summary>
-        private static void ContinueTrial(object sender, EventArgs e)
-        {
-            var nag = Application.OpenForms.OfType<Licensing.NagForm>().FirstOrDefault(f => f.Visible);
-            if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
-                button.PerformClick();
         }
 
         /// <summary>
@@ -97,9 +63,9 @@ namespace IxnoLor.Tests
         }
 
         /// <summary>The window that the button opened, and the rows of its tree as the user sees them.</summary>
-        private (DependentsForm Form, TreeViewAdv Tree, string[] Rows) Press(string button)
+        private (DependentsForm Form, TreeViewAdv Tree, string[] Rows) Explore(string button)
         {
-            _addIn.OnAction(new Control(button));
+            Press(button);
             var form = Application.OpenForms.OfType<DependentsForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
             return (form, tree, tree.AllNodes.Select(n => ((TreeItem)n.Tag).Display).ToArray());
@@ -110,7 +76,7 @@ namespace IxnoLor.Tests
         {
             Open().Range["A1"].Select();
 
-            var (form, tree, rows) = Press("ExploreDependentsButton");
+            var (form, tree, rows) = Explore("ExploreDependentsButton");
 
             Assert.Equal("IxnoLor - Dependents", form.Text);
             // C1 refers to A1 only through B1:B2; B1 and B2 stay apart, their formulas differ
@@ -128,7 +94,7 @@ namespace IxnoLor.Tests
         {
             Open().Range["B1:C1"].Select();
 
-            var (form, _, rows) = Press("ExplorePrecedentsButton");
+            var (form, _, rows) = Explore("ExplorePrecedentsButton");
 
             Assert.Equal("IxnoLor - Precedents", form.Text);
             // C1's B1:B2 loses B1, which is a source itself
@@ -140,7 +106,7 @@ namespace IxnoLor.Tests
         {
             Open().Range["E1"].Select();
 
-            var (_, _, rows) = Press("ExploreDependentsButton");
+            var (_, _, rows) = Explore("ExploreDependentsButton");
 
             Assert.Equal(new[] { "E1", "No direct dependents found." }, rows);
         }
