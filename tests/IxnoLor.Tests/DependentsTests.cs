@@ -24,6 +24,8 @@ namespace IxnoLor.Tests
         public DependentsTests()
         {
             Directory.CreateDirectory(_dir);
+            // The user's stored choice; these trees are the ungrouped ones
+            ExplorerOptions.GroupDependentsBySheet = false;
         }
 
         public override void Dispose()
