@@ -6,11 +6,9 @@ using System.Reflection;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using ClosedXML.Excel;
-using Extensibility;
 using IxnoLor.Features.Comparison;
 using IxnoLor.Licensing;
 using Lormevia.Common;
-using Microsoft.Office.Core;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -20,41 +18,21 @@ namespace IxnoLor.Tests
     /// Comparing workbooks, with the add-in connected to the Excel stand-in on workbooks written with ClosedXML:
     /// a.xlsx and b.xlsx differ in the formula of Sheet1!A2, and b.xlsx has a sheet "Extra".
     /// </summary>
-    public sealed class ComparisonTests : IDisposable
+    public sealed class ComparisonTests : AddInSession
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-compare-" + Guid.NewGuid().ToString("N"));
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly ExcelStandIn.Application _excel;
-        private readonly AddIn _addIn = new();
 
         public ComparisonTests()
         {
             Directory.CreateDirectory(_dir);
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
+            ContinueTrialOnNag = false; // the compare test answers the nag itself
             App.Settings.Delete(Options.SettingsKey); // the options' defaults, whatever an earlier run saved
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            foreach (var form in Application.OpenForms.OfType<Form>().Where(f => f != _excelWindow).ToList())
-                form.Close();
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
+            base.Dispose();
             Directory.Delete(_dir, true);
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
         }
 
         private Excel.Workbook Open(string name, Action<XLWorkbook> build)
@@ -90,20 +68,6 @@ namespace IxnoLor.Tests
         private static string Formula(Excel.Workbook book, string sheet, string cell) =>
             (string)((Excel.Worksheet)book.Worksheets[sheet]).Range[cell].Formula;
 
-        /// <summary>Answers the next dialog of the given type, once it shows, as a user would.</summary>
-        private static void Answer<TForm>(Action<TForm> answer) where TForm : Form
-        {
-            void OnIdle(object sender, EventArgs e)
-            {
-                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
-                if (form == null)
-                    return;
-                Application.Idle -= OnIdle;
-                answer(form);
-            }
-            Application.Idle += OnIdle;
-        }
-
         /// <summary>Runs the action, answering the trial nag with Continue Trial (once its wait is over) if it
         /// shows; true if it showed. A timer looks for it, as the nag's wait may end with no event after it.</summary>
         private static bool ContinuingTrial(Action action)
@@ -137,13 +101,13 @@ namespace IxnoLor.Tests
                 ((RadioButton)form.Controls.Find("radioWorkbook", true).Single()).Checked = true;
                 ((Button)form.Controls.Find("btnOk", true).Single()).PerformClick();
             });
-            _addIn.OnAction(new Control("SelectForCompareButton"));
+            Press("SelectForCompareButton");
 
             ((Excel.Worksheet)b.Worksheets[1]).Activate();
             // The nag's count is the process's, which other tests have used: after a declined nag it
             // always asks, so the nag shows here whatever ran before.
             typeof(Licensing.Manager).GetField("_lastNagResult", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            Assert.True(ContinuingTrial(() => _addIn.OnAction(new Control("CompareButton"))));
+            Assert.True(ContinuingTrial(() => Press("CompareButton")));
 
             var form = Application.OpenForms.OfType<CompareForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
