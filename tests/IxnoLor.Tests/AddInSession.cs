@@ -11,7 +11,8 @@ namespace IxnoLor.Tests
     /// <summary>
     /// The add-in as Excel starts it, for one test: connected to the Excel stand-in, its licence
     /// server setting pointing at the refusing stand-in, in a fresh trial session. When the trial's
-    /// nag asks, the user goes on with the trial once the dialog lets them.
+    /// nag asks, the user goes on with the trial once the dialog lets them (a timer looks, as it
+    /// ticks inside the dialog's own loop).
     /// </summary>
     public abstract class AddInSession : IDisposable
     {
@@ -19,6 +20,7 @@ namespace IxnoLor.Tests
         protected readonly Form _excelWindow = new() { Text = "Excel" };
         protected readonly AddIn _addIn = new();
         protected readonly ExcelStandIn.Application _excel;
+        private readonly Timer _nagWatch = new() { Interval = 100 };
 
         protected AddInSession()
         {
@@ -29,12 +31,13 @@ namespace IxnoLor.Tests
             Array custom = Array.Empty<object>();
             _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
             _addIn.OnStartupComplete(ref custom);
-            Application.Idle += ContinueTrial;
+            _nagWatch.Tick += ContinueTrial;
+            _nagWatch.Start();
         }
 
         public virtual void Dispose()
         {
-            Application.Idle -= ContinueTrial;
+            _nagWatch.Dispose();
             foreach (var form in Application.OpenForms.OfType<Form>().Where(f => f != _excelWindow).ToList())
                 form.Close();
             Array custom = Array.Empty<object>();
