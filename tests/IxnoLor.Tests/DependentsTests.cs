@@ -1,15 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using ClosedXML.Excel;
-using Extensibility;
 using IxnoLor.Features.Formulas;
 using IxnoLor.Features.Formulas.Dependents;
 using Lormevia.Common;
-using Microsoft.Office.Core;
 using Xunit;
 using X = Microsoft.Office.Interop.Excel;
 
@@ -20,42 +17,23 @@ namespace IxnoLor.Tests
     /// connected add-in: the collector follows the stand-in's trace arrows and the window shows the
     /// tree the model builds.
     /// </summary>
-    public sealed class DependentsTests : IDisposable
+    public sealed class DependentsTests : AddInSession
     {
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly ExcelStandIn.Application _excel;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-dependents-" + Guid.NewGuid().ToString("N"));
 
         public DependentsTests()
         {
             Directory.CreateDirectory(_dir);
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new ExcelStandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
+            // The user's stored choice; these trees are the ungrouped ones
+            ExplorerOptions.GroupDependentsBySheet = false;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            foreach (var form in Application.OpenForms.OfType<FormulaForm>().ToList())
-                form.Close();
             // A refused workbook disables tracing for the session: the next test starts a new one
             typeof(Model).GetProperty(nameof(Model.TracingDependentsDisabled))!.SetValue(null, false);
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
+            base.Dispose();
             Directory.Delete(_dir, true);
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
         }
 
         /// <summary>
@@ -87,9 +65,9 @@ namespace IxnoLor.Tests
         }
 
         /// <summary>The window that the button opened, and the rows of its tree as the user sees them.</summary>
-        private (DependentsForm Form, TreeViewAdv Tree, string[] Rows) Press(string button)
+        private (DependentsForm Form, TreeViewAdv Tree, string[] Rows) Explore(string button)
         {
-            _addIn.OnAction(new Control(button));
+            Press(button);
             var form = Application.OpenForms.OfType<DependentsForm>().Single();
             var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
             return (form, tree, tree.AllNodes.Select(n => ((TreeItem)n.Tag).Display).ToArray());
@@ -100,14 +78,14 @@ namespace IxnoLor.Tests
         {
             Open().Range["A1"].Select();
 
-            var (form, tree, rows) = Press("ExploreDependentsButton");
+            var (form, tree, rows) = Explore("ExploreDependentsButton");
 
             Assert.Equal("IxnoLor - Dependents", form.Text);
             // C1 refers to A1 only through B1:B2; B1 and B2 stay apart, their formulas differ
-            Assert.Equal(new[] { "$A$1", "$B$1", "$B$2", "$D$5", "Sheet2!$C$2", "Sheet2!$B$3" }, rows);
+            Assert.Equal(new[] { "A1", "B1", "B2", "D5", "Sheet2!C2", "Sheet2!B3" }, rows);
             Assert.Equal("5", ((TreeItem)tree.Root.Children.Single().Tag).DisplayCount);
 
-            tree.SelectedNode = tree.AllNodes.Single(n => ((TreeItem)n.Tag).Display == "Sheet2!$B$3");
+            tree.SelectedNode = tree.AllNodes.Single(n => ((TreeItem)n.Tag).Display == "Sheet2!B3");
             var selection = (X.Range)_excel.Selection;
             Assert.Equal("Sheet2", selection.Worksheet.Name);
             Assert.Equal("$B$3", selection.Address[true, true]);
@@ -118,11 +96,11 @@ namespace IxnoLor.Tests
         {
             Open().Range["B1:C1"].Select();
 
-            var (form, _, rows) = Press("ExplorePrecedentsButton");
+            var (form, _, rows) = Explore("ExplorePrecedentsButton");
 
             Assert.Equal("IxnoLor - Precedents", form.Text);
             // C1's B1:B2 loses B1, which is a source itself
-            Assert.Equal(new[] { "$B$1:$C$1", "$A$1", "$B$2" }, rows);
+            Assert.Equal(new[] { "B1:C1", "A1", "B2" }, rows);
         }
 
         [Fact]
@@ -130,9 +108,9 @@ namespace IxnoLor.Tests
         {
             Open().Range["E1"].Select();
 
-            var (_, _, rows) = Press("ExploreDependentsButton");
+            var (_, _, rows) = Explore("ExploreDependentsButton");
 
-            Assert.Equal(new[] { "$E$1", "No direct dependents found." }, rows);
+            Assert.Equal(new[] { "E1", "No direct dependents found." }, rows);
         }
 
         [Fact]
