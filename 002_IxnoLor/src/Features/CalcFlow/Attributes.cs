@@ -7,7 +7,8 @@ using System.Linq;
 namespace IxnoLor
 {
     /// <summary>
-    /// The label of an enum value (a CellType in the results tree), method or parameter.
+    /// The label of an enum value (a CellType in the results tree), or of a utility (a method of
+    /// Actions) or one of its parameters, where an "&amp;" marks the access key.
     /// </summary>
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Method | AttributeTargets.Parameter)]
     internal class LabelAttribute : DescriptionAttribute

@@ -14,16 +14,6 @@ namespace IxnoLor.Features.Utilities
     delegate string DisplayStringConverter(string value, bool toDisplay);
 
     /// <summary>
-    /// The label of a utility (on a method of Actions) or of one of its parameters. An "&amp;"
-    /// marks the access key.
-    /// </summary>
-    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
-    sealed class LabelAttribute : DescriptionAttribute
-    {
-        public LabelAttribute(string label) : base(label) { }
-    }
-
-    /// <summary>
     /// The longer description of a utility or of one of its parameters, shown as a tip.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
