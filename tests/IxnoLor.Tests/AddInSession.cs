@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -22,8 +23,14 @@ namespace IxnoLor.Tests
         protected readonly ExcelStandIn.Application _excel;
         private readonly Timer _nagWatch = new() { Interval = 100 };
 
+        /// <summary>
+        /// The test's own folder for the workbooks it writes, deleted after the test
+        /// </summary>
+        protected readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-" + Guid.NewGuid().ToString("N"));
+
         protected AddInSession()
         {
+            Directory.CreateDirectory(_dir);
             FreshTrialSession();
             Properties.Settings.Default["ServerUri"] = _server.Address;
             _excelWindow.Show();
@@ -44,6 +51,7 @@ namespace IxnoLor.Tests
             _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
             _excelWindow.Dispose();
             _server.Dispose();
+            Directory.Delete(_dir, true);
         }
 
         protected sealed class Control : IRibbonControl

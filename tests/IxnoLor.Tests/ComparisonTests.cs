@@ -20,19 +20,10 @@ namespace IxnoLor.Tests
     /// </summary>
     public sealed class ComparisonTests : AddInSession
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-compare-" + Guid.NewGuid().ToString("N"));
-
         public ComparisonTests()
         {
-            Directory.CreateDirectory(_dir);
             ContinueTrialOnNag = false; // the compare test answers the nag itself
             App.Settings.Delete(Options.SettingsKey); // the options' defaults, whatever an earlier run saved
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            Directory.Delete(_dir, true);
         }
 
         private Excel.Workbook Open(string name, Action<XLWorkbook> build)

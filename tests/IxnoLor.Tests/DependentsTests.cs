@@ -19,11 +19,8 @@ namespace IxnoLor.Tests
     /// </summary>
     public sealed class DependentsTests : AddInSession
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-dependents-" + Guid.NewGuid().ToString("N"));
-
         public DependentsTests()
         {
-            Directory.CreateDirectory(_dir);
             // The user's stored choice; these trees are the ungrouped ones
             ExplorerOptions.GroupDependentsBySheet = false;
         }
@@ -33,7 +30,6 @@ namespace IxnoLor.Tests
             // A refused workbook disables tracing for the session: the next test starts a new one
             typeof(Model).GetProperty(nameof(Model.TracingDependentsDisabled))!.SetValue(null, false);
             base.Dispose();
-            Directory.Delete(_dir, true);
         }
 
         /// <summary>

@@ -22,19 +22,6 @@ namespace IxnoLor.Tests
     /// </summary>
     public sealed class ExplorerTests : AddInSession
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-explorer-" + Guid.NewGuid().ToString("N"));
-
-        public ExplorerTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            Directory.Delete(_dir, true);
-        }
-
         /// <summary>
         /// Sheet1 of a workbook written with ClosedXML: A1 = 2, A2 = 3, a sheet Data with A1 = 10,
         /// a name MyName for Sheet1!$A$2, and the formulas given for column B.

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using ClosedXML.Excel;
-using Extensibility;
 using IxnoLor.Features.CalcFlow;
 using IxnoLor.Licensing;
 using Lormevia.Common;
@@ -21,54 +20,15 @@ namespace IxnoLor.Tests
     /// Calculation flow through the ribbon, on a sheet of its own: A1:A3 = 1, 2, 3; B1:B3 =A1*2
     /// filled down; C1 =SUM(A1:A3); D1 text; E1 =NOW(); G1 =C1+1. A1 has a fill of its own.
     /// </summary>
-    public sealed class FlowTests : IDisposable
+    public sealed class FlowTests : AddInSession
     {
         private const double OwnFill = 0x0000FF;    // red, as Excel's BGR colour
 
-        private readonly LicenceServer.Refuser _server = new();
-        private readonly Form _excelWindow = new() { Text = "Excel" };
-        private readonly AddIn _addIn = new();
-        private readonly StandIn.Application _excel;
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-flow-" + Guid.NewGuid().ToString("N"));
-
-        public FlowTests()
+        public override void Dispose()
         {
-            Directory.CreateDirectory(_dir);
-            Properties.Settings.Default["ServerUri"] = _server.Address;
-            _excelWindow.Show();
-            _excel = new StandIn.Application { Hwnd = _excelWindow.Handle.ToInt32() };
-            Array custom = Array.Empty<object>();
-            _addIn.OnConnection(_excel, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            _addIn.OnStartupComplete(ref custom);
-            // The trial nags now and then: the tests go on with the trial, as a user would.
-            Application.Idle += ContinueTrial;
-        }
-
-        public void Dispose()
-        {
-            Application.Idle -= ContinueTrial;
             // Colours left by a failed test are restored first, so closing asks nothing.
-            _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
-            foreach (var form in Application.OpenForms.OfType<ResultsForm>().ToList())
-                form.Close();
-            Array custom = Array.Empty<object>();
-            _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _excelWindow.Dispose();
-            _server.Dispose();
-            Directory.Delete(_dir, true);
-        }
-
-        private static void ContinueTrial(object sender, EventArgs e)
-        {
-            var nag = Application.OpenForms.OfType<NagForm>().FirstOrDefault(f => f.Visible);
-            if (nag?.Controls.Find("buttonContinue", true).Single() is Button { Enabled: true } button)
-                button.PerformClick();
-        }
-
-        private sealed class Control : IRibbonControl
-        {
-            public Control(string id) => Id = id;
-            public string Id { get; }
+            Press("RemoveFlowHighlightButton");
+            base.Dispose();
         }
 
         private Worksheet OpenSheet()
@@ -100,7 +60,7 @@ namespace IxnoLor.Tests
         private ResultsForm RunFlow(string scopeRadio, string focusRadio)
         {
             Application.Idle += Answer;
-            _addIn.OnAction(new Control("CalcFlowButton"));
+            Press("CalcFlowButton");
             Application.Idle -= Answer;
             return Assert.Single(Application.OpenForms.OfType<ResultsForm>());
 
@@ -189,7 +149,7 @@ namespace IxnoLor.Tests
             Kind(form, CellType.OrphanFormulas).DisplayHighlight = CheckState.Checked;
             Assert.Equal((double)ColorTheme.CalcFlow.OrphanFormulasFont.ToBgr(), (double)ws.Range["E1"].Font.Color);
 
-            _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
+            Press("RemoveFlowHighlightButton");
 
             Assert.Equal(OwnFill, Fill(ws, "A1"));
             Assert.Equal(-4142, (int)ws.Range["A2"].Interior.ColorIndex);
@@ -209,8 +169,8 @@ namespace IxnoLor.Tests
             CloseAnswering(form, DialogResult.Yes);
             Assert.True(Enabled("KeepFlowHighlightButton"));
 
-            _addIn.OnAction(new Control("KeepFlowHighlightButton"));
-            _addIn.OnAction(new Control("RemoveFlowHighlightButton"));
+            Press("KeepFlowHighlightButton");
+            Press("RemoveFlowHighlightButton");
 
             double outputs = ColorTheme.CalcFlow.Outputs.ToBgr();
             Assert.Equal(outputs, Fill(ws, "B2"));

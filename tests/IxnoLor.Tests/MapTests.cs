@@ -19,23 +19,10 @@ namespace IxnoLor.Tests
     /// </summary>
     public sealed class MapTests : AddInSession
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ixnolor-map-" + Guid.NewGuid().ToString("N"));
-
         // Own fills of the test sheet
         private static readonly Color OwnA1 = ColorTranslator.FromHtml("#FF0000");
         private static readonly Color OwnD1 = ColorTranslator.FromHtml("#00B050");
         private static readonly Color Conditional = ColorTranslator.FromHtml("#0070C0");
-
-        public MapTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            Directory.Delete(_dir, true);
-        }
 
         /// <summary>Answers the next message box with the given button, once it shows, and keeps its text.</summary>
         private static void AnswerMessageBox(string button, List<string> captions)
