@@ -1,4 +1,5 @@
 using System;
+using Lormevia.Common;
 
 namespace IxnoLor
 {

@@ -130,7 +130,7 @@ namespace IxnoLor.Features.CalcFlow
             string title = forget ? "Removing cell highlights..." : "Restoring original cell colors...";
 
             // Events are switched off only when restoring colors on more than ten cells.
-            using (new ExcelState(!forget && count > 10 ? StateFlags.NoEvents : StateFlags.None))
+            using (new ExcelState(!forget && count > 10 ? StateFlags.DisableEvents : StateFlags.None))
             {
                 LongAction<LongActionInfo>.Run(
                     new LongActionInfo(title) {Maximum = count},

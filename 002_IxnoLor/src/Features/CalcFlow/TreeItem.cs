@@ -108,7 +108,7 @@
                 };
                 // Calculation is switched off only when more than ten blocks will change; smaller
                 // changes keep the current Excel state.
-                using (new ExcelState(info.Maximum > 10 ? StateFlags.ManualCalculation : StateFlags.None))
+                using (new ExcelState(info.Maximum > 10 ? StateFlags.XlCalculation : StateFlags.None))
                 {
                   bool isSuccessful = LongAction<LongActionInfo>.Run(info, ps =>
                   {

@@ -24,6 +24,8 @@ namespace IxnoLor.Features.Comparison
     public override AlignmentItem Root => _root;
     public AlignmentItem FailedItem { get; private set; }
     public IWin32Window Owner { get; set; } = App.Window;
+    public XlReferenceStyle ReferenceStyle { get; set; } = XlReferenceStyle.xlA1;
+    public bool OnlyRangesAreSelectable { get; set; } = true;
     public FormulaStyle FormulaStyle { get; set; }
 
     public AlignmentModel()
@@ -34,18 +36,16 @@ namespace IxnoLor.Features.Comparison
 
       using (new ExcelState(StateFlags.WaitCursor))
       {
-        var completed = LongAction<ProgressInfo>.Run(new ProgressInfo
+        var longAction = new LongAction<ProgressForm, ProgressInfo>(() => new ProgressForm
         {
           TaskHeader = "Current sheet:",
           FoundHeader = "Items found:",
           ShowSkipButton = false,
-        }, 2000, progress =>
+        }, 2000);
+        longAction.Run((stop, cancel, progress) =>
         {
-          var info = progress.Info;
-          var stop = progress.Stop;
-          var cancel = progress.Cancel;
-          info.Status = ProgressStatus.Preparing;
-          progress.Report();
+          var info = new ProgressInfo { Status = ProgressStatus.Preparing };
+          progress.Report(info);
 
           var sheets = new FastRangeStore();
           int count = 0;
@@ -67,7 +67,7 @@ namespace IxnoLor.Features.Comparison
           }
 
           info.Status = ProgressStatus.SearchingAlignmentRows;
-          progress.Report();
+          progress.Report(info);
 
           Alignment[] alignmentModes = { Alignment.Rows, Alignment.Columns };
           foreach (var range in sheets)
@@ -75,7 +75,7 @@ namespace IxnoLor.Features.Comparison
             // The workbook name is added to the task name only when more than one workbook is
             // open.
             info.TaskName = count < 2 ? range.Worksheet.Name : $"[{(range.Worksheet.Parent as Workbook).Name}]{range.Worksheet.Name}";
-            progress.Report();
+            progress.Report(info);
             var sc = new SheetContext(range);
             Size sheetSize = sc.SheetSize;
             Rectangle used = sc.UsedRectangle;
@@ -118,24 +118,25 @@ namespace IxnoLor.Features.Comparison
                       info.ItemsFound += rect.Width;
                       Types |= mode;
                     }
-                    progress.Report();
+                    progress.Report(info);
                   }
                   stop.ThrowIfCancellationRequested();
                 }
               }
               info.Value += mode == Alignment.Rows ? used.Height : used.Width;
-              progress.Report();
+              progress.Report(info);
             }
           }
           return true;
         });
-        if (!completed)
+        if (longAction.CancellationWasRequested)
           throw new OperationCanceledException();
         if (found.Count == 0)
           throw new MessageException("No alignment rows or columns have been found.") { Owner = Owner };
-        if (!LongAction<LongActionInfo>.Run(new LongActionInfo("Processing results..."), 3000, progress =>
+        var mergeLongAction = new LongAction<LongActionForm, LongActionInfo>(() => new LongActionForm(false, true), 3000);
+        if (!mergeLongAction.Run((stop, cancel, progress) =>
         {
-          found.MergeRanges(progress.Cancel);
+          found.MergeRanges(cancel);
           return true;
         }))
           throw new OperationCanceledException();
@@ -143,7 +144,7 @@ namespace IxnoLor.Features.Comparison
 
       // Sheet sizes are recorded before the tree is built, because the AlignmentItem constructor
       // reads them to pick Rows or Columns.
-      this.SheetSizes = found.SheetIds.ToDictionary(id => (nint)id, id => found.GetWorksheetById(id).GetSize());
+      this.SheetSizes = found.SheetIds.ToDictionary(id => id, id => found.GetWorksheetById(id).GetSize());
       _root = new AlignmentItem(this);
       _root.BuildTree(found);
     }
@@ -159,13 +160,14 @@ namespace IxnoLor.Features.Comparison
       // With a single item, removal runs without a progress form and asks for confirmation on
       // non-blank lines. With several items, non-blank blocks fail with a message.
       bool interactiveMode = itemsSet.Count == 1;
-      bool DoRemove(ActionProgress<LongActionInfo>? progress)
+      bool DoRemove(CancellationToken stop, CancellationToken cancel, IProgress<LongActionInfo> progress)
       {
-        var stop = progress?.Stop ?? CancellationToken.None;
-        var info = progress?.Info ?? new LongActionInfo();
-        info.Maximum = itemsSet.Count;
-        info.Message = "Removing alignment rows...";
-        progress?.Report();
+        var info = new LongActionInfo()
+        {
+          Maximum = itemsSet.Count,
+          Message = "Removing alignment rows...",
+        };
+        progress?.Report(info);
         var state = new ExcelState(StateFlags.NoScreenUpdating | StateFlags.NoEvents | StateFlags.ManualCalculation);
         try
         {
@@ -181,7 +183,7 @@ namespace IxnoLor.Features.Comparison
               {
                 item.Remove(interactiveMode);
                 ++info.Value;
-                progress?.Report();
+                progress?.Report(info);
               }
 
               // NOTE: Catch COM exceptions here to continue trying alignment rows if the excel sheet is protected
@@ -212,11 +214,13 @@ namespace IxnoLor.Features.Comparison
 
       if (interactiveMode)
       {
-        DoRemove(null);
+        DoRemove(CancellationToken.None, CancellationToken.None, null);
       }
       else
       {
-        LongAction<LongActionInfo>.Run(new LongActionInfo(), 3000, DoRemove);
+        var longAction = new LongAction<LongActionForm, LongActionInfo>(
+          () => new LongActionForm(false, true), 3000);
+        longAction.Run(DoRemove);
       }
       // A failure is not reported when the only recorded exception is a cancellation, such as a
       // declined confirmation.

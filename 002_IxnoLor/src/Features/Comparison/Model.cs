@@ -50,7 +50,7 @@ namespace IxnoLor.Features.Comparison
             DifferentInputsLabel = Translator.Translate("<data>", options.FormulaStyle.Locale);
             log.Info($"Comparison: Type:{spec.JobType}, CheckAlignment: {options.CheckAlignment}  Mode:{Options.Mode}, IgnoreInputs:{Options.IgnoreInputs}; VT:{Options.ValueTolerance}");
             
-            using (new ExcelState(StateFlags.NoScreenUpdating))
+            using (new ExcelState(StateFlags.ScreenUpdating))
             {
                 var ps = new ProgressInfo();
                 Job = LongAction<ProgressInfo>.Run(ps, ps =>
@@ -108,7 +108,7 @@ namespace IxnoLor.Features.Comparison
 
                 var dirty = new HashSet<TreeItem>();
                 // By default calculation and alerts are suspended during updates.
-                var sf = stateFlags ?? StateFlags.ManualCalculation | StateFlags.NoAlerts;
+                var sf = stateFlags ?? StateFlags.Calculation | StateFlags.Alerts;
                 var undoMultipleItems = undoStack == null ? null : new UndoMultipleItems(undoProgressMessage, sf);
                 using (new ExcelState(sf))
                 {
@@ -210,7 +210,7 @@ namespace IxnoLor.Features.Comparison
             // Remember the undo depth so every entry pushed below, for sheets, formulas and
             // formats, can be merged into one undo action in the finally block.
             var topi = undoStack.Count;
-            var excelState = new ExcelState(StateFlags.NoAlerts);
+            var excelState = new ExcelState(StateFlags.Alerts);
             try
             {
                 var itemSet = selectedItems.SelectMany(i => i.VerticalSearch(c => IsCopyable(c, targetSide))).ToHashSet();
@@ -272,10 +272,10 @@ namespace IxnoLor.Features.Comparison
             var existingSheets = tsb.Sheets.Cast<dynamic>().ToDictionary(s => (string)s.Name, s => s);
             var sourceSheets = ssb.Sheets.Cast<dynamic>().Select(s => (string)s.Name).ToList();
 
-            var undoSheet = new UndoMultipleItems("Deleting sheets...", StateFlags.NoScreenUpdating | StateFlags.NoAlerts | StateFlags.RememberSelection);
+            var undoSheet = new UndoMultipleItems("Deleting sheets...", StateFlags.ScreenUpdating | StateFlags.Alerts | StateFlags.Select);
             Exception exception = null;
             int failed = 0;
-            using (new ExcelState(StateFlags.NoScreenUpdating | StateFlags.NoAlerts | StateFlags.RememberSelection))
+            using (new ExcelState(StateFlags.ScreenUpdating | StateFlags.Alerts | StateFlags.Select))
             {
                 try
                 {
@@ -395,7 +395,7 @@ namespace IxnoLor.Features.Comparison
                 var reader = new BlockReader(target, ReadOptions);   // Excel options
                 foreach (var diff in item.VerticalSearch(i => i is DiffItem).Cast<DiffItem>())
                     diff.UpdateFormula(targetSide, reader, dirty, data => 0);  // no diff after the copy
-            }, undoStack, "Restoring data...", "difference", StateFlags.ManualCalculation | StateFlags.NoScreenUpdating);
+            }, undoStack, "Restoring data...", "difference", StateFlags.Calculation | StateFlags.ScreenUpdating);
 
             return copied;
         }
@@ -438,7 +438,7 @@ namespace IxnoLor.Features.Comparison
                                 {
                                     // Screen updating is suspended only once a property actually
                                     // differs, and is restored in finally.
-                                    excelState ??= new ExcelState(StateFlags.NoScreenUpdating);
+                                    excelState ??= new ExcelState(StateFlags.ScreenUpdating);
                                     sourceProps.Apply(target);
                                     // Keeps the target's previous values only for properties that
                                     // were overwritten. These form the formatting undo entry.
@@ -468,7 +468,7 @@ namespace IxnoLor.Features.Comparison
                             Stores = preserved,
                             ProgressMessage = "Restoring cell formatting...",
                             ItemName = "formatting",
-                            StateFlags = StateFlags.NoScreenUpdating
+                            StateFlags = StateFlags.ScreenUpdating
                         });
                     }
                 }

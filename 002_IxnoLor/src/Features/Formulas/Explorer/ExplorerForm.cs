@@ -343,7 +343,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                     throw new MessageException("The cell is no longer accessible.");
                 }
 
-                using (ExcelState state = new(StateFlags.NoScreenUpdating | StateFlags.StatusBar))
+                using (ExcelState state = new(StateFlags.ScreenUpdating | StateFlags.StatusBar))
                 {
                     // The checkbox decides precision only while it is shown. Otherwise the global
                     // option does.
