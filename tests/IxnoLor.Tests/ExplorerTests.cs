@@ -54,7 +54,7 @@ namespace IxnoLor.Tests
         [Fact]
         public void Precedents_of_a_formula_cell_show_its_parts_with_values_and_an_edit_is_undone()
         {
-            var sheet = Open("IF(A1>1,SUM(A1:A2)*2,0)");
+            var sheet = Open("IF(A1>1,SUM(A1:A2)*2,0)", "A1+IFERROR(1/0,5)+Data!A1");
             sheet.Range["B1"].Select();
 
             Press("ExplorePrecedentsButton");
@@ -80,6 +80,13 @@ namespace IxnoLor.Tests
 
             ((UndoStack)typeof(Features.ModelessForm).GetProperty("Undo", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)).RunUndo();
             Assert.Equal("=IF(A1>1,SUM(A1:A2)*2,0)", sheet.Range["B1"].Formula);
+
+            // a sum that ends in another sheet's cell has its operands; IFERROR of an error takes its fallback
+            sheet.Range["B2"].Select();
+            Press("ExplorePrecedentsButton");
+            var sum = ((Model)((TreeViewAdv)Application.OpenForms.OfType<ExplorerForm>().Last().Controls.Find("treeView", true).Single()).Model).Root.Children.Single();
+            Assert.Equal(new[] { "A1", "", "Data!A1" }, sum.Children.Select(c => c.DisplayLocation));
+            Assert.True(Find(sum, "5").DisplayBold);
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace IxnoLor.Tests
 
         /// <summary>
         /// Sheet1: A1:A3 numbers (A1 with an own red fill, A2:A3 with a conditional fill), B1:B3 a formula filled down, C1 a sum, D1 text with an
-        /// own green fill, E1 a formula without references, F1 an empty cell with list validation, G1 a formula.
+        /// own green fill, E1 a formula without references, F1 an empty cell with list validation, G1 a formula, G2 one with a cell of Sheet2.
         /// </summary>
         private StandIn.Workbook OpenBook(string name = "book.xlsx")
         {
@@ -62,6 +62,8 @@ namespace IxnoLor.Tests
                 ws.Cell("E1").FormulaA1 = "NOW()";
                 ws.Cell("F1").CreateDataValidation().List("\"a,b\"");
                 ws.Cell("G1").FormulaA1 = "C1+1";
+                ws.Cell("G2").FormulaA1 = "A1+Sheet2!A1";
+                wb.AddWorksheet("Sheet2");
                 ws.Range("A2:A3").AddConditionalFormat().WhenGreaterThan(0).Fill.SetBackgroundColor(XLColor.FromColor(Conditional));
                 wb.SaveAs(path);
             }
@@ -115,6 +117,7 @@ namespace IxnoLor.Tests
             Is("#C3D69B", "B2", "B3");                  // copied down
             Is("#00FFFF", "E1");                        // unique formula without references
             Is("#DBEEF3", "F1");                        // data validation
+            Is("#F09100", "G2");                        // a reference to another sheet
             Assert.Equal(OwnD1.ToArgb(), Fill(book, "D1")?.ToArgb()); // text is not painted
             Assert.Null(Fill(book, "C2"));              // nor empty cells
         }

@@ -266,6 +266,9 @@ namespace IxnoLor.Features.Formulas.Explorer
             }
             if (string.IsNullOrEmpty(r.Name))
                 return false;
+            // what stands before ! is a location only as Excel writes one: quoted, or rebuilt the same (D5+Sheet2!B1 is a sum)
+            if (!r.LocationPrefix.StartsWith("'") && r.ChangeLocation(_parsingContext) != r)
+                return false;
             bool isError = r.Name.StartsWith("#") && CVErrHelpers.FromString(r.Name, _parsingStyle.Locale) == CVErr.Ref;
             if (isError && !r.IncludesLocation)
                 return false;
@@ -646,8 +649,9 @@ namespace IxnoLor.Features.Formulas.Explorer
                 else
                     _proInfo.IsArray = true;
             }
-            _proInfo.IsEvaluationError = !_proInfo.IsArray && _value.IsError();
-            if (_proInfo.IsEvaluationError && ExpectedValueType == ExcelValueType.Unknown)
+            // an error value is a value; #REF!, #VALUE! and #NAME? are what a failed evaluation gives
+            _proInfo.IsEvaluationError = !_proInfo.IsArray && ExcelValue.IsEvaluationError(_value);
+            if (!_proInfo.IsArray && _value.IsError() && ExpectedValueType == ExcelValueType.Unknown)
                 ExpectedValueType = _value.AsCVError() == CVErr.NA ? ExcelValueType.NA : ExcelValueType.CellError;
 
             if (_parent?._function?.Name == "FILTER" && _index == 1)
