@@ -22,6 +22,7 @@ namespace IxnoLor.Tests
         protected readonly AddIn _addIn = new();
         protected readonly ExcelStandIn.Application _excel;
         private readonly Timer _nagWatch = new() { Interval = 100 };
+        private readonly System.Collections.Generic.List<EventHandler> _answers = new();
 
         /// <summary>
         /// The test's own folder for the workbooks it writes, deleted after the test
@@ -45,6 +46,7 @@ namespace IxnoLor.Tests
         public virtual void Dispose()
         {
             _nagWatch.Dispose();
+            _answers.ForEach(answer => Application.Idle -= answer);
             foreach (var form in Application.OpenForms.OfType<Form>().Where(f => f != _excelWindow).ToList())
                 form.Close();
             Array custom = Array.Empty<object>();
@@ -63,9 +65,9 @@ namespace IxnoLor.Tests
         protected void Press(string id) => _addIn.OnAction(new Control(id));
 
         /// <summary>
-        /// Answers the next dialog of the given type, once it shows, as a user would.
+        /// Answers the next dialog of the given type, once it shows during the test, as a user would.
         /// </summary>
-        protected static void Answer<TForm>(Action<TForm> answer) where TForm : Form
+        protected void Answer<TForm>(Action<TForm> answer) where TForm : Form
         {
             void OnIdle(object sender, EventArgs e)
             {
@@ -76,6 +78,7 @@ namespace IxnoLor.Tests
                 answer(form);
             }
             Application.Idle += OnIdle;
+            _answers.Add(OnIdle);
         }
 
         /// <summary>

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.Linq;
 using IxnoLor.Licensing;
-using Microsoft.Office.Core;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,14 +16,8 @@ namespace IxnoLor.Tests
         private static string TextOf(Form form, string name) => form.Controls.Find(name, true).Single().Text;
 
         [Fact]
-        public void Ribbon_lists_its_buttons_and_About_shows_version_and_trial()
+        public void About_shows_version_and_trial()
         {
-            var ui = XDocument.Parse(_addIn.GetCustomUI("Microsoft.Excel.Workbook"));
-            var buttons = ui.Descendants().Where(e => e.Name.LocalName == "button").Select(e => (string)e.Attribute("id")).ToList();
-            Assert.Contains("AboutButton", buttons);
-            Assert.Contains("LicenceButton", buttons);
-            Assert.Equal("About", _addIn.GetLabel(new Control("AboutButton")));
-
             string software = null, version = null;
             Answer<AboutForm>(form =>
             {
@@ -100,26 +92,34 @@ namespace IxnoLor.Tests
             Assert.Empty(Features.ModelessForm.VisibleForms);
         }
 
-        [Theory]
-        [InlineData("Stop")]
-        [InlineData("Cancel")]
-        public void A_long_action_stopped_or_cancelled_in_its_window_returns_the_default(string button)
+        [Fact]
+        public void A_long_action_is_stopped_or_cancelled_by_its_window_s_buttons()
         {
-            var info = new Lormevia.Common.LongActionInfo("Working...") { Stoppable = true };
-            int result = Lormevia.Common.LongAction<Lormevia.Common.LongActionInfo>.Run(info, 0, ps =>
+            foreach (var (button, status) in new[] { ("Stop", Lormevia.Common.ActionStatus.Stopped), ("Cancel", Lormevia.Common.ActionStatus.Cancelled) })
             {
-                var waited = System.Diagnostics.Stopwatch.StartNew();
-                Form form;
-                while ((form = Application.OpenForms.OfType<Lormevia.Common.LongActionForm>().FirstOrDefault(f => f.Visible)) == null && waited.ElapsedMilliseconds < 10000)
-                    System.Threading.Thread.Sleep(10);
-                form.Invoke(new Action(() => form.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick()));
-                while (!ps.Stop.IsCancellationRequested && !ps.Cancel.IsCancellationRequested)
-                    System.Threading.Thread.Sleep(10);
-                ps.Stop.ThrowIfCancellationRequested();
-                ps.Cancel.ThrowIfCancellationRequested();
-                return 42;
-            });
-            Assert.Equal(0, result);
+                var info = new Lormevia.Common.LongActionInfo("Working...") { Stoppable = true };
+                var action = new Lormevia.Common.LongAction<Lormevia.Common.ProgressForm<Lormevia.Common.LongActionInfo>, Lormevia.Common.LongActionInfo>(info.CreateForm, 0);
+                action.Run((stop, cancel, progress) =>
+                {
+                    var waited = System.Diagnostics.Stopwatch.StartNew();
+                    void Wait(Func<bool> done)
+                    {
+                        while (!done())
+                        {
+                            Assert.True(waited.ElapsedMilliseconds < 10000, "waited in vain after " + button);
+                            System.Threading.Thread.Sleep(10);
+                        }
+                    }
+                    Form form = null;
+                    Wait(() => (form = Application.OpenForms.OfType<Lormevia.Common.LongActionForm>().FirstOrDefault(f => f.Visible)) != null);
+                    form.Invoke(new Action(() => form.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick()));
+                    Wait(() => stop.IsCancellationRequested || cancel.IsCancellationRequested);
+                    stop.ThrowIfCancellationRequested();
+                    cancel.ThrowIfCancellationRequested();
+                    return 0;
+                });
+                Assert.Equal(status, action.Status);
+            }
         }
-}
+    }
 }

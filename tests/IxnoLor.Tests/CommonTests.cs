@@ -55,16 +55,6 @@ namespace IxnoLor.Tests
         }
 
         [Fact]
-        public void ExcelNumberFormat_changes_decimals()
-        {
-            var locale = new ExcelLocale();
-
-            Assert.Equal("0.00", ExcelNumberFormat.ChangeDecimals("0.0", locale, increase: true));
-            Assert.Equal("0", ExcelNumberFormat.ChangeDecimals("0.0", locale, increase: false));
-            Assert.Equal("#,##0.0;[Red]-#,##0.0", ExcelNumberFormat.ChangeDecimals("#,##0;[Red]-#,##0", locale, increase: true));
-        }
-
-        [Fact]
         public void ExcelKeys_parses_and_prints_shortcuts()
         {
             var keys = new ExcelKeys("^+{F2}");

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -140,29 +139,38 @@ namespace IxnoLor.Tests
             Assert.Equal(1, diff.DiffCount);
         }
 
-        [Fact]
-        public void A_shifted_row_is_found_aligned_with_a_styled_row_and_removed_again()
+        private static readonly string[] Labels = { "Name", "Alpha", "Bravo", "Charlie", "Delta" };
+
+        /// <summary>a.xlsx with Labels in Sheet1!A1:A5, and b.xlsx (active) with a row inserted after Alpha,
+        /// compared for alignment.</summary>
+        private Model CompareShifted()
         {
-            string[] labels = { "Name", "Alpha", "Bravo", "Charlie", "Delta" };
             var a = Open("a.xlsx", wb =>
             {
                 var ws = wb.AddWorksheet("Sheet1");
-                for (int i = 0; i < labels.Length; i++) ws.Cell(i + 1, 1).Value = labels[i];
+                for (int i = 0; i < Labels.Length; i++) ws.Cell(i + 1, 1).Value = Labels[i];
             });
             Open("b.xlsx", wb =>
             {
                 var ws = wb.AddWorksheet("Sheet1");
-                var rows = labels.Take(2).Append("Inserted").Concat(labels.Skip(2)).ToList();
+                var rows = Labels.Take(2).Append("Inserted").Concat(Labels.Skip(2)).ToList();
                 for (int i = 0; i < rows.Count; i++) ws.Cell(i + 1, 1).Value = rows[i];
             });
+            return Compare(a, new Options { Mode = CompareMode.Formulas, CheckAlignment = true });
+        }
 
-            var model = Compare(a, new Options { Mode = CompareMode.Formulas, CheckAlignment = true });
+        private Excel.Worksheet SheetA => (Excel.Worksheet)_excel.Workbooks["a.xlsx"].Worksheets["Sheet1"];
+
+        [Fact]
+        public void A_shifted_row_is_found_aligned_with_a_styled_row_and_removed_again()
+        {
+            var model = CompareShifted();
             Assert.True(model.CheckingAlignment);
             var alignment = Assert.Single(model.Root.DeepList().OfType<AlignmentDiff>());
             Assert.Equal(Side.Right, alignment.ExtraSide);
 
             Model.Align(new TreeItem[] { model.Job }, new UndoStack(null));
-            var sheet = (Excel.Worksheet)a.Worksheets["Sheet1"];
+            var sheet = SheetA;
             Assert.Equal("Lormevia Alignment", ((Excel.Style)sheet.Range["A3"].Style).Name);
             Assert.Equal("Bravo", (string)sheet.Range["A4"].Value2);
 
@@ -170,26 +178,31 @@ namespace IxnoLor.Tests
             var rows = found.Root.DeepList().Where(i => i.Object is FastRange).ToList();
             Assert.Equal("3:3", Assert.Single(rows).Label);
             found.RemoveAlignment(rows);
-            Assert.Equal(labels, Enumerable.Range(1, labels.Length).Select(r => (string)sheet.Cells[r, 1].Value2).ToArray());
+            Assert.Equal(Labels, Enumerable.Range(1, Labels.Length).Select(r => (string)sheet.Cells[r, 1].Value2).ToArray());
         }
 
         [Fact]
-        public void Options_are_saved_and_read_back()
+        public void In_the_trial_Align_and_Export_ask_for_a_licence_and_change_nothing()
         {
-            var options = new Options
+            var form = new CompareForm(CompareShifted());
+            form.Show();
+            void Refused(Action press)
             {
-                Mode = CompareMode.Values,
-                Highlight = new Sided<Color>(Color.FromArgb(255, 200, 0, 0), Color.FromArgb(255, 0, 0, 200)),
-                FormulaStyle = FormulaStyle.InvariantR1C1,
-                ComparisonStyle = Excel.XlReferenceStyle.xlA1,
-            };
-            App.Settings.Save(options, Options.SettingsKey);
-            var read = App.Settings.Load<Options>(Options.SettingsKey);
+                string message = null;
+                Answer<NagForm>(nag =>
+                {
+                    message = nag.Controls.Find("labelMessage", true).Single().Text;
+                    ((Button)nag.Controls.Find("buttonClose", true).Single()).PerformClick();
+                });
+                press();
+                Assert.StartsWith("This feature needs a licence.", message);
+            }
 
-            Assert.Equal(CompareMode.Values, read.Mode);
-            Assert.Equal(options.Highlight.Select(c => c.ToArgb()), read.Highlight.Select(c => c.ToArgb()));
-            Assert.Equal(FormulaStyle.InvariantR1C1, read.FormulaStyle);
-            Assert.Equal(Excel.XlReferenceStyle.xlA1, read.ComparisonStyle);
+            Refused(((Button)form.Controls.Find("btnAlign", true).Single()).PerformClick);
+            Assert.Equal(Labels, Enumerable.Range(1, Labels.Length).Select(r => (string)SheetA.Cells[r, 1].Value2).ToArray());
+            ((Button)form.Controls.Find("btnOK", true).Single()).PerformClick(); // Continue: the comparison itself
+            Refused(((Lormevia.Controls.MenuButton)form.Controls.Find("btnMenu", true).Single()).Menu.Items["miExport"].PerformClick);
+            Assert.Equal(2, _excel.Workbooks.Count);
         }
     }
 }

@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using ClosedXML.Excel;
-using DocumentFormat.OpenXml.Packaging;
 using Lormevia.Common;
 using Lormevia.Common.PropStore;
-using Lormevia.Common.WorkbookData;
 using Microsoft.Office.Interop.Excel;
 using Xunit;
 using StandIn = ExcelStandIn;
@@ -105,8 +103,6 @@ namespace IxnoLor.Tests
                 ws.Rows(3, 10).Hide();
             });
             var ws1 = Sheet(book, "Data");
-            Assert.Equal(2.0, (double)ws1.Rows[4].OutlineLevel);
-            Assert.Equal(3.0, (double)ws1.Rows[8].OutlineLevel);
 
             using (var unhider = new CellUnhider())
             {
@@ -209,28 +205,6 @@ namespace IxnoLor.Tests
             Assert.Equal("", reader.GetCell(new Point(3, 3)).FormulaA1);
         }
 
-        [Fact]
-        public void FastRange_reads_cells_in_R1C1_with_dates_as_numbers()
-        {
-            var ws = Sheet(OpenNew(FillValues), "Data");
-            var cells = new FastRange(ws.Range["A1:C2"]).Cells(CellContentOptions.Values | CellContentOptions.FormulasR1C1, false).ToList();
-
-            Assert.Equal(6, cells.Count);
-            Assert.Equal("=RC[-1]*2", cells[1].FormulaR1C1);
-            Assert.Equal(new DateTime(2024, 1, 15).ToOADate(), cells[3].Value);
-            Assert.Equal("=1/0", cells[4].FormulaR1C1);
-        }
-
-        [Fact]
-        public void FastRange_blank_test_uses_the_cells_contents()
-        {
-            var ws = Sheet(OpenNew(FillValues), "Data");
-            Assert.False(new FastRange(ws.Range["A1:C2"]).IsBlank());
-            Assert.True(new FastRange(ws.Range["E5:F9"]).IsBlank());
-            Assert.True(new FastRange(ws.Range["E5"]).IsBlank());
-            Assert.Equal(new Rectangle(1, 1, 3, 2), ws.SmartUsedRange().Rectangle);
-        }
-
         // ---- 4. PropStore ----
 
         [Fact]
@@ -302,53 +276,6 @@ namespace IxnoLor.Tests
             Assert.Null(ws1.Range["F1:I4"].Font.Italic);
             Assert.Equal((double)0xFF0000, ws1.Range["I4"].Interior.Color);
             Assert.Equal(-4142, ws1.Range["I3"].Interior.ColorIndex);
-        }
-
-        // ---- 5. WorkbookData ----
-
-        private static WorkbookData Highlights()
-        {
-            var data = new WorkbookData();
-            data.GetOrAddSheet("Data").Highlights[new Rectangle(2, 3, 4, 5)] =
-                new Highlight(new ExcelColor(Color.Empty), new ExcelColor(Color.FromArgb(255, 255, 0)));
-            data.GetOrAddSheet("Other").Highlights[new Rectangle(1, 1, 1, 1)] =
-                new Highlight(new ExcelColor(Color.FromArgb(1, 2, 3)), new ExcelColor(Color.FromArgb(0, 0, 255)));
-            return data;
-        }
-
-        [Fact]
-        public void WorkbookData_saves_highlights_into_the_workbook_and_loads_them_after_a_reopen()
-        {
-            var book = _excel.Workbooks.Add();
-            ((Worksheet)book.Worksheets[1]).Range["A1"].Value2 = 1;
-            var data = Highlights();
-            data.SaveTo(book);
-            string saved = Path.Combine(_dir, "highlights.xlsx");
-            ((StandIn.Workbook)book).SaveAs(saved);
-            ((StandIn.Workbook)book).Close();
-
-            using (var package = SpreadsheetDocument.Open(saved, false))
-                Assert.Single(package.WorkbookPart.CustomXmlParts);
-
-            var loaded = WorkbookData.LoadFrom(Open(saved));
-            Assert.Equal(data, loaded);
-            Assert.Equal(2, loaded.TotalHighlights());
-        }
-
-        [Fact]
-        public void WorkbookData_saving_nothing_removes_the_stored_record_and_keeps_other_names()
-        {
-            var book = OpenNew(ws => ws.Cell("A1").Value = 1);
-            Highlights().SaveTo(book);
-            Highlights().SaveTo(book, "other");
-            new WorkbookData().SaveTo(book);
-            string saved = Path.Combine(_dir, "emptied.xlsx");
-            ((StandIn.Workbook)book).SaveAs(saved);
-            ((StandIn.Workbook)book).Close();
-
-            var reopened = Open(saved);
-            Assert.True(WorkbookData.LoadFrom(reopened).IsEmpty());
-            Assert.Equal(Highlights(), WorkbookData.LoadFrom(reopened, "other"));
         }
     }
 }

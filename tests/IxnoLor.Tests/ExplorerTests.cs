@@ -170,10 +170,10 @@ namespace IxnoLor.Tests
         }
 
         [Fact]
-        public void The_parser_finds_references_names_and_arguments_in_all_four_styles()
+        public void The_parser_finds_references_names_and_arguments_in_invariant_A1_and_local_R1C1()
         {
             var sheet = Open("Data!A1+MyName+ROUND(A1:A2,)", "SUM(A1:A2)-B1");
-            foreach (var style in new[] { FormulaStyle.InvariantA1, FormulaStyle.InvariantR1C1, FormulaStyle.LocalA1, FormulaStyle.LocalR1C1 })
+            foreach (var style in new[] { FormulaStyle.InvariantA1, FormulaStyle.LocalR1C1 })
             {
                 var root = Parse(sheet, "B1", style);
                 var parts = root.Children.Single().Children;

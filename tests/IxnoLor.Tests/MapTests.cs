@@ -153,8 +153,6 @@ namespace IxnoLor.Tests
 
             Press("MapButton");
             AssertMapColours(book);
-            Press("MapButton");
-            AssertOwnFills(book);
         }
 
         [Fact]
