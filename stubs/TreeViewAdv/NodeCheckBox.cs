@@ -6,8 +6,8 @@ using System.Windows.Forms;
 namespace Aga.Controls.Tree.NodeControls
 {
     /// <summary>
-    /// A check box bound to the Tag's property named by DataPropertyName: a CheckState when
-    /// ThreeState, else a bool. When EditEnabled, a click on the box or Space on the current node
+    /// A check box bound to the Tag's property named by DataPropertyName: a CheckState or a bool,
+    /// written as its type is. When EditEnabled, a click on the box or Space on the current node
     /// writes the next state (Unchecked, Checked, then Indeterminate when ThreeState).
     /// </summary>
     public class NodeCheckBox : NodeControl
@@ -39,7 +39,7 @@ namespace Aga.Controls.Tree.NodeControls
             var property = node.Tag?.GetType().GetProperty(DataPropertyName, BindingFlags.Public | BindingFlags.Instance);
             if (property == null || !property.CanWrite)
                 return;
-            property.SetValue(node.Tag, ThreeState ? (object)value : value == CheckState.Checked, null);
+            property.SetValue(node.Tag, property.PropertyType == typeof(CheckState) ? (object)value : value != CheckState.Unchecked, null);
         }
 
         /// <summary>The box's square inside the control's cell of a row.</summary>

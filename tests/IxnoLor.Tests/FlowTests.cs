@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Aga.Controls.Tree;
 using ClosedXML.Excel;
@@ -148,6 +149,15 @@ namespace IxnoLor.Tests
             double font = (double)ws.Range["E1"].Font.Color;
             Kind(form, CellType.OrphanFormulas).DisplayHighlight = CheckState.Checked;
             Assert.Equal((double)ColorTheme.CalcFlow.OrphanFormulasFont.ToBgr(), (double)ws.Range["E1"].Font.Color);
+            // One more press (Space) on the ticked Inputs unticks it and gives its cells their own fill back.
+            var tree = (TreeViewAdv)form.Controls.Find("treeView", true).Single();
+            tree.SelectedNode = tree.FindNodeByTag(Kind(form, CellType.Inputs));
+            typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(tree, new object[] { new KeyEventArgs(Keys.Space) });
+            Assert.Equal(CheckState.Unchecked, Kind(form, CellType.Inputs).DisplayHighlight);
+            Assert.Equal(CheckState.Indeterminate, Root(form).DisplayHighlight);
+            Assert.Equal(OwnFill, Fill(ws, "A1"));
+            Assert.Equal(-4142, (int)ws.Range["A2"].Interior.ColorIndex);
 
             Press("RemoveFlowHighlightButton");
 

@@ -374,7 +374,6 @@ namespace IxnoLor.Features.CalcFlow
             nodeCheck.EditEnabled = true;
             nodeCheck.LeftMargin = 0;
             nodeCheck.ParentColumn = colMain;
-            nodeCheck.ThreeState = true;
             //
             // nodeMain
             //
