@@ -150,10 +150,14 @@ namespace ExcelStandIn
         {
             var a = First;
             bool rows = AlongRows(Shift, xlShiftUp, xlShiftToLeft);
+            // As in Excel, the sheet's selection stays at its address: it is taken again there after the delete.
+            var window = Sheet.Book.Window;
+            var selected = window.Selections.TryGetValue(Sheet, out var selection) ? selection.Live() : null;
             if (a.FullRows) S.Rows(a.R1, a.R2).Delete();
             else if (a.FullCols) S.Columns(a.C1, a.C2).Delete();
             else S.Range(a.R1, a.C1, a.R2, a.C2).Delete(rows ? XLShiftDeletedCells.ShiftCellsUp : XLShiftDeletedCells.ShiftCellsLeft);
             Sheet.Record(rows ? new Shift(true, a.R1, -a.Rows, a.C1, a.C2) : new Shift(false, a.C1, -a.Cols, a.R1, a.R2));
+            if (selected != null) window.Selections[Sheet] = new Range(Sheet, selection.Kind, selected);
             return true;
         }
 
