@@ -30,8 +30,11 @@ namespace Lormevia.Common
             }
             if (ex is MessageException me)
             {
-                log.Warn(ex.Message, ex);
-                MessageBox.Show(me.Owner ?? App.Window, ex.Message, me.Header ?? App.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (me.InfoOnly)
+                    log.Info(ex.Message, ex);
+                else
+                    log.Warn(ex.Message, ex);
+                MessageBox.Show(me.Owner ?? App.Window, ex.Message, me.Header ?? App.Name, MessageBoxButtons.OK, me.InfoOnly ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
                 return;
             }
             log.Error("Unexpected error", ex);

@@ -25,6 +25,11 @@ namespace Lormevia.Common
         /// The message box's caption; the add-in's name when null.
         /// </summary>
         public string? Header { get; set; }
+
+        /// <summary>
+        /// Shown and logged as information rather than as a warning.
+        /// </summary>
+        public bool InfoOnly { get; set; }
     }
 
     /// <summary>

@@ -132,7 +132,7 @@ namespace IxnoLor.Features.Comparison
         if (longAction.CancellationWasRequested)
           throw new OperationCanceledException();
         if (found.Count == 0)
-          throw new MessageException("No alignment rows or columns have been found.") { Owner = Owner };
+          throw new MessageException("No alignment rows or columns have been found.") { Owner = Owner, InfoOnly = true };
         var mergeLongAction = new LongAction<LongActionForm, LongActionInfo>(() => new LongActionForm(false, true), 3000);
         if (!mergeLongAction.Run((stop, cancel, progress) =>
         {
