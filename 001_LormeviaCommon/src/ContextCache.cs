@@ -107,8 +107,8 @@ namespace Lormevia.Common {
             var key = (bookName, table);
             if (!_tableCache.TryGetValue(key, out ListObject lo)) {
                 // The table is resolved by evaluating its reference through the application,
-                // scoped to the context workbook name.
-                string tableRef = ExcelReference.FromParts(FormulaStyle.InvariantA1, table, null, BookName, null).Formula;
+                // scoped to the requested workbook name, or the context workbook name when none is given.
+                string tableRef = ExcelReference.FromParts(FormulaStyle.InvariantA1, table, null, bookName == "" ? BookName : bookName, null).Formula;
                 try {
                     lo = App.ExcelApp[tableRef]?.ListObject;
                 } catch { }
