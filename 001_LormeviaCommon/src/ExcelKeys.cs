@@ -321,7 +321,7 @@ public readonly partial struct ExcelKeys : IEquatable<ExcelKeys>
     }
 
     // List from https://learn.microsoft.com/en-us/dotnet/api/system.windows.forms.keyboard.sendkeys?view=windowsdesktop-8.0#sending-special-characters
-    static readonly string[] EscapedKeys = {"^", "%", "+", "{", "}", "[", "]" };
+    static readonly string[] EscapedKeys = {"^", "%", "+", "~", "(", ")", "{", "}", "[", "]" };
 
 
     public record struct SpecialKey(Keys WinKey, KeyGroup Group);
