@@ -400,7 +400,7 @@ namespace Lormevia.Common
             }
             else if(s[i] == '"')
             {// skip quoted text
-                i = FindClosingQuote(s, i);
+                i = Math.Min(FindClosingQuote(s, i), s.Length - 1);
             }
 
             // A separate if is used, not an else-if, so a '[' reached after the steps above is
