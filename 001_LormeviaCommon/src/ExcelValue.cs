@@ -59,6 +59,10 @@ namespace Lormevia.Common
                     {
                         return locale.BoolValue(b);
                     }
+                    if (IsError(v))
+                    {
+                        return AsCVError(v).AsString(locale);
+                    }
                     return v?.ToString() ?? "";
                 case ExcelValueType.Date:
                     if (v is DateTime d2) return d2;
