@@ -377,6 +377,9 @@ namespace Lormevia.Common
 			else
 				rect = Rectangle.Intersect(ExcelSheet.UsedRectangle(srng.Worksheet), srng.Rectangle);
 
+			// Offset of the area read from this range's origin; zero when nothing overlaps.
+			var origin = rect.IsEmpty ? Size.Empty : new Size(rect.X - srng.Rectangle.X, rect.Y - srng.Rectangle.Y);
+
 			FormulaStyle formulaA1 = new FormulaStyle(Excel.XlReferenceStyle.xlA1, options.HasFlag(CellContentOptions.LocalFormulas));
 			FormulaStyle formulaR1C1 = new FormulaStyle(Excel.XlReferenceStyle.xlR1C1, options.HasFlag(CellContentOptions.LocalFormulas));
 
@@ -391,7 +394,7 @@ namespace Lormevia.Common
 					// Section offsets are relative to this range, and the last section in each
 					// direction is cut to what remains. For example, 2500 rows gives three row
 					// bands of 1000, 1000 and 500.
-					var section = new Rectangle(column * maxSide, block * maxSide,
+					var section = new Rectangle(origin.Width + column * maxSide, origin.Height + block * maxSide,
 									maxSide - Math.Max((column + 1) * maxSide - rect.Width, 0), maxSide - Math.Max((block + 1) * maxSide - rect.Height, 0));
 					// A single-cell section is read on its own because Excel returns a scalar
 					// instead of an array for one cell.
