@@ -110,12 +110,16 @@ namespace Lormevia.Common
                 // For whole rows the column coordinate is kept at 0, matching what a parsed "5:6"
                 // stores.
                 rectangle.X = 0;
+                topLeftRelation &= ~GridRelation.RelativeColumn;
+                bottomRightRelation &= ~GridRelation.RelativeColumn;
                 bottomRight = rectangle.Height > 1 ?
                     new Point(0, rectangle.Bottom - 1) : Point.Empty;
             }
             else if (arType == GridRefType.EntireColumn)
             {
                 rectangle.Y = 0;
+                topLeftRelation &= ~GridRelation.RelativeRow;
+                bottomRightRelation &= ~GridRelation.RelativeRow;
                 bottomRight = rectangle.Width > 1 ?
                     new Point(rectangle.Right - 1, 0) : Point.Empty;
             }
