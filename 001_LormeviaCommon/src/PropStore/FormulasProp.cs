@@ -135,7 +135,7 @@ namespace Lormevia.Common.PropStore
         {
             int hashCode = -1465386396;
             if (Data != null)
-                hashCode = hashCode * -1521134295 + Data.GetHashCode();
+                hashCode = hashCode * -1521134295 + (IsArray ? (Data[1, 1]?.GetHashCode() ?? 0) : Data.GetHashCode());
 
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(PrefixChar);
             hashCode = hashCode * -1521134295 + IsArray.GetHashCode();
