@@ -37,6 +37,8 @@ public class RangeSinglePropStore : IStore<FastRange, ISheetContext>, IReadOnlyC
     {
         // Earlier parts are dropped first so a failed store never mixes old and new parts.
         _dic.Clear();
+        _lastPart = null;
+        _lastProp = null;
         StoredObject = obj;
         if (!Store(new List<FastRange>(1) { obj }, ct))
         {
