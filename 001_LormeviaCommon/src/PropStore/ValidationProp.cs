@@ -388,7 +388,7 @@ public sealed class ValidationProp : RangeProp
                 return (firstName, null);
             case XlFormatConditionOperator.xlLess:
             case XlFormatConditionOperator.xlLessEqual:
-                return (null, secondName);
+                return (secondName, null);
             default:
                 return (name, null);
         }
