@@ -89,6 +89,8 @@ namespace IxnoLor
 
 			if (IsError(v))
 				return AsCVError(v).AsString();
+			if (v is int n)
+				return n.ToString(CultureInfo.InvariantCulture);
 
 			// Strings become quoted literals with inner quotes doubled, e.g. a"b gives "a""b".
 			return "\"" + v.ToString().Replace("\"", "\"\"") + "\"";
@@ -138,7 +140,7 @@ namespace IxnoLor
 				case decimal d2:
 					return RoundDecimal(Convert.ToDouble(d2));
 				default:
-					return v.ToString().Trim();
+					return IsError(v) ? AsCVError(v).AsString() : v.ToString().Trim();
 			}
 		}
 
