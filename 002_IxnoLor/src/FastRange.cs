@@ -354,7 +354,7 @@ namespace IxnoLor
                 {
                     // Windows are at most 1000x1000, and the last one in each direction takes the
                     // remainder. A width of 2500 gives windows 1000, 1000 and 500 wide.
-                    var window = new Rectangle(i * WindowSize, j * WindowSize, WindowSize - Math.Max((i + 1) * WindowSize - range.Width, 0),
+                    var window = new Rectangle(range.X - Rectangle.X + i * WindowSize, range.Y - Rectangle.Y + j * WindowSize, WindowSize - Math.Max((i + 1) * WindowSize - range.Width, 0),
                         WindowSize - Math.Max((j + 1) * WindowSize - range.Height, 0));
 
                     // A lone cell is read separately because Excel returns a scalar, not an array,
@@ -391,7 +391,7 @@ namespace IxnoLor
                             catch (Exception ex)
                             {
                                 throw new UnexpectedException(string.Format("Cannot get formula string array from range at position {0},{1} of size {2}x{3}:\n{4}",
-                                    range.Y + window.Y, range.X + window.X, window.Height, window.Width, ex.ToString()));
+                                    Rectangle.Y + window.Y, Rectangle.X + window.X, window.Height, window.Width, ex.ToString()));
                             }
                         }
 
@@ -441,7 +441,7 @@ namespace IxnoLor
                         catch (Exception ex)
                         {
                             throw new UnexpectedException(string.Format("Cannot get formula string from range at position {0}, {1}:\n{2}",
-                                range.Y + window.Y, range.X + window.X, ex.ToString()));
+                                Rectangle.Y + window.Y, Rectangle.X + window.X, ex.ToString()));
                         }
                         yield return c;
                     }
