@@ -1307,10 +1307,10 @@ namespace IxnoLor.Features.Comparison
         {
             EventEntryPoint(() =>
             {
-                // The same mapping as the button label, so the click copies toward the side the
-                // arrow shows.
+                // The same mapping as the button label gives the screen side the arrow shows;
+                // CopyData takes it as a model side.
                 var startSide = Model.SidesSwapped ? Model.ActiveSide : Model.ActiveSide.Opposite();
-                CopyData(startSide);
+                CopyData(Model.SidesSwapped ? startSide.Opposite() : startSide);
             });
         }
 
