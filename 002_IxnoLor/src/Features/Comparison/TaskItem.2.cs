@@ -3,6 +3,8 @@ using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
 using System.Linq;
 
 namespace IxnoLor.Features.Comparison
