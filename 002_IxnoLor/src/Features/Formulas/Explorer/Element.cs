@@ -516,7 +516,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                                 || _context.FormulaType == FormulaType.Array))
                     // but not a reference argument of a function that itself returns a reference
                     && !(_functionArgument.ValueType == ExcelValueType.Reference
-                         && _function?.ReturnType == ExcelValueType.Reference))
+                         && _parent?._function?.ReturnType == ExcelValueType.Reference))
                 || (_parent != null
                     && (
                            // definedNames are unparsed so we do different logic with those
