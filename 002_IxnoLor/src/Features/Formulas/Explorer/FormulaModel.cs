@@ -88,6 +88,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
                 // Only calculation mode is put back here, so the cell rewrites below happen while
                 // screen updating, events and alerts are still suppressed; the rest of the saved
                 // state is restored by the final dispose.
+                try {
                 _state.Restore(StateFlags.ManualCalculation);
                 var cell = _model._rootCell;
                 // A spilling formula is always rewritten: the probe may have left the cell holding
@@ -109,8 +110,10 @@ namespace IxnoLor.Features.Formulas.Explorer {
                 if (numberFormatLocal != _numberFormatLocal
                         && numberFormatLocal != null && _numberFormatLocal != null)
                     cell.NumberFormatLocal = _numberFormatLocal;
+                } finally {
                 _state.Dispose();
                 _state = null;
+                }
             }
         }
 
