@@ -135,8 +135,8 @@ namespace IxnoLor.Features
                         _blocks[fr.Rectangle].AddAndApply(owner, range, in color);
                         if (isMoved)
                         {
-                            // Registers the caller's recorded rectangle, not the block's key.
-                            _movedBlocks.Add(range.Rectangle);
+                            // Registers the key of the block that was matched.
+                            _movedBlocks.Add(fr.Rectangle);
                         }
                         continue;
                     }
@@ -582,9 +582,12 @@ namespace IxnoLor.Features
         {
             set
             {
-                foreach (Sheet sheet in _sheets.Values)
+                lock (_lock)
                 {
-                    sheet.IsClean = false;
+                    foreach (Sheet sheet in _sheets.Values)
+                    {
+                        sheet.IsClean = false;
+                    }
                 }
             }
         }
@@ -604,15 +607,14 @@ namespace IxnoLor.Features
         }
         public static void MoveToTop(object owner, FastRange range)
         {
-            // The lookup runs outside the lock, so the sheet found may be removed concurrently
-            // before it is used.
-            if (!_sheets.TryGetValue(range.SheetId, out Sheet sheet))
-            {
-                return;
-            }
-
             lock (_lock)
             {
+                // The lookup runs inside the lock, so the sheet found cannot be removed
+                // before it is used.
+                if (!_sheets.TryGetValue(range.SheetId, out Sheet sheet))
+                {
+                    return;
+                }
                 sheet.MoveToTop(owner, range);
             }
         }
@@ -620,13 +622,12 @@ namespace IxnoLor.Features
 
         public static void ChangeColor(object owner, FastRange range, in ExcelColor newColor)
         {
-            if (!_sheets.TryGetValue(range.SheetId, out Sheet sheet))
-            {
-                return;
-            }
-
             lock (_lock)
             {
+                if (!_sheets.TryGetValue(range.SheetId, out Sheet sheet))
+                {
+                    return;
+                }
                 sheet.ChangeColor(owner, range, in newColor);
             }
         }
@@ -635,13 +636,12 @@ namespace IxnoLor.Features
 
         public static void RemoveHighlight(object owner, FastRange range)
         {
-            if (!_sheets.TryGetValue(range.SheetId, out Sheet sheet))
-            {
-                return;
-            }
-
             lock (_lock)
             {
+                if (!_sheets.TryGetValue(range.SheetId, out Sheet sheet))
+                {
+                    return;
+                }
                 sheet.RemoveHighlight(owner, range);
                 if (sheet.BlockCount == 0)
                 {
