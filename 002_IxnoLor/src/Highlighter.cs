@@ -25,8 +25,10 @@ static partial class Highlighter {
 	}
 
 	public static void MarkAsDirty() {
-		foreach(var sheet in _sheets.Values) {
-			sheet.MarkAsDirty();
+		lock(_lock) {
+			foreach(var sheet in _sheets.Values) {
+				sheet.MarkAsDirty();
+			}
 		}
 	}
 
@@ -93,7 +95,13 @@ static partial class Highlighter {
 	public static void PopulateWorkbookData(Workbook workbook, CustomData.WorkbookData data) {
 		foreach(var ws in workbook.Worksheets.Cast<Worksheet>()) {
 			foreach(var property in EnumUtils.GetValues<HighlightProperty>()) {
-				if(ExcelSheet.IsValid(ws) && _sheets.TryGetValue((ExcelSheet.GetId(ws), property), out var sheet)) {
+				Sheet? sheet = null;
+				lock(_lock) {
+					if(ExcelSheet.IsValid(ws)) {
+						_sheets.TryGetValue((ExcelSheet.GetId(ws), property), out sheet);
+					}
+				}
+				if(sheet != null) {
 					var sheetData = data.GetOrAddSheet(ws.Name);
 					lock(_lock) {
 						sheet.PopulateSheetData(sheetData);
@@ -127,13 +135,13 @@ static partial class Highlighter {
 	}
 
 	/// <summary>
-	/// The lookup happens before taking the lock; a sheet whose worksheet is gone is dropped and
+	/// The lookup happens under the lock; a sheet whose worksheet is gone is dropped and
 	/// reports None.
 	/// </summary>
 	public static Result RemoveHighlight(object owner, FastRange range, HighlightProperty property, CancellationToken cancel = default, bool force = true, bool forget = false) {
 		var key = (range.SheetId, property);
-		if(_sheets.TryGetValue(key, out var sheet)) {
-			lock(_lock) {
+		lock(_lock) {
+			if(_sheets.TryGetValue(key, out var sheet)) {
 				if(!ExcelSheet.IsValid(sheet.SheetContext.Worksheet)) {
 					_sheets.Remove(key);
 					return Result.None;
@@ -143,9 +151,9 @@ static partial class Highlighter {
 					_sheets.Remove(key);
 				}
 				return retVal;
+			} else {
+				return Result.None;
 			}
-		} else {
-			return Result.None;
 		}
 	}
 
