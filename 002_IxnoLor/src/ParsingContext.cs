@@ -41,7 +41,7 @@ namespace IxnoLor
             // The active book is mapped to "" so both spellings share one cache key.
             if (book == null || book == BookName)
                 book = "";
-            if (string.IsNullOrEmpty(sheet) || sheet == SheetName)
+            if (string.IsNullOrEmpty(sheet) || (sheet == SheetName && book == ""))
                 return book == "" ? Sheet : null;
             var pair = (book, sheet);
             if (!_sheetCache.ContainsKey(pair))
@@ -59,10 +59,10 @@ namespace IxnoLor
             if (r.Name == "")
                 return null;
             string book = r.Book == BookName ? "" : r.Book;
-            // An explicit non-active sheet is looked up by name; otherwise "" stands for the
+            // An explicit sheet other than the active book's active sheet is looked up by name; otherwise "" stands for the
             // active sheet of the active book, and null, for another book with no sheet, skips the
             // sheet-level lookup.
-            string wsNameOrNull = r.Sheet != "" && r.Sheet != SheetName ? r.Sheet : book == "" ? "" : null;
+            string wsNameOrNull = r.Sheet != "" && (r.Sheet != SheetName || book != "") ? r.Sheet : book == "" ? "" : null;
             string wsName = wsNameOrNull;
             var pair = (book, wsName, r.Name);
             if (!_nameCache.ContainsKey(pair))
