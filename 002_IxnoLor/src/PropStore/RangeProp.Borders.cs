@@ -13,6 +13,18 @@ namespace IxnoLor.PropStore {
 			/// Writes the value into every slot whose edge is set in the flags.
 			/// </summary>
 			public ExcelBorder this[BorderEdges edges] {
+				get {
+					ExcelBorder? common = null;
+					for (int i = 0; i < _borders.Length; i++) {
+						if (!edges.HasFlag(Indices[i]))
+							continue;
+						if (common == null)
+							common = _borders[i];
+						else if (!common.Value.Equals(_borders[i]))
+							return default(ExcelBorder);
+					}
+					return common ?? default(ExcelBorder);
+				}
 				set {
 					for (int i = 0; i < _borders.Length; i++)
 						if (edges.HasFlag(Indices[i]))
