@@ -162,9 +162,9 @@ namespace IxnoLor.PropStore {
 					// so relative references follow the target.
 					if (App.ExcelApp.ReferenceStyle == Excel.XlReferenceStyle.xlA1) {
 						var r1 = range.ExcelRange.Cells[1, 1];
-						if (!String.IsNullOrEmpty(f1))
+						if (!String.IsNullOrEmpty(f1) && f1.StartsWith("="))
 							f1 = App.ExcelApp.ConvertFormula(f1, Excel.XlReferenceStyle.xlR1C1, Excel.XlReferenceStyle.xlA1, System.Type.Missing, r1);
-						if (!String.IsNullOrEmpty(f2))
+						if (!String.IsNullOrEmpty(f2) && f2.StartsWith("="))
 							f2 = App.ExcelApp.ConvertFormula(f2, Excel.XlReferenceStyle.xlR1C1, Excel.XlReferenceStyle.xlA1, System.Type.Missing, r1);
                     }
 					val.Add(Type, AlertStyle, Operator, f1, f2);
