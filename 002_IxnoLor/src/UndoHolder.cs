@@ -132,6 +132,8 @@ namespace IxnoLor
         public void RunRepeat()
         {
             var action = _repeatAction;
+            if (action == null)
+                return;
             action.Run(this);
             // Run receives this holder and may store an undo, which clears the repeat action, so
             // it is put back afterwards.
