@@ -271,6 +271,10 @@ namespace Lormevia.Common
             {
                 return ((CVErr) AsCVError(v)!).AsString(locale);
             }
+            else if (v is int n)
+            {
+                return n.ToString(locale.Culture);
+            }
             return $"\"{v.ToString()?.Replace("\"", "\"\"") ?? ""}\"";
         }
 
