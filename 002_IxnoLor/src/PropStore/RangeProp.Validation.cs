@@ -259,7 +259,7 @@ namespace IxnoLor.PropStore {
 						return (f1, null);
 					case Excel.XlFormatConditionOperator.xlLess:
 					case Excel.XlFormatConditionOperator.xlLessEqual:
-						return (null, f2);
+						return (f2, null);
 					default:
 						return (v, null);
                 }
