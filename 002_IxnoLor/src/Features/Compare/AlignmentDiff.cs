@@ -261,9 +261,9 @@ namespace IxnoLor.Features.Compare
         item._beforeLine[s] += d;
         item._dirty = true;
       }
-      // An insert on the left side marks the whole model invalidated when a non-Distinguished job
+      // An insert on the left side marks the whole model invalidated when a non-workbook job
       // holds more than one child.
-      if (s == Side.Left && this.Model.JobType != JobType.Distinguished &&
+      if (s == Side.Left && this.Model.JobType != JobType.Workbook &&
         this.Model.Job.Children.Count > 1)
         this.Model.Invalidated = true;
       // Adding d to this side's extra lines shrinks the difference to zero. A negative d, as used

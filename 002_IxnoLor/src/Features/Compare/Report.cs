@@ -36,7 +36,7 @@ namespace IxnoLor.Features.Compare
 				p.Value = "Comparing:";
 				p.Font.Bold = true;
 				string comparing = model.Root.Label;
-				if (model.JobType != JobType.Sheet) {
+				if (model.JobType != JobType.Workbook) {
 					if (model.Root is JobItem job)
 						comparing = comparing + ": " + job.Title.Left + " vs. " + job.Title.Right;
 				}
@@ -67,8 +67,8 @@ namespace IxnoLor.Features.Compare
 
 				ExcelArray array = new ExcelArray(1, col.COUNT);
 				if (addTask) {
-					array[1, col.Task] = model.JobType == JobType.Sheet ? "Sheet" : "Task";
-					array[1, col.TaskDiffs] = model.JobType == JobType.Sheet ? "Differences on Sheet" : "Differences in Task";
+					array[1, col.Task] = model.JobType == JobType.Workbook ? "Sheet" : "Task";
+					array[1, col.TaskDiffs] = model.JobType == JobType.Workbook ? "Differences on Sheet" : "Differences in Task";
 				}
 				array[1, col.Block] = "Block";
 				array[1, col.BlockDiffs] = "Differences in Block";

@@ -57,7 +57,7 @@ namespace IxnoLor.Features.Comparison
 		public override void UpdateLabels()
 		{
 			bool sameBook = ParsingContext.Left.BookName == ParsingContext.Right.BookName;
-			if (Model.JobType == JobType.Book)
+			if (Model.JobType == JobType.Workbook)
 			{
 				Title = Parent.Title;
 				Label = ParsingContext.Left.SheetName;
