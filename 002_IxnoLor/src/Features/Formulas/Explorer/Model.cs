@@ -306,6 +306,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
         if (_state == null)
           return;
 
+        try {
         _state.Restore(StateFlags.HorizontalAlignment);
 
         var rootCell = _model.RootCell;
@@ -342,9 +343,11 @@ namespace IxnoLor.Features.Formulas.Explorer {
           rootCell.NumberFormatLocal = _numberFormatLocal;
         }
 
+        } finally {
         // Clearing _state lets the same CellState be saved and restored again.
         _state.Dispose();
         _state = null;
+        }
       }
     }
   }
