@@ -113,6 +113,13 @@ namespace IxnoLor.Tests
             Assert.Equal("a.xlsx", leftTitle.Text);
             ((Lormevia.Controls.MenuButton)form.Controls.Find("btnMenu", true).Single()).Menu.Items["miSwap"].PerformClick();
             Assert.Equal("b.xlsx", leftTitle.Text);
+
+            // Swapped, with b.xlsx active, Copy's arrow points at a.xlsx, and the copy goes there.
+            var copy = (Button)form.Controls.Find("btnCopy", true).Single();
+            Assert.Equal("&Copy >>", copy.Text);
+            copy.PerformClick();
+            Assert.Equal("=A1*3", Formula(a, "Sheet1", "A2"));
+            Assert.Equal("=A1*3", Formula(b, "Sheet1", "A2"));
         }
 
         [Fact]
