@@ -95,13 +95,13 @@ namespace IxnoLor.Features.CalcFlow
             Scope = scope;
             // One distinct owner object is created for each CellType value, which gives each cell
             // type its own identity for highlights.
-            var useErrors = new object[EnumUtils.ArrayLength<CellType>()];
-            for (var i = 0; i < useErrors.Length; i++)
+            var owners = new object[EnumUtils.ArrayLength<CellType>()];
+            for (var i = 0; i < owners.Length; i++)
             {
-                useErrors[i] = new object();
+                owners[i] = new object();
             }
 
-            HighlightOwner = new ReadOnlyCollection<object>(useErrors);
+            HighlightOwner = new ReadOnlyCollection<object>(owners);
             LongAction<ProgressInfo>.Run(new ProgressInfo(), 3000, ps =>
             {
                 BuildAreas(ps);
@@ -412,14 +412,14 @@ namespace IxnoLor.Features.CalcFlow
                         }
                         foreach (var block in area.Blocks[mode])
                         {
-                            var ct = block.CellType;
+                            var cellType = block.CellType;
                             TreeItem? groupByCellTypeNode;
-                            if (ct != CellType.None)
+                            if (cellType != CellType.None)
                             {
                                 // groupedBy caches the parent node per cell type within a single
                                 // area, and it is cleared after each area so the next sheet gets
                                 // its own worksheet nodes.
-                                groupByCellTypeNode = groupedBy[(int)ct];
+                                groupByCellTypeNode = groupedBy[(int)cellType];
                                 if (groupByCellTypeNode == null)
                                 {
                                     groupByCellTypeNode = rootNode;
@@ -443,7 +443,7 @@ namespace IxnoLor.Features.CalcFlow
                                         groupByCellTypeNode = GetCellTypeNode(groupByCellTypeNode, block.CellType);
                                     }
 
-                                    groupedBy[(int)ct] = groupByCellTypeNode;
+                                    groupedBy[(int)cellType] = groupByCellTypeNode;
                                 }
 
                                 _ = new BlockItem(groupByCellTypeNode, area, block);

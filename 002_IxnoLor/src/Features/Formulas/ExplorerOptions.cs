@@ -253,9 +253,9 @@ namespace IxnoLor.Features.Formulas
 				_ = form.ShowDialog(App.Window!);
 
 			if (show_local != _options.ShowLocalFormulas)
-				foreach (var ar_form in ModelessForm.VisibleForms)
-					if (ar_form.FormulaStyle.IsLocal != _options.ShowLocalFormulas)
-						ar_form.FormulaStyle = new FormulaStyle(ar_form.FormulaStyle.IsR1C1, _options.ShowLocalFormulas);
+				foreach (var visibleForm in ModelessForm.VisibleForms)
+					if (visibleForm.FormulaStyle.IsLocal != _options.ShowLocalFormulas)
+						visibleForm.FormulaStyle = new FormulaStyle(visibleForm.FormulaStyle.IsR1C1, _options.ShowLocalFormulas);
 		}
 
 		private ExplorerOptions()

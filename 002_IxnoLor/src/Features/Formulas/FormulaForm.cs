@@ -54,17 +54,17 @@ namespace IxnoLor.Features.Formulas {
             if (treeView.CurrentNode == null) return;
 
             if (treeView.SelectedNodes.Count > 1) {
-                var multiLaunch = new FastRangeStore();
+                var selectedRanges = new FastRangeStore();
                 foreach (var node in treeView.SelectedNodes) {
                     if (node.Tag is ISelectable elem && elem.ExcelLocation is Range range) {
-                        multiLaunch.Add(range);
+                        selectedRanges.Add(range);
                     }
                 }
 
                 // An empty store is never passed on. A multi-selection with no ranges goes to the
                 // single-node path instead.
-                if (multiLaunch.Count > 0) {
-                    Manager.ExploreCells(new MultiLaunch(launchType, multiLaunch, LaunchParams.RootWorksheet, ExcelWindow), this);
+                if (selectedRanges.Count > 0) {
+                    Manager.ExploreCells(new MultiLaunch(launchType, selectedRanges, LaunchParams.RootWorksheet, ExcelWindow), this);
                     return;
                 }
             }

@@ -23,10 +23,10 @@ namespace IxnoLor.Features.Formulas
                 if (App.ExcelApp.ActiveWindow.SelectedSheets.Count > 1)
                 {
                     var selectionSheetId = OleAPI.GetComObjectId(selection.Worksheet);
-                    var af = new List<object>();
-                    af.AddRange(App.ExcelApp.ActiveWindow.SelectedSheets.Cast<object>()
+                    var otherSelectedSheets = new List<object>();
+                    otherSelectedSheets.AddRange(App.ExcelApp.ActiveWindow.SelectedSheets.Cast<object>()
                         .Where(s => OleAPI.GetComObjectId(s) != selectionSheetId));
-                    ExtraSelectedSheets = af.AsReadOnly();
+                    ExtraSelectedSheets = otherSelectedSheets.AsReadOnly();
                 }
             }
             else

@@ -36,7 +36,7 @@ namespace IxnoLor.Features.Formulas.Dependents
 				// inside the matrix.
 				range = range.GetUsedRange(UsedRectangle); // limit to the used area
 
-				bool justInceasedReferences = false;
+				bool justIncreasedReferences = false;
 
 				for (int row = range.Rectangle.Y; row < range.Rectangle.Bottom; ++row)
 				{
@@ -46,7 +46,7 @@ namespace IxnoLor.Features.Formulas.Dependents
 						if (_matrix[p] == 0)
 						{
 							_matrix[p] = 1;
-							justInceasedReferences = true;
+							justIncreasedReferences = true;
 						}
 					}
 
@@ -55,7 +55,7 @@ namespace IxnoLor.Features.Formulas.Dependents
 
 				// ReferencesFound grows by one per range that added any new cell, not per cell,
 				// and ranges already fully visited don't count.
-				if (justInceasedReferences)
+				if (justIncreasedReferences)
 				{
 					++ps.Info.ReferencesFound;
 					ps.Report();

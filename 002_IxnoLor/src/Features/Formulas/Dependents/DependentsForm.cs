@@ -69,7 +69,7 @@ internal class DependentsForm : FormulaForm
         // Grouping comes from the stored option on every model set, including refresh.
         model.GroupBySheet = ExplorerOptions.GroupDependentsBySheet;
         chkGroup.Checked = model.GroupBySheet;
-        chkGroup.Visible = model.AtLeaseOneSheet;
+        chkGroup.Visible = model.AtLeastOneSheet;
 
         lblMessage.Visible = model.Incomplete || model.HiddenSheets;
         if (model.Incomplete || model.HiddenSheets)
@@ -84,7 +84,7 @@ internal class DependentsForm : FormulaForm
             // The label sits just right of the group checkbox when it is shown, otherwise in its
             // place.
             lblMessage.Left = chkGroup.Left;
-            if (model.AtLeaseOneSheet)
+            if (model.AtLeastOneSheet)
                 lblMessage.Left += chkGroup.Width;
         }
 

@@ -104,7 +104,7 @@ namespace IxnoLor.Features.Formulas.Dependents
                         else
                         {
                             c = new SheetCategory(target, r.Worksheet);
-                            AtLeaseOneSheet = true;
+                            AtLeastOneSheet = true;
                             children = c.Children;
                         }
                     }
@@ -271,7 +271,7 @@ namespace IxnoLor.Features.Formulas.Dependents
         public bool GroupBySheet
         { get; set; }
 
-        public bool AtLeaseOneSheet
+        public bool AtLeastOneSheet
         { get; private set; }
 
         public TreeItem MultiRootSources

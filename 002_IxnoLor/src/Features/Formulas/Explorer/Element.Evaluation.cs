@@ -138,7 +138,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 						for (int i = 0; i + 1 < _children.Count; i += 2)
 						{
 							_children[i]._proInfo.IsChoiceFunctionCondition = true;
-							if (_children[i].ValueAsBoolean is bool iter && iter)
+							if (_children[i].ValueAsBoolean is bool conditionMet && conditionMet)
 							{
 								_chosenChild = i + 1;
 								break;
@@ -455,9 +455,9 @@ namespace IxnoLor.Features.Formulas.Explorer
 					// When the decimals argument is omitted, both functions default to 2 decimals.
 					// If the argument does not convert to a number, the call yields an error.
 					double? decimals = _children.Count != 1 ? _children[1]._value.AsDouble(locale) : 2;
-					var comma = _function.Name == "DOLLAR" || _children.Count < 3 ? false : _children[2]._value.AsBoolean(locale);
+					var noCommas = _function.Name == "DOLLAR" || _children.Count < 3 ? false : _children[2]._value.AsBoolean(locale);
 
-					if (num == null || decimals == null || comma == null || Math.Abs(decimals.Value) > 99)
+					if (num == null || decimals == null || noCommas == null || Math.Abs(decimals.Value) > 99)
 					{
 						var error = _children[0]._value.AsCVError();
 						// The first argument that holds an error is propagated. Otherwise the
@@ -489,7 +489,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 						{
 							nfi = (NumberFormatInfo)nfi.Clone();
 							nfi.CurrencyDecimalDigits = dec;
-							if (comma.Value)
+							if (noCommas.Value)
 								nfi.NumberGroupSizes = new int[] { 0 };
 							format = "C";
 						}
@@ -497,7 +497,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 						{
 							nfi = (NumberFormatInfo)nfi.Clone();
 							nfi.NumberDecimalDigits = dec;
-							if (comma.Value)
+							if (noCommas.Value)
 								nfi.NumberGroupSizes = new int[] { 0 };
 							format = "N";
 						}
@@ -511,9 +511,9 @@ namespace IxnoLor.Features.Formulas.Explorer
 
 			// The parent is marked as well, so ValueAsFormulaString does not swap a
 			// locale-formatted string back in for a reference.
-			_proInfo.DependentsOnUserLocale = true;
+			_proInfo.DependsOnUserLocale = true;
 			if (_parent != null)
-				_parent._proInfo.DependentsOnUserLocale = true;
+				_parent._proInfo.DependsOnUserLocale = true;
 
 			return true;
 		}
@@ -554,7 +554,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 		{
 			string result;
 			if (e.HasValue && e._info.IsReference && e.ExpectedValueType != ExcelValueType.CellError &&
-				e._range != null && e._value is string && !e._proInfo.DependentsOnUserLocale)
+				e._range != null && e._value is string && !e._proInfo.DependsOnUserLocale)
 			{
 				result = e._range.GetReference(ref e._parsingStyle, e._parsingContext).Formula;
 				var val = Lormevia.Common.ExcelValue.AsFormulaString(e._value, e.ExpectedValueType != ExcelValueType.Boolean, App.Excel.InvariantLocale);

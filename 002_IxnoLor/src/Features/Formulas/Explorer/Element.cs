@@ -140,7 +140,7 @@ namespace IxnoLor.Features.Formulas.Explorer
             _proInfo.DependsOnIntersection
             || _info.DependsOnInjectedExternalLocation
             || _info.DependsOnVariables
-            || _proInfo.DependentsOnUserLocale
+            || _proInfo.DependsOnUserLocale
             || _proInfo.DependsOnRelativeReferenceInsideDefinedName;
 
         public object ExcelLocation => _range;
@@ -583,13 +583,13 @@ namespace IxnoLor.Features.Formulas.Explorer
             _context.CancelToken.ThrowIfCancellationRequested();
 
             if (_info.VariableDefinition != null)
-                _proInfo.DependentsOnUserLocale |= _info.VariableDefinition._proInfo.DependentsOnUserLocale;
+                _proInfo.DependsOnUserLocale |= _info.VariableDefinition._proInfo.DependsOnUserLocale;
 
             // ProcessCore runs bottom up, so these dependency flags are ORed into the parent
             // before the parent is processed. It dereferences _parent without a check, so it
             // relies on the root being left out of this phase.
             _parent._proInfo.DependsOnIntersection |= _proInfo.DependsOnIntersection;
-            _parent._proInfo.DependentsOnUserLocale |= _proInfo.DependentsOnUserLocale;
+            _parent._proInfo.DependsOnUserLocale |= _proInfo.DependsOnUserLocale;
             _parent._proInfo.DependsOnRelativeReferenceInsideDefinedName |= _proInfo.DependsOnRelativeReferenceInsideDefinedName;
 
             // A naked lambda that is passed as a normal argument of a function counts as consumed

@@ -16,7 +16,7 @@ using Lormevia.Controls;
 using IxnoLor.Features.Comparison;
 using log4net;
 
-using ExelRange = Microsoft.Office.Interop.Excel.Range;
+using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace IxnoLor.Features.Formulas.Explorer
 {
@@ -204,11 +204,11 @@ namespace IxnoLor.Features.Formulas.Explorer
 
             // Parts of this formula that do not match the comparison formula are highlighted in
             // red. Positions refer to the bare formula.
-            string? oFormula = Params.ComparisonFormula(_model.DisplayStyle);
-            if (oFormula != null)
+            string? comparisonFormula = Params.ComparisonFormula(_model.DisplayStyle);
+            if (comparisonFormula != null)
             {
                 _diffs = StringMatch.GetUnmatchedParts(
-                    new Sided<IMatchString>(new FormulaString(Formula), new FormulaString(oFormula)),
+                    new Sided<IMatchString>(new FormulaString(Formula), new FormulaString(comparisonFormula)),
                     out _,
                     2000,
                     default(CancellationToken)).Left;
@@ -714,7 +714,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 {
                     // An array formula is written to its whole array range, any other formula only
                     // to the root cell.
-                    ExelRange range = _model.FormulaType == FormulaType.Array
+                    Range range = _model.FormulaType == FormulaType.Array
                         ? _model.RootRange.ExcelRangeOrThrow
                         : _model.RootCell;
 

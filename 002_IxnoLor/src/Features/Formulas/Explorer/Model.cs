@@ -218,8 +218,8 @@ namespace IxnoLor.Features.Formulas.Explorer {
 
       // A constant number skips Evaluate and is parsed with the invariant culture, so "1.5" gives
       // 1.5 regardless of the user's locale.
-      if (isConstantNumber && double.TryParse(formula, NumberStyles.Float, CultureInfo.InvariantCulture, out double numDummy))
-        return numDummy;
+      if (isConstantNumber && double.TryParse(formula, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
+        return number;
       // Formulas over 255 characters have newlines, carriage returns and spaces filtered before
       // being passed to Evaluate.
       if (formula.Length > 255)

@@ -130,7 +130,7 @@ namespace IxnoLor.Features.Formulas.Explorer
         public bool ArrayContextForPreciseEvaluation;
         public bool AppliedIntersection;
         public bool DependsOnIntersection;
-        public bool DependentsOnUserLocale;
+        public bool DependsOnUserLocale;
         public bool DependsOnRelativeReferenceInsideDefinedName;
         public bool IsInsideDefinedName;
         public bool IsValidationFormulaRoot;
