@@ -194,8 +194,7 @@ namespace IxnoLor.Features.CalcFlow
                     foreach (var model in _models)
                     {
                         model.RecolorCells(changes);
-                        // Stops early once the change sets are empty, which suggests RecolorCells
-                        // uses up entries as it applies them.
+                        // Stops early once the change sets are empty.
                         if (changes.InteriorColors.Count == 0 && changes.FontColors.Count == 0)
                             break;
                     }

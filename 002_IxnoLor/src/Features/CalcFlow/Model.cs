@@ -161,7 +161,7 @@ namespace IxnoLor.Features.CalcFlow
                 focusRanges = focus;
             }
 
-            // A sheet context for the focus exists only when the focus is the active sheet or
+            // A sheet context for the focus exists only when the focus is a block of cells or
             // consists of exactly one range; otherwise it stays null and later code treats no
             // sheet as the focus sheet.
             _focusSheetContext = Scope.FocusArea == JobType.Range || focusRanges.Count == 1

@@ -24,7 +24,7 @@ namespace IxnoLor.Features.CalcFlow
             _references = new();
 
             // Flattens the parse tree so that references nested at any depth are visited.
-            var ast = TreeHelpers.DeepList(new Element(formula, style, context, null), false, false, false, null).Cast<Element>().ToList();
+            var ast = TreeHelpers.DeepList(new Element(formula, style, context, null), false, false, false, null).ToList();
 
             foreach (var node in ast)
             {

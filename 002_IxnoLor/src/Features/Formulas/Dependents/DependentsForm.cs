@@ -140,8 +140,7 @@ internal class DependentsForm : FormulaForm
             throw new MessageException("The source cells are no longer accessible.");
         }
 
-        Model model = Model.Build(LaunchParams);
-        SetModel(model);
+        SetModel(Model.Build(LaunchParams));
 
         if (reselect)
         {

@@ -62,7 +62,7 @@ namespace IxnoLor.Features.Formulas.Dependents
                 AddRanges(root.Sources, lp.Sources, true);
                 // The multi-root highlights every source range, collected from all descendants of
                 // the source category.
-                foreach (TreeItem i in root.Sources.DeepList<TreeItem>(false, false, false).Cast<TreeItem>())
+                foreach (TreeItem i in root.Sources.DeepList<TreeItem>(false, false, false))
                     root.HighlightAreas.AddRange(i.HighlightAreas);
                 _root = root;
             }

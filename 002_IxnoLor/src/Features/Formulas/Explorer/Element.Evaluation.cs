@@ -170,7 +170,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 										break;
 									}
 								}
-								// With an even number of arguments after the expression, the last
+								// With an odd number of arguments after the expression, the last
 								// child is the default result. It is taken when no pair matched.
 								if (_chosenChild <= 0 && (_children.Count - 1) % 2 == 1)
 									_chosenChild = _children.Count - 1;

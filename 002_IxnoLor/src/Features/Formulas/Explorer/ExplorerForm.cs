@@ -25,7 +25,7 @@ namespace IxnoLor.Features.Formulas.Explorer
         /* Explorer form flow:
          * Create model a launch formula explorer with a seed cell
          * Model works to create a tree view model where the nodes reference elements
-         * Form binds node columns via NodeControls to elemet object properties (DisplayValue etc.)
+         * Form binds node columns via NodeControls to element object properties (DisplayValue etc.)
          * This way the view updates automatically when the model does
          * Model class handles get/set of element properties from the spreadsheet (Element Root)
          * Underlying Element Parent/Children tree structure is converted into Node Parent/Children structure
@@ -84,7 +84,7 @@ namespace IxnoLor.Features.Formulas.Explorer
         private SelectionLaunch Params => _model.LaunchParams;
 
         public ExplorerForm(ModelessForm parent, Model model)
-          : base(parent, (LaunchParams)model.LaunchParams)
+          : base(parent, model.LaunchParams)
         {
             InitializeComponent();
 
@@ -315,7 +315,7 @@ namespace IxnoLor.Features.Formulas.Explorer
                 }
                 else
                 {
-                    treeView.CurrentNode = commonNode; // > Treeview.SelectChanged eventager SelectOnSheet.
+                    treeView.CurrentNode = commonNode; // > Treeview.SelectChanged event launches SelectOnSheet.
                     treeView.EnsureVisible(commonNode);
                 }
             }
@@ -347,9 +347,8 @@ namespace IxnoLor.Features.Formulas.Explorer
                 {
                     // The checkbox decides precision only while it is shown. Otherwise the global
                     // option does.
-                    Model m = new(new SelectionLaunch(LaunchType.Precedents, _model.ActiveCell.ExcelRange!, Params),
-                        chkPrecise.Visible ? chkPrecise.Checked : ExplorerOptions.PreciseEvaluation);
-                    SetModel(m);
+                    SetModel(new Model(new SelectionLaunch(LaunchType.Precedents, _model.ActiveCell.ExcelRange!, Params),
+                        chkPrecise.Visible ? chkPrecise.Checked : ExplorerOptions.PreciseEvaluation));
                 }
 
                 if (reselect)

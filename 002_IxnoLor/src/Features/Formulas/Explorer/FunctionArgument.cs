@@ -109,13 +109,13 @@ namespace IxnoLor.Features.Formulas.Explorer
                         CVErr err = CVErrHelpers.FromString(value, App.Excel.InvariantLocale);
                         // The "!" suffix counts only when the whole text is not an error literal,
                         // so an error literal that ends in '!' is not cut short.
-                        def = value.EndsWith("!") && err == 0;
+                        def = value.EndsWith("!") && err == CVErr.None;
                         if (def)
                         {
                             value = value.Substring(0, value.Length - 1);
                             err = CVErrHelpers.FromString(value, App.Excel.InvariantLocale);
                         }
-                        if (err == 0)
+                        if (err == CVErr.None)
                         {
                             TypeCode type = TypeCode.Object;
                             // Values starting with '&' are placeholders resolved later in
@@ -320,7 +320,7 @@ namespace IxnoLor.Features.Formulas.Explorer
 
                 if (c == '+')
                 {
-                    // "?+" becomes InheritedIfPropagatingDown only because the '?' has already
+                    // "+?" becomes InheritedIfPropagatingDown only because the '?' has already
                     // been read.
                     if (ArrayType == ArgumentArrayType.Inherited)
                         ArrayType = ArgumentArrayType.InheritedIfPropagatingDown;

@@ -181,9 +181,8 @@ internal class MatchCriterion
 
                 if (result.HasValue)
                 {
-                    bool b = result.Value;
                     _type = CriterionType.Boolean;
-                    _criterion = b;
+                    _criterion = result.Value;
                 }
                 else
                 {
@@ -216,9 +215,8 @@ internal class MatchCriterion
             }
             else if (criterion is DateTime time)
             {
-                var dt = time;
                 _type = CriterionType.Number;
-                _criterion = dt.ToOADate();
+                _criterion = time.ToOADate();
             }
             else if (criterion is bool)
             {
@@ -260,17 +258,13 @@ internal class MatchCriterion
                 {
                     case bool b:
 
-                        bool B = b;
-
-                        return MatchByOrder(Convert.ToInt32(B).CompareTo(0));
+                        return MatchByOrder(Convert.ToInt32(b).CompareTo(0));
                     case double or decimal:
 
                         return MatchByOrder(Convert.ToDouble(value).CompareTo(0));
                     case DateTime time:
 
-                        var dt = time;
-
-                        return MatchByOrder(dt.ToOADate().CompareTo(0));
+                        return MatchByOrder(time.ToOADate().CompareTo(0));
                     case string:
 
                         // String considered greatest here
@@ -290,8 +284,7 @@ internal class MatchCriterion
                         number = Convert.ToDouble(value);
                         break;
                     case DateTime time:
-                        var dt = time;
-                        number = dt.ToOADate();
+                        number = time.ToOADate();
                         break;
                     case string when _style == MatchStyle.BooleansAsNumbersAndStringsAsZero:
                     case null when _style == MatchStyle.FormulaComparison:
@@ -344,9 +337,8 @@ internal class MatchCriterion
                 switch (value)
                 {
                     case bool b:
-                        bool v = b;
 
-                        return MatchByOrder(Convert.ToInt32(v).CompareTo(Convert.ToInt32((bool)_criterion)));
+                        return MatchByOrder(Convert.ToInt32(b).CompareTo(Convert.ToInt32((bool)_criterion)));
                     default:
                     {
                         if (_style == MatchStyle.FormulaComparison)

@@ -184,7 +184,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
         // An empty formula returns the #VALUE! error code without touching the cell beyond the
         // saved state.
         if (formula.Length == 0)
-          return -2146826273; // #VALUE!
+          return (int)CVErr.Value;
 
         if (formula[0] != '=')
           formula = '=' + formula;
@@ -210,7 +210,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
         var val = ActiveCell.ExcelRange.SafeValue();
         // With dynamic arrays, this error code from the active cell is returned as an empty array
         // rather than as an error.
-        if (App.Excel.DynamicArrays && Convert.ToInt32(val.AsCVError()) == -2146826243) {
+        if (App.Excel.DynamicArrays && val.AsCVError() == CVErr.Spill) {
           return new object[0]; // fix for dynamic arrays hiding/vanishing
         }
         return val;
@@ -233,7 +233,7 @@ namespace IxnoLor.Features.Formulas.Explorer {
       }
       catch (COMException) {
         // bad references, old-style VBA UDFs (not created by us), etc.
-        result = -2146826273; // #VALUE!
+        result = (int)CVErr.Value;
       }
       // Evaluate can return a Range for reference formulas. Its value is read so callers always
       // get data, not a live range.
