@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using XApp = Microsoft.Office.Interop.Excel.Application;
 using XWorksheet = Microsoft.Office.Interop.Excel.Worksheet;
 using XWorkbook = Microsoft.Office.Interop.Excel.Workbook;
-using XInt = Microsoft.Office.Interop.Excel.XlSheetVisibility;
 
 namespace IxnoLor
 {
@@ -73,11 +72,11 @@ namespace IxnoLor
 					"worksheet" + (sheetCount == 1 ? "" : "s:") + " " + string.Join(", ", sheetNames.Select(s => "'" + s + "'")) :
 					"various worksheets";
 
-				var S = sheets(data.Sheets.Count, data.Sheets.Values.Select(s => s.Name));
+				var sheetList = sheets(data.Sheets.Count, data.Sheets.Values.Select(s => s.Name));
 
 				var message =
 					$"This workbook contains temporary cell colors applied by IxnoLor " +
-					$"(in {StringUtils.ToQuantityText("block", totalBlocks)} of cells on {S}).";
+					$"(in {StringUtils.ToQuantityText("block", totalBlocks)} of cells on {sheetList}).";
 				log.Debug(message);
 
 				DialogResult answer;

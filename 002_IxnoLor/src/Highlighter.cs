@@ -461,8 +461,8 @@ static partial class Highlighter {
 						// A block whose Excel range now covers a different rectangle, because
 						// cells moved, is re-keyed under the new rectangle; one whose range is
 						// gone is dropped.
-						var boringRange = block.Place.ExcelRange;
-						var actualRectangle = boringRange == null ? Rectangle.Empty : ExcelRange.GetRectangle(boringRange);
+						var currentRange = block.Place.ExcelRange;
+						var actualRectangle = currentRange == null ? Rectangle.Empty : ExcelRange.GetRectangle(currentRange);
 						if(actualRectangle != block.Place.Rectangle) {
 							toRemove.Add(block);
 							if(!actualRectangle.IsEmpty) {
@@ -543,9 +543,9 @@ static partial class Highlighter {
 							if(parts.Count > 1) {
 								RemoveBlock(existing);
 								foreach(var part in parts) {
-									var part2 = part == range.Rectangle ? range : new(part, range);
-									part2.LinkToExcel();
-									AddBlock(existing.Clone(part2));
+									var partRange = part == range.Rectangle ? range : new(part, range);
+									partRange.LinkToExcel();
+									AddBlock(existing.Clone(partRange));
 								}
 							}
 							list.RemoveAt(i);

@@ -14,7 +14,7 @@ namespace IxnoLor.Features.Compare
     internal partial class OptionsForm : Form
     {
         public const string FormulasTip = "Use this option to compare inputs and formulas.\r\nFormulas copied across and down are treated as a single block.";
-        public const string Valuestip = "Use this option to compare cell values (numbers or text), regardless of whether they are inputs or calculation results.";
+        public const string ValuesTip = "Use this option to compare cell values (numbers or text), regardless of whether they are inputs or calculation results.";
 
         private bool _compareStyleDisabled;
 
@@ -79,7 +79,7 @@ namespace IxnoLor.Features.Compare
             Icon = Resources.Lormevia;
             tipHighlight.SetToolTip(checkHighlightCells, "Disable this option if you do not want the differences to be highlighted with color on the sheet.\r\nThis will also preserve the Undo memory of Excel.");
             tipCompareFormulas.SetToolTip(radioFormulas, FormulasTip);
-            tipCompareFormulas.SetToolTip(radioValues, Valuestip);
+            tipCompareFormulas.SetToolTip(radioValues, ValuesTip);
             tipTolerance.SetToolTip(labelTolerance, "Tolerance for number comparison: two numbers will be considered the same if their difference does not exceed this value.");
             tipIgnoreInputs.SetToolTip(checkIgnoreInputs, "With this option, only cells with formulas will be compared, and any differences in data inputs and text labels will be ignored.\r\nApplicable only to formula comparison.");
             tipCompareA1.SetToolTip(radioCompareA1, "Only affects comparing blocks of cells.\nIn the A1 reference style, formulas with relative references copied down and across are different.");

@@ -80,13 +80,13 @@ namespace IxnoLor.Features.Comparison
         public override void UpdateLabels()
         {
             UpdatePositionPrivate(FastRange.Select(f => f?.Rectangle ?? Rectangle.Empty));
-            var co = DiffCount;
+            var oldDiffCount = DiffCount;
             UpdateLabelsPrivate();
-            if (DiffCount != co)
+            if (DiffCount != oldDiffCount)
             {
                 foreach (var n in TreeHelpers.ThisAndUp(Parent))
                 {
-                    n.DiffCount += DiffCount - co;
+                    n.DiffCount += DiffCount - oldDiffCount;
                 }
             }
         }
@@ -211,19 +211,19 @@ namespace IxnoLor.Features.Comparison
             var s = _extraLines.Left > _extraLines.Right ? Side.Right : Side.Left;
             if (_beforeLine[s] == 0) return;
 
-            FastRange f1 = _mode == Alignment.Rows
+            FastRange insertedRange = _mode == Alignment.Rows
                 ? new FastRange(new Rectangle(1, _beforeLine[s], Task.SheetContext[s].SheetSize.Width, delta), Task.FastRange[s])
                 : new FastRange(new Rectangle(_beforeLine[s], 1, delta, Task.SheetContext[s].SheetSize.Height), Task.FastRange[s]);
-            f1.ExcelRangeOrThrow.Insert(_mode == Alignment.Rows ? Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftDown : Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftToRight, Microsoft.Office.Interop.Excel.XlInsertFormatOrigin.xlFormatFromLeftOrAbove);
-            f1.UnlinkFromExcel();
+            insertedRange.ExcelRangeOrThrow.Insert(_mode == Alignment.Rows ? Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftDown : Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftToRight, Microsoft.Office.Interop.Excel.XlInsertFormatOrigin.xlFormatFromLeftOrAbove);
+            insertedRange.UnlinkFromExcel();
 
             // Positions are shifted before the undo record is built, so the record holds the
             // applied delta.
             ApplyDelta(s, delta, dirty);
             undo = new UndoAlignmentDiff(this, s, delta);
 
-            Microsoft.Office.Interop.Excel.Range r = f1.ExcelRangeOrThrow;
-            r.Style = GetAlignmentStyle((Microsoft.Office.Interop.Excel.Workbook)f1.Worksheet.Parent);
+            Microsoft.Office.Interop.Excel.Range r = insertedRange.ExcelRangeOrThrow;
+            r.Style = GetAlignmentStyle((Microsoft.Office.Interop.Excel.Workbook)insertedRange.Worksheet.Parent);
 
             // Copies the row height or column width from the other side's extra block onto the
             // inserted lines.
@@ -232,7 +232,7 @@ namespace IxnoLor.Features.Comparison
             var prev = FastRange[Sides.Opposite(s)];
             if (prev != null && store.TryToStore(prev, default))
             {
-                store.Apply(f1, default);
+                store.Apply(insertedRange, default);
             }
         }
 

@@ -48,25 +48,25 @@ namespace IxnoLor.Features.Comparison
 			var workbooks = new Dictionary<string, AlignmentItem>();
 			var sheets = new Dictionary<IntPtr, AlignmentItem>();
 			foreach (var sheetId in store.SheetIds) {
-				AlignmentItem sheetItem = null;
 				AlignmentItem workbookItem = null;
+				AlignmentItem sheetItem = null;
 				foreach (var range in store.RangesOnSheet(sheetId)) {
-					if (sheetItem == null) {
+					if (workbookItem == null) {
 						var workbook = (Workbook)range.Worksheet.Parent;
 						var workbookName = workbook.Name;
 						// Workbook nodes are keyed by workbook name, and sheet nodes by sheet id,
 						// so each is created once.
-						if (!workbooks.TryGetValue(workbookName, out sheetItem)) {
-							sheetItem = NewChild(workbook);
-							workbooks.Add(workbookName, sheetItem);
+						if (!workbooks.TryGetValue(workbookName, out workbookItem)) {
+							workbookItem = NewChild(workbook);
+							workbooks.Add(workbookName, workbookItem);
 						}
 					}
-					if (workbookItem == null && !sheets.TryGetValue(sheetId, out workbookItem)) {
-						workbookItem = sheetItem.NewChild(range.Worksheet);
-						sheets.Add(sheetId, workbookItem);
+					if (sheetItem == null && !sheets.TryGetValue(sheetId, out sheetItem)) {
+						sheetItem = workbookItem.NewChild(range.Worksheet);
+						sheets.Add(sheetId, sheetItem);
 					}
 
-					workbookItem.NewChild(range);
+					sheetItem.NewChild(range);
 				}
 			}
 

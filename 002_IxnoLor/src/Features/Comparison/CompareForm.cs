@@ -132,12 +132,12 @@ namespace IxnoLor.Features.Comparison
             // This is the copy target expressed as a screen side. It is used so the arrow on the
             // button points to where the data will go. For example, with Right active and sides
             // not swapped, the target is Left and the text is "<< Copy".
-            var displaylLeftSide = Model.SidesSwapped ? Model.ActiveSide : Model.ActiveSide.Opposite();
+            var copyTargetScreenSide = Model.SidesSwapped ? Model.ActiveSide : Model.ActiveSide.Opposite();
 
-            btnCopy.Text = displaylLeftSide == Side.Left ?
+            btnCopy.Text = copyTargetScreenSide == Side.Left ?
                 "<< &Copy" : "&Copy >>";
 
-            tipCopy.SetToolTip(btnCopy, displaylLeftSide == Side.Left ?
+            tipCopy.SetToolTip(btnCopy, copyTargetScreenSide == Side.Left ?
                 "Copy to Left (Ctrl+L)" : "Copy to Right (Ctrl+R)");
         }
 
@@ -696,7 +696,7 @@ namespace IxnoLor.Features.Comparison
 
             var rng = rangeStore.First();
 
-            var item2 = Model.CurrentItem;
+            var currentItem = Model.CurrentItem;
 
             var focused = this.ActiveLeafControl();
 
@@ -709,10 +709,10 @@ namespace IxnoLor.Features.Comparison
 
                 // A comparison formula is attached only for a single selection whose two sides
                 // both have formulas and differ.
-                if (item2.Data.Left.Cell.FormulaA1 != null && item2.Data.Right.Cell.FormulaA1 != null && item2.DiffCount > 0)
+                if (currentItem.Data.Left.Cell.FormulaA1 != null && currentItem.Data.Right.Cell.FormulaA1 != null && currentItem.DiffCount > 0)
                 {
-                    selectionLaunch.SetComparisonFormula(item2.Data[side.Opposite()].Cell.FormulaA1, item2.Data[side.Opposite()].Cell.FormulaR1C1, Model.Options.FormulaStyle.IsLocal);
-                    selectionLaunch.CustomTitle = item2.Title[side];
+                    selectionLaunch.SetComparisonFormula(currentItem.Data[side.Opposite()].Cell.FormulaA1, currentItem.Data[side.Opposite()].Cell.FormulaR1C1, Model.Options.FormulaStyle.IsLocal);
+                    selectionLaunch.CustomTitle = currentItem.Title[side];
                 }
 
                 launch = selectionLaunch;
@@ -721,12 +721,12 @@ namespace IxnoLor.Features.Comparison
             launch.FormulaStyle = Model.Options.FormulaStyle;
 
             // the explorer performs negotiation on duplicate forms so we can't assume it's a new one being opened
-            if (Formulas.Manager.ExploreCells(launch, this) is ExplorerForm explorer && explorer.Formula == item2.DisplayData[side])
+            if (Formulas.Manager.ExploreCells(launch, this) is ExplorerForm explorer && explorer.Formula == currentItem.DisplayData[side])
             {
                 if (focused == _txtFormula[side])
                     explorer.FormulaCaret = _txtFormula[side].SelectionStart;
 
-                explorer.ExternalFormulaChangeData = new FormulaChangeData { Side = side, Item = item2 };
+                explorer.ExternalFormulaChangeData = new FormulaChangeData { Side = side, Item = currentItem };
             }
         }
 
@@ -930,8 +930,8 @@ namespace IxnoLor.Features.Comparison
 
         private void AcceptEditing()
         {
-            var side = _txtFormula[Model.ActiveSide];
-            var formula = side.Text;
+            var formulaBox = _txtFormula[Model.ActiveSide];
+            var formula = formulaBox.Text;
 
             // Unchanged text on an existing cell is treated as a cancel. For a missing cell even
             // identical text is written, which creates the cell.
@@ -943,7 +943,7 @@ namespace IxnoLor.Features.Comparison
                 return;
             }
 
-            var caret = side.SelectionStart;
+            var caret = formulaBox.SelectionStart;
 
             FormulaChangeData data = new() { Item = Model.CurrentItem, Side = Model.ActiveSide };
 
@@ -968,7 +968,7 @@ namespace IxnoLor.Features.Comparison
 
             // Excel may normalise the formula, for example by changing case. The caret is restored
             // only if the text matches ignoring case; otherwise it goes to the end.
-            side.SelectionStart = formula.Equals(side.Text, StringComparison.OrdinalIgnoreCase) ? caret : side.Text.Length;
+            formulaBox.SelectionStart = formula.Equals(formulaBox.Text, StringComparison.OrdinalIgnoreCase) ? caret : formulaBox.Text.Length;
 
             _editSender?.Focus();
         }
@@ -1134,11 +1134,11 @@ namespace IxnoLor.Features.Comparison
 
             this.WithoutEvents(() =>
             {
-                TreeNodeAdv? item = null;
+                TreeNodeAdv? node = null;
 
                 // Invalidated multi-item actions no longer match the tree and need a full
                 // recompare.
-                if (action is UndoMultipleItems { ModelInvalided: true })
+                if (action is UndoMultipleItems { ModelInvalidated: true })
                 {
                     // do a full recompare since important data not stored
                     Recompare(null);
@@ -1153,24 +1153,24 @@ namespace IxnoLor.Features.Comparison
                     {
                         Model.UpdateFormula(data.Side, data.Item);
 
-                        // to select the item
-                        item = treeView.FindNodeByTag(data.Item);
-                        if (item != null && Model.ActiveSide != data.Side)
+                        // to select the node
+                        node = treeView.FindNodeByTag(data.Item);
+                        if (node != null && Model.ActiveSide != data.Side)
                             Model.ActiveSide = data.Side;
                     }
                 }
-                else if (action.WeakTag is TreeNodeAdv treeNode2 && treeView.IsMyNode(treeNode2))
-                    item = treeNode2;
+                else if (action.WeakTag is TreeNodeAdv taggedNode && treeView.IsMyNode(taggedNode))
+                    node = taggedNode;
 
-                if (item != null)
+                if (node != null)
                 {
                     // If the node is already selected or the form is inactive, only refresh. The
                     // sheet is reselected only when the form is active.
-                    if (treeView.SelectedNode == item || !IsActive)
+                    if (treeView.SelectedNode == node || !IsActive)
                         RefreshUI(IsActive);
                     else
                     {
-                        treeView.SelectedNode = item;
+                        treeView.SelectedNode = node;
                         treeView.FullUpdate();
                         UpdateCurrentItem();
                     }

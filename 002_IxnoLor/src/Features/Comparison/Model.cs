@@ -209,7 +209,7 @@ namespace IxnoLor.Features.Comparison
         {
             // Remember the undo depth so every entry pushed below, for sheets, formulas and
             // formats, can be merged into one undo action in the finally block.
-            var topi = undoStack.Count;
+            var undoCountBefore = undoStack.Count;
             var excelState = new ExcelState(StateFlags.Alerts);
             try
             {
@@ -247,7 +247,7 @@ namespace IxnoLor.Features.Comparison
             finally
             {
                 excelState.Dispose();
-                undoStack.CombineLastActions(undoStack.Count - topi);
+                undoStack.CombineLastActions(undoStack.Count - undoCountBefore);
             }
         }
 
@@ -264,13 +264,13 @@ namespace IxnoLor.Features.Comparison
             return ExcelSheet.IsValidSheet(sheetItem.ExcelSheetOrBook[Sides.Opposite(targetSide)]) && sheetItem.ExcelSheetOrBook[targetSide] == null;
         }
 
-        void CopyExtraSheets(Side ts, IReadOnlyList<SheetItem> extraSheets, UndoStack undoStack)
+        void CopyExtraSheets(Side targetSide, IReadOnlyList<SheetItem> extraSheets, UndoStack undoStack)
         {
-            var ss = Sides.Opposite(ts);
-            var ssb = Spec.Workbook[ss];
-            var tsb = Spec.Workbook[ts];
-            var existingSheets = tsb.Sheets.Cast<dynamic>().ToDictionary(s => (string)s.Name, s => s);
-            var sourceSheets = ssb.Sheets.Cast<dynamic>().Select(s => (string)s.Name).ToList();
+            var sourceSide = Sides.Opposite(targetSide);
+            var sourceBook = Spec.Workbook[sourceSide];
+            var targetBook = Spec.Workbook[targetSide];
+            var existingSheets = targetBook.Sheets.Cast<dynamic>().ToDictionary(s => (string)s.Name, s => s);
+            var sourceSheets = sourceBook.Sheets.Cast<dynamic>().Select(s => (string)s.Name).ToList();
 
             var undoSheet = new UndoMultipleItems("Deleting sheets...", StateFlags.ScreenUpdating | StateFlags.Alerts | StateFlags.Select);
             Exception exception = null;
@@ -285,45 +285,45 @@ namespace IxnoLor.Features.Comparison
                         {
                             // Every extra sheet must have a source sheet, and its name must not
                             // already exist in the target.
-                            dynamic ss1b = sheetItem.ExcelSheetOrBook[ss] ?? throw new UnexpectedException("Missing source sheet.");
+                            dynamic sourceSheet = sheetItem.ExcelSheetOrBook[sourceSide] ?? throw new UnexpectedException("Missing source sheet.");
                             var name = sheetItem.Label;
                             if (existingSheets.ContainsKey(name))
                                 throw new UnexpectedException($"Target workbook already contains a sheet with the name '{name}'");
 
-                            var si = sourceSheets.IndexOf(name);
-                            if (si < 0)
-                                throw new UnexpectedException($"Sheet {name} not found in source workbook '{ssb.Name}'");
+                            var sourceIndex = sourceSheets.IndexOf(name);
+                            if (sourceIndex < 0)
+                                throw new UnexpectedException($"Sheet {name} not found in source workbook '{sourceBook.Name}'");
 
                             // Place the copied sheet before the next source sheet that already
                             // exists in the target. Otherwise place it after the nearest earlier
                             // one, or else at the end. For example, with source A,B,C and target
                             // A,C, B goes before C. With target A only, B goes after A.
-                            int i = si + 1;
+                            int i = sourceIndex + 1;
                             for (; i < sourceSheets.Count && !existingSheets.ContainsKey(sourceSheets[i]); i++)
                                 ;
 
                             if (i < sourceSheets.Count)
                             {
-                                ss1b.Copy(Before: existingSheets[sourceSheets[i]]);
+                                sourceSheet.Copy(Before: existingSheets[sourceSheets[i]]);
                             }
                             else
                             {
-                                int k = si - 1;
+                                int k = sourceIndex - 1;
                                 for (; k >= 0 && !existingSheets.ContainsKey(sourceSheets[k]); k--)
                                     ;
-                                ss1b.Copy(After: k >= 0 ? existingSheets[sourceSheets[k]] : tsb.Sheets[tsb.Sheets.Count]);
+                                sourceSheet.Copy(After: k >= 0 ? existingSheets[sourceSheets[k]] : targetBook.Sheets[targetBook.Sheets.Count]);
                             }
 
-                            var tss1b = tsb.GetSheet(name) ?? throw new UnexpectedException("Newly copied sheet not found.");
+                            var copiedSheet = targetBook.GetSheet(name) ?? throw new UnexpectedException("Newly copied sheet not found.");
                             // Register the new sheet so later sheets in this batch can be
                             // positioned relative to it and duplicate names are caught.
-                            existingSheets.Add(name, tss1b);
+                            existingSheets.Add(name, copiedSheet);
 
-                            sheetItem.UpdateSheet(ts, tss1b);
-                            undoSheet.AddItem(new UndoCopySheet(sheetItem, ts, tss1b));
+                            sheetItem.UpdateSheet(targetSide, copiedSheet);
+                            undoSheet.AddItem(new UndoCopySheet(sheetItem, targetSide, copiedSheet));
 
-                            if (tss1b is Microsoft.Office.Interop.Excel.Worksheet ws)
-                                ws.UsedRange.Replace($"[{ssb.Name}]", "", XlLookAt.xlPart, XlSearchOrder.xlByRows, true);
+                            if (copiedSheet is Microsoft.Office.Interop.Excel.Worksheet ws)
+                                ws.UsedRange.Replace($"[{sourceBook.Name}]", "", XlLookAt.xlPart, XlSearchOrder.xlByRows, true);
                         }
                         catch (Exception ex) when (ex is COMException || ex is MessageException)
                         {
@@ -404,7 +404,7 @@ namespace IxnoLor.Features.Comparison
         void CopyFormats(Side targetSide, IReadOnlyCollection<TreeItem> items, SheetContextCache sheetCache, UndoStack undoStack)
         {
             Exception exception = null;
-            LongAction<LongActionInfo>.Run(new LongActionInfo("Copying cell formatting...") { Maximum = items.Count }, 3000, _ =>
+            LongAction<LongActionInfo>.Run(new LongActionInfo("Copying cell formatting...") { Maximum = items.Count }, 3000, ps =>
             {
                 var propDefs = new PropStore.RangeProp[]
                 {
@@ -418,7 +418,7 @@ namespace IxnoLor.Features.Comparison
                 {
                     foreach (var item in items)
                     {
-                        _.Cancel.ThrowIfCancellationRequested();
+                        ps.Cancel.ThrowIfCancellationRequested();
                         var src = item.FastRange[Sides.Opposite(targetSide)]!; // cannot be null at this point
                         var target = item.FastRange[targetSide]!;
 
@@ -426,9 +426,9 @@ namespace IxnoLor.Features.Comparison
                         var targetPropStore = new PropStore.RangeStore(sheetCache.GetContext(target), propDefs);
                         try
                         {
-                            if (!sourcePropStore.TryToStore(src, _.Cancel))
+                            if (!sourcePropStore.TryToStore(src, ps.Cancel))
                                 throw new MessageException("Cannot access cell formatting information of source cells.");
-                            if (!targetPropStore.TryToStore(target, _.Cancel))
+                            if (!targetPropStore.TryToStore(target, ps.Cancel))
                                 throw new MessageException("Cannot access cell formatting information of target cells.");
                             for (int d = 0; d < propDefs.Length; d++)
                             {
@@ -452,8 +452,8 @@ namespace IxnoLor.Features.Comparison
                                 exception = ex;
                         }
 
-                        _.Info.Value++;
-                        _.Report();
+                        ps.Info.Value++;
+                        ps.Report();
                     }
                 }
                 finally

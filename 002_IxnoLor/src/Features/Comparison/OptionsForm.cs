@@ -19,7 +19,7 @@ namespace IxnoLor.Features.Comparison;
 internal class OptionsForm : Form
 {
     public const string FormulasTip = "Use this option to compare inputs and formulas.\r\nFormulas copied across and down are treated as a single block.";
-    public const string Valuestip = "Use this option to compare cell values (numbers or text), regardless of whether they are inputs or calculation results.";
+    public const string ValuesTip = "Use this option to compare cell values (numbers or text), regardless of whether they are inputs or calculation results.";
 
     /// <summary>
     /// Set for non-Range jobs. CompareModeChanged re-enables panelCompareStyle whenever Formulas is

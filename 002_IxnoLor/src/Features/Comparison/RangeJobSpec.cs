@@ -100,8 +100,8 @@ namespace IxnoLor.Features.Comparison
             else if (bufferLocation.X > activeResult.Right)
               throw new MessageException("Selection width, not counting any empty columns, must be a multiple of the reference block width.");
         
-            var fastRange = new Rectangle(bufferLocation, leftSize);
-            fastRanges.Add(new FastRange(fastRange, holderRange));
+            var block = new Rectangle(bufferLocation, leftSize);
+            fastRanges.Add(new FastRange(block, holderRange));
             if (fastRanges.Count > 1_000_000)
               throw new MessageException("Too many blocks of cells to compare.");
             bufferLocation.X += leftSize.Width;

@@ -148,7 +148,7 @@ namespace IxnoLor.Features.Comparison
 				foreach(TaskItem ti in model.Job.Children.OfType<TaskItem>())
 					if(ti.DiffCount > 0)
 					{
-						string busyString = ti.DisplayCount;
+						string taskDiffsText = ti.DisplayCount;
 						// A task with differences but no blocks still gets one row, holding only
 						// its task columns.
 						if(ti.Children.Count == 0)
@@ -156,7 +156,7 @@ namespace IxnoLor.Features.Comparison
 							if(includeTasks)
 							{
 								data[1 + rowOffset, col.Task] = ti.Label;
-								data[1 + rowOffset, col.TaskDiffs] = busyString;
+								data[1 + rowOffset, col.TaskDiffs] = taskDiffsText;
 							}
 							rowOffset++;
 						}
@@ -166,7 +166,7 @@ namespace IxnoLor.Features.Comparison
 								if(includeTasks)
 								{
 									data[1 + rowOffset, col.Task] = ti.Label;
-									data[1 + rowOffset, col.TaskDiffs] = busyString;
+									data[1 + rowOffset, col.TaskDiffs] = taskDiffsText;
 								}
 
 								data[1 + rowOffset, col.Block] = block.Label;
@@ -198,9 +198,9 @@ namespace IxnoLor.Features.Comparison
 					if(ti is TaskItem task && task.DiffCount == 0 && includeTasks)
 					{
 						data[1 + rowOffset, col.Task] = task.Label;
-						var bs = task.DisplayCount;
+						var countText = task.DisplayCount;
 						// An empty task's count is shown as text instead of "0".
-						data[1 + rowOffset, col.TaskDiffs] = bs == "0" ? "No differences" : bs;
+						data[1 + rowOffset, col.TaskDiffs] = countText == "0" ? "No differences" : countText;
 						rowOffset++;
 					}
 					// Skipped sheets
@@ -229,7 +229,7 @@ namespace IxnoLor.Features.Comparison
 				// Highlight changes! We do here so that any non-highlighted results are displayed first, while highlighting happens right after.
 				LongAction<LongActionInfo>.Run(new LongActionInfo("Highlighting differences in formulas..."), ps =>
 				{
-					int htmlRed = ColorHelpers.ToBgr(Color.Red);
+					int red = ColorHelpers.ToBgr(Color.Red);
 
 					foreach(TaskItem ti in model.Job.Children.OfType<TaskItem>())
                         if(ti.DiffCount > 0)
@@ -257,7 +257,7 @@ namespace IxnoLor.Features.Comparison
 										    Sided<Excel.Range> target = pt.Select(p => (Excel.Range)wks.Cells[p.Y, p.X]);
 										    foreach(Side side in Sides.Both)
 											    foreach(var sci in unmatches[side])
-												    target[side].Characters[sci.Start + 1, sci.Length].Font.Color = htmlRed;
+												    target[side].Characters[sci.Start + 1, sci.Length].Font.Color = red;
 									    }
 								    }
 								    ps.Stop.ThrowIfCancellationRequested();

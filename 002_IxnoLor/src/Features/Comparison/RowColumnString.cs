@@ -249,8 +249,8 @@ namespace IxnoLor.Features.Comparison
         {
             // Comparison is only defined between two RowColumnString instances. Any other
             // IMatchString never matches.
-            var strobj = other as RowColumnString;
-            if (strobj == null)
+            var otherString = other as RowColumnString;
+            if (otherString == null)
                 return false;
 
             // This condition will usually never be true, because we will always
@@ -262,8 +262,8 @@ namespace IxnoLor.Features.Comparison
             // This condition should not be true anymore for the same reason,
             // because the match objects are given to the initial flow in the same order
             // And, the other.* is read first, so its guaranteed to be read.
-            if (!strobj._itemRead[oi])
-                strobj.ReadItem(oi);
+            if (!otherString._itemRead[oi])
+                otherString.ReadItem(oi);
 
             bool collisionRecoverable = false;
             // Match up alignment per index (which is really a row or a column)
@@ -271,7 +271,7 @@ namespace IxnoLor.Features.Comparison
             {
                 // Missing values compare as empty strings.
                 string f1 = _items[i, j] ?? "";
-                string f2 = strobj._items[oi, j] ?? "";
+                string f2 = otherString._items[oi, j] ?? "";
 
                 if (!f1.Equals(f2, ComparisonOption))
                 {
@@ -284,10 +284,10 @@ namespace IxnoLor.Features.Comparison
                         // items. The j bounds keep each lookahead within ItemSize.
                         if (
                             // My column is a label: The label is on the same column, maybe exists on the scanned range
-                            (j < ItemSize - 1 && f1.Equals(strobj._items[oi, j + 1], StringComparison.InvariantCultureIgnoreCase))
+                            (j < ItemSize - 1 && f1.Equals(otherString._items[oi, j + 1], StringComparison.InvariantCultureIgnoreCase))
 
                             // My column is a label: The label is on the second column, maybe exists on the scanned range
-                            || (j < ItemSize - 2 && f1.Equals(strobj._items[oi, j + 2], StringComparison.InvariantCultureIgnoreCase))
+                            || (j < ItemSize - 2 && f1.Equals(otherString._items[oi, j + 2], StringComparison.InvariantCultureIgnoreCase))
 
                             // Columns don't match, but the other item is a  label for instance when the
                             // real selection is in B in the diff scenario:

@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
-using Pointi = System.Drawing.Point;
+using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;
 using Rectangle = System.Drawing.Rectangle;
 
@@ -130,12 +130,12 @@ namespace IxnoLor.Features.Comparison {
             // A shift that starts on an empty left element is not reported; the loop below extends
             // it over following matches that keep the same shift and are empty on the left.
             if(skipDiff != 0 && !s.Left.IsEmpty(matches[i].Left)) {
-              var skip2 = i; // skip i
-              while(skip2 < (matches.Count - 1) && (matches[skip2 + 1].Left - matches[skip2 + 1].Right == skipDiff - positionOffset) && s.Left.IsEmpty(matches[skip2 + 1].Left))
-                skip2 += 1;
+              var runEnd = i; // skip i
+              while(runEnd < (matches.Count - 1) && (matches[runEnd + 1].Left - matches[runEnd + 1].Right == skipDiff - positionOffset) && s.Left.IsEmpty(matches[runEnd + 1].Left))
+                runEnd += 1;
 
-              var i0 = matches[skip2].Left; // actual position of first difference
-              var i1 = matches[skip2].Right;
+              var i0 = matches[runEnd].Left; // actual position of first difference
+              var i1 = matches[runEnd].Right;
 
               // Slides the start of an insertion back while the earlier element still matches, so
               // the reported position is the first element that really moved, not an arbitrary one
@@ -155,7 +155,7 @@ namespace IxnoLor.Features.Comparison {
                 // the new offset.
                 positionOffset -= skipDiff;
 
-                var j = skip2 + 1; // combine with immediately subsequent skips of same length
+                var j = runEnd + 1; // combine with immediately subsequent skips of same length
                 while((skipDiff + diffLen == 0) && (j < iDiff) && s.Left.ElementsMatch(matches[j + 1].Left, s.Left, matches[j].Left) && s.Right.ElementsMatch(matches[j + 1].Right, s.Right, matches[j].Right))
                   j++;
                 // A skip that exactly cancels the previous one, with only equal elements between
@@ -167,7 +167,7 @@ namespace IxnoLor.Features.Comparison {
                   iDiff = -1;
                 } else {
                   diffLen = skipDiff;
-                  iDiff = skip2;
+                  iDiff = runEnd;
                   if(skipDiff > 0)
                     insert = new Sided<int>(skipDiff, 0);
                   else
@@ -216,7 +216,7 @@ namespace IxnoLor.Features.Comparison {
         scannerPs.Info.TaskName = Label;
         scannerPs.Report();
 
-        Func<Pointi, bool?> predicate;
+        Func<Point, bool?> predicate;
         if(Model.Options.Mode != CompareMode.Values)
           predicate = p => {
             var data = new Sided<ItemData>(new ItemData(reader.Left.GetCell(p)), new ItemData(reader.Right.GetCell(p + offset)));

@@ -20,8 +20,8 @@ namespace IxnoLor.Features.Comparison
         {
             // Target is null if the sheet was already collected; then nothing is deleted, but the
             // entry is still cleared for this side.
-            dynamic workbook = _sheet.Target;
-            workbook?.Delete();
+            dynamic sheet = _sheet.Target;
+            sheet?.Delete();
             var item = Item as SheetItem;
             item?.UpdateSheet(_side, null);
         }

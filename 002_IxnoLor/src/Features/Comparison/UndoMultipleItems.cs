@@ -35,7 +35,7 @@ namespace IxnoLor.Features.Comparison {
         }
 
         /// <summary>True if InvalidateModel was called for this instance.</summary>
-        public bool ModelInvalided { get; private set; }
+        public bool ModelInvalidated { get; private set; }
 
         /// <summary>Invalidates the model handle, e.g. if we have manually modified a model.</summary>
         public void InvalidateModel() {
@@ -43,7 +43,7 @@ namespace IxnoLor.Features.Comparison {
                 item.InvalidateModel();
             }
             // The flag is set even when there are no items.
-            ModelInvalided = true;
+            ModelInvalidated = true;
         }
 
         /// <summary>Executes the collected actions.</summary>
