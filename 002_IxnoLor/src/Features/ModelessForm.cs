@@ -96,7 +96,7 @@ namespace IxnoLor.Features
        // default just left of the workbook window's right edge, 10 pixels down.
        RelativeLocation = (StoredLocation.TryGetValue(_locationKey, out var value)
         ? value
-        : (((IObjectReadStore)App.Settings).Load<string>(LocationSettingsKey, null) is string s && s.Length > 0 && new PointConverter().ConvertFromInvariantString(s) is Point point
+        : (App.Settings.Load<string>(LocationSettingsKey, null) is string s && s.Length > 0 && new PointConverter().ConvertFromInvariantString(s) is Point point
          ? point
          : new Point(-Width, 10)));
       }

@@ -280,10 +280,10 @@ namespace IxnoLor.Features.Compare
     {
       // This style name is the marker used later to find and remove alignment lines, so it must
       // match AlignmentItem and AlignmentModel.
-      var style = wkb.GetStyle("Lormevia Alignment");
+      var style = wkb.GetStyle(Manager.AlignmentStyleName);
       if (style == null)
       {
-        style = wkb.Styles.Add("Lormevia Alignment");
+        style = wkb.Styles.Add(Manager.AlignmentStyleName);
         try
         {
           // Every Include flag is turned off so the style marks the cells without changing how

@@ -100,7 +100,7 @@ namespace IxnoLor.Features.Compare
       // Only the top-left cell's style is checked, to confirm the block still carries the
       // alignment marker.
       var style = range.ExcelRange[1, 1].Style as Style;
-      if (style == null || style.Name != "Lormevia Alignment")
+      if (style == null || style.Name != Manager.AlignmentStyleName)
         throw new MessageException("This is no longer a valid alignment range.");
       if (!range.IsBlank())
       {

@@ -272,7 +272,7 @@ namespace IxnoLor.Features.Comparison
         /// </summary>
         static Microsoft.Office.Interop.Excel.Style GetAlignmentStyle(Microsoft.Office.Interop.Excel.Workbook wkb)
         {
-            var styleName = "Lormevia Alignment";
+            var styleName = Manager.AlignmentStyleName;
             Microsoft.Office.Interop.Excel.Style st = ExcelBook.GetStyle(wkb, styleName);
             if (st == null)
             {

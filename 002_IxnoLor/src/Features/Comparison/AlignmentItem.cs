@@ -150,7 +150,7 @@ namespace IxnoLor.Features.Comparison
 			var style = fr.ExcelRange[1, 1].Style as Style;
 			// This style check means only cells still formatted as an alignment range can be
 			// deleted.
-			if (style == null || style.Name != "Lormevia Alignment")
+			if (style == null || style.Name != Manager.AlignmentStyleName)
 				throw new MessageException("This is no longer a valid alignment range.");
 			if (!fr.IsBlank()) {
 				var message = (Type == Alignment.Rows ? "The row" : "The column") + (Count == 1 ? " is" : "s are") + " not blank.";

@@ -54,7 +54,7 @@ namespace IxnoLor.Features.Comparison
             ++count;
             // Only workbooks that define the alignment style can hold marked lines, so all others
             // are skipped.
-            if (wkb.GetStyle("Lormevia Alignment") != null)
+            if (wkb.GetStyle(Manager.AlignmentStyleName) != null)
             {
               foreach (Worksheet ws in wkb.Worksheets)
               {
@@ -91,7 +91,7 @@ namespace IxnoLor.Features.Comparison
               {
                 foreach (StyleProp style in styleProp)
                 {
-                  if (style.ExcelStyle.Name == "Lormevia Alignment")
+                  if (style.ExcelStyle.Name == Manager.AlignmentStyleName)
                   {
                     rect = style.DerivedFrom.Rectangle;
                     // A styled block that fills the whole used height, or width, is not treated as

@@ -998,7 +998,7 @@ namespace IxnoLor.Features.Comparison
         /// </summary>
         protected override object GetFormParams(bool load, bool save)
         {
-            var pm = load ? ((IObjectReadStore)App.Settings).Load<CompareFormParams>(CompareFormParams.Key) : null;
+            var pm = load ? App.Settings.Load<CompareFormParams>(CompareFormParams.Key) : null;
 
             if (pm is null)
             {

@@ -94,7 +94,7 @@ namespace IxnoLor.Features.Comparison
       JobSpec job = Selection.CompleteWithActiveObject();
 
       // Load options
-      var options = ((IObjectReadStore)App.Settings).Load<Options>("CompareOptions", null) ?? new Options();
+      var options = App.Settings.Load<Options>(Options.SettingsKey, null) ?? new Options();
       // Alignment checking is turned off for range jobs, since only workbook and worksheet
       // comparisons keep it.
       options.CheckAlignment &= job is not RangeJobSpec;
@@ -123,19 +123,19 @@ namespace IxnoLor.Features.Comparison
       // Load the current options from app settings (will contain unsaved options on user exit). Save these after the buffer
       // was flushed. If we save the options directly from the form, a possible exception during buffer flush prevents
       // settings from being fully persisted.
-      var options = ((IObjectReadStore)App.Settings).Load<Options>("CompareOptions", null) ?? new Options();
-      store.Save(options, "CompareOptions");
+      var options = App.Settings.Load<Options>(Options.SettingsKey, null) ?? new Options();
+      store.Save(options, Options.SettingsKey);
     }
 
     public static bool TryReadSettings(IObjectReadStore store, out Exception error)
     {
       // On a failed load the app settings are left unchanged and the error goes back to the
       // caller.
-      if (!store.TryLoad("CompareOptions", out Options options, out error))
+      if (!store.TryLoad(Options.SettingsKey, out Options options, out error))
       {
         return false;
       }
-      App.Settings.Save(options, "CompareOptions");
+      App.Settings.Save(options, Options.SettingsKey);
       return true;
     }
 

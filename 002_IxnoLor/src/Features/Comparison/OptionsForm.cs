@@ -84,54 +84,43 @@ internal class OptionsForm : Form
         if (owner is CompareForm compareForm)
         {
             options = compareForm.Model.Options;
-            jobType = new JobType?(compareForm.Model.JobType);
+            jobType = compareForm.Model.JobType;
         }
         else
         {
-            options = ((IObjectReadStore)App.Settings).Load<Options>("CompareOptions", null) ?? new Options();
+            options = App.Settings.Load<Options>(Options.SettingsKey, null) ?? new Options();
             // The display style can only be chosen from an open comparison.
             form.panelDisplayStyle.Enabled = false;
             if (owner is SelectForm selectForm)
-                jobType = new JobType?(selectForm.JobType);
+                jobType = selectForm.JobType;
         }
-        JobType? nullable;
         if (jobType.HasValue)
         {
-            nullable = jobType;
-            JobType jobType1 = JobType.Range;
-            if (!(nullable.GetValueOrDefault() == jobType1 & nullable.HasValue))
+            if (jobType != JobType.Range)
             {
                 form._compareStyleDisabled = true;
                 form.panelCompareStyle.Enabled = false;
             }
-            Panel panelAlignment = form.panelAlignment;
-            nullable = jobType;
-            JobType jobType2 = JobType.Range;
             // Alignment checking is offered for every job type except Range.
-            int num = nullable.GetValueOrDefault() == jobType2 & nullable.HasValue ? 0 : 1;
-            panelAlignment.Enabled = num != 0;
+            form.panelAlignment.Enabled = jobType != JobType.Range;
         }
         form.ApplyOptions(options);
-        nullable = jobType;
-        JobType jobType3 = JobType.Range;
         // This must run after ApplyOptions, which would otherwise restore the stored value to the
         // checkbox.
-        if (nullable.GetValueOrDefault() == jobType3 & nullable.HasValue)
+        if (jobType == JobType.Range)
             form.checkAlignment.Checked = false;
         // A null owner falls back to the application window.
-        form.ShowDialog((IWin32Window)(object)owner ?? (IWin32Window)App.Window);
+        form.ShowDialog(owner ?? App.Window);
         if (form.DialogResult != DialogResult.OK)
-            return (Options)null;
-        Options options1 = form.GetOptions();
-        nullable = jobType;
-        JobType jobType4 = JobType.Range;
+            return null;
+        Options result = form.GetOptions();
         // The box was forced off only for display, so the stored CheckAlignment is carried through
         // unchanged.
-        if (nullable.GetValueOrDefault() == jobType4 & nullable.HasValue)
-            options1.CheckAlignment = options.CheckAlignment;
+        if (jobType == JobType.Range)
+            result.CheckAlignment = options.CheckAlignment;
         if (!(owner is CompareForm))
-            App.Settings.Save((object)options1, "CompareOptions");
-        return options1;
+            App.Settings.Save(result, Options.SettingsKey);
+        return result;
     }
 
     private OptionsForm()
@@ -139,8 +128,8 @@ internal class OptionsForm : Form
         this.InitializeComponent();
         this.Icon = App.Icon;
         this.tipHighlight.SetToolTip(this.checkHighlightCells, "Disable this option if you do not want the differences to be highlighted with color on the sheet.\r\nThis will also preserve the Undo memory of Excel.");
-        this.tipCompareFormulas.SetToolTip(this.radioFormulas, "Use this option to compare inputs and formulas.\r\nFormulas copied across and down are treated as a single block.");
-        this.tipCompareFormulas.SetToolTip(this.radioValues, "Use this option to compare cell values (numbers or text), regardless of whether they are inputs or calculation results.");
+        this.tipCompareFormulas.SetToolTip(this.radioFormulas, FormulasTip);
+        this.tipCompareFormulas.SetToolTip(this.radioValues, ValuesTip);
         this.tipTolerance.SetToolTip(this.labelTolerance, "Tolerance for number comparison: two numbers will be considered the same if their difference does not exceed this value.");
         this.tipIgnoreInputs.SetToolTip(this.checkIgnoreInputs, "With this option, only cells with formulas will be compared, and any differences in data inputs and text labels will be ignored.\r\nApplicable only to formula comparison.");
         this.tipCopyFormats.SetToolTip(this.checkCopyFormats, "Whether to copy cell formatting when differences are removed with the Copy button. This may be slow.");
@@ -165,7 +154,7 @@ internal class OptionsForm : Form
         // Values below 0.000001 use "G" because "0.######" would round them to "0". For example,
         // 1E-07 stays "1E-07", while 0.00001 shows as "0.00001". Current culture matches the parse
         // in ValueTolerance.
-        this.txtTolerance.Text = o.ValueTolerance.ToString(o.ValueTolerance < 0.000001 ? "G" : "0." + new String('#', 6), (IFormatProvider) CultureInfo.CurrentCulture);
+        this.txtTolerance.Text = o.ValueTolerance.ToString(o.ValueTolerance < 0.000001 ? "G" : "0." + new String('#', 6), CultureInfo.CurrentCulture);
         this.radioCompareA1.Checked = o.ComparisonStyle == Excel.XlReferenceStyle.xlA1;
         this.radioCompareR1C1.Checked = o.ComparisonStyle == Excel.XlReferenceStyle.xlR1C1;
         this.radioDisplayA1.Checked = o.FormulaStyle.IsA1;
@@ -175,14 +164,14 @@ internal class OptionsForm : Form
         this.checkCopyFormats.Checked = o.CopyFormats;
         // CheckedChanged and TextChanged fire only when a value changes. These calls sync the
         // enabled states and the OK button when the loaded values match the designer defaults.
-        this.CheckHighlightCells_CheckedChanged((object) this, EventArgs.Empty);
-        this.TxtTolerance_TextChanged((object) this, EventArgs.Empty);
-        this.CompareModeChanged((object) this, EventArgs.Empty);
+        this.CheckHighlightCells_CheckedChanged(this, EventArgs.Empty);
+        this.TxtTolerance_TextChanged(this, EventArgs.Empty);
+        this.CompareModeChanged(this, EventArgs.Empty);
     }
 
     private Options GetOptions()
     {
-        Options options1 = new Options()
+        Options result = new Options()
         {
             HighlightCells = this.checkHighlightCells.Checked,
             Highlight = new Sided<Color>()
@@ -192,20 +181,16 @@ internal class OptionsForm : Form
             },
             Mode = this.radioFormulas.Checked ? CompareMode.Formulas : CompareMode.Values
         };
-        Options options2 = options1;
-        double? valueTolerance = this.ValueTolerance;
         // OK is disabled while the text is invalid. The fallback is the default tolerance of a new
         // Options.
-        double num = valueTolerance ?? options1.ValueTolerance;
-        options2.ValueTolerance = num;
-        // 1 is xlA1 and -4150 is xlR1C1, the same mapping that ApplyOptions reads.
-        options1.ComparisonStyle = (Excel.XlReferenceStyle)(this.radioCompareA1.Checked ? 1 : -4150);
+        result.ValueTolerance = this.ValueTolerance ?? result.ValueTolerance;
+        result.ComparisonStyle = this.radioCompareA1.Checked ? Excel.XlReferenceStyle.xlA1 : Excel.XlReferenceStyle.xlR1C1;
         // ShowLocalFormulas is not edited here and is taken from ExplorerOptions.
-        options1.FormulaStyle = new FormulaStyle((Excel.XlReferenceStyle)(this.radioDisplayA1.Checked ? 1 : -4150), ExplorerOptions.ShowLocalFormulas);
-        options1.IgnoreInputs = this.checkIgnoreInputs.Checked;
-        options1.CheckAlignment = this.checkAlignment.Checked;
-        options1.CopyFormats = this.checkCopyFormats.Checked;
-        return options1;
+        result.FormulaStyle = new FormulaStyle(this.radioDisplayA1.Checked ? Excel.XlReferenceStyle.xlA1 : Excel.XlReferenceStyle.xlR1C1, ExplorerOptions.ShowLocalFormulas);
+        result.IgnoreInputs = this.checkIgnoreInputs.Checked;
+        result.CheckAlignment = this.checkAlignment.Checked;
+        result.CopyFormats = this.checkCopyFormats.Checked;
+        return result;
     }
 
     /// <summary>
@@ -217,13 +202,12 @@ internal class OptionsForm : Form
         get
         {
             double result;
-            return double.TryParse(this.txtTolerance.Text, NumberStyles.Float, (IFormatProvider) CultureInfo.CurrentCulture, out result) && result >= 0.0 ? new double?(result) : new double?();
+            return double.TryParse(this.txtTolerance.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out result) && result >= 0.0 ? result : null;
         }
     }
 
     /// <summary>
-    /// Keeps the custom colour list shared between both pickers. The sender already holds the list,
-    /// so it is skipped.
+    /// Keeps the custom colour list shared between both pickers.
     /// </summary>
     private void ColorPicker_ColorSelected(object sender, ColorSelectedArg e)
     {
@@ -249,10 +233,10 @@ internal class OptionsForm : Form
     /// </summary>
     private void TxtTolerance_TextChanged(object sender, EventArgs e)
     {
-        this.errMain.SetIconAlignment((Control) this.txtTolerance, ErrorIconAlignment.MiddleLeft);
-        bool flag = this.ValueTolerance.HasValue;
-        this.errMain.SetError((Control) this.txtTolerance, flag ? (string) null : "Invalid number");
-        this.btnOK.Enabled = flag;
+        this.errMain.SetIconAlignment(this.txtTolerance, ErrorIconAlignment.MiddleLeft);
+        bool isValid = this.ValueTolerance.HasValue;
+        this.errMain.SetError(this.txtTolerance, isValid ? null : "Invalid number");
+        this.btnOK.Enabled = isValid;
     }
 
     /// <summary>
