@@ -37,7 +37,7 @@ namespace IxnoLor {
 			InitializeComponent();
 			// Replaces the designer's resource image with one scaled to the current DPI. This must
 			// follow InitializeComponent, which creates pictureBox1.
-			pictureBox1.Image = (System.Drawing.Image)App.GetDpiScaledImage("Lormevia", 32);
+			pictureBox1.Image = App.GetDpiScaledImage("Lormevia", 32);
 			PopulateInfo();
 		}
 

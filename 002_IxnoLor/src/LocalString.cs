@@ -8,8 +8,7 @@ namespace IxnoLor {
     public string ToLocal(bool isLocal) {
       // A per-instance Translation takes precedence, and the locale translator is used only when
       // it is null or returns null; blank values are never translated.
-      string res = (isLocal && !string.IsNullOrWhiteSpace(Value)) ? Translation?.Invoke(Value) ?? Translator.Translate(Value, App.Excel.UserLocale): Value;
-      return res;
+      return (isLocal && !string.IsNullOrWhiteSpace(Value)) ? Translation?.Invoke(Value) ?? Translator.Translate(Value, App.Excel.UserLocale): Value;
     }
   }
 

@@ -268,7 +268,7 @@ namespace IxnoLor
         private static bool SetupCore(ShortcutGroup group, IEnumerable<Shortcut> list, string context, Dictionary<string, (int success, int fail)> stats, [NotNullWhen(false)] out string? error)
         {
             var setKeys = _setKeys[group];
-            var oldKeys = new HashSet<ExcelKeys>(setKeys.Keys.Select(k => { return k;  }));
+            var oldKeys = new HashSet<ExcelKeys>(setKeys.Keys);
 
             var newSetKeys = new Dictionary<ExcelKeys, Shortcut>();
 

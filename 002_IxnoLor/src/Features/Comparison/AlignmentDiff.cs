@@ -227,7 +227,7 @@ namespace IxnoLor.Features.Comparison
 
             // Copies the row height or column width from the other side's extra block onto the
             // inserted lines.
-            var source = (ISheetContext)Task.SheetContext[Sides.Opposite(s)];
+            var source = Task.SheetContext[Sides.Opposite(s)];
             var store = new PropStore.RangeSinglePropStore(source, _mode == Alignment.Rows ? (PropStore.RangeProp)new PropStore.RowHeightProp(false) : new PropStore.ColumnWidthProp(false));
             var prev = FastRange[Sides.Opposite(s)];
             if (prev != null && store.TryToStore(prev, default))
@@ -276,7 +276,7 @@ namespace IxnoLor.Features.Comparison
             Microsoft.Office.Interop.Excel.Style st = ExcelBook.GetStyle(wkb, styleName);
             if (st == null)
             {
-                st = (Microsoft.Office.Interop.Excel.Style)wkb.Styles.Add(styleName);
+                st = wkb.Styles.Add(styleName);
                 try
                 {
                     st.IncludeAlignment = false;

@@ -622,7 +622,7 @@ namespace IxnoLor.Features.Comparison
                 if (miOptions.Enabled)
                     ShowOptions();
             }
-            else if (e.KeyData == (Keys.Control | Keys.Back | Keys.LButton))
+            else if (e.KeyData == (Keys.Control | Keys.Tab))
             {
                 if (miSwitch.Enabled)
                 {

@@ -253,7 +253,7 @@ namespace IxnoLor.Features.Comparison
 									    if(model.Options.Mode == CompareMode.Formulas || sl != "" && sr != "")
 									    {
 										    Sided<IMatchString> source = new Sided<IMatchString>(new FormulaString(sl), new FormulaString(sr));
-										    var unmatches = StringMatch.GetUnmatchedParts(source, out _, 2000, CancellationToken.None);
+										    var unmatches = StringMatch.GetUnmatchedParts(source, out _, FormulaString.MaxMatchDistance, CancellationToken.None);
 										    Sided<Excel.Range> target = pt.Select(p => (Excel.Range)wks.Cells[p.Y, p.X]);
 										    foreach(Side side in Sides.Both)
 											    foreach(var sci in unmatches[side])

@@ -284,10 +284,10 @@ namespace IxnoLor.Features.Comparison
                         // items. The j bounds keep each lookahead within ItemSize.
                         if (
                             // My column is a label: The label is on the same column, maybe exists on the scanned range
-                            (j < ItemSize - 1 && f1.Equals(otherString._items[oi, j + 1], StringComparison.InvariantCultureIgnoreCase))
+                            (j < ItemSize - 1 && f1.Equals(otherString._items[oi, j + 1], ComparisonOption))
 
                             // My column is a label: The label is on the second column, maybe exists on the scanned range
-                            || (j < ItemSize - 2 && f1.Equals(otherString._items[oi, j + 2], StringComparison.InvariantCultureIgnoreCase))
+                            || (j < ItemSize - 2 && f1.Equals(otherString._items[oi, j + 2], ComparisonOption))
 
                             // Columns don't match, but the other item is a  label for instance when the
                             // real selection is in B in the diff scenario:
@@ -297,9 +297,9 @@ namespace IxnoLor.Features.Comparison
                             // Annex | 3333
                             || (f2isLabel && (
                             // The other label is on the next column of this item
-                            (j < ItemSize - 1 && f2.Equals(_items[i, j + 1], StringComparison.InvariantCultureIgnoreCase))
+                            (j < ItemSize - 1 && f2.Equals(_items[i, j + 1], ComparisonOption))
                             // The other label is two columns further in this item
-                            || (j < ItemSize - 2 && f2.Equals(_items[i, j + 2], StringComparison.InvariantCultureIgnoreCase))
+                            || (j < ItemSize - 2 && f2.Equals(_items[i, j + 2], ComparisonOption))
                             )))
                         {
                             return true;
@@ -380,8 +380,7 @@ namespace IxnoLor.Features.Comparison
             }
 
             // Composite elements are rebuilt by applying this same rewrite to each child.
-            var f = e.RewriteFormula(RewriteFormulaWithoutReferences);
-            return f;
+            return e.RewriteFormula(RewriteFormulaWithoutReferences);
         }
     }
 }

@@ -56,7 +56,7 @@ namespace IxnoLor.Features.Comparison
             this.InitializeComponent();
             this.Icon = App.Icon;
 
-            btnOptions.Image = (Image)App.GetDpiScaledImage("OptionsButton", 16);
+            btnOptions.Image = App.GetDpiScaledImage("OptionsButton", 16);
 
             // Fixing the maximum height to the current height lets the user resize only the width,
             // up to 2000.

@@ -210,11 +210,9 @@ namespace IxnoLor.Features.Comparison {
           if(reader[s] == null)
             reader[s] = new BlockReader(FastRange[s], Model.ReadOptions);
 
-        var scannerPs = ps;
-
         DiffCount = 0;
-        scannerPs.Info.TaskName = Label;
-        scannerPs.Report();
+        ps.Info.TaskName = Label;
+        ps.Report();
 
         Func<Point, bool?> predicate;
         if(Model.Options.Mode != CompareMode.Values)
@@ -249,39 +247,39 @@ namespace IxnoLor.Features.Comparison {
 
           };
 
-        var processedPreviously = scannerPs.Info.Value;;
+        var processedPreviously = ps.Info.Value;
         // Every differing area is handed to a BlockItem, which compares it again recursively with
         // the same readers.
         AreaScanner.Process(FastRange.Left.Rectangle, predicate, (p1, p2) => true,
           r => {
-            scannerPs.Cancel.ThrowIfCancellationRequested();
+            ps.Cancel.ThrowIfCancellationRequested();
             var item = new BlockItem(this, _children.Count, new Sided<FastRange> {
               Left = new FastRange(r, FastRange.Left),
               Right = new FastRange(new Rectangle(r.Location + offset, r.Size), FastRange.Right)
             });
-            var startFound = scannerPs.Info.ItemsFound;
+            var startFound = ps.Info.ItemsFound;
             // ItemsFound is set from the value before the call plus this block's total, so counts
             // reported inside the recursion are not added twice.
-            item.Compare(reader, scannerPs); // recursion
+            item.Compare(reader, ps); // recursion
             DiffCount += item.DiffCount;
-            scannerPs.Info.ItemsFound = startFound + item.DiffCount;
-            scannerPs.Report();
+            ps.Info.ItemsFound = startFound + item.DiffCount;
+            ps.Report();
             _children.Add(item);
           }, rowsProcessed => { // process not more often than each 16 rows for performance reasons
-            scannerPs.Cancel.ThrowIfCancellationRequested();
+            ps.Cancel.ThrowIfCancellationRequested();
             if(rowsProcessed % 16 == 0) {
               // Progress is counted in cells: 32 rows of a 10-column range report 320 on top of
               // the previous value.
-              scannerPs.Info.Value = processedPreviously + (long)rowsProcessed * FastRange.Left.Rectangle.Width;
-              scannerPs.Report();
+              ps.Info.Value = processedPreviously + (long)rowsProcessed * FastRange.Left.Rectangle.Width;
+              ps.Report();
             }
             return skip.IsCancellationRequested;
           });
 
         // Sets the final value to the full area even when the scan was skipped, so the overall
         // progress still adds up.
-        scannerPs.Info.Value = processedPreviously + FastRange.Left.Area;
-        scannerPs.Report();
+        ps.Info.Value = processedPreviously + FastRange.Left.Area;
+        ps.Report();
 
         // A range task whose only block is the whole range, or a single-cell comparison with no
         // blocks, hides itself so that no extra tree level is shown.

@@ -27,8 +27,6 @@ internal class WorkbookJobSpec : JobSpec {
 		if (activeWorkbook.Name == LeftWorkbook.Name) throw new MessageException("Activate a different workbook to compare with this one.");
 		
 		// The copy keeps this spec unchanged so it can be completed again with another workbook.
-		var output = new WorkbookJobSpec(this) { RightWorkbook = activeWorkbook };
-		
-		return output;
+		return new WorkbookJobSpec(this) { RightWorkbook = activeWorkbook };
 	}
 }
