@@ -206,8 +206,8 @@ namespace IxnoLor
                     mainList[s.Command.Id] = s;
 
                     store.Save(s.Keys, GetSettingsKey(s.Id, legacy: true));
-                    // Comparison is made against the old _mainList before it is replaced two lines
-                    // later, so this order matters.
+                    // Comparison is made against the old _mainList before it is replaced after the
+                    // loop, so this order matters.
                     if (_mainList!.TryGetValue(s.Command.Id, out var original) && original.Keys != s.Keys)
                     {
                         App.Ribbon!.InvalidateControl(s.Id);

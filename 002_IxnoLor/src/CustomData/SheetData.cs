@@ -142,7 +142,7 @@ namespace IxnoLor.CustomData
       {
         RectangleColorMap dict = _highlights[prop];
         // A property with no entries writes no element, and ReadXml leaves that map empty.
-        if (dict.Count > 0) // If we've saved highlights for this sheet
+        if (dict.Count > 0) // If we've saved highlights of this property
         {
           writer.WriteStartElement(PropertyCode((HighlightProperty)prop));
           foreach (KeyValuePair<Rectangle, (ExcelColor original, ExcelColor highlight)> pair in dict)

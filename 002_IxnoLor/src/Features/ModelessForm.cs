@@ -94,8 +94,8 @@ namespace IxnoLor.Features
        _enableLocationSaving = true;
        // Order of preference is the position from this session, then the saved setting, then a
        // default just left of the workbook window's right edge, 10 pixels down.
-       RelativeLocation = (StoredLocation.TryGetValue(_locationKey, out var value)
-        ? value
+       RelativeLocation = (StoredLocation.TryGetValue(_locationKey, out var storedLocation)
+        ? storedLocation
         : (App.Settings.Load<string>(LocationSettingsKey, null) is string s && s.Length > 0 && new PointConverter().ConvertFromInvariantString(s) is Point point
          ? point
          : new Point(-Width, 10)));
@@ -104,15 +104,15 @@ namespace IxnoLor.Features
       {
        PlaceUnderOther(modelessForm);
       }
-      if (!StoredParams.TryGetValue(_paramKey, out var value2))
+      if (!StoredParams.TryGetValue(_paramKey, out var formParams))
       {
-       value2 = GetFormParams(load: true, save: false);
+       formParams = GetFormParams(load: true, save: false);
       }
-      ApplyFormParams(value2);
+      ApplyFormParams(formParams);
       // Pull the form back into a visible area in case the stored offset now lands off screen, for
       // example after a monitor change.
       DesktopLocation = WinUtils.VisibleDesktopLocation(DesktopBounds, ExcelWindow);
-      FormulaStyle = new FormulaStyle((XlReferenceStyle)(App.ExcelApp?.ReferenceStyle ?? XlReferenceStyle.xlA1), Formulas.ExplorerOptions.ShowLocalFormulas);
+      FormulaStyle = new FormulaStyle(App.ExcelApp?.ReferenceStyle ?? XlReferenceStyle.xlA1, Formulas.ExplorerOptions.ShowLocalFormulas);
       VisibleForms.Add(this);
      });
     }
@@ -230,10 +230,10 @@ namespace IxnoLor.Features
     // at the current Excel window before activating. Any failure reports the form as not
     // activatable.
     if (App.Excel.Is2013Plus && 
-        WinAPI.GetWindowLong(Handle, (WinAPI.GWLParameter)(-8)) != 
+        WinAPI.GetWindowLong(Handle, WinAPI.GWLParameter.HwndParent) != 
         App.Window.Handle)
     {
-     WinAPI.SetWindowLong(Handle, (WinAPI.GWLParameter)(-8), App.Window.Handle);
+     WinAPI.SetWindowLong(Handle, WinAPI.GWLParameter.HwndParent, App.Window.Handle);
     }
    }
    catch
@@ -280,8 +280,8 @@ namespace IxnoLor.Features
 
   protected override void OnFormClosed(FormClosedEventArgs e)
   {
-   // CloseAll turns this flag off because it already saved state and removed the form from the
-   // list.
+   // CloseAll turns this flag off because it saves the state and removes the form from the list
+   // itself.
    if (_enableCloseActions && App.ExcelApp != null)
    {
     EntryPoint(delegate
@@ -334,9 +334,9 @@ namespace IxnoLor.Features
   public static void CloseAll(Func<ModelessForm, bool> predicate = null)
   {
    // Walk backwards because entries are removed while iterating.
-   for (int num = VisibleForms.Count - 1; num >= 0; num--)
+   for (int i = VisibleForms.Count - 1; i >= 0; i--)
    {
-    ModelessForm modelessForm = VisibleForms[num];
+    ModelessForm modelessForm = VisibleForms[i];
     if (predicate == null || predicate(modelessForm))
     {
      if (!modelessForm.IsDisposed)
@@ -353,18 +353,18 @@ namespace IxnoLor.Features
       modelessForm.Close();
      }
      // The entry is removed even when the form is already disposed.
-     VisibleForms.RemoveAt(num);
+     VisibleForms.RemoveAt(i);
     }
    }
   }
 
   private static ModelessForm LastVisible((nint window, string name) locationKey)
   {
-   for (int num = VisibleForms.Count - 1; num >= 0; num--)
+   for (int i = VisibleForms.Count - 1; i >= 0; i--)
    {
-    if (VisibleForms[num]._locationKey.Equals(locationKey))
+    if (VisibleForms[i]._locationKey.Equals(locationKey))
     {
-     return VisibleForms[num];
+     return VisibleForms[i];
     }
    }
    return null;
@@ -392,21 +392,21 @@ namespace IxnoLor.Features
     // window is at right 1900 and top 100 and the form is at (1500, 160), the stored value is
     // (-400, 60). Falls back to the main Excel window when the workbook window's rectangle is
     // empty.
-    Rectangle val = WinAPI.GetWindowRectangle(ExcelWindow);
-    if (val.IsEmpty)
+    Rectangle windowRect = WinAPI.GetWindowRectangle(ExcelWindow);
+    if (windowRect.IsEmpty)
     {
-     val = WinAPI.GetWindowRectangle(App.Window.Handle);
+     windowRect = WinAPI.GetWindowRectangle(App.Window.Handle);
     }
-    return new Point(base.DesktopLocation.X - val.Right, base.DesktopLocation.Y - val.Top);
+    return new Point(base.DesktopLocation.X - windowRect.Right, base.DesktopLocation.Y - windowRect.Top);
    }
    set
    {
-    Rectangle val = WinAPI.GetWindowRectangle(ExcelWindow);
-    if (val.IsEmpty)
+    Rectangle windowRect = WinAPI.GetWindowRectangle(ExcelWindow);
+    if (windowRect.IsEmpty)
     {
-     val = WinAPI.GetWindowRectangle(App.Window.Handle);
+     windowRect = WinAPI.GetWindowRectangle(App.Window.Handle);
     }
-    base.DesktopLocation = new Point(value.X + val.Right, value.Y + val.Top);
+    base.DesktopLocation = new Point(value.X + windowRect.Right, value.Y + windowRect.Top);
    }
   }
 
@@ -415,12 +415,12 @@ namespace IxnoLor.Features
    int x = other.DesktopLocation.X;
    // Cascade 20 pixels right, or 20 pixels left when the other form sits left of the workbook
    // window. The direction flips when that step would pass the virtual screen edge.
-   int num = ((!(x < WinAPI.GetWindowRectangle(ExcelWindow).X)) ? 1 : (-1));
-   if ((x + 20 + base.Width > SystemInformation.VirtualScreen.Right && num > 0) || (x - 20 < SystemInformation.VirtualScreen.Left && num < 0))
+   int direction = ((!(x < WinAPI.GetWindowRectangle(ExcelWindow).X)) ? 1 : (-1));
+   if ((x + 20 + base.Width > SystemInformation.VirtualScreen.Right && direction > 0) || (x - 20 < SystemInformation.VirtualScreen.Left && direction < 0))
    {
-    num = -num;
+    direction = -direction;
    }
-   base.DesktopLocation = new Point(x + 20 * num, other.DesktopLocation.Y + 20);
+   base.DesktopLocation = new Point(x + 20 * direction, other.DesktopLocation.Y + 20);
   }
 
   protected static ModelessForm LastActivated

@@ -434,7 +434,7 @@ namespace IxnoLor.Features
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
       if (App.ExcelApp != null)
-        EntryPoint((Action)(() =>
+        EntryPoint(() =>
         {
           // Highlights are removed without the option to cancel, so closing cannot leave cells
           // highlighted.
@@ -452,7 +452,7 @@ namespace IxnoLor.Features
           {
             CellUnhider.TryToRehideAll(App.ExcelApp.Selection as Range);
           }
-        }));
+        });
 
       base.OnFormClosed(e);
     }
@@ -479,7 +479,7 @@ namespace IxnoLor.Features
                                        {
                                          if (cr.Range != null)
                                          {
-                                           Highlighter.RemoveHighlight(this, cr.Range, 0, default, true);
+                                           Highlighter.RemoveHighlight(this, cr.Range, HighlightProperty.Interior, default, true);
                                            ps.Cancel.ThrowIfCancellationRequested();
                                            ps.Info.Value++;
                                            ps.Report();
@@ -493,9 +493,9 @@ namespace IxnoLor.Features
                                            // Ranges already highlighted are only raised to the
                                            // top, not redrawn.
                                            if (_highlightedRanges.Contains(cr))
-                                             Highlighter.MoveToTop(this, cr.Range, 0, default, true);
+                                             Highlighter.MoveToTop(this, cr.Range, HighlightProperty.Interior, default, true);
                                            else
-                                             Highlighter.Highlight(this, cr.Range, 0, cr.Color, ps.Stop, true);
+                                             Highlighter.Highlight(this, cr.Range, HighlightProperty.Interior, cr.Color, ps.Stop, true);
 
                                            ps.Cancel.ThrowIfCancellationRequested();
                                            ps.Info.Value++;

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace IxnoLor.Features.Comparison
 {
 	/// <summary>
-	/// Tree node for <see cref="AlignmentControl"/>
+	/// Tree node for <see cref="RemoveAlignmentForm"/>
 	/// </summary>
 	internal class AlignmentItem : ITreeItem<AlignmentItem>, IChildItem<AlignmentItem>, ISelectable, IHidable
 	{

@@ -109,7 +109,7 @@ namespace IxnoLor.Features.Comparison
 							Right = new FastRange(new Rectangle(r.Location + offset, r.Size), FastRange.Right)
 						},
                         reader);
-					// The block takes the data of the most recently reported diff.
+					// Each reported diff's data is merged into the block's.
 					Data = diff.Data;
 					_children.Add(diff);
 

@@ -188,7 +188,7 @@ namespace IxnoLor.Features.Comparison
 
         private string BuildDisplayCount(string itemName)
         {
-            // Non-default job types count sheets. Otherwise a single-cell job shows only the
+            // Workbook and worksheet jobs count sheets. Otherwise a single-cell job shows only the
             // difference count and a block job counts blocks.
             string s = Model.JobType != JobType.Range
                 ? DiffCountString(DiffCount, itemName, "on", _blockCount, "sheet")
@@ -234,8 +234,7 @@ namespace IxnoLor.Features.Comparison
                 progress.Cancel.ThrowIfCancellationRequested();
             }
 
-            // A lone task is hidden for non-workbook jobs, so its results show directly under the
-            // job.
+            // With a lone task, a non-workbook job hides itself, so the task shows at the top.
             IsHidden = Children.Count == 1 && Model.JobType != JobType.Workbook;
         }
 
@@ -274,7 +273,7 @@ namespace IxnoLor.Features.Comparison
             foreach (TaskItem t in Children.OfType<TaskItem>())
             {
                 t.Compare(readers, progress);
-                // Only the last task's Data remains on the job.
+                // Each task's Data is merged into the job's.
                 Data = t.Data;
 
                 if (t.Children.Count > 0)

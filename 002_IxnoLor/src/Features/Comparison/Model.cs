@@ -35,8 +35,8 @@ namespace IxnoLor.Features.Comparison
 
         public JobType JobType => Spec.JobType;
         /// <summary>
-        /// Values mode reads only cell values. Other modes also read displayed text and hyperlinks,
-        /// and formulas in R1C1 when the local formula style is used.
+        /// Values mode reads only cell values. Formulas mode also reads the A1 and R1C1 formulas, in
+        /// the user's language when the formula style is local.
         /// </summary>
         public CellContentOptions ReadOptions => (Options.Mode != CompareMode.Values ? CellContentOptions.FormulasA1 | CellContentOptions.FormulasR1C1 | (Options.FormulaStyle.IsLocal ? CellContentOptions.LocalFormulas : default) : default)
             | CellContentOptions.Values;
@@ -163,7 +163,7 @@ namespace IxnoLor.Features.Comparison
                         // Message exceptions are expected and shown to the user, so only other
                         // failures are logged.
                         if (exception != null && !(exception is MessageException))
-                            log.Error("Exception in Comparison.Model.UpdateManyItems", exception);
+                            log.Error("Exception in Comparison.Model.UpdateMultipleItems", exception);
                     }
                 }
 

@@ -139,8 +139,6 @@ namespace IxnoLor.Features.Comparison
             // scan in ReadItem.
             _reader = new BlockReader(new FastRange(_area, range), CellContentOptions.FormulasA1)
             {
-                // If we're doing Columns which aren't supported, the caller should pass in the right transpose wrapper
-                // So at this level, we only transpose if the passed in range was supposed to be horizontal.
                 PreferVerticalBlocks = mode == Alignment.Columns
             };
             _context = context;

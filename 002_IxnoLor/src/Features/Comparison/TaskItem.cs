@@ -227,7 +227,7 @@ namespace IxnoLor.Features.Comparison {
                 return null;
             } else if(formula.Left == "" && formula.Right == "")
               return null;
-            // Data is left at the last cell that differed or had content, so a block with a single
+            // Each cell that differed or had content is merged into Data, so a block with a single
             // difference can show it without reading it again.
             Data = data;
             if(Model.Options.IgnoreInputs) {

@@ -5,7 +5,7 @@ using System.Threading;
 using Lormevia.Common;
 
 namespace IxnoLor.Features.Comparison {
-    /// <summary>Stores a actiontype and tracks all affected cells and worksheets for an undo action.</summary>
+    /// <summary>Collects the undo items of one action and tracks all affected cells and worksheets, to restore them together.</summary>
     /// <remarks>Use this for actions that can potentially affect the entire model and could potentially break if only a single item is restored.</remarks>
     internal class UndoMultipleItems : UndoAction {
 

@@ -59,11 +59,11 @@ namespace IxnoLor.Features.Maps
                 catch { }
                 if (vc != null)
                 {
-                    var vcr = new FastRangeStore((Excel.Range)vc);
+                    var vcr = new FastRangeStore(vc);
                     validation_map = new BlockMap<bool>();
-                    foreach (var article in vcr)
+                    foreach (var area in vcr)
                     {
-                        validation_map.AddBlock(article.Rectangle, true);
+                        validation_map.AddBlock(area.Rectangle, true);
                     }
                 }
             }
@@ -186,16 +186,16 @@ namespace IxnoLor.Features.Maps
                 else
                     return CellType.Text;
             // In R1C1 form a formula copied down or across keeps identical text, so equal text to
-            // the cell above or to the left marks a copy. The name down holds the cell above.
-            var down = location.Y > reader.Range.Rectangle.Y ? new Point(location.X, location.Y - 1) : default(Point?);
+            // the cell above or to the left marks a copy.
+            var above = location.Y > reader.Range.Rectangle.Y ? new Point(location.X, location.Y - 1) : default(Point?);
             var left = location.X > reader.Range.Rectangle.X ? new Point(location.X - 1, location.Y) : default(Point?);
-            var down_cell = down != null ? reader.GetCell((Point)down).FormulaR1C1 : null;
+            var above_cell = above != null ? reader.GetCell((Point)above).FormulaR1C1 : null;
             var left_cell = left != null ? reader.GetCell((Point)left).FormulaR1C1 : null;
-            if (cell.FormulaR1C1 == left_cell && cell.FormulaR1C1 == down_cell)
+            if (cell.FormulaR1C1 == left_cell && cell.FormulaR1C1 == above_cell)
                 return CellType.FormulaCopiedDownAndAcross;
             if (cell.FormulaR1C1 == left_cell)
                 return CellType.FormulaCopiedAcross;
-            if (cell.FormulaR1C1 == down_cell)
+            if (cell.FormulaR1C1 == above_cell)
                 return CellType.FormulaCopiedDown;
 
             // Without a sheet context references are not examined, so every unique formula gets
@@ -211,7 +211,7 @@ namespace IxnoLor.Features.Maps
             foreach (Features.Formulas.Explorer.Element sub in element.DeepList(includeRoot: false))
             {
                 // non-reference elements don't count
-                // if any reference is to another sheet then it is external type - the rest does not matter
+                // if any reference is to another workbook then it is external type - the rest does not matter
                 if (sub.Reference.IsExternal)
                     return CellType.UniqueFormulaExternalRefs;
                 // if the cell has some references then mark as sheet references or references at least

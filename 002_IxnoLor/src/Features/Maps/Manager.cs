@@ -173,7 +173,6 @@ namespace IxnoLor.Features.Maps
             var info = new LongActionInfo("Re-applying colors...");
             LongAction<LongActionInfo>.Run(info, 3000, ps =>
             {
-                var total = new LongActionInfo();
                 var colors = GetColors();
                 foreach (var map in maps)
                 {

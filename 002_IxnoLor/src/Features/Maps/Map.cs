@@ -49,11 +49,11 @@ namespace IxnoLor.Features.Maps
                     }
 
                     var info = ps.Info;
-                    long num = info.Value;
-                    info.Value = num + 1L;
+                    long done = info.Value;
+                    info.Value = done + 1L;
                     // Reports on the 1st, 17th, 33rd... block, using the value from before the
                     // increment, which limits UI updates on large maps.
-                    if (num % 16L == 0L)
+                    if (done % 16L == 0L)
                         ps.Report();
                     ps.Stop.ThrowIfCancellationRequested();
                 }
@@ -74,9 +74,9 @@ namespace IxnoLor.Features.Maps
                 Highlighter.RemoveHighlight(this, cell, HighlightProperty.Interior, ps.Stop, true);
                 ps.Stop.ThrowIfCancellationRequested();
                 var info = ps.Info;
-                long num = info.Value;
-                info.Value = num + 1L;
-                if (num % 10L == 0L)
+                long done = info.Value;
+                info.Value = done + 1L;
+                if (done % 10L == 0L)
                     ps.Report();
             }
 

@@ -384,7 +384,7 @@ namespace IxnoLor.Features.Utilities
             var parameterInfos = _methodInfo.GetParameters();
             if (parameterInfos.Length > 0)
             {
-                var ptcs = new List<Param>();
+                var paramList = new List<Param>();
                 for (var index = 0; index < parameterInfos.Length; index++)
                 {
                     var parameter = parameterInfos[index];
@@ -402,13 +402,13 @@ namespace IxnoLor.Features.Utilities
                         _undoParameter = index;
 
                     else
-                        ptcs.Add(Param.Create(parameter));
+                        paramList.Add(Param.Create(parameter));
                 }
                 // Params stays null when the method has only Range or UndoHolder parameters.
                 // Several members rely on null meaning "no settings", for example DisplayName
                 // omits "...".
-                if (ptcs.Count > 0)
-                    Params = ptcs.AsReadOnly();
+                if (paramList.Count > 0)
+                    Params = paramList.AsReadOnly();
             }
         }
 
