@@ -29,7 +29,7 @@ public static class AreaScanner {
 		var previousRowBlocks = new Dictionary<Rectangle, int>();
 		// Previous blocks that continue into the current row, with the last row that confirms
 		// them.
-		var exitingRowBlocks = new List<(Rectangle Row, int LastY)>();
+		var continuingBlocks = new List<(Rectangle Row, int LastY)>();
 		var beingProcessedRowBlocks = new HashSet<Rectangle>();
 		// Runs of cells in this row for which includeFunction returned null, used to let an open
 		// block continue through them.
@@ -41,53 +41,53 @@ public static class AreaScanner {
 			if (stopRequested != null && stopRequested(y - area.Y)) {
 				break;
 			}
-			int? previousRowNullSequenceStart = null;
-			int? currentRowNullSequenceStart = null;
+			int? nullRunStart = null;
+			int? lastNonNullX = null;
 			Rectangle workingRowBlock = Rectangle.Empty;
 			for (int x = area.X; x < area.Right; x++) {
 				var newPoint = new Point(x, y);
-				bool? handleItNow = includeFunction(newPoint);
+				bool? include = includeFunction(newPoint);
 				// A null cell may still extend the current row run if extendFunction agrees; only
 				// false always ends it.
-				if (handleItNow != false && !workingRowBlock.IsEmpty && extendFunction(workingRowBlock.Location, newPoint)) {
+				if (include != false && !workingRowBlock.IsEmpty && extendFunction(workingRowBlock.Location, newPoint)) {
 					workingRowBlock.Width++;
 				} else {
-					if (!workingRowBlock.IsEmpty && currentRowNullSequenceStart != null) {
+					if (!workingRowBlock.IsEmpty && lastNonNullX != null) {
 						// The run is cut back so it ends at the last cell that was not null, and
 						// trailing don't-care cells are dropped.
-						if (workingRowBlock.Right - 1 > currentRowNullSequenceStart) {
-							workingRowBlock.Width = (int)currentRowNullSequenceStart.Value - workingRowBlock.X + 1;
+						if (workingRowBlock.Right - 1 > lastNonNullX) {
+							workingRowBlock.Width = lastNonNullX.Value - workingRowBlock.X + 1;
 						}
 						beingProcessedRowBlocks.Add(workingRowBlock);
 					}
 					// A null cell starts a run only at the left edge of the area.
-					workingRowBlock = (handleItNow == true || (handleItNow == null && x == area.X))
+					workingRowBlock = (include == true || (include == null && x == area.X))
 						? new Rectangle(newPoint, new Size(1, 1))
 						: Rectangle.Empty;
 				}
-				if (handleItNow == null) {
-					previousRowNullSequenceStart ??= x;
+				if (include == null) {
+					nullRunStart ??= x;
 				} else {
-					if (previousRowNullSequenceStart != null) {
-						currentRowNullBlocks.Add(new Rectangle((int)previousRowNullSequenceStart.Value, y,
-							x - (int)previousRowNullSequenceStart.Value, 1));
-						previousRowNullSequenceStart = null;
+					if (nullRunStart != null) {
+						currentRowNullBlocks.Add(new Rectangle(nullRunStart.Value, y,
+							x - nullRunStart.Value, 1));
+						nullRunStart = null;
 					}
-					currentRowNullSequenceStart = x;
+					lastNonNullX = x;
 				}
 			}
 			// A row where every cell returned null never sets this, so the whole row is skipped
 			// and open blocks carry over unchanged.
-			if (currentRowNullSequenceStart != null) {
+			if (lastNonNullX != null) {
 				if (!workingRowBlock.IsEmpty) {
-					if (currentRowNullSequenceStart != null && workingRowBlock.X > area.X) {
-						workingRowBlock.Width = (int)currentRowNullSequenceStart.Value - workingRowBlock.X + 1;
+					if (lastNonNullX != null && workingRowBlock.X > area.X) {
+						workingRowBlock.Width = lastNonNullX.Value - workingRowBlock.X + 1;
 					}
 					beingProcessedRowBlocks.Add(workingRowBlock);
 				}
-				if (previousRowNullSequenceStart != null) {
-					currentRowNullBlocks.Add(new Rectangle((int)previousRowNullSequenceStart.Value, y,
-						area.Right - (int)previousRowNullSequenceStart.Value, 1));
+				if (nullRunStart != null) {
+					currentRowNullBlocks.Add(new Rectangle(nullRunStart.Value, y,
+						area.Right - nullRunStart.Value, 1));
 				}
 				foreach (var pair in previousRowBlocks) {
 					var previousRow = pair.Key;
@@ -100,7 +100,7 @@ public static class AreaScanner {
 						if (extendFunction(previousRow.Location, new Point(previousRow.X, y))) {
 							// When the continuation comes only from null cells, the old last row
 							// is kept, so a block never reports rows that only null cells confirm.
-							exitingRowBlocks.Add((previousRow, previousRowIsTrue ? y : lastY));
+							continuingBlocks.Add((previousRow, previousRowIsTrue ? y : lastY));
 							if (previousRowIsTrue) {
 								beingProcessedRowBlocks.Remove(thisRowSection);
 							}
@@ -109,7 +109,7 @@ public static class AreaScanner {
 				}
 				// Continuing blocks are removed first, so the loop below reports only blocks that
 				// have ended.
-				foreach (var block in exitingRowBlocks) {
+				foreach (var block in continuingBlocks) {
 					previousRowBlocks.Remove(block.Row);
 				}
 				foreach (var pair in previousRowBlocks) {
@@ -120,10 +120,10 @@ public static class AreaScanner {
 					addAction(new Rectangle(rec.X, rec.Y, rec.Width, lastY - rec.Y + 1));
 				}
 				previousRowBlocks.Clear();
-				foreach (var (rec, lastY) in exitingRowBlocks) {
+				foreach (var (rec, lastY) in continuingBlocks) {
 					previousRowBlocks.Add(new Rectangle(rec.X, rec.Y, rec.Width, y - rec.Y + 1), lastY);
 				}
-				exitingRowBlocks.Clear();
+				continuingBlocks.Clear();
 				foreach (var newBlock in beingProcessedRowBlocks) {
 					previousRowBlocks.Add(newBlock, y);
 				}

@@ -280,15 +280,15 @@ namespace Lormevia.Common
             {
                 MultiRangeStore mrs = new MultiRangeStore(new RangeProp[] { new RowHeightProp(true), new ColumnWidthProp(true), })
                     { ContextCache = new SheetContextCache(new[] { _context }) };
-                var toBestored = new FastRangeStore();
+                var toBeStored = new FastRangeStore();
                 foreach (var range in rangeStore.Where(_includePredicate))
                 {
-                    toBestored.Add(range);
+                    toBeStored.Add(range);
                 }
 
                 // Returns false both when everything was filtered out and when the scan failed or
                 // was cancelled.
-                if (toBestored.Count == 0 || !mrs.TryToStore(toBestored, ct)) { return false; }
+                if (toBeStored.Count == 0 || !mrs.TryToStore(toBeStored, ct)) { return false; }
 
                 var rowsToUnhide = new Dictionary<int, bool>();
                 var columnsToUnhide = new Dictionary<int, bool>();

@@ -7,11 +7,11 @@ namespace Lormevia.Common
 	{
 		public static Workbook? Get(string name)
 		{
-			dynamic? wkb = App.ExcelApp;
+			dynamic? excel = App.ExcelApp;
 			try
 			{
 				// Any failure, including an unknown name, yields null rather than an exception.
-				return wkb.Workbooks[name];
+				return excel.Workbooks[name];
 			}
 			catch
 			{

@@ -32,7 +32,7 @@ namespace Lormevia.Common
                 .ToArray();
             KeyBox.DataSource = new BindingSource { DataSource = _orderedSpecialKeys };
             KeyBox.Text = "";
-            KeyBox.TextChanged += LetterBox_TextChanged;
+            KeyBox.TextChanged += KeyBox_TextChanged;
             KeyBox.MaxLength = 1; // restricts ctrl+alt+d to 'D' to prevent possibility for getting confused with Alt+Gr
 
             EventsEnabled = true;
@@ -68,7 +68,7 @@ namespace Lormevia.Common
         {
             if (EventsEnabled) KeysChanged?.Invoke(this, EventArgs.Empty);
         }
-        private void LetterBox_TextChanged(object sender, EventArgs e)
+        private void KeyBox_TextChanged(object sender, EventArgs e)
         {
             if (!EventsEnabled) return;
 

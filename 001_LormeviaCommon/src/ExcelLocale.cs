@@ -347,10 +347,10 @@ namespace Lormevia.Common
                 {
                     Worksheet dataSheet = addin.GetWorksheet("Data")
                         ?? throw new UnexpectedException("Could not find worksheet 'Data' in the Lormevia Explorer add-in " + addin.Name); // Shouldn't happen.
-                    // Formulas are read in A1 style, which the variable name does not reflect.
-                    var R1C1False = new FormulaStyle(XlReferenceStyle.xlA1, true);
-                    this[LocalePart.TrueValue] = (string)dataSheet.Range[LocalePart.TrueValue.ToString()].GetFormula(R1C1False);
-                    this[LocalePart.FalseValue] = (string)dataSheet.Range[LocalePart.FalseValue.ToString()].GetFormula(R1C1False);
+                    // Formulas are read in local A1 style.
+                    var localA1 = new FormulaStyle(XlReferenceStyle.xlA1, true);
+                    this[LocalePart.TrueValue] = (string)dataSheet.Range[LocalePart.TrueValue.ToString()].GetFormula(localA1);
+                    this[LocalePart.FalseValue] = (string)dataSheet.Range[LocalePart.FalseValue.ToString()].GetFormula(localA1);
                     var errorTableRange = dataSheet.Range["ErrorTable"];
                     var errorTable = new ExcelArray(errorTableRange.GetRectangle().Size);
                     errorTable.ReadFromSheet(errorTableRange, CellContentOptions.FormulasA1 | CellContentOptions.LocalFormulas);
@@ -380,7 +380,7 @@ namespace Lormevia.Common
                         this[err.AsLocalePart()] = label;
                     }
 
-                    var dollarValueFormula = dataSheet.Range["DollarValue"].GetFormula(R1C1False) as string;
+                    var dollarValueFormula = dataSheet.Range["DollarValue"].GetFormula(localA1) as string;
                     // The name runs from after the leading '=' up to the first '('. For
                     // "=DOLLAR(1)" the index is 7 and Substring(1, 6) gives "DOLLAR". A formula
                     // without '=' or without '(' leaves -1 and ends in the exception below.
@@ -398,7 +398,7 @@ namespace Lormevia.Common
 
                     foreach (var part in TableRefParts)
                     {
-                        var formulaText = (string)dataSheet.Range[part.ToString()].GetFormula(R1C1False);
+                        var formulaText = (string)dataSheet.Range[part.ToString()].GetFormula(localA1);
                         int lbracketIndex = formulaText.IndexOf("[[", 0, StringComparison.Ordinal);
                         // The search for ']' starts after the first '[' of "[[", so it finds the
                         // first closing bracket, which ends the inner specifier. If "[[" is

@@ -98,14 +98,14 @@ namespace Lormevia.Common
 
             // Width is tested before height, so a rectangle covering the whole sheet is treated as
             // whole rows. For example, (1,5,16384,2) becomes rows 5 to 6.
-            var arType =
+            var refType =
                 !rectangle.IntersectsWith(sheet) ? GridRefType.Invalid :
                 rectangle.Width == sheet.Width ? GridRefType.EntireRow :
                 rectangle.Height == sheet.Height ? GridRefType.EntireColumn :
                 GridRefType.Regular;
 
             Point bottomRight;
-            if (arType == GridRefType.EntireRow)
+            if (refType == GridRefType.EntireRow)
             {
                 // For whole rows the column coordinate is kept at 0, matching what a parsed "5:6"
                 // stores.
@@ -115,7 +115,7 @@ namespace Lormevia.Common
                 bottomRight = rectangle.Height > 1 ?
                     new Point(0, rectangle.Bottom - 1) : Point.Empty;
             }
-            else if (arType == GridRefType.EntireColumn)
+            else if (refType == GridRefType.EntireColumn)
             {
                 rectangle.Y = 0;
                 topLeftRelation &= ~GridRelation.RelativeRow;
@@ -124,15 +124,15 @@ namespace Lormevia.Common
                     new Point(rectangle.Right - 1, 0) : Point.Empty;
             }
             else
-                bottomRight = arType == GridRefType.Regular ?
+                bottomRight = refType == GridRefType.Regular ?
                     new Point(rectangle.Right - 1, rectangle.Bottom - 1) : Point.Empty;
 
-            this._topLeft = new RefPoint(rectangle.Location, topLeftRelation, relativeTo, arType);
+            this._topLeft = new RefPoint(rectangle.Location, topLeftRelation, relativeTo, refType);
 
             // A single row or column, or a Point.Empty corner, gets no second point. Equal corners
             // are dropped too, so equal ranges compare equal whatever their origin.
             this._bottomRight = bottomRight.IsEmpty ? null :
-                (RefPoint?)new RefPoint(bottomRight, bottomRightRelation, relativeTo, arType);
+                (RefPoint?)new RefPoint(bottomRight, bottomRightRelation, relativeTo, refType);
             if (this._bottomRight == this._topLeft)
                 this._bottomRight = null;
         }
@@ -263,16 +263,16 @@ namespace Lormevia.Common
                 {
                     Relation = GridRelation.Absolute;
                     char rowLetter = style.Locale.RowLetter;
-                    char collLetter = style.Locale.ColumnLetter;    // Single char
+                    char columnLetter = style.Locale.ColumnLetter;    // Single char
                     char bracket = style.Locale.LeftBracket;
-                    while (name != null && i < name.Length && (name[i] == rowLetter || name[i] == collLetter))
+                    while (name != null && i < name.Length && (name[i] == rowLetter || name[i] == columnLetter))
                     {
                         int count = 0;
                         bool isRow = name[i] == rowLetter;
                         ++i;
                         // A row part ends at the column letter, and a column part runs to the end
                         // of the name. So a row must come before its column, as in "R2C3".
-                        int next = isRow ? name.IndexOf(collLetter, i) : -1;
+                        int next = isRow ? name.IndexOf(columnLetter, i) : -1;
                         if (next < 0)
                             next = name.Length;
                         // An empty part ("R") or a bracketed one ("R[-2]") is relative. An empty

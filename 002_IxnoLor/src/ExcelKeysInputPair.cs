@@ -32,7 +32,7 @@ namespace IxnoLor
 
 			KeyBox.DataSource = new BindingSource() { DataSource = ExcelKeys.SpecialKeys };
 			KeyBox.Text = "";
-			KeyBox.TextChanged += LetterBox_TextChanged;
+			KeyBox.TextChanged += KeyBox_TextChanged;
 			KeyBox.MaxLength = 1;
 
 			EventsEnabled = true;
@@ -47,7 +47,7 @@ namespace IxnoLor
 			if (EventsEnabled) KeysChanged?.Invoke(this, EventArgs.Empty);
 		}
 
-		private void LetterBox_TextChanged(object sender, EventArgs e)
+		private void KeyBox_TextChanged(object sender, EventArgs e)
 		{
 			if (!EventsEnabled) return;
 

@@ -64,15 +64,15 @@ namespace Lormevia.Common.PropStore
         {
             // column width don't apply to the top header area, so we avoid letting it intersecting the top area with split coordinates
 
-            var topArea = context.UsedRectangle;
+            var used = context.UsedRectangle;
             // The band runs from row 1 down to the row just above the range's bottom, across the
             // used columns, so a range that crosses it is cut along its edge instead of halved.
-            var top2Area = new System.Drawing.Rectangle(topArea.X, 1, topArea.Width, range.Rectangle.Bottom - 1);
+            var topBand = new System.Drawing.Rectangle(used.X, 1, used.Width, range.Rectangle.Bottom - 1);
 
             // When the range lies wholly inside the band or misses it, a plain vertical halving is
             // used.
-            return !top2Area.Contains(range.Rectangle) && top2Area.IntersectsWith(range.Rectangle)
-                ? range.GetNonOverlappingParts(top2Area).ToList()
+            return !topBand.Contains(range.Rectangle) && topBand.IntersectsWith(range.Rectangle)
+                ? range.GetNonOverlappingParts(topBand).ToList()
                 : range.SplitInTwo(SplitMode.Vertically);
         }
 

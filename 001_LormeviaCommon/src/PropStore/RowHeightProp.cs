@@ -60,8 +60,8 @@ namespace Lormevia.Common.PropStore
         {
             // RowHeight is not a double when the rows differ in height, so the derive fails and
             // the range has to be split.
-            if (range?.ExcelRange?.RowHeight is double width)
-                Height = width;
+            if (range?.ExcelRange?.RowHeight is double height)
+                Height = height;
             else
                 return false;
 
@@ -82,13 +82,13 @@ namespace Lormevia.Common.PropStore
         {
             // row heights don't apply to left header area, so we avoid letting it intersecting the left area with split coordinates
 
-            var leftArea = ctx.UsedRectangle;
+            var used = ctx.UsedRectangle;
             // The band spans columns 1 up to the one before the range's right edge, across the
             // used rows, so a crossing range is cut at its edge.
-            var left2Area = new System.Drawing.Rectangle(1, leftArea.Y, range.Rectangle.Right - 1, leftArea.Height);
+            var leftBand = new System.Drawing.Rectangle(1, used.Y, range.Rectangle.Right - 1, used.Height);
 
-            return !left2Area.Contains(range.Rectangle) && left2Area.IntersectsWith(range.Rectangle)
-                ? range.GetNonOverlappingParts(left2Area).ToList()
+            return !leftBand.Contains(range.Rectangle) && leftBand.IntersectsWith(range.Rectangle)
+                ? range.GetNonOverlappingParts(leftBand).ToList()
                 : range.SplitInTwo(SplitMode.Horizontally);
         }
 

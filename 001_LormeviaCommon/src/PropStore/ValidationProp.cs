@@ -292,13 +292,13 @@ public sealed class ValidationProp : RangeProp
                     throw new UnexpectedException("Validation object has not been derived");
 
                 var context = new SheetContext(DerivedFrom);
-                var source = new FormulaStyle(App.ExcelApp.ReferenceStyle, false);
+                var toStyle = new FormulaStyle(App.ExcelApp.ReferenceStyle, false);
                 if (!string.IsNullOrEmpty(f1))
                     f1 = _translator(f1, FormulaStyle, FormulaType.Regular, context,
-                        DerivedFrom.Rectangle.Location, source, range.Rectangle.Location);
+                        DerivedFrom.Rectangle.Location, toStyle, range.Rectangle.Location);
                 if (!string.IsNullOrEmpty(f2))
                     f2 = _translator(f2, FormulaStyle, FormulaType.Regular, context,
-                        DerivedFrom.Rectangle.Location, source, range.Rectangle.Location);
+                        DerivedFrom.Rectangle.Location, toStyle, range.Rectangle.Location);
             }
             // ReSharper restore PossibleNullReferenceException
             // ReSharper restore AssignNullToNotNullAttribute

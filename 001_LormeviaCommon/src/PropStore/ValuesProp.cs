@@ -38,7 +38,7 @@ public sealed class ValuesProp : RangeProp, IExcelArrayHolder
             return false;
 
         Data = new ExcelArray(range.Rectangle.Size);
-        bool trying = false;
+        bool readCellByCell = false;
         try
         {
             Data.ReadFromSheet(r, CellContentOptions.ValuesWithTypedDates);
@@ -49,12 +49,12 @@ public sealed class ValuesProp : RangeProp, IExcelArrayHolder
             // other failures give up.
             if (ex is not MessageException || range.Area > 100)
                 return false;
-            trying = true;
+            readCellByCell = true;
         }
 
         // Excel cannot read a range of union cells. Let's try reading one cell at a time.
         // It is slow but rarely wanted. At least for moderate sized ranges
-        if (trying)
+        if (readCellByCell)
             for (int i = 0; i < range.Area; i++)
             {
                 var fc = range.IndexToCell(i);
@@ -74,17 +74,17 @@ public sealed class ValuesProp : RangeProp, IExcelArrayHolder
             throw new UnexpectedException("Range no longer accessible");
         if (Data is null || (range.Rectangle.Size != Data.Size && Data.Size != new Size(1, 1)))
             throw new UnexpectedException("Range size doesn't match the data size.");
-        var animated = Data;
+        var values = Data;
         // Only a 1x1 source reaches here with a different size; its one value is repeated into
         // every cell, e.g. a 3x2 target gets 6 copies.
         if (range.Rectangle.Size != Data.Size)
         {
-            animated = new ExcelArray(range.Rectangle.Size);
-            for (int i = 1; i <= animated.Height; i++)
-                for (int j = 1; j <= animated.Width; j++)
-                    animated[i, j] = Data[1, 1];
+            values = new ExcelArray(range.Rectangle.Size);
+            for (int i = 1; i <= values.Height; i++)
+                for (int j = 1; j <= values.Width; j++)
+                    values[i, j] = Data[1, 1];
         }
 
-        animated.WriteToSheet(r, CellContentOptions.Values);
+        values.WriteToSheet(r, CellContentOptions.Values);
     }
 }
