@@ -40,20 +40,20 @@ public class BlockMap<T> {
 			_sorted = true;
 			_last = -1;
 		}
-		int x;
+		int order;
 		if (_last >= 0 && _bars[_last].Rec.Contains(p)) {
 			return _bars[_last].Value;
 		} else if (_last >= _bars.Count - 1) {
-			x = -1;
+			order = -1;
 		} else {
 			// Checks the next bar first, so scanning points in row-major order usually avoids a
 			// search.
-			x = ComparePoints(p, _bars[_last+1].Rec.Location);
+			order = ComparePoints(p, _bars[_last+1].Rec.Location);
 		}
-		if (x == 0) {
+		if (order == 0) {
 			_last++;
 			return _bars[_last].Value;
-		} else if (x > 0) {
+		} else if (order > 0) {
 			_last = FindClosestSmallerMatch(p, _last + 1, _bars.Count-1);
 		} else if (_last >= 0 && ComparePoints(p, _bars[_last].Rec.Location) < 0) {
 			_last = FindClosestSmallerMatch(p, 0, _last - 1);

@@ -92,15 +92,15 @@ namespace Lormevia.Common {
             list[0].GetDisplayName(bindCtx, null, out string displayName);
             // Workbooks opened from web locations show as URIs, so the workbook name is the last
             // unescaped path segment; otherwise it is the file name of a local path.
-            bool flag = Uri.IsWellFormedUriString(displayName, UriKind.Absolute);
-            string text = flag
+            bool isUri = Uri.IsWellFormedUriString(displayName, UriKind.Absolute);
+            string bookName = isUri
                 ? Uri.UnescapeDataString(new Uri(displayName).Segments.Last())
                 : System.IO.Path.GetFileName(displayName);
-            Workbook workbook = ExcelBook.Get(text);
+            Workbook workbook = ExcelBook.Get(bookName);
             // If the open workbook cannot be found by name, binding the file moniker is tried
             // instead; that may open or attach to the workbook.
             if (workbook == null) {
-                log.Error($"Cannot access workbook '{text}' taken from {(flag ? "URI " : "")}moniker {displayName} ");
+                log.Error($"Cannot access workbook '{bookName}' taken from {(isUri ? "URI " : "")}moniker {displayName} ");
                 Guid guid = Marshal.GenerateGuidForType(typeof(Workbook));
                 list[0].BindToObject(bindCtx, null, ref guid, out object result);
                 workbook = result as Workbook ?? throw new UnexpectedException("Cannot access workbook with copied cells");
@@ -131,25 +131,25 @@ namespace Lormevia.Common {
             moniker.GetDisplayName(bindCtx, null, out string displayName);
             // The display name looks like "!Sheet!R1C1:R2C2"; the sheet is the text between the
             // first and last '!', so a sheet name containing '!' is still taken whole.
-            int num = displayName.IndexOf('!');
-            int num2 = displayName.LastIndexOf('!');
-            if (num < 0 || num2 <= num) {
+            int firstBang = displayName.IndexOf('!');
+            int lastBang = displayName.LastIndexOf('!');
+            if (firstBang < 0 || lastBang <= firstBang) {
                 throw new UnexpectedException("Invalid address moniker: " + displayName);
             }
-            string sheetName = displayName.Substring(num + 1, num2 - num - 1);
+            string sheetName = displayName.Substring(firstBang + 1, lastBang - firstBang - 1);
             Worksheet worksheet = ExcelBook.GetWorksheet(workbook, sheetName);
             if (worksheet == null) {
                 throw new UnexpectedException("Invalid worksheet in moniker: " + sheetName);
             }
-            string text = displayName.Substring(num2 + 1, displayName.Length - num2 - 1);
+            string addressR1C1 = displayName.Substring(lastBang + 1, displayName.Length - lastBang - 1);
             // The address is in local R1C1 style and is converted to invariant A1, the form
             // get_Range accepts.
-            ExcelReference excelReference = new ExcelReference(text, FormulaStyle.LocalR1C1);
+            ExcelReference excelReference = new ExcelReference(addressR1C1, FormulaStyle.LocalR1C1);
             string name = excelReference.ChangeStyle(FormulaStyle.InvariantA1).Name;
             try {
                 return worksheet.get_Range(name);
             } catch (Exception innerException) {
-                throw new ApplicationException($"Failed to get range from moniker: display name: '{displayName}', sheet name: '{sheetName}', addressR1C1: '{text}', addressA1: {name}", innerException);
+                throw new ApplicationException($"Failed to get range from moniker: display name: '{displayName}', sheet name: '{sheetName}', addressR1C1: '{addressR1C1}', addressA1: {name}", innerException);
             }
         }
 

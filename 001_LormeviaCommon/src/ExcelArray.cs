@@ -69,25 +69,25 @@ namespace Lormevia.Common
 
 		public override int GetHashCode()
 		{
-			int num = 843717018;
+			int hash = 843717018;
 			// Only the last rows and columns (at most 9 of each) are hashed to keep cost bounded;
 			// for a 20x20 block that is rows and columns 12..20. Equal arrays still hash equally.
-			int num2 = Math.Max(1, Size.Height - 8);
-			while (num2 <= Size.Height)
+			int row = Math.Max(1, Size.Height - 8);
+			while (row <= Size.Height)
 			{
-				int num3 = Math.Max(1, Size.Width - 8);
-				while (num3 <= Size.Width)
+				int column = Math.Max(1, Size.Width - 8);
+				while (column <= Size.Width)
 				{
-					object? obj = this[num2, num3];
-					if (obj != null)
+					object? value = this[row, column];
+					if (value != null)
 					{
-						num = (num << 5) + num ^ obj.GetHashCode();
+						hash = (hash << 5) + hash ^ value.GetHashCode();
 					}
-					num3++;
+					column++;
 				}
-				num2++;
+				row++;
 			}
-			return num;
+			return hash;
 		}
 
 		public object? this[RowColumn index]

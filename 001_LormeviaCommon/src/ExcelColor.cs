@@ -94,23 +94,23 @@ namespace Lormevia.Common
 		{
 			try
 			{
-				dynamic? val = getColorIndex(obj);
+				dynamic? colorIndexValue = getColorIndex(obj);
 				// ColorIndex may come back as a non-integer, for example when a multi-cell range
 				// mixes colours; then the colour cannot be derived and false is returned.
-				if (val is int || val is XlColorIndex)
+				if (colorIndexValue is int || colorIndexValue is XlColorIndex)
 				{
-					int num = (int)val;
+					int index = (int)colorIndexValue;
 					// Automatic and no-colour are kept as indexes; any other index is replaced by
 					// the exact RGB value from Color.
-					if (num == -4105 || num == -4142)
+					if (index == -4105 || index == -4142)
 					{
-						color = new ExcelColor(num);
+						color = new ExcelColor(index);
 						return true;
 					}
-					dynamic? val2 = getColor(obj);
-					if (val2 is double || val2 is int)
+					dynamic? rgbValue = getColor(obj);
+					if (rgbValue is double || rgbValue is int)
 					{
-						color = new ExcelColor((double)val2);
+						color = new ExcelColor((double)rgbValue);
 						return true;
 					}
 				}
@@ -287,15 +287,15 @@ namespace Lormevia.Common
 
 		public override int GetHashCode()
 		{
-			int num = 71881;
-			num = num * 300023 + _mode.GetHashCode();
+			int hash = 71881;
+			hash = hash * 300023 + _mode.GetHashCode();
 			// The invalid mode has value 0 and hashes by mode alone, consistent with Equals
 			// ignoring its fields.
 			if (_mode != 0)
 			{
-				num = num * 300023 + ((_mode == Mode.ColorIndex) ? _colorIndex : _color).GetHashCode();
+				hash = hash * 300023 + ((_mode == Mode.ColorIndex) ? _colorIndex : _color).GetHashCode();
 			}
-			return num;
+			return hash;
 		}
 
 		public static ExcelColor FromXml(XmlReader reader)

@@ -321,14 +321,14 @@ namespace Lormevia.Common
             // find the decimal part
             int startPos = s.Length;
             int decimalDelimPos = startPos;
-            bool hasPlaceholders = false, decimalSeparatorFound = false;
+            bool hasQuestionMark = false, integerRunEnded = false;
 
             // Find the location of the decimal separator
             for(int i = 0; i < s.Length; i++)
             {
                 if(s[i] == '0' || s[i] == '#' || s[i] == '?' || s[i] == locale.ThousandsSeparator)
                 {
-                    if(!decimalSeparatorFound)
+                    if(!integerRunEnded)
                     {
                         if(s[i] != locale.ThousandsSeparator)
                         {
@@ -337,7 +337,7 @@ namespace Lormevia.Common
                             startPos = i;
                         }
                     }
-                    hasPlaceholders |= s[i] == '?';
+                    hasQuestionMark |= s[i] == '?';
                 }
                 else if(s[i] == locale.DecimalSeparator)
                 {
@@ -352,7 +352,7 @@ namespace Lormevia.Common
                     // Once a placeholder has been seen, any other character ends the integer run.
                     // Later placeholders then no longer move startPos, so literal digits after
                     // text stay untouched.
-                    decimalSeparatorFound |= startPos < s.Length;
+                    integerRunEnded |= startPos < s.Length;
 
                     SkipAnySpecialChars(s, ref i);
                 }
@@ -368,14 +368,14 @@ namespace Lormevia.Common
                 {
                     // The third section (zero values) only gains new decimals if it has no '?'
                     // placeholder; existing decimals are always extended.
-                    if(partNum < 2 || keepDecimals || !hasPlaceholders)
+                    if(partNum < 2 || keepDecimals || !hasQuestionMark)
                     {/* Decimals are not started in the third format part
                       * when it contains a '?' placeholder.
                       */
                         char myDigit = keepDecimals ? s[startPos] : '0';
-                        // With existing decimals the first placeholder is duplicated in place, for
+                        // With existing decimals the last placeholder is duplicated in place, for
                         // example "#,##0.00" gains one more digit after startPos. Without decimals
-                        // the separator and a '0' are inserted after the first placeholder.
+                        // the separator and a '0' are inserted after the last placeholder.
                         s = s.Substring(0, startPos + 1) + (keepDecimals ? "" : locale.DecimalSeparator.ToString()) + myDigit + s.Substring(startPos + 1);
                     }
                 }

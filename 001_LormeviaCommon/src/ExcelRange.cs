@@ -84,23 +84,23 @@ namespace Lormevia.Common
 			// would index out of the span; addresses from get_Address(xlR1C1) always start with a
 			// letter.
 			int coor = -1;
-			int pos = -1;
+			int number = -1;
 			do {
 				char ch = address[index++];
 
-				int dig = ch - '0';
-				if (dig < 10 && dig >= 0) {
+				int digit = ch - '0';
+				if (digit < 10 && digit >= 0) {
 					// A leading zero resets the accumulator rather than multiplying it, which is
 					// harmless because R1C1 numbers have no leading zeros.
-					pos = pos > 0 ? pos * 10 + dig : dig;
+					number = number > 0 ? number * 10 + digit : digit;
 					// When the last character is a digit, the loop falls through so the pending
 					// number is stored before the end-of-string break.
 					if (index < address.Length)
 						continue;
 				}
-				if (pos >= 0)
-					coors[coor] = pos;
-				pos = -1;
+				if (number >= 0)
+					coors[coor] = number;
+				number = -1;
 				// Only the first area of a multi-area address is parsed; the loop stops at the
 				// first comma.
 				if (index == address.Length || ch == ',')

@@ -282,8 +282,8 @@ namespace Lormevia.Common
 
 		private FastRange ShrinkToValues(System.Threading.CancellationToken ct)
 		{
-			const int pad = 100;
-			const int delay = 1000;
+			const int columnPad = 100;
+			const int rowPad = 1000;
 
 			var newSize = new Size(1, 1);
 
@@ -291,7 +291,7 @@ namespace Lormevia.Common
 			// in that direction. A filled cell already lies on the edge, so the full extent is
 			// reached and the scan stops.
 			void
-			tryFirstRow(Rectangle padRec, Excel.XlDirection direction)
+			probeLine(Rectangle padRec, Excel.XlDirection direction)
 			{
 				var padRng = new FastRange(padRec, this);
 				foreach (var c in padRng.Cells(CellContentOptions.Values, false))
@@ -318,26 +318,26 @@ namespace Lormevia.Common
 			};
 
 			// first pass: up
-			var right = Math.Min(Rectangle.X + pad - 1, Rectangle.Right - 1);
+			var right = Math.Min(Rectangle.X + columnPad - 1, Rectangle.Right - 1);
 			// Only up to 100 cells at each end of the bottom row are probed. With X=1 and width
 			// 250, columns 1..100 and 151..250 are probed.
-			tryFirstRow(new Rectangle(Rectangle.X, Rectangle.Bottom - 1, right - Rectangle.X + 1, 1), Excel.XlDirection.xlUp);
+			probeLine(new Rectangle(Rectangle.X, Rectangle.Bottom - 1, right - Rectangle.X + 1, 1), Excel.XlDirection.xlUp);
 			if (right < Rectangle.Right - 1 && newSize.Height < Rectangle.Height)
 			{
 				// Starting at right + 1 keeps the second probe from overlapping the first one.
-				var left = Math.Max(Rectangle.Right - pad, right + 1);
+				var left = Math.Max(Rectangle.Right - columnPad, right + 1);
 				if (left < Rectangle.Right)
-					tryFirstRow(new Rectangle(left, Rectangle.Bottom - 1, Rectangle.Right - left, 1), Excel.XlDirection.xlUp);
+					probeLine(new Rectangle(left, Rectangle.Bottom - 1, Rectangle.Right - left, 1), Excel.XlDirection.xlUp);
 			}
 
 			// second pass: to the left
-			var bottom = Math.Min(Rectangle.Y + delay - 1, Rectangle.Bottom - 1);
-			tryFirstRow(new Rectangle(Rectangle.Right - 1, Rectangle.Y, 1, bottom - Rectangle.Y + 1), Excel.XlDirection.xlToLeft);
+			var bottom = Math.Min(Rectangle.Y + rowPad - 1, Rectangle.Bottom - 1);
+			probeLine(new Rectangle(Rectangle.Right - 1, Rectangle.Y, 1, bottom - Rectangle.Y + 1), Excel.XlDirection.xlToLeft);
 			if (bottom < Rectangle.Bottom - 1 && newSize.Width < Rectangle.Width)
 			{
-				var top = Math.Max(Rectangle.Bottom - delay, bottom + 1);
+				var top = Math.Max(Rectangle.Bottom - rowPad, bottom + 1);
 				if (top < Rectangle.Bottom)
-					tryFirstRow(new Rectangle(Rectangle.Right - 1, top, 1, Rectangle.Bottom - top), Excel.XlDirection.xlToLeft);
+					probeLine(new Rectangle(Rectangle.Right - 1, top, 1, Rectangle.Bottom - top), Excel.XlDirection.xlToLeft);
 			}
 
 			// Returning this when nothing shrank keeps the existing link to Excel.
@@ -369,16 +369,14 @@ namespace Lormevia.Common
 
 		public IEnumerable<FastRangeCell> Cells(CellContentOptions options, bool restrictToUsedRange)
 		{
-			var srng = this;
-
 			Rectangle rect;
 			if (!restrictToUsedRange)
-				rect = srng.Rectangle;
+				rect = Rectangle;
 			else
-				rect = Rectangle.Intersect(ExcelSheet.UsedRectangle(srng.Worksheet), srng.Rectangle);
+				rect = Rectangle.Intersect(ExcelSheet.UsedRectangle(Worksheet), Rectangle);
 
 			// Offset of the area read from this range's origin; zero when nothing overlaps.
-			var origin = rect.IsEmpty ? Size.Empty : new Size(rect.X - srng.Rectangle.X, rect.Y - srng.Rectangle.Y);
+			var origin = rect.IsEmpty ? Size.Empty : new Size(rect.X - Rectangle.X, rect.Y - Rectangle.Y);
 
 			FormulaStyle formulaA1 = new FormulaStyle(Excel.XlReferenceStyle.xlA1, options.HasFlag(CellContentOptions.LocalFormulas));
 			FormulaStyle formulaR1C1 = new FormulaStyle(Excel.XlReferenceStyle.xlR1C1, options.HasFlag(CellContentOptions.LocalFormulas));
@@ -388,14 +386,14 @@ namespace Lormevia.Common
 			// Created only on the first fallback and reused for later sections.
 			ISheetContext readContext = null;
 
-			for (var block = 0; block <= (rect.Height - 1) / maxSide; block++)
-				for (var column = 0; column <= (rect.Width - 1) / maxSide; column++)
+			for (var rowBand = 0; rowBand <= (rect.Height - 1) / maxSide; rowBand++)
+				for (var columnBand = 0; columnBand <= (rect.Width - 1) / maxSide; columnBand++)
 				{
 					// Section offsets are relative to this range, and the last section in each
 					// direction is cut to what remains. For example, 2500 rows gives three row
 					// bands of 1000, 1000 and 500.
-					var section = new Rectangle(origin.Width + column * maxSide, origin.Height + block * maxSide,
-									maxSide - Math.Max((column + 1) * maxSide - rect.Width, 0), maxSide - Math.Max((block + 1) * maxSide - rect.Height, 0));
+					var section = new Rectangle(origin.Width + columnBand * maxSide, origin.Height + rowBand * maxSide,
+									maxSide - Math.Max((columnBand + 1) * maxSide - rect.Width, 0), maxSide - Math.Max((rowBand + 1) * maxSide - rect.Height, 0));
 					// A single-cell section is read on its own because Excel returns a scalar
 					// instead of an array for one cell.
 					if (section.Height > 1 || section.Width > 1)
@@ -405,7 +403,7 @@ namespace Lormevia.Common
 
 						if (options != CellContentOptions.Nothing)
 						{
-							var fr = new FastRange(new Rectangle(srng.Rectangle.X + section.X, srng.Rectangle.Y + section.Y, section.Width, section.Height), srng);
+							var fr = new FastRange(new Rectangle(Rectangle.X + section.X, Rectangle.Y + section.Y, section.Width, section.Height), this);
 							var range = fr.ExcelRange ?? throw new MessageException("Cells not accessible");
 
 							if (options.HasFlag(CellContentOptions.FormulasA1))
@@ -434,7 +432,7 @@ namespace Lormevia.Common
 									// 2. There is no way to detect if this is the exact case reading will fail on:
 									// All we can do is then to try reading the value the slow way
 									if (readContext == null) 
-										readContext = new SheetContext(srng);
+										readContext = new SheetContext(this);
 									sValues = new Lormevia.Common.PropStore.RangeSinglePropStore(readContext, new Lormevia.Common.PropStore.ValuesProp());
 									if (!sValues.TryToStore(fr, default))
 										throw new MessageException("Cannot read values from Excel range.");

@@ -316,7 +316,7 @@ namespace Lormevia.Common
         /// </summary>
         public void MergeRanges(CancellationToken cancellationToken)
         {
-            HashSet<Rectangle> tempHash = new HashSet<Rectangle>();
+            HashSet<Rectangle> strip = new HashSet<Rectangle>();
             HashSet<Rectangle> rectanglesToRemove = new HashSet<Rectangle>();
             List<FastRange> rangesToAdd = new List<FastRange>();
 
@@ -340,7 +340,7 @@ namespace Lormevia.Common
                     if (!rectanglesToRemove.Contains(range.Rectangle))
                     {
                         // Strip blocks keep the starting size even as range grows.
-                        Rectangle growSteps = range.Rectangle;
+                        Rectangle block = range.Rectangle;
                         foreach (Direction direction in directions)
                         {
                             while (true)
@@ -349,24 +349,24 @@ namespace Lormevia.Common
                                 if (direction == Direction.Right || direction == Direction.Left)
                                 {
                                     xStep = 0;
-                                    yStep = growSteps.Height;
+                                    yStep = block.Height;
                                     // A strip must be made of whole blocks. If the current height
                                     // is not a multiple of the block height, growth in this
                                     // direction stops.
                                     if (range.Rectangle.Height % yStep > 0) break;
                                     steps = range.Rectangle.Height / yStep;
-                                    start = direction == Direction.Left ? range.Rectangle.Left - growSteps.Width : range.Rectangle.Right;
+                                    start = direction == Direction.Left ? range.Rectangle.Left - block.Width : range.Rectangle.Right;
                                     across = range.Rectangle.Top;
                                 }
                                 else
                                 {
-                                    xStep = growSteps.Width;
+                                    xStep = block.Width;
                                     yStep = 0;
                                     // Same rule for width when growing up or down.
                                     if (range.Rectangle.Width % xStep > 0) break;
                                     steps = range.Rectangle.Width / xStep;
                                     start = range.Rectangle.Left;
-                                    across = direction == Direction.Up ? range.Rectangle.Top - growSteps.Height : range.Rectangle.Bottom;
+                                    across = direction == Direction.Up ? range.Rectangle.Top - block.Height : range.Rectangle.Bottom;
                                 }
 
                                 // Position 0 ends growth toward the top or left. A negative
@@ -374,10 +374,10 @@ namespace Lormevia.Common
                                 if (start == 0 || across == 0) 
                                     break;
                                 
-                                tempHash.Clear();
+                                strip.Clear();
                                 bool canContinue = true;
                                 for (int s = 0; s < steps; s++) {
-                                    Rectangle rect = new Rectangle(start + xStep * s, across + yStep * s, growSteps.Width, growSteps.Height);
+                                    Rectangle rect = new Rectangle(start + xStep * s, across + yStep * s, block.Width, block.Height);
                                     // Every block of the strip must be stored and not already
                                     // claimed by a merge; otherwise nothing is absorbed in this
                                     // direction.
@@ -386,7 +386,7 @@ namespace Lormevia.Common
                                         canContinue = false;
                                         break;
                                     }
-                                    tempHash.Add(rect);
+                                    strip.Add(rect);
                                 }
 
                                 if (!canContinue) 
@@ -394,7 +394,7 @@ namespace Lormevia.Common
 
                                 // The strip's blocks now belong to this merge and cannot join
                                 // another one.
-                                rectanglesToRemove.UnionWith(tempHash);
+                                rectanglesToRemove.UnionWith(strip);
                                 if (range.Rectangle == pair.Key)
                                 {
                                     // range will be replaced at the end, don't add it immediately

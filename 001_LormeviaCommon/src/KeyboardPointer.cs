@@ -47,9 +47,9 @@ namespace Lormevia.Common
 
         public bool GetKey(char character, out Keys key)
         {
-            short key2 = VkKeyScanEx(character, this.pointer);
+            short keyScan = VkKeyScanEx(character, this.pointer);
             // -1 means no key in this layout produces the character.
-            if (key2 == -1)
+            if (keyScan == -1)
             {
                 key = Keys.None;
                 return false;
@@ -57,7 +57,7 @@ namespace Lormevia.Common
             // VkKeyScanEx puts the virtual key in the low byte and shift state in the high byte;
             // shifting the high byte left by 8 moves Shift bit 1 to 0x10000, the Keys.Shift
             // modifier.
-            key = (Keys)((((key2 & 0xff00) << 8) | (key2 & 0xff)));
+            key = (Keys)((((keyScan & 0xff00) << 8) | (keyScan & 0xff)));
             return true;
         }
     }

@@ -89,12 +89,12 @@ namespace Lormevia.Common.PropStore
             // the edges differ.
             if (range.Area > 1)
             {
-                if (!ExcelBorder.TryToDerive(b, out ExcelBorder ex))
+                if (!ExcelBorder.TryToDerive(b, out ExcelBorder shared))
                 {
                     return false;
                 }
 
-                this[BorderEdges.All] = ex;
+                this[BorderEdges.All] = shared;
             }
             else
             {
@@ -102,8 +102,8 @@ namespace Lormevia.Common.PropStore
                 // read. The inside slots stay default and are therefore skipped when applying.
                 for (int i = 0; i < 6; i++)
                 {
-                    Micro.Border ex = b[ExcelIndices[i]];
-                    _borders[i].DeriveFrom(ex);
+                    Micro.Border edge = b[ExcelIndices[i]];
+                    _borders[i].DeriveFrom(edge);
                 }
             }
             
@@ -129,8 +129,8 @@ namespace Lormevia.Common.PropStore
             {
                 for (int i = 0; i < _borders.Length; i++)
                 {
-                    Micro.Border ex = b[ExcelIndices[i]];
-                    _borders[i].Apply(ex);
+                    Micro.Border edge = b[ExcelIndices[i]];
+                    _borders[i].Apply(edge);
                 }
             }
         }

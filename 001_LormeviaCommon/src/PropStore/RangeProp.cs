@@ -145,9 +145,9 @@ namespace Lormevia.Common.PropStore
             var list = new RangeProp[2 + formatProps.Count];
 
             int index = 0;
-            foreach (var contents in formatProps)
+            foreach (var formatProp in formatProps)
             {
-                list[index] = contents;
+                list[index] = formatProp;
                 index++;
             }
 

@@ -87,7 +87,7 @@ public class SheetData : IXmlSerializable, IEquatable<SheetData>
 			// overwrites the earlier one.
 			if (reader.Name == "block" && reader.MoveToAttribute("r"))
 			{
-				Rectangle highlight = DrawingUtils.RectangleFromXml(reader);
+				Rectangle rectangle = DrawingUtils.RectangleFromXml(reader);
 
 				if (reader.MoveToAttribute("o"))
 				{
@@ -95,7 +95,7 @@ public class SheetData : IXmlSerializable, IEquatable<SheetData>
 					if (reader.MoveToAttribute("h"))
 					{
 						ExcelColor highlightColor = ExcelColor.FromXml(reader);
-						Highlights[highlight] = new Highlight(originalColor, highlightColor);
+						Highlights[rectangle] = new Highlight(originalColor, highlightColor);
 					}
 				}
 			}
