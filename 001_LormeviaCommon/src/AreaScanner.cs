@@ -11,7 +11,7 @@ namespace Lormevia.Common;
 /// </summary>
 public static class AreaScanner {
 	/// <summary>
-	/// A `then-or-else` function is applied to all the coordinated of area, row-by-row upwards, left-to-right.
+	/// A `then-or-else` function is applied to all the coordinates of area, row by row from the top, left-to-right.
 	/// If current coordinates should be included, return true.
 	/// If shouldn't, return false.
 	/// If don't care, return null (in this case `extendFunction` will be called to determine if the cell

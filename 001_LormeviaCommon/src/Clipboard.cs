@@ -44,7 +44,7 @@ namespace Lormevia.Common {
         private static Range GetRange(IDataObject dataObject) {
             // Order matters: the stream must be read into a moniker before the moniker can be
             // split and bound.
-            IStream stream = IStreamFromDataObject("Link Source", dataObject);
+            IStream stream = IStreamFromDataObject(CF_LINKSOURCE_ID, dataObject);
             IMoniker moniker = IMonikerFromIStream(stream);
             return RangeFromCompositeMoniker(moniker);
         }

@@ -59,7 +59,7 @@ public enum GridRefType { Invalid = 0, EntireRow = 1, EntireColumn = 2, Regular 
 public enum GridRelation { Absolute = 0, RelativeRow = 1, RelativeColumn = 2, RelativeAll = 3 }
 
 /// <summary>
-/// Single bits from 1 to 1024 may be combined; the last three members are ready made combinations.
+/// Single bits may be combined; the members after them are ready-made combinations.
 /// </summary>
 [Flags]
 public enum StateFlags

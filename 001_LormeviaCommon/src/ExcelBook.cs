@@ -113,7 +113,7 @@ namespace Lormevia.Common
 				// Alerts are off so deleting sheets does not prompt; the finally block restores
 				// the previous setting even if a delete fails.
 				App.ExcelApp.DisplayAlerts = false;
-				// Remove all sheets of the new workbook except the first one
+				// Remove sheets of the new workbook until one is left
 				while (wkb.Worksheets.Count > 1)
 					wkb.Worksheets[1].Delete();
 			}

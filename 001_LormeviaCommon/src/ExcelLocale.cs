@@ -367,7 +367,7 @@ namespace Lormevia.Common
                         var err = (CVErr)errCode;
                         // A zero code would map to no error value, so it is rejected instead of
                         // overwriting some part.
-                        if ((int)err == 0)
+                        if (err == CVErr.None)
                         {
                             throw new UnexpectedException($"Unexpected code on data sheet in row {irow}: {errCode}"); // Shouldn't happen.
                         }
@@ -410,7 +410,7 @@ namespace Lormevia.Common
                             throw new UnexpectedException("Unexpected table reference formula " + formulaText);
                         }
                         // Keeps one '[' through the first ']' inclusive. For "=T[[#All],[X]]" with
-                        // "[[" at 2 and ']' at 7, this takes Substring(3, 5), giving "[#All]", the
+                        // "[[" at 2 and ']' at 8, this takes Substring(3, 6), giving "[#All]", the
                         // same form as the invariant defaults.
                         this[part] = formulaText.Substring(lbracketIndex + 1, rbracketIndex - lbracketIndex);
                     }

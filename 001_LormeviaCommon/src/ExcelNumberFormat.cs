@@ -39,7 +39,6 @@ namespace Lormevia.Common
                 {
                     s = ChangeDecimalsInPart(s, partNum, locale, increase);
                 }
-                // Change the decimals of the format part
                 if (partNum > 0)
                 {// Prepend the ';' part separator
                     sb.Append(';');

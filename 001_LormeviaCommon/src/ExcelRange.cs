@@ -180,7 +180,7 @@ namespace Lormevia.Common
 		public static ExcelReference GetReference(this Range? range, in FormulaStyle style, ISheetContext context)
 		{
 			string address = range.GetAddress(style, true);
-			var reference = new ExcelReference(address, style, (IBookContext)context);
+			var reference = new ExcelReference(address, style, context);
 
 			if (reference.Book == context.BookName)
 				reference = reference.ChangeLocation(context, "", reference.Sheet == context.SheetName ? "" : null);
@@ -550,8 +550,7 @@ namespace Lormevia.Common
 		public static string DisplayAddress(Rectangle rectangle, string sheetName, string? bookName = null)
 		{
 			FormulaStyle style = new FormulaStyle(App.ExcelApp.ReferenceStyle, true);
-			var reference = ExcelReference.FromParts(style, RectangleAddress(rectangle, style), null, bookName, sheetName);
-			return reference.Formula;
+			return ExcelReference.FromParts(style, RectangleAddress(rectangle, style), null, bookName, sheetName).Formula;
 		}
 
 		/// <summary>

@@ -25,9 +25,7 @@ namespace Lormevia.Common
             CancellationToken ct = default)
         {
             // The search runs over all cells of the sheet and can be stopped through ct.
-            FastRange cache = new FastRange(wks.Cells);
-            FastRange range = cache.SmartUsedRange(ct);
-            return range;
+            return new FastRange(wks.Cells).SmartUsedRange(ct);
         }
         
         /// <summary>   A Worksheet extension method that UN-SMART used rectangle. </summary>
@@ -215,8 +213,7 @@ namespace Lormevia.Common
                         {
                             // A table's AutoFilter can be null when the table has no filter, so
                             // the property pattern also treats null as not filtered.
-                            AutoFilter autoFilter = lo.AutoFilter; 
-                            return autoFilter is {FilterMode: true};
+                            return lo.AutoFilter is {FilterMode: true};
                         })
                        );
             }

@@ -16,7 +16,7 @@ namespace Lormevia.Common
         /// </summary>
         public static bool IsError(this object? v)
         {
-            return v is int && (int) AsCVError(v)! != 0;
+            return v is int && AsCVError(v) != CVErr.None;
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace Lormevia.Common
             }
             else if (IsError(v))
             {
-                return ((CVErr) AsCVError(v)!).AsString(locale);
+                return AsCVError(v).AsString(locale);
             }
             return v.ToString() ?? "";
         }
@@ -269,7 +269,7 @@ namespace Lormevia.Common
             }
             else if (IsError(v))
             {
-                return ((CVErr) AsCVError(v)!).AsString(locale);
+                return AsCVError(v).AsString(locale);
             }
             else if (v is int n)
             {

@@ -77,7 +77,7 @@ namespace Lormevia.Common
 		/// <summary>
 		/// long avoids overflow: a full sheet of 1048576 × 16384 cells exceeds int.MaxValue.
 		/// </summary>
-		public long Area => (long)Rectangle.Height * (long)Rectangle.Width;
+		public long Area => (long)Rectangle.Height * Rectangle.Width;
 
 		/// <summary>
 		/// Ids are copied, so no calls into Excel are made. The new range starts unlinked.

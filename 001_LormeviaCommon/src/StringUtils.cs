@@ -34,7 +34,7 @@ namespace Lormevia.Common
         public static string? WhiteSpaceAsNull(this string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
 
         /// <summary>
-        /// Turns XML character references and entities back into the characters they stand for.
+        /// Turns the five named XML entities back into the characters they stand for.
         /// </summary>
         public static string UnescapeXmlString(this string s) =>
             s.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");

@@ -46,7 +46,6 @@ public class BackgroundTaskQueue
     /// </summary>
     public async Task<Func<CancellationToken, Task>> DequeueAsync(CancellationToken cancellationToken)
     {
-        var workItem = await _queue.Reader.ReadAsync(cancellationToken);
-        return workItem;
+        return await _queue.Reader.ReadAsync(cancellationToken);
     }
 }

@@ -159,7 +159,7 @@ namespace Lormevia.Common.PropStore
         }
 
         public System.Collections.Generic.IEnumerator<RangeProp> GetEnumerator()
-            => Stores.SelectMany(s => s.AsEnumerable()).Cast<RangeProp>().GetEnumerator();
+            => Stores.SelectMany(s => s.AsEnumerable()).GetEnumerator();
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

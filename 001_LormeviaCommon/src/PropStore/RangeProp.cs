@@ -97,13 +97,13 @@ namespace Lormevia.Common.PropStore
             // if it is contained in the USR - or it fully outside: then we cut in two
             SplitMode mode;
 
-            // when it is higher than one and entirely outside to the top/bottom: cut horizontally
+            // when it is higher than one and wholly above, left or right of the used area, or as wide as it: cut horizontally
             if (rect.Height > 1 &&
                 ((rect.Bottom - 1 < used.Top || rect.Left > used.Right - 1 || rect.Right - 1 < used.Left) || rect.Width == used.Width))
             {
                 mode = SplitMode.Horizontally;
             }
-            // when it is wider than one and (reaches outside to the left/right boundary(parallel vertical boundary), or is flush with the horizontal boundary) -> cut vertically
+            // when it is wider than one and as high as the used area, or wholly below it -> cut vertically
             else if (rect.Width > 1 && (rect.Height == used.Height || rect.Top > used.Bottom - 1))
             {
                 mode = SplitMode.Vertically;

@@ -115,7 +115,7 @@ public class RangeSinglePropStore : IStore<FastRange, ISheetContext>, IReadOnlyC
         // The target is tiled with copies of the source size, and each stored part is applied to
         // its matching spot in every tile.
         var blocks = range.DivideIntoBlocks(StoredObject.Rectangle.Size);
-        foreach (var block in blocks) // Block is one of the source parts
+        foreach (var block in blocks) // a tile of the target, the size of the source
         {
             foreach (var p in _dic.Values) // p includes the stored data
             {

@@ -247,8 +247,7 @@ public class WorkbookData : IEquatable<WorkbookData>
 			writer.Close();
 
 
-			string doc = sb.ToString();
-			workbook.CustomXMLParts.Add(doc, Type.Missing);
+			workbook.CustomXMLParts.Add(sb.ToString(), Type.Missing);
 		}
 	}
 
