@@ -206,7 +206,7 @@ namespace ExcelStandIn
         public bool DisplayAlerts { get; set; } = true;
         public bool TransitionNavigKeys { get; set; }
         public X.XlCalculation Calculation { get; set; } = (X.XlCalculation)(-4105);
-        public X.XlMousePointer Cursor { get; set; } = (X.XlMousePointer)(-4143);
+        public X.XlMousePointer Cursor { get; set; } = X.XlMousePointer.xlDefault;
         public X.XlReferenceStyle ReferenceStyle { get; set; } = X.XlReferenceStyle.xlA1;
         public X.AutoCorrect AutoCorrect => _autoCorrect;
         public X.WorksheetFunction WorksheetFunction => new WorksheetFunction();

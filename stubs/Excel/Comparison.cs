@@ -353,11 +353,11 @@ namespace ExcelStandIn
     {
         private void LoadNamedStyles(SpreadsheetDocument doc)
         {
-            var sheetInfo = doc.WorkbookPart.WorkbookStylesPart?.Stylesheet;
-            if (sheetInfo?.CellStyles == null || sheetInfo.CellFormats == null) return;
+            var stylesheet = doc.WorkbookPart.WorkbookStylesPart?.Stylesheet;
+            if (stylesheet?.CellStyles == null || stylesheet.CellFormats == null) return;
             var byXfId = new Dictionary<uint, Style>();
-            var styleXfs = sheetInfo.CellStyleFormats?.Elements<CellFormat>().ToList() ?? new List<CellFormat>();
-            foreach (var cs in sheetInfo.CellStyles.Elements<CellStyle>())
+            var styleXfs = stylesheet.CellStyleFormats?.Elements<CellFormat>().ToList() ?? new List<CellFormat>();
+            foreach (var cs in stylesheet.CellStyles.Elements<CellStyle>())
             {
                 string name = cs.Name?.Value;
                 if (string.IsNullOrEmpty(name) || cs.FormatId == null || string.Equals(name, "Normal", StringComparison.OrdinalIgnoreCase)) continue;
@@ -375,7 +375,7 @@ namespace ExcelStandIn
                 byXfId[cs.FormatId.Value] = style;
             }
             if (byXfId.Count == 0) return;
-            var cellXfs = sheetInfo.CellFormats.Elements<CellFormat>().Select(x => x.FormatId != null && byXfId.TryGetValue(x.FormatId.Value, out var st) ? st : null).ToList();
+            var cellXfs = stylesheet.CellFormats.Elements<CellFormat>().Select(x => x.FormatId != null && byXfId.TryGetValue(x.FormatId.Value, out var st) ? st : null).ToList();
             Style Of(UInt32Value index) => index != null && index.Value < cellXfs.Count ? cellXfs[(int)index.Value] : null;
 
             foreach (var entry in doc.WorkbookPart.Workbook.Sheets.Elements<Sheet>())
@@ -411,10 +411,10 @@ namespace ExcelStandIn
             var named = AllStyles.Where(s => !string.Equals(s.Name, "Normal", StringComparison.OrdinalIgnoreCase)).ToList();
             if (named.Count == 0) return;
             var stylesPart = doc.WorkbookPart.WorkbookStylesPart ?? doc.WorkbookPart.AddNewPart<WorkbookStylesPart>();
-            var sheetInfo = stylesPart.Stylesheet;
-            var styleXfs = sheetInfo.CellStyleFormats ??= new CellStyleFormats(new CellFormat { NumberFormatId = 0, FontId = 0, FillId = 0, BorderId = 0 });
-            var cellStyles = sheetInfo.CellStyles ??= new CellStyles(new CellStyle { Name = "Normal", FormatId = 0, BuiltinId = 0 });
-            var cellXfs = sheetInfo.CellFormats;
+            var stylesheet = stylesPart.Stylesheet;
+            var styleXfs = stylesheet.CellStyleFormats ??= new CellStyleFormats(new CellFormat { NumberFormatId = 0, FontId = 0, FillId = 0, BorderId = 0 });
+            var cellStyles = stylesheet.CellStyles ??= new CellStyles(new CellStyle { Name = "Normal", FormatId = 0, BuiltinId = 0 });
+            var cellXfs = stylesheet.CellFormats;
             var xfIdOf = new Dictionary<Style, uint>();
             foreach (var style in named)
             {

@@ -157,8 +157,8 @@ namespace ExcelStandIn
             if (KeyNames.TryGetValue(key, out var named)) return Add(ref keys, named);
             if (key.Length > 1 && (key[0] == 'F' || key[0] == 'f') && int.TryParse(key.Substring(1), NumberStyles.None, CultureInfo.InvariantCulture, out int f) && f >= 1 && f <= 15)
                 return Add(ref keys, Keys.F1 + f - 1);
-            if (int.TryParse(key, NumberStyles.None, CultureInfo.InvariantCulture, out int code1) && code1 > 0 && code1 < 255)
-                return Add(ref keys, (Keys)code1);
+            if (int.TryParse(key, NumberStyles.None, CultureInfo.InvariantCulture, out int keyCode) && keyCode > 0 && keyCode < 255)
+                return Add(ref keys, (Keys)keyCode);
             return false;
         }
 

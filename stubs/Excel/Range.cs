@@ -202,7 +202,7 @@ namespace ExcelStandIn
                             found.Add(new Area(r1, c1, r2, c2));
             }
             else throw Xl.Error();
-            if (found.Count == 0) throw new COMException("No cells were found.", unchecked((int)0x800A03EC));
+            if (found.Count == 0) throw Xl.Error("No cells were found.");
             return new Range(Sheet, found.ToArray());
         }
 
@@ -463,7 +463,7 @@ namespace ExcelStandIn
         public object FormulaHidden { get => Common(s => s.Protection.Hidden); set => SetStyle(s => s.Protection.Hidden = Convert.ToBoolean(value)); }
 
         /// <summary>The named cell style the cells share (null when they differ); setting one records it for
-        /// the cells (see Range.Styles.cs) and, as Excel does, resets the formats the style includes.</summary>
+        /// the cells (see Comparison.cs) and, as Excel does, resets the formats the style includes.</summary>
         public object Style
         {
             get => NamedStyle();

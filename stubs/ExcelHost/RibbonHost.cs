@@ -82,8 +82,7 @@ namespace ExcelHost
                     foreach (var item in group.Elements().Where(e => e.Name.LocalName == "button" || IsMenu(e)))
                     {
                         var button = new Button { Size = ButtonSize, TextImageRelation = TextImageRelation.ImageAboveText };
-                        var xml = item;
-                        button.Click += (s, e) => Click(xml, button);
+                        button.Click += (s, e) => Click(item, button);
                         buttons.Controls.Add(button);
                         Add(item, button);
                     }
@@ -173,11 +172,10 @@ namespace ExcelHost
                 else
                 {
                     var control = new RibbonControl((string)xml.Attribute("id"));
-                    var action = xml;
                     item.Click += (s, e) =>
                     {
                         log.Info($"Ribbon: {control.Id} pressed");
-                        TryCall(action, "onAction", control);
+                        TryCall(xml, "onAction", control);
                         _afterAction();
                     };
                 }
