@@ -48,7 +48,7 @@ namespace IxnoLor
         /// -4142 is the index of "no color"; -4105 is the index of the automatic color.
         /// </summary>
         public bool IsNoColor => _mode == Mode.ColorIndex && _colorIndex == -4142;
-        public bool IsAutomaic => _mode == Mode.ColorIndex && _colorIndex == -4105;
+        public bool IsAutomatic => _mode == Mode.ColorIndex && _colorIndex == -4105;
 
         private ExcelColor(int colorIndex)
         {

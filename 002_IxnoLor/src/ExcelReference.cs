@@ -153,7 +153,7 @@ namespace IxnoLor
                 throw new UnexpectedException("Cannot construct an excel reference from an empty formula");
             // An error literal is kept whole as Name; -1 makes Substring(0) return the full
             // formula.
-            int iName = CVErrHelpers.FromString(formula) != CVErr.Empty ? -1 : ParsingHelpers.FindOneOfCharaters(formula, "!");
+            int iName = CVErrHelpers.FromString(formula) != CVErr.Empty ? -1 : ParsingHelpers.FindOneOfCharacters(formula, "!");
             Name = formula.Substring(iName + 1);
             LocationPrefix = "";
             Path = "";

@@ -90,7 +90,7 @@ namespace IxnoLor
             throw new UnexpectedException("Closing square bracket not found");
         }
 
-        public static int FindOneOfCharaters(string formula, string chars, int startIndex)
+        public static int FindOneOfCharacters(string formula, string chars, int startIndex)
         {
             for (int i = startIndex; i < formula.Length; i++)
             {
@@ -158,7 +158,7 @@ namespace IxnoLor
             return formula.Substring(openingBracket + 1, closing - openingBracket - 1);
         }
         /// <summary>
-        /// With filterInvalid true only characters in chars are kept, otherwise they are removed;
+        /// With filterInvalid true the characters in chars are removed, otherwise only they are kept;
         /// quoted parts and square-bracket parts can be copied unchanged, and '&amp;' can be
         /// doubled.
         /// </summary>

@@ -66,7 +66,7 @@ namespace IxnoLor
                 {
                     // Without chaining the previous box is dropped, so only the latest undo
                     // remains; storing an undo also clears the repeat action.
-                    _box = new UndoBox(this, value, SupporsChaining ? _box : null);
+                    _box = new UndoBox(this, value, SupportsChaining ? _box : null);
                     _repeatAction = null;
                     try
                     {
@@ -120,10 +120,10 @@ namespace IxnoLor
             // the creator was collected.
             var owner = box.Owner ?? this;
             owner.InvokeOnUndo(box.Undo);
-            owner._box = owner.SupporsChaining ? box.Previous : null;
+            owner._box = owner.SupportsChaining ? box.Previous : null;
             // Both the creator and this holder step back, so holders sharing the chain through
             // TakeHold stay in step.
-            _box = SupporsChaining ? box.Previous : null;
+            _box = SupportsChaining ? box.Previous : null;
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace IxnoLor
         /// <summary>
         /// Whether the undo needs to remember the previous undo events or only the last undo event
         /// </summary>
-        public bool SupporsChaining { get; set; }
+        public bool SupportsChaining { get; set; }
 
         /// <summary>
         /// An event for when the undo action is being run

@@ -354,7 +354,7 @@ namespace IxnoLor.Features.CalcFlow
                         var focusedCell = area.InFocus(srcRectangle);
                         // Only references that cross the focus boundary get the direction flags.
                         // For example, a formula in focus reading a cell outside it marks that
-                        // cell ReferredToFromScope and the formula FormulaInFocus.
+                        // cell ReferredToExternally and the formula FormulaInFocus.
                         if (focusedCell != focusedFormula)
                         {
                             flags |= focusedCell ? CellFlags.ReferredToFromScope : CellFlags.ReferredToExternally;
