@@ -307,46 +307,46 @@ namespace IxnoLor.Features.Formulas.Explorer {
           return;
 
         try {
-        _state.Restore(StateFlags.HorizontalAlignment);
+          _state.Restore(StateFlags.HorizontalAlignment);
 
-        var rootCell = _model.RootCell;
-        bool isSpillOrStatic = _model.FormulaType == FormulaType.SpillFormula || _model.FormulaType == FormulaType.StaticArray;
-        if (isSpillOrStatic) {
-          // Setting the array formula directly on the DA causes a bug in excel: if we move a range of cells off of an array's spill range, the array gets deleted and put on the cell.
-          // Solution: first empty the spill range.
-          if (rootCell.HasArray is bool hasArray && hasArray) {
-            rootCell.CurrentArray.ClearContents();
+          var rootCell = _model.RootCell;
+          bool isSpillOrStatic = _model.FormulaType == FormulaType.SpillFormula || _model.FormulaType == FormulaType.StaticArray;
+          if (isSpillOrStatic) {
+            // Setting the array formula directly on the DA causes a bug in excel: if we move a range of cells off of an array's spill range, the array gets deleted and put on the cell.
+            // Solution: first empty the spill range.
+            if (rootCell.HasArray is bool hasArray && hasArray) {
+              rootCell.CurrentArray.ClearContents();
+            }
+            rootCell.SetFormulaA1(_model.Formula, false, FormulaType.Normal);
           }
-          rootCell.SetFormulaA1(_model.Formula, false, FormulaType.Normal);
-        }
-        else {
-          // Fix for Excel's bug with some leaf formulas (for example: pointing to CELL-restricted type validations)
-          // it was turning non-array formulas into array formulas that hid everything else
-          bool arrayRestore = ((string)rootCell.GetFormulaA1(false)) != _model.Formula;
-          // Even when the text matches, a mismatch between the cell's array flag and a CSE formula
-          // type still calls for a rewrite.
-          if (!arrayRestore && rootCell.HasArray != (_model.FormulaType == FormulaType.CSEArrayFormula)) {
-            arrayRestore = true;
+          else {
+            // Fix for Excel's bug with some leaf formulas (for example: pointing to CELL-restricted type validations)
+            // it was turning non-array formulas into array formulas that hid everything else
+            bool arrayRestore = ((string)rootCell.GetFormulaA1(false)) != _model.Formula;
+            // Even when the text matches, a mismatch between the cell's array flag and a CSE formula
+            // type still calls for a rewrite.
+            if (!arrayRestore && rootCell.HasArray != (_model.FormulaType == FormulaType.CSEArrayFormula)) {
+              arrayRestore = true;
+            }
+            if (arrayRestore) {
+              if (_model.FormulaType == FormulaType.CSEArrayFormula)
+                _model.RootRange.ExcelRange.SetArrayFormulaA1(_model.Formula, false); // now cells that have big conditional formatting, need this too!
+              else
+                rootCell.SetFormulaA1(_model.Formula, false, FormulaType.Normal);
+            }
           }
-          if (arrayRestore) {
-            if (_model.FormulaType == FormulaType.CSEArrayFormula)
-              _model.RootRange.ExcelRange.SetArrayFormulaA1(_model.Formula, false); // now cells that have big conditional formatting, need this too!
-            else
-              rootCell.SetFormulaA1(_model.Formula, false, FormulaType.Normal);
-          }
-        }
 
-        var currentLocalNumberFormat = rootCell.NumberFormatLocal as string;
-        // The local number format is reapplied only when both values are known and they differ. A
-        // null on either side leaves the cell untouched.
-        if (currentLocalNumberFormat != _numberFormatLocal && currentLocalNumberFormat != null && _numberFormatLocal != null) {
-          rootCell.NumberFormatLocal = _numberFormatLocal;
-        }
+          var currentLocalNumberFormat = rootCell.NumberFormatLocal as string;
+          // The local number format is reapplied only when both values are known and they differ. A
+          // null on either side leaves the cell untouched.
+          if (currentLocalNumberFormat != _numberFormatLocal && currentLocalNumberFormat != null && _numberFormatLocal != null) {
+            rootCell.NumberFormatLocal = _numberFormatLocal;
+          }
 
         } finally {
-        // Clearing _state lets the same CellState be saved and restored again.
-        _state.Dispose();
-        _state = null;
+          // Clearing _state lets the same CellState be saved and restored again.
+          _state.Dispose();
+          _state = null;
         }
       }
     }
