@@ -208,8 +208,8 @@ public sealed class ValidationProp : RangeProp
     }
 
     /// <summary>
-    /// Breaks a mixed range into the areas of validated cells; each area that still cannot be read
-    /// as one rule is broken into single cells.
+    /// Breaks a mixed range into the areas of validated cells and the parts without validation;
+    /// each validated area that still cannot be read as one rule is broken into single cells.
     /// </summary>
     public override List<FastRange>? Split(FastRange range, ISheetContext context)
     {
@@ -259,6 +259,8 @@ public sealed class ValidationProp : RangeProp
                     .Select(c => area.SingleCell(c)));
         }
 
+        // The cells without validation are split off too, so their state is stored as well.
+        result.AddRange(new FastRangeStore(_validationCells).GetNonIntersectingParts(range));
         return result;
     }
 

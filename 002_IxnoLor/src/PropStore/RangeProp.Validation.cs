@@ -133,7 +133,8 @@ namespace IxnoLor.PropStore {
 					_validationCellsRange = range;
 				}
 				var cells = new List<FastRange>();
-				foreach (var area in new FastRangeStore(_validationCells)) {
+				var validated = new FastRangeStore(_validationCells);
+				foreach (var area in validated) {
 					bool hasValidation = false;
 					try {
 						var v = area.ExcelRange.Validation.Type;
@@ -147,6 +148,8 @@ namespace IxnoLor.PropStore {
 					else
 						cells.AddRange(area.Cells().Select(c => area.SingleCell(c)));
 				}
+				// The cells without validation are split off too, so their state is stored as well.
+				cells.AddRange(range.Cells().Select(c => range.SingleCell(c)).Where(c => !validated.IntersectsWith(c)));
 				return cells;
 			}
 

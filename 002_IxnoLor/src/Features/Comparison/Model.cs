@@ -387,10 +387,10 @@ namespace IxnoLor.Features.Comparison
                 if (!targetPropStore.TryToStore(target, ct))
                     throw new MessageException("Cannot access data in target cells.");
 
+                undo = new UndoCopyFormula(item, targetSide, targetPropStore);
                 sourcePropStore.Apply(target, ct);
 
                 copied.Add(item);
-                undo = new UndoCopyFormula(item, targetSide, targetPropStore);
 
                 var reader = new BlockReader(target, ReadOptions);   // Excel options
                 foreach (var diff in item.VerticalSearch(i => i is DiffItem).Cast<DiffItem>())
