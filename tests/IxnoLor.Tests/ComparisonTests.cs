@@ -146,6 +146,28 @@ namespace IxnoLor.Tests
             Assert.Equal(1, diff.DiffCount);
         }
 
+        [Fact]
+        public void Copying_a_block_with_formats_copies_fills_that_differ_in_place_only()
+        {
+            // The same fills in another order on each side: yellow, yellow, none, yellow against
+            // yellow, none, yellow, yellow.
+            void Sheet1(XLWorkbook wb, int first, params int[] yellowRows)
+            {
+                var ws = wb.AddWorksheet("Sheet1");
+                for (int r = 1; r <= 4; r++) ws.Cell(r, 1).FormulaA1 = (first + r).ToString();
+                foreach (var r in yellowRows) ws.Cell(r, 1).Style.Fill.BackgroundColor = XLColor.Yellow;
+            }
+            var a = Open("a.xlsx", wb => Sheet1(wb, 0, 1, 2, 4));
+            var b = Open("b.xlsx", wb => Sheet1(wb, 10, 1, 3, 4));
+            var model = Compare(a, new Options { Mode = CompareMode.Formulas, CopyFormats = true });
+
+            model.CopyData(Side.Left, new TreeItem[] { model.Job }, new UndoStack(null));
+            Excel.Range Cell(Excel.Workbook book, int row) => ((Excel.Worksheet)book.Worksheets["Sheet1"]).Cells[row, 1];
+            Assert.Equal("=14", Formula(a, "Sheet1", "A4"));
+            Assert.Equal(Enumerable.Range(1, 4).Select(r => (object)Cell(b, r).Interior.Color),
+                Enumerable.Range(1, 4).Select(r => (object)Cell(a, r).Interior.Color));
+        }
+
         private static readonly string[] Labels = { "Name", "Alpha", "Bravo", "Charlie", "Delta" };
 
         /// <summary>a.xlsx with Labels in Sheet1!A1:A5, and b.xlsx (active) with a row inserted after Alpha,

@@ -434,15 +434,17 @@ namespace IxnoLor.Features.Comparison
                             {
                                 var sourceProps = sourcePropStore.SinglePropStores[d];
                                 var targetProps = targetPropStore.SinglePropStores[d];
-                                if (!sourceProps.Cast<PropStore.RangeProp>().SequenceEqual(targetProps.Cast<PropStore.RangeProp>()))  // optimization
+                                // Skipped only when each side is one part with the same value; equal values
+                                // in parts split otherwise can cover other cells.
+                                if (!(sourceProps.Count == 1 && targetProps.Count == 1 && sourceProps.First().Equals(targetProps.First())))  // optimization
                                 {
-                                    // Screen updating is suspended only once a property actually
-                                    // differs, and is restored in finally.
+                                    // Screen updating is suspended only once a property is copied,
+                                    // and is restored in finally.
                                     excelState ??= new ExcelState(StateFlags.ScreenUpdating);
-                                    sourceProps.Apply(target);
                                     // Keeps the target's previous values only for properties that
-                                    // were overwritten. These form the formatting undo entry.
+                                    // are overwritten. These form the formatting undo entry.
                                     preserved.Add(targetProps);
+                                    sourceProps.Apply(target);
                                 }
                             }
                         }
