@@ -434,8 +434,8 @@ namespace IxnoLor.Features.Comparison
                             {
                                 var sourceProps = sourcePropStore.SinglePropStores[d];
                                 var targetProps = targetPropStore.SinglePropStores[d];
-                                // Skipped only when each side is one part with the same value; equal values
-                                // in parts split otherwise can cover other cells.
+                                // Skipped only when each side is one part with the same value; sides split
+                                // differently can hold the same values in other cells.
                                 if (!(sourceProps.Count == 1 && targetProps.Count == 1 && sourceProps.First().Equals(targetProps.First())))  // optimization
                                 {
                                     // Screen updating is suspended only once a property is copied,
